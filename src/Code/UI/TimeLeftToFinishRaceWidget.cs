@@ -1,0 +1,51 @@
+using UnityEngine;
+using TMPro;
+using Shared;
+
+namespace Menus
+{
+    public class TimeLeftToFinishRaceWidget : MonoBehaviour
+    {
+        public TextMeshProUGUI infoLabel;
+        public TextMeshProUGUI timeLeftLabel;
+
+        private RaceManager raceMgr;
+        private int secondsLeft = -1;
+
+        void Start()
+        {
+            raceMgr = (RaceManager)ObjectTracker.GetObject<RaceManager>();
+            if (raceMgr == null)
+            {
+                raceMgr = (RaceManager)GameObject.FindObjectOfType(typeof(RaceManager));
+            }
+
+            infoLabel.gameObject.SetActive(false);
+            timeLeftLabel.gameObject.SetActive(false);
+        }
+
+        void Update()
+        {
+            int newSecondsLeft = this.secondsLeft;
+
+            bool active = false;
+            if (raceMgr.CurrState == RaceState.InRace || raceMgr.CurrState == RaceState.Paused)
+            {
+                InRaceState inRaceState = raceMgr.StateMachine.GetState<InRaceState>((int)RaceState.InRace);
+                if (inRaceState != null)
+                {
+                    active = inRaceState.WaitingForOtherPlayers;
+                    newSecondsLeft = Mathf.CeilToInt(inRaceState.WaitingTimer);
+                }
+            }
+
+            infoLabel.gameObject.SetActive(active);
+            timeLeftLabel.gameObject.SetActive(active);
+            if (active == true && this.secondsLeft != newSecondsLeft)
+            {
+                this.secondsLeft = Mathf.Max(0, newSecondsLeft);
+                timeLeftLabel.text = this.secondsLeft.ToString();
+            }
+        }
+    }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class HazardCollider : MonoBehaviour
+{
+	public float damage = 500f;
+}
