@@ -777,7 +777,7 @@ public class GarageUserInfo : ISerializable
         userPrefs.SetDefaultPaintjobForVehicleInCareer(currentCar, paintjob.name);
     }
 
-    public bool HasValidCarInGarage(STC2.VehicleClass validVehicles)
+    public bool HasValidCarInGarage(VehicleClass validVehicles)
     {
         var vehManager = VehicleManager.Instance;
         int validVehsMask = (int) validVehicles;

@@ -544,7 +544,7 @@ public class AIPlayer : DebugRenderObj
 		brake = 0f;
 		
 		// No movement at start (let respawn controller handle moving the car).
-		if (raceMgr != null && raceMgr.CurrState == RaceState.Fade)
+		if (raceMgr != null && raceMgr.CurrState == RaceState.PreRace)
 			return;
 
 		float currSpeed = Utils.MsToKmh(car.GroundSpeed);

@@ -394,7 +394,7 @@ public class MenuBackground : MonoBehaviour
         if (visuals != null && paintjobIndex >= 0 && paintjobIndex < vehicle.paintjobs.Length)
         {
             var paintjobInfo = vehicle.paintjobs[paintjobIndex];
-            visuals.AssignPaintjob(paintjobInfo, randomVariants: false);
+            visuals.AssignPaintjob(paintjobInfo, changeSharedMat: false);
         }
     }
     public void DestroySingleRacePlayerCars()
@@ -433,7 +433,7 @@ public class MenuBackground : MonoBehaviour
         if (visuals != null && paintjobIndex >= 0 && paintjobIndex < vehicle.paintjobs.Length)
         {
             var paintjobInfo = vehicle.paintjobs[paintjobIndex];
-            visuals.AssignPaintjob(paintjobInfo, randomVariants: false);
+            visuals.AssignPaintjob(paintjobInfo, changeSharedMat: false);
         }
     }
     public void DestroyOnlineRacePlayerCar()
@@ -454,7 +454,7 @@ public class MenuBackground : MonoBehaviour
 
             var visuals = careerCar != null ? careerCar.GetComponent<Vehicle.RaceCarVisuals>() : null;
             if (visuals != null && paintjobInfo != null)
-                visuals.AssignPaintjob(paintjobInfo, randomVariants: false);
+                visuals.AssignPaintjob(paintjobInfo, changeSharedMat: false);
         }
     }
     public void DestroyCareerCar()

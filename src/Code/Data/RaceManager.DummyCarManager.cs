@@ -130,7 +130,7 @@ public class DummyCarManager
 
 	void UpdateWaitingToStart()
 	{
-		if(raceMgr.CurrState >= RaceState.RampUp && raceMgr.RaceTime >= MinRaceTimeToStartShowingCars)
+		if(raceMgr.CurrState >= RaceState.InRace && raceMgr.RaceTime >= MinRaceTimeToStartShowingCars)
 		{
 			state = State.InRace;
 			timer = 0.0f;

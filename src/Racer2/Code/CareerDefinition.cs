@@ -60,6 +60,8 @@ namespace STC2
         }
 
         public const string MoneyRewardsCSVPath = "StreamingAssets/CareerDefRewards.csv";
+        public const int NumEventsPerCup = 4;
+        public const int NumContestantsPerCup = 8;
 
         public static CareerDefinition Create()
         {

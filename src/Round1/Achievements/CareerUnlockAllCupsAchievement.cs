@@ -14,7 +14,7 @@ namespace STC2
 			bool allUnlocked = true;
 			for (int i = 0; allUnlocked && i < careerDefinition.cups.Length; ++i)
 			{
-				allUnlocked = userUnlocksInfo.IsCupUnlocked(i);
+				allUnlocked = userUnlocksInfo.IsCupUnlocked(i) != UnlockState.Locked;
 			}
 
 			return allUnlocked;

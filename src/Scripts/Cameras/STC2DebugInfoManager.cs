@@ -15,6 +15,7 @@ public class STC2DebugInfoManager : DebugInfoManager
         {
             return playerCar;
         }
+        set { playerCar = value; }
     }
 
     protected override void Start()

@@ -127,7 +127,7 @@ public class RoadLink : MonoBehaviour
         int numIntersecs    = 0;
         for (int i=0; i<4; ++i)
         {                            
-            var intersects = Line2D.IntersectVerticalSegments(verticalLine, segments[i], ref tL1, ref tL2, ref p);
+            var intersects = Line2D.IntersectVerticalSegments(verticalLine, segments[i], out tL1, out tL2, out p);
             if (intersects)
             {
                 numIntersecs++;

@@ -180,6 +180,7 @@ public enum UpgradeType
 [Flags]
 public enum VehicleClass
 {
+    None = 0,
     WhackyCars = 1 << 0,
     MuscleCars = 1 << 1,
     GranTurismo = 1 << 2,

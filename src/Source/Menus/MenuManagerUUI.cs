@@ -98,7 +98,7 @@ namespace Menus
             gameSetupInfo.ConsumeCommandLineArguments();
 
             // Check if we need to unlock an achievement
-            if (GameSetupInfo.Instance.results.exitReason == RaceResults.GameFinishReason.Ok && 
+            if (GameSetupInfo.Instance.results.exitReason == RaceResults.GameFinishReason.EventFinished && 
                 GameSetupInfo.Instance.gameType == GameType.Career)
             {
                 GameSetupInfo.Instance.UserInfo.AchievementsMgr.CheckCareerRaceRelatedAchievement();

@@ -105,7 +105,7 @@ public class RaceManager : MonoBehaviour
 	/// Is the current race state set to InRace?
 	/// </summary>
 	public bool InRace { get { return stateMachine.CurrentState == (int)RaceState.InRace; } }
-	public bool Paused { get { return stateMachine.CurrentState == (int)RaceState.Pause; } }
+	public bool Paused { get { return stateMachine.CurrentState == (int)RaceState.Paused; } }
 
 	private float raceTime = 0;
 
@@ -353,7 +353,7 @@ public class RaceManager : MonoBehaviour
 		}
 		else
 		{
-			numLaps = setupInfo.eventSetup.numLaps;
+			numLaps = (int)setupInfo.eventSetup.numLaps;
 		}
 
 		//
@@ -587,7 +587,7 @@ public class RaceManager : MonoBehaviour
             {
                 PaintjobInfo paintjobInfo = info.GetPaintjob( vehicleSetup.paintjobId );
                 if( paintjobInfo != null )
-                    visuals.AssignPaintjob( paintjobInfo, force: false );
+                    visuals.AssignPaintjob( paintjobInfo, changeSharedMat: false );
             }
         }
 
@@ -617,9 +617,9 @@ public class RaceManager : MonoBehaviour
 			Time.timeScale = 0;
 		}
 
-		if( stateMachine.CurrentState != (int)RaceState.Pause )
+		if( stateMachine.CurrentState != (int)RaceState.Paused )
 		{
-			stateMachine.ChangeState( (int)RaceState.Pause );
+			stateMachine.ChangeState( (int)RaceState.Paused );
 		}
 	}
 

@@ -1,4 +1,5 @@
 using Shared;
+using Shared.StateMachine;
 using UnityEngine;
 
 namespace AI

@@ -199,7 +199,7 @@ public class PreRaceState : BaseRaceState
 		if (msg.Type == MessageType.GameEvent)
 		{
 			MsgGameEvent gameEventMsg = msg as MsgGameEvent;
-			if (gameEventMsg.eventType == OnlineGameEventType.ReadyToStartGame)
+			if (gameEventMsg.eventType == OnlineGameEventType.PlayerReadyToStart)
 			{
 				playerCtrl.SendGameEventAckMessage(gameEventMsg);
 			}

@@ -6,7 +6,7 @@ public class RaceStateMachine : BaseStateMachine
 	RaceManager raceMgr;
 	public RaceManager RaceMgr { get { return raceMgr; } }
 
-	public override int NumStates { get { return (int) RaceState.NumStates; } }
+	public override int NumStates { get { return (int) RaceState.Count; } }
 
 	public RaceStateMachine(RaceManager raceMgr)
 	{

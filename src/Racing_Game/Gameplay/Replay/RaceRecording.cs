@@ -656,7 +656,7 @@ namespace Replay
         {
             RaceCar car = raceMgr.Cars[data.playerIndex];
             LogicPlayer playerComp = car.Player;
-            PowerUpBase powerUp = playerComp.PowerUp;
+            BasePowerUp powerUp = playerComp.PowerUp;
             if (powerUp != null)
             {
                 if (data.powerUp == PowerUpType.Missile && powerUp.Type == PowerUpType.Missile)
@@ -726,7 +726,7 @@ namespace Replay
             }
 
             DynamicObj obj = dynObjsMgr.FindObjById(data.targetDynObjId);
-            if (obj != null && powerUp.CurrState == MagnetPowerUp.MagnetState.WarmingUp)
+            if (obj != null && powerUp.CurrState == MagnetPowerUp.State.SelectingObject)
             {
                 powerUp.SelectedObj = obj;
             }

@@ -205,7 +205,7 @@ namespace Menus
 				CupGizmo gizmo = gizmos[n];
 				bool isThisSelected = n == index;
 
-				if (!isThisSelected && gizmo.CurrState != CupGizmo.State.Idle)
+				if (!isThisSelected && gizmo.CurrState != CupGizmo.State.IdleOnShelf)
 				{
 					gizmo.UnselectGizmo();
 				}

@@ -37,7 +37,7 @@ namespace Menus
 		private float scale = 1;
 		private Color col = new Color(1, 1, 1, 0);
 
-		private Vehicle.LogicPlayer player;
+		private LogicPlayer player;
 
 		void Start () 
 		{
@@ -60,7 +60,7 @@ namespace Menus
 			UpdateWidgets();
 		}
 
-		public void Reset(Vehicle.LogicPlayer player)
+		public void Reset(LogicPlayer player)
 		{
 			this.player = player;
 

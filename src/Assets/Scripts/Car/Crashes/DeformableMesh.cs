@@ -1,4 +1,3 @@
-using Utils;
 using System.Collections.Generic;
 using UnityEngine;
 using Vehicle;

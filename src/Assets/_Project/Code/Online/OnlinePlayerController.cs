@@ -288,7 +288,7 @@ namespace Online {
                             DynamicObjectsManager dynObjMgr = Shared.ObjectTracker.GetObject<DynamicObjectsManager>();
                             MagnetPowerUp magnetPU = powerUp as MagnetPowerUp;
                             DynamicObj target = dynObjMgr.FindObjById(msg.targetDynObjId);
-                            if (magnetPU != null && target != null && magnetPU.CurrState == MagnetPowerUp.State.Ready) {
+                            if (magnetPU != null && target != null && magnetPU.CurrState == MagnetPowerUp.State.SelectingObject) {
                                 magnetPU.SelectedObj = target;
                             }
                         }
@@ -382,7 +382,7 @@ namespace Online {
                 pendingGameEventMsg = null;
             }
 
-            if (ackMsg.eventType == OnlineGameEventType.Ready) {
+            if (ackMsg.eventType == OnlineGameEventType.PlayerReadyToStart) {
                 readyToStartRace = true;
             }
 

@@ -324,7 +324,7 @@ namespace Menus
 			for (int k = 0; k < paintjobCount; k++)
 			{
 				paintjobIndex = (paintjobIndex + 1) % paintjobCount;
-				if (vehicleUnlockInfo.paintjobs[paintjobIndex])
+				if (vehicleUnlockInfo.paintjobs[paintjobIndex] != UnlockState.Locked)
 					break;
 			}
 			menuBg.SetCarPaintjobForPlayerInSingleRace(playerIndex, vehicleInfo, paintjobIndex);

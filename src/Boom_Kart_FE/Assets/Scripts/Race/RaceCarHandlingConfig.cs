@@ -1,7 +1,7 @@
 using System;
 using UnityEngine;
 using Vehicle;
-using Shared.Vehicle.Car;
+using Shared.Vehicle;
 
 [Serializable]
 public class RaceCarHandlingConfig

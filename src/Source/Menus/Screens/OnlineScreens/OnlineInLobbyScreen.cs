@@ -1220,7 +1220,7 @@ namespace Menus
                 GameSetupInfo.Instance.LoadNextLevel();
             }
 
-            isLobbyInRace = onlineRaceState != OnlineRaceState.NoRaceYet && lobby.Players.Count > 1;
+            isLobbyInRace = onlineRaceState != OnlineRaceState.InLobby && lobby.Players.Count > 1;
             inRaceNotification.SetActive(isLobbyInRace);
         }
 
@@ -1239,7 +1239,7 @@ namespace Menus
             // If there's only one player left in the lobby, then the race must not be in progress
             if (lobby.Players.Count <= 1)
             {
-                lobby.SetLobbyData("OnlineRaceState", (int)OnlineRaceState.NoRaceYet);
+                lobby.SetLobbyData("OnlineRaceState", (int)OnlineRaceState.InLobby);
                 isLobbyInRace = false;
                 inRaceNotification.SetActive(isLobbyInRace);
             }

@@ -304,7 +304,7 @@ public class RacingCamera : MonoBehaviour
 
         Reset();
 
-        if (GraphicsOptions.Instance.Reflections != ReflectionsMode.Off && !cam.enabled)
+        if (GraphicsOptions.Instance.Reflections != GraphicsOptions.ReflectionsQuality.Off && !cam.enabled)
         {
             cam.enabled = true;
         }
