@@ -18,7 +18,7 @@ namespace STC2
 				return;
 
 			RaceType raceType = GameSetupInfo.Instance.eventSetup.eventType;
-			if (raceType == RaceType.BasicCarToCarCollision || raceType == RaceType.NormalRace || raceType == RaceType.DeathRace)
+			if (raceType == RaceType.BattleRace || raceType == RaceType.NormalRace || raceType == RaceType.DeathRace)
 			{
 				if (player.Car.InCrash)
 				{

@@ -21,7 +21,7 @@ namespace STC2
 
 			GameType gameType = setupInfo.gameType;
 			// 2 players in the same splitscreen machine
-			if (gameType == GameType.Online || (gameType == GameType.Local && setupInfo.NumLocalPlayers > 1))
+			if (gameType == GameType.Online || (gameType == GameType.SingleRace && setupInfo.NumLocalPlayers > 1))
 			{
 				UnlockAchievement(true);
 			}

@@ -37,7 +37,7 @@ namespace Menus
 		private float timer = 0.0f;
 		private int index = 0;
 
-		private RaceType eventType = RaceType.SINGLE_RACE;
+		private RaceType eventType = RaceType.BattleRace;
 		private DifficultyType difficulty = DifficultyType.Medium;
 		private NumLapsType numLaps = NumLapsType.Default;
 		private VehicleClass vehicleClass = VehicleClass.AllCategories;

@@ -665,7 +665,7 @@ namespace Menus
 				CurrLap = player.CurrLap;
 
                 RaceType raceType = GameSetupInfo.Instance.eventSetup.eventType;
-                if (raceType == RaceType.SingleRace || raceType == RaceType.NormalRace || raceType == RaceType.TimeTrial)
+                if (raceType == RaceType.BattleRace || raceType == RaceType.NormalRace || raceType == RaceType.TimeTrial)
                 {
                     float lastLapTime = player.LastLapTime;
                     ShowLapTime(lastLapTime, this.owner.lapTimeFadeInTime, this.owner.lapTimeDuration, this.owner.lapTimeFadeOutTime);
