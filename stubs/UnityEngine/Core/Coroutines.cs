@@ -1,0 +1,136 @@
+// Stand-in for UnityEngine's coroutine and yield instruction types (Unity engine is not rebuilt; see README).
+using System.Collections;
+using System.Collections.Generic;
+using UnityEngine.SceneManagement;
+
+namespace UnityEngine
+{
+    public class YieldInstruction
+    {
+    }
+
+    // A running coroutine: a stack of enumerators (nested IEnumerator yields) and what it waits for.
+    public sealed class Coroutine : YieldInstruction
+    {
+        internal enum Wait
+        {
+            Frame,
+            Seconds,
+            FixedUpdate,
+            EndOfFrame,
+            Custom,
+            Operation,
+            Routine
+        }
+
+        internal readonly MonoBehaviour owner;
+        internal readonly IEnumerator routine;
+        internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        internal Wait wait;
+        internal object waitObject;
+        internal double until;
+        internal int yieldFrame;
+        internal int yieldPhase;
+        internal bool done;
+
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine)
+        {
+            this.owner = owner;
+            this.routine = routine;
+            stack.Push(routine);
+        }
+    }
+
+    // Waits in scaled game time.
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal readonly float seconds;
+
+        public WaitForSeconds(float seconds)
+        {
+            this.seconds = seconds;
+        }
+    }
+
+    public sealed class WaitForEndOfFrame : YieldInstruction
+    {
+    }
+
+    public sealed class WaitForFixedUpdate : YieldInstruction
+    {
+    }
+
+    // Waits while keepWaiting is true (checked once a frame after Update).
+    public abstract class CustomYieldInstruction : IEnumerator
+    {
+        public abstract bool keepWaiting { get; }
+
+        public object Current
+        {
+            get { return null; }
+        }
+
+        public bool MoveNext()
+        {
+            return keepWaiting;
+        }
+
+        public virtual void Reset()
+        {
+        }
+    }
+
+    // Waits in unscaled time (the host's clock).
+    public class WaitForSecondsRealtime : CustomYieldInstruction
+    {
+        double waitUntil = -1.0;
+
+        public WaitForSecondsRealtime(float time)
+        {
+            waitTime = time;
+        }
+
+        public float waitTime { get; set; }
+
+        public override bool keepWaiting
+        {
+            get
+            {
+                if (waitUntil < 0.0)
+                {
+                    waitUntil = Time.unscaledTimeD + waitTime;
+                }
+                if (Time.unscaledTimeD < waitUntil)
+                {
+                    return true;
+                }
+                waitUntil = -1.0;
+                return false;
+            }
+        }
+    }
+
+    // Progress of a scene load or unload, advanced by SceneManager at the end of each frame.
+    public class AsyncOperation : YieldInstruction
+    {
+        internal bool done;
+        internal float prog;
+        internal string sceneName;
+        internal LoadSceneMode mode;
+        internal SceneData unload;
+
+        public bool isDone
+        {
+            get { return done; }
+        }
+
+        public float progress
+        {
+            get { return prog; }
+        }
+
+        public bool allowSceneActivation { get; set; } = true;
+
+        public int priority { get; set; }
+    }
+}

@@ -1,0 +1,143 @@
+// Stand-in for UnityEngine's Input and KeyCode (Unity engine is not rebuilt; see README).
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    // Unity's numeric key codes.
+    public enum KeyCode
+    {
+        None = 0,
+        Backspace = 8,
+        Tab = 9,
+        Return = 13,
+        Escape = 27,
+        Space = 32,
+        Alpha0 = 48,
+        Alpha1 = 49,
+        Alpha2 = 50,
+        Alpha3 = 51,
+        Alpha4 = 52,
+        Alpha5 = 53,
+        Alpha6 = 54,
+        Alpha7 = 55,
+        Alpha8 = 56,
+        Alpha9 = 57,
+        A = 97,
+        B = 98,
+        C = 99,
+        D = 100,
+        E = 101,
+        F = 102,
+        G = 103,
+        H = 104,
+        I = 105,
+        J = 106,
+        K = 107,
+        L = 108,
+        M = 109,
+        N = 110,
+        O = 111,
+        P = 112,
+        Q = 113,
+        R = 114,
+        S = 115,
+        T = 116,
+        U = 117,
+        V = 118,
+        W = 119,
+        X = 120,
+        Y = 121,
+        Z = 122,
+        KeypadMinus = 269,
+        KeypadPlus = 270,
+        KeypadEnter = 271,
+        UpArrow = 273,
+        DownArrow = 274,
+        RightArrow = 275,
+        LeftArrow = 276,
+        F1 = 282,
+        F2 = 283,
+        F3 = 284,
+        F4 = 285,
+        F5 = 286,
+        F6 = 287,
+        F7 = 288,
+        F8 = 289,
+        F9 = 290,
+        F10 = 291,
+        F11 = 292,
+        F12 = 293,
+        RightShift = 303,
+        LeftShift = 304,
+        RightControl = 305,
+        LeftControl = 306,
+        RightAlt = 307,
+        LeftAlt = 308
+    }
+
+    // Keyboard state set by the host (UnityPlayer.SetKey); down/up edges are taken at the start of each frame.
+    public static class Input
+    {
+        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> previous = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> released = new HashSet<KeyCode>();
+
+        public static bool GetKey(KeyCode key)
+        {
+            return held.Contains(key);
+        }
+
+        public static bool GetKeyDown(KeyCode key)
+        {
+            return pressed.Contains(key);
+        }
+
+        public static bool GetKeyUp(KeyCode key)
+        {
+            return released.Contains(key);
+        }
+
+        public static bool anyKey
+        {
+            get { return held.Count > 0; }
+        }
+
+        public static bool anyKeyDown
+        {
+            get { return pressed.Count > 0; }
+        }
+
+        internal static void SetKey(KeyCode key, bool down)
+        {
+            if (down)
+            {
+                held.Add(key);
+            }
+            else
+            {
+                held.Remove(key);
+            }
+        }
+
+        internal static void BeginFrame()
+        {
+            pressed.Clear();
+            pressed.UnionWith(held);
+            pressed.ExceptWith(previous);
+            released.Clear();
+            released.UnionWith(previous);
+            released.ExceptWith(held);
+            previous.Clear();
+            previous.UnionWith(held);
+        }
+
+        internal static void Reset()
+        {
+            held.Clear();
+            previous.Clear();
+            pressed.Clear();
+            released.Clear();
+        }
+    }
+}

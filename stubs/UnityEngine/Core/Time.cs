@@ -1,0 +1,70 @@
+// Stand-in for UnityEngine's Time (Unity engine is not rebuilt; see README).
+namespace UnityEngine
+{
+    // The player's clocks, advanced by Engine.Frame; inside a fixed step deltaTime/time are the fixed ones.
+    public static class Time
+    {
+        internal static double timeD;
+        internal static double fixedTimeD;
+        internal static double unscaledTimeD;
+        internal static double levelLoadTimeD;
+        internal static float frameDelta;
+        internal static float unscaledDelta;
+        internal static bool inFixedStep;
+
+        public static float time
+        {
+            get { return (float)(inFixedStep ? fixedTimeD : timeD); }
+        }
+
+        public static float deltaTime
+        {
+            get { return inFixedStep ? fixedDeltaTime : frameDelta; }
+        }
+
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+
+        public static float fixedTime
+        {
+            get { return (float)fixedTimeD; }
+        }
+
+        public static float timeScale { get; set; } = 1f;
+
+        public static float unscaledDeltaTime
+        {
+            get { return unscaledDelta; }
+        }
+
+        public static float unscaledTime
+        {
+            get { return (float)unscaledTimeD; }
+        }
+
+        public static float realtimeSinceStartup
+        {
+            get { return (float)unscaledTimeD; }
+        }
+
+        public static float timeSinceLevelLoad
+        {
+            get { return (float)System.Math.Max(0.0, (inFixedStep ? fixedTimeD : timeD) - levelLoadTimeD); }
+        }
+
+        public static int frameCount { get; internal set; }
+
+        internal static void Reset()
+        {
+            timeD = 0.0;
+            fixedTimeD = 0.0;
+            unscaledTimeD = 0.0;
+            levelLoadTimeD = 0.0;
+            frameDelta = 0f;
+            unscaledDelta = 0f;
+            inFixedStep = false;
+            fixedDeltaTime = 0.02f;
+            timeScale = 1f;
+            frameCount = 0;
+        }
+    }
+}

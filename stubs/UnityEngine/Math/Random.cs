@@ -1,0 +1,78 @@
+// Stand-in for UnityEngine's Random (Unity engine is not rebuilt; see README).
+using System;
+
+namespace UnityEngine
+{
+    // Xorshift128 generator. Unity seeds it randomly at start-up; the stand-in starts from a fixed seed
+    // so that runs repeat, and Random.InitState reseeds it.
+    public static class Random
+    {
+        private static uint s0;
+        private static uint s1;
+        private static uint s2;
+        private static uint s3;
+
+        static Random()
+        {
+            InitState(0);
+        }
+
+        public static void InitState(int seed)
+        {
+            unchecked
+            {
+                s0 = (uint)seed;
+                s1 = s0 * 1812433253u + 1u;
+                s2 = s1 * 1812433253u + 1u;
+                s3 = s2 * 1812433253u + 1u;
+            }
+        }
+
+        private static uint NextUInt()
+        {
+            uint t = s0 ^ (s0 << 11);
+            s0 = s1;
+            s1 = s2;
+            s2 = s3;
+            s3 = s3 ^ (s3 >> 19) ^ t ^ (t >> 8);
+            return s3;
+        }
+
+        // Uniform in [0, 1], both ends included.
+        public static float value
+        {
+            get { return (NextUInt() >> 9) / 8388607f; }
+        }
+
+        public static float Range(float minInclusive, float maxInclusive)
+        {
+            return minInclusive + (maxInclusive - minInclusive) * value;
+        }
+
+        // Max is excluded; when max < min the range is (max, min].
+        public static int Range(int minInclusive, int maxExclusive)
+        {
+            if (minInclusive == maxExclusive)
+            {
+                return minInclusive;
+            }
+            if (maxExclusive > minInclusive)
+            {
+                return minInclusive + (int)(NextUInt() % (uint)(maxExclusive - minInclusive));
+            }
+            return minInclusive - (int)(NextUInt() % (uint)(minInclusive - maxExclusive));
+        }
+
+        public static Vector3 onUnitSphere
+        {
+            get
+            {
+                // Uniform height and angle give a uniform point on the sphere.
+                float z = Range(-1f, 1f);
+                float angle = Range(0f, 2f * Mathf.PI);
+                float r = (float)Math.Sqrt(1f - z * z);
+                return new Vector3(r * (float)Math.Cos(angle), r * (float)Math.Sin(angle), z);
+            }
+        }
+    }
+}
