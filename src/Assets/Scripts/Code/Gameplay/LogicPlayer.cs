@@ -1224,7 +1224,7 @@ public class LogicPlayer : DebugRenderObj
 		{
 			carVisuals.SwitchToDefaultMaterials();
 		}
-		else if( makeInvisible && carVisuals.MaterialState == RaceCarVisuals.MaterialSwapState.DefaultMaterials )
+		else if( makeInvisible && carVisuals.MaterialState == RaceCarVisuals.MaterialSwapState.Default )
 		{
 			carVisuals.SwitchMaterialToInvulnerability();
 		}

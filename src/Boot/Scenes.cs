@@ -1,0 +1,16 @@
+using UnityEngine;
+
+namespace Boot
+{
+    // The scenes the code loads, each built by code from what the Unity scene held.
+    public static class Scenes
+    {
+        public const string Intro = "Intro";
+
+        public static void Register()
+        {
+            UnityPlayer.RegisterScene(Intro, IntroScene.Build);
+            UnityPlayer.RegisterScene(GameConstants.MenusScene, MenusScene.Build);
+        }
+    }
+}

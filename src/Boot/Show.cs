@@ -1,0 +1,92 @@
+using System;
+using System.Globalization;
+using System.IO;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using TMPro;
+
+namespace Boot
+{
+    // What the screen holds, as text: the active scene, then every active object that shows something
+    // (its path, its text, the alpha of its colour, a slider's value) and every active menu screen.
+    public static class Show
+    {
+        public static void Print(TextWriter output)
+        {
+            output.WriteLine("scene " + SceneManager.GetActiveScene().name);
+            for (int i = 0; i < SceneManager.sceneCount; i++)
+            {
+                foreach (GameObject root in SceneManager.GetSceneAt(i).GetRootGameObjects())
+                {
+                    Print(output, root.transform, root.name);
+                }
+            }
+            output.Flush();
+        }
+
+        static void Print(TextWriter output, Transform t, string path)
+        {
+            if (!t.gameObject.activeInHierarchy)
+            {
+                return;
+            }
+
+            foreach (MonoBehaviour comp in t.GetComponents<MonoBehaviour>())
+            {
+                if (comp.enabled && IsScreen(comp.GetType()))
+                {
+                    output.WriteLine("  screen " + comp.GetType().Name);
+                }
+            }
+
+            string line = null;
+            TMP_Text label = t.GetComponent<TMP_Text>();
+            TextMesh textMesh = t.GetComponent<TextMesh>();
+            Graphic graphic = t.GetComponent<Graphic>();
+            Slider slider = t.GetComponent<Slider>();
+            if (label != null)
+            {
+                line = "\"" + label.text + "\"";
+            }
+            else if (textMesh != null)
+            {
+                line = "\"" + textMesh.text + "\"";
+            }
+            else if (graphic != null)
+            {
+                line = graphic.GetType().Name;
+            }
+            if (graphic != null)
+            {
+                line += " alpha " + graphic.color.a.ToString("0.00", CultureInfo.InvariantCulture);
+            }
+            if (slider != null)
+            {
+                line = (line == null ? "" : line + " ") + "slider " + slider.value.ToString("0.00", CultureInfo.InvariantCulture);
+            }
+            if (line != null)
+            {
+                output.WriteLine("  " + path + "  " + line);
+            }
+
+            for (int i = 0; i < t.childCount; i++)
+            {
+                Transform child = t.GetChild(i);
+                Print(output, child, path + "/" + child.name);
+            }
+        }
+
+        static bool IsScreen(Type type)
+        {
+            for (; type != null; type = type.BaseType)
+            {
+                if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Shared.Menus.BaseScreen<>))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+    }
+}

@@ -1,0 +1,27 @@
+using UnityEngine;
+
+namespace Render
+{
+    // Keeps the object's object-to-world matrix of the previous and the current frame, what the motion vectors pass reads.
+    public class MotionVectorObjTracker : MonoBehaviour
+    {
+        Matrix4x4 prevLocalToWorld;
+        Matrix4x4 currLocalToWorld;
+
+        public Matrix4x4 PrevLocalToWorld { get { return prevLocalToWorld; } }
+        public Matrix4x4 CurrLocalToWorld { get { return currLocalToWorld; } }
+
+        void OnEnable()
+        {
+            // No movement on the first frame
+            currLocalToWorld = transform.localToWorldMatrix;
+            prevLocalToWorld = currLocalToWorld;
+        }
+
+        void LateUpdate()
+        {
+            prevLocalToWorld = currLocalToWorld;
+            currLocalToWorld = transform.localToWorldMatrix;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Shared.IO
+{
+    // Outcome of a save or load request.
+    public enum SaveResult
+    {
+        Saved,
+        Loaded,
+        NotFound,
+        Error,
+        Timeout
+    }
+}

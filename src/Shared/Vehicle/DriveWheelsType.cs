@@ -1,0 +1,10 @@
+namespace Shared.Vehicle
+{
+    // Which wheels the engine drives
+    public enum DriveWheelsType
+    {
+        FrontWheelDrive,
+        RearWheelDrive,
+        AllWheelDrive,
+    }
+}

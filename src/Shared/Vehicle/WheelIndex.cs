@@ -1,0 +1,12 @@
+namespace Shared.Vehicle
+{
+    // Index of a wheel in Car.Wheels
+    public enum WheelIndex
+    {
+        FrontLeft,
+        FrontRight,
+        BackLeft,
+        BackRight,
+        Count,
+    }
+}
