@@ -5,16 +5,21 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using TMPro;
+using Shared.Menus;
 
 namespace Boot
 {
-    // What the screen holds, as text: the active scene, then every active object that shows something
-    // (its path, its text, the alpha of its colour, a slider's value) and every active menu screen.
+    // What the screen holds, as text: the active scene, the language of the texts, then every active object that
+    // shows something (its path, its text, the alpha of its colour, a slider's value) and every active menu screen.
     public static class Show
     {
         public static void Print(TextWriter output)
         {
             output.WriteLine("scene " + SceneManager.GetActiveScene().name);
+            if (LocalizationManager.Instance != null)
+            {
+                output.WriteLine("language " + LocalizationManager.Instance.Language + ", options " + GameSetupInfo.Instance.UserInfo.optionsInfo.Language);
+            }
             for (int i = 0; i < SceneManager.sceneCount; i++)
             {
                 foreach (GameObject root in SceneManager.GetSceneAt(i).GetRootGameObjects())
@@ -81,7 +86,7 @@ namespace Boot
         {
             for (; type != null; type = type.BaseType)
             {
-                if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Shared.Menus.BaseScreen<>))
+                if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(BaseScreen<>))
                 {
                     return true;
                 }
