@@ -8,9 +8,6 @@ namespace Render
         Matrix4x4 prevLocalToWorld;
         Matrix4x4 currLocalToWorld;
 
-        public Matrix4x4 PrevLocalToWorld { get { return prevLocalToWorld; } }
-        public Matrix4x4 CurrLocalToWorld { get { return currLocalToWorld; } }
-
         void OnEnable()
         {
             // No movement on the first frame

@@ -115,8 +115,6 @@ namespace Steamworks
     public struct LobbyEnter_t
     {
         public ulong m_ulSteamIDLobby;
-        public uint m_rgfChatPermissions;
-        public bool m_bLocked;
         public uint m_EChatRoomEnterResponse;
     }
 

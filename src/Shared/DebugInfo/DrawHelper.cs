@@ -24,7 +24,6 @@ namespace Shared.DebugInfo
         static int queuesFrame = -1;
 
         public static IReadOnlyList<DebugLine> Lines { get { return lines; } }
-        public static IReadOnlyList<string> TextLines { get { return textLines; } }
 
         public event Action DebugRenderEvent;
 

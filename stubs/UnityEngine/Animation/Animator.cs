@@ -100,11 +100,6 @@ namespace UnityEngine
             m_Triggers.Remove(id);
         }
 
-        public bool GetBool(int id)
-        {
-            return m_Triggers.Contains(id);
-        }
-
         public void SetFloat(int id, float value)
         {
             m_Floats[id] = value;

@@ -22,11 +22,6 @@ namespace UnityEngine
             }
         }
 
-        public static string dataPath
-        {
-            get { return UnityPlayer.DataPath; }
-        }
-
         public static string streamingAssetsPath
         {
             get { return Path.Combine(UnityPlayer.DataPath, "StreamingAssets"); }

@@ -26,11 +26,6 @@ namespace UnityEngine
                 }
             }
         }
-
-        public bool isActiveAndEnabled
-        {
-            get { return enabledFlag && go != null && go.activeHier; }
-        }
     }
 
     // Game scripts: lifecycle methods are found by reflection (see Engine); coroutines run in the player loop.

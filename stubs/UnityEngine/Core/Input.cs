@@ -75,13 +75,12 @@ namespace UnityEngine
         LeftAlt = 308
     }
 
-    // Keyboard state set by the host (UnityPlayer.SetKey); down/up edges are taken at the start of each frame.
+    // Keyboard state set by the host (UnityPlayer.SetKey); down edges are taken at the start of each frame.
     public static class Input
     {
         static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> previous = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> released = new HashSet<KeyCode>();
 
         public static bool GetKey(KeyCode key)
         {
@@ -93,19 +92,9 @@ namespace UnityEngine
             return pressed.Contains(key);
         }
 
-        public static bool GetKeyUp(KeyCode key)
-        {
-            return released.Contains(key);
-        }
-
         public static bool anyKey
         {
             get { return held.Count > 0; }
-        }
-
-        public static bool anyKeyDown
-        {
-            get { return pressed.Count > 0; }
         }
 
         internal static void SetKey(KeyCode key, bool down)
@@ -125,9 +114,6 @@ namespace UnityEngine
             pressed.Clear();
             pressed.UnionWith(held);
             pressed.ExceptWith(previous);
-            released.Clear();
-            released.UnionWith(previous);
-            released.ExceptWith(held);
             previous.Clear();
             previous.UnionWith(held);
         }
@@ -137,7 +123,6 @@ namespace UnityEngine
             held.Clear();
             previous.Clear();
             pressed.Clear();
-            released.Clear();
         }
     }
 }

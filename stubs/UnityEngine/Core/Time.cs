@@ -24,21 +24,11 @@ namespace UnityEngine
 
         public static float fixedDeltaTime { get; set; } = 0.02f;
 
-        public static float fixedTime
-        {
-            get { return (float)fixedTimeD; }
-        }
-
         public static float timeScale { get; set; } = 1f;
 
         public static float unscaledDeltaTime
         {
             get { return unscaledDelta; }
-        }
-
-        public static float unscaledTime
-        {
-            get { return (float)unscaledTimeD; }
         }
 
         public static float realtimeSinceStartup

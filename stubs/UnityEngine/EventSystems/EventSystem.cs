@@ -84,17 +84,10 @@ namespace UnityEngine.EventSystems
 
         private static readonly EventFunction<IPointerClickHandler> s_PointerClickHandler =
             (handler, eventData) => handler.OnPointerClick(ValidateEventData<PointerEventData>(eventData));
-        private static readonly EventFunction<ISubmitHandler> s_SubmitHandler =
-            (handler, eventData) => handler.OnSubmit(eventData);
 
         public static EventFunction<IPointerClickHandler> pointerClickHandler
         {
             get { return s_PointerClickHandler; }
-        }
-
-        public static EventFunction<ISubmitHandler> submitHandler
-        {
-            get { return s_SubmitHandler; }
         }
 
         public static T ValidateEventData<T>(BaseEventData data) where T : class

@@ -15,11 +15,6 @@ namespace UnityEngine.Events
         [NonSerialized]
         internal List<Delegate> listeners = new List<Delegate>();
 
-        public void RemoveAllListeners()
-        {
-            listeners.Clear();
-        }
-
         internal Delegate[] Snapshot()
         {
             return listeners.ToArray();

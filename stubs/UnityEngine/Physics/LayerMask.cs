@@ -34,11 +34,6 @@ namespace UnityEngine
             return layerName == null ? -1 : Array.IndexOf(names, layerName);
         }
 
-        public static string LayerToName(int layer)
-        {
-            return layer >= 0 && layer < 32 && names[layer] != null ? names[layer] : "";
-        }
-
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;

@@ -87,11 +87,6 @@ namespace UnityEngine
             }
         }
 
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            AddForce(transform.TransformDirection(force), mode);
-        }
-
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
             switch (mode)

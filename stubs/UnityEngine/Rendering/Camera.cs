@@ -55,11 +55,6 @@ namespace UnityEngine
         [field: SerializeField] public RenderTexture targetTexture { get; set; }
         [field: SerializeField] public bool useOcclusionCulling { get; set; } = true;
 
-        public int commandBufferCount
-        {
-            get { return m_CommandBuffers.Count; }
-        }
-
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer)
         {
             m_CommandBuffers.Add(new KeyValuePair<CameraEvent, CommandBuffer>(evt, buffer));

@@ -94,11 +94,6 @@ namespace UnityEngine
             set { SetTexture("_MainTex", value); }
         }
 
-        public string[] shaderKeywords
-        {
-            get { return new List<string>(m_Keywords).ToArray(); }
-        }
-
         public void EnableKeyword(string keyword)
         {
             m_Keywords.Add(keyword);

@@ -68,11 +68,6 @@ namespace UnityEngine
             get { return m_Emitting; }
         }
 
-        public int particleCount
-        {
-            get { return m_Count; }
-        }
-
         public void Play(bool withChildren = true)
         {
             foreach (ParticleSystem ps in Systems(withChildren))

@@ -72,11 +72,6 @@ namespace UnityEngine
             m_Pixels = (Color32[])colors.Clone();
         }
 
-        public Color32[] GetPixels32()
-        {
-            return (Color32[])m_Pixels.Clone();
-        }
-
         // Uploads to the GPU in Unity; no GPU here.
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
 

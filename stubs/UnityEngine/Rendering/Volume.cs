@@ -11,12 +11,6 @@ namespace UnityEngine.Rendering
         public float priority;
         [SerializeField] private VolumeProfile m_Profile;
 
-        public VolumeProfile sharedProfile
-        {
-            get { return m_Profile; }
-            set { m_Profile = value; }
-        }
-
         public VolumeProfile profile
         {
             get { return m_Profile; }
