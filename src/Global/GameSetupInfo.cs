@@ -5,6 +5,7 @@ using UnityEngine.SceneManagement;
 using Shared;
 using Shared.Inputs;
 using Shared.MultiThread;
+using Shared.Networking;
 using STC2;
 
 // What the next race is (mode, event, track, players) and how it went; lives for the whole game.
@@ -205,9 +206,8 @@ public class GameSetupInfo : BaseGameSetupInfo
         SceneManager.LoadSceneAsync(GameConstants.LoadingScene, LoadSceneMode.Single);
     }
 
-    // Quick race from the command line, once per run:
-    //   -level <scene name> [-event <RaceType>] [-laps <1..5>]
-    // The saved user is loaded first so the race's results are added to it.
+    // A game started by accepting a Steam invite gets the lobby on its command line ("+connect_lobby <id>"):
+    // the invite goes to the network manager once, as if it had come while playing.
     public void ConsumeCommandLineArguments()
     {
         if (commandLineConsumed)
@@ -217,46 +217,14 @@ public class GameSetupInfo : BaseGameSetupInfo
         commandLineConsumed = true;
 
         string[] args = Environment.GetCommandLineArgs();
-        string level = null;
         for (int i = 1; i + 1 < args.Length; i++)
         {
-            string value = args[i + 1];
-            switch (args[i])
+            ulong lobbyId;
+            if (args[i] == "+connect_lobby" && ulong.TryParse(args[i + 1], out lobbyId) && NetworkManager.Instance != null)
             {
-                case "-level":
-                    level = value;
-                    i++;
-                    break;
-                case "-event":
-                    if (Enum.TryParse(value, true, out RaceType raceType))
-                    {
-                        eventSetup.eventType = raceType;
-                    }
-                    i++;
-                    break;
-                case "-laps":
-                    if (int.TryParse(value, out int laps))
-                    {
-                        eventSetup.numLaps = (NumLapsType)Mathf.Clamp(laps, 0, (int)NumLapsType.Count - 1);
-                    }
-                    i++;
-                    break;
+                NetworkManager.Instance.ReceiveInvite(lobbyId);
             }
         }
-
-        if (level == null)
-        {
-            return;
-        }
-
-        Logger.LogFormat(LogChannels.SetupInfo, "Quick race from the command line: {0} ({1})", level, eventSetup.eventType);
-        BaseUserInfo.Load(userInfo, null);
-
-        gameType = GameType.SingleRace;
-        levelName = level;
-        CreatePlayersForEvent();
-        ConfigureAIPlayers();
-        LoadNextLevel();
     }
 
     private PlayerSetupInfo CreateUserPlayer()

@@ -11,28 +11,11 @@ namespace Shared
     {
         private static GenericUserManager instance;
 
-        private bool signedIn = false;
-        private string userName = "";
         private string richPresence = "";
 
         public static GenericUserManager Instance
         {
             get { return instance; }
-        }
-
-        public bool SignedIn
-        {
-            get { return signedIn; }
-        }
-
-        public string UserName
-        {
-            get { return userName; }
-        }
-
-        public string RichPresenceString
-        {
-            get { return richPresence; }
         }
 
         private void Awake()
@@ -50,9 +33,7 @@ namespace Shared
 
         public void UserSignIn(InputType inputType, Action<bool, GenericUserManager> onFinished)
         {
-            signedIn = GamepadInputs.IsLocalPlayer(inputType);
-            userName = signedIn ? Environment.UserName : "";
-            onFinished(signedIn, this);
+            onFinished(GamepadInputs.IsLocalPlayer(inputType), this);
         }
 
         public void SetRichPresenceString(string s)

@@ -1,17 +1,9 @@
-using TMPro;
 using UnityEngine;
 
 namespace Shared.Menus
 {
-    // The signed-in platform user's name (gamer tag), shown in the menus.
+    // The Xbox One gamer picture and tag of the menus; the PC build's screens only hide it.
     public class MainMenuXboxOneGamerInfo : MonoBehaviour
     {
-        public TextMeshProUGUI gamerTagLabel;
-
-        private void OnEnable()
-        {
-            GenericUserManager userMgr = GenericUserManager.Instance;
-            gamerTagLabel.text = userMgr != null && userMgr.SignedIn ? userMgr.UserName : "";
-        }
     }
 }

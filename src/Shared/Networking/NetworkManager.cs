@@ -312,6 +312,12 @@ namespace Shared.Networking
             }
         }
 
+        // The lobby of a Steam invite the game was started with
+        public void ReceiveInvite(ulong lobbyId)
+        {
+            lastInvite = new LobbyInfo(new CSteamID(lobbyId), "");
+        }
+
         private void OnGameLobbyJoinRequested(GameLobbyJoinRequested_t param)
         {
             lastInvite = new LobbyInfo(param.m_steamIDLobby, SteamFriends.GetFriendPersonaName(param.m_steamIDFriend));
