@@ -25,7 +25,6 @@ namespace Boot
                     UnityPlayer.PersistentDataPath = Path.GetFullPath(args[i + 1]);
                 }
             }
-            Directory.CreateDirectory(UnityPlayer.PersistentDataPath);
 
             Scenes.Register();
             UnityPlayer.LoadFirstScene(Scenes.Intro);

@@ -241,7 +241,7 @@ public class GameSetupInfo : BaseGameSetupInfo
 
     private static bool IsAISlot(PlayerSetupInfo player)
     {
-        return player.inputType == InputType.AI || player.inputType == InputType.AI_Peasy;
+        return player.inputType == InputType.AI;
     }
 
     // Cup's base skill + the event's offset + the user's career offset (which follows the cup results)

@@ -13,7 +13,7 @@ public class OptionsInfo : BaseOptionsInfo
             base.Language = value;
 
             LocalizationManager loc = LocalizationManager.Instance;
-            if (loc != null && loc.Language != value)
+            if (loc != null)
             {
                 loc.Language = value;
             }

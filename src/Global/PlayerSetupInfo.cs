@@ -37,7 +37,7 @@ public class PlayerSetupInfo
         if (vehicle != null)
         {
             vehicleInfo.vehicleId = vehicle.id;
-            if (vehicle.paintjobs != null && vehicle.paintjobs.Length > 0)
+            if (vehicle.paintjobs.Length > 0)
             {
                 vehicleInfo.paintjobId = vehicle.paintjobs[0].name;
             }

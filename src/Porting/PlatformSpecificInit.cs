@@ -34,7 +34,7 @@ namespace Porting
         protected virtual void DoPlatformSpecificInit()
         {
             BaseGameSetupInfo setupInfo = BaseGameSetupInfo.BaseInst;
-            if (setupInfo != null && setupInfo.userInfo != null)
+            if (setupInfo != null)
             {
                 setupInfo.userInfo.AcquireUserName();
             }

@@ -110,31 +110,21 @@ namespace Shared
 
         protected virtual void UpdateFadingOut()
         {
-            fadeT -= FadeStep();
+            fadeT = Mathf.Max(fadeT - FadeStep(), 0.0f);
+            UpdateFading(InterpolatedFade());
             if (fadeT <= 0.0f)
             {
-                fadeT = 0.0f;
-                UpdateFading(InterpolatedFade());
                 FinishFadingOut();
-            }
-            else
-            {
-                UpdateFading(InterpolatedFade());
             }
         }
 
         private void UpdateFadingIn()
         {
-            fadeT += FadeStep();
+            fadeT = Mathf.Min(fadeT + FadeStep(), 1.0f);
+            UpdateFading(InterpolatedFade());
             if (fadeT >= 1.0f)
             {
-                fadeT = 1.0f;
-                UpdateFading(InterpolatedFade());
                 FinishFadingIn();
-            }
-            else
-            {
-                UpdateFading(InterpolatedFade());
             }
         }
 

@@ -32,7 +32,7 @@ namespace Shared
         {
             // A new user starts with the language the game is showing
             LocalizationManager loc = LocalizationManager.Instance;
-            language = loc != null && !string.IsNullOrEmpty(loc.Language) ? loc.Language : "ENGLISH";
+            language = loc != null ? loc.Language : "ENGLISH";
         }
 
         public virtual void Serialize(IBasicSerializer serializer, string attribName)

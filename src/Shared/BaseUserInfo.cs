@@ -34,11 +34,6 @@ namespace Shared
 
         public global::Rewired.Player RewiredPlayer { get; set; }
 
-        protected BaseUserInfo()
-        {
-            AcquireUserName();
-        }
-
         // Takes the name of the platform's user (the account signed in on this machine)
         public void AcquireUserName()
         {
@@ -46,20 +41,9 @@ namespace Shared
             playerName = string.IsNullOrEmpty(name) ? DefaultPlayerName : name;
         }
 
-        public virtual void Serialize(IBasicSerializer serializer, string attribName)
-        {
-            serializer.StartObject(attribName);
-            serializer.Serialize("optionsInfo", optionsInfo);
-            serializer.Serialize("userStats", userStats);
-            serializer.EndObject(attribName);
-        }
+        public abstract void Serialize(IBasicSerializer serializer, string attribName);
 
-        public virtual bool Deserialize(IBasicDeserializer deserializer)
-        {
-            bool success = deserializer.Deserialize("optionsInfo", optionsInfo);
-            success = deserializer.Deserialize("userStats", userStats) && success;
-            return success;
-        }
+        public abstract bool Deserialize(IBasicDeserializer deserializer);
 
         public static void Save(BaseUserInfo user, Action<BaseUserInfo, SaveResult> onFinished = null)
         {

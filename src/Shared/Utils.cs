@@ -8,8 +8,8 @@ namespace Shared
 {
     public static class Utils
     {
-        public const float DegToRad = (float)(Math.PI / 180.0);
-        public const float RadToDeg = (float)(180.0 / Math.PI);
+        public const float DegToRad = Mathf.Deg2Rad;
+        public const float RadToDeg = Mathf.Rad2Deg;
 
         // 1 m/s = 3.6 km/h
         public static float MsToKmh(this float ms)

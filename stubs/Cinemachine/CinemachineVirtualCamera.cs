@@ -3,24 +3,12 @@ using UnityEngine;
 
 namespace Cinemachine
 {
-    public interface ICinemachineCamera
-    {
-        Transform LookAt { get; set; }
-        Transform Follow { get; set; }
-    }
-
-    public abstract class CinemachineVirtualCameraBase : MonoBehaviour, ICinemachineCamera
-    {
-        public abstract Transform LookAt { get; set; }
-        public abstract Transform Follow { get; set; }
-    }
-
-    public class CinemachineVirtualCamera : CinemachineVirtualCameraBase
+    public class CinemachineVirtualCamera : MonoBehaviour
     {
         public Transform m_LookAt;
         public Transform m_Follow;
 
-        public override Transform LookAt { get { return m_LookAt; } set { m_LookAt = value; } }
-        public override Transform Follow { get { return m_Follow; } set { m_Follow = value; } }
+        public Transform LookAt { get { return m_LookAt; } set { m_LookAt = value; } }
+        public Transform Follow { get { return m_Follow; } set { m_Follow = value; } }
     }
 }

@@ -19,26 +19,12 @@ namespace Rewired
         public readonly string category;
         public readonly string layout;
         public bool enabled = true;
-        private readonly Dictionary<string, List<Binding>> actions;
+        private readonly Dictionary<string, List<Binding>> actions = new Dictionary<string, List<Binding>>();
 
         public KeyMap(string category, string layout)
-            : this(category, layout, new Dictionary<string, List<Binding>>())
-        {
-        }
-
-        private KeyMap(string category, string layout, Dictionary<string, List<Binding>> actions)
         {
             this.category = category;
             this.layout = layout;
-            this.actions = actions;
-        }
-
-        // A loaded copy shares the bindings and has its own enabled state
-        public KeyMap Load(bool startEnabled)
-        {
-            KeyMap map = new KeyMap(category, layout, actions);
-            map.enabled = startEnabled;
-            return map;
         }
 
         public void Bind(string action, KeyCode key, float direction)

@@ -8,20 +8,14 @@ namespace Rewired
     // The keyboard is shared: every player holding a keyboard map reads it.
     public class Player
     {
-        private readonly List<KeyMap> definedMaps;
-        private readonly List<KeyMap> loadedMaps = new List<KeyMap>();
+        private readonly List<KeyMap> maps;
 
-        internal Player(List<KeyMap> definedMaps)
+        // Every map defined for the player is loaded and enabled at start
+        internal Player(List<KeyMap> maps)
         {
-            this.definedMaps = definedMaps;
+            this.maps = maps;
             controllers = new ControllerHelper(this);
-
-            // Every map defined for the player is loaded and enabled at start
-            foreach (KeyMap map in definedMaps)
-            {
-                loadedMaps.Add(map.Load(true));
-            }
-            controllers.hasKeyboard = definedMaps.Count > 0;
+            controllers.hasKeyboard = maps.Count > 0;
         }
 
         public bool isPlaying { get; set; }
@@ -32,7 +26,7 @@ namespace Rewired
         {
             if (controllers.hasKeyboard)
             {
-                foreach (KeyMap map in loadedMaps)
+                foreach (KeyMap map in maps)
                 {
                     if (map.enabled && map.GetButton(actionName))
                     {
@@ -48,7 +42,7 @@ namespace Rewired
             float value = 0.0f;
             if (controllers.hasKeyboard)
             {
-                foreach (KeyMap map in loadedMaps)
+                foreach (KeyMap map in maps)
                 {
                     if (map.enabled)
                     {
@@ -185,14 +179,13 @@ namespace Rewired
                         return;
                     }
 
-                    KeyMap definition = player.definedMaps.Find(m => m.category == categoryName && m.layout == layoutName);
-                    if (definition == null)
+                    KeyMap map = player.maps.Find(m => m.category == categoryName && m.layout == layoutName);
+                    if (map == null)
                     {
                         return;
                     }
 
-                    player.loadedMaps.RemoveAll(m => m.category == categoryName && m.layout == layoutName);
-                    player.loadedMaps.Add(definition.Load(startEnabled));
+                    map.enabled = startEnabled;
                     player.controllers.hasKeyboard = true;
                 }
 
@@ -209,7 +202,7 @@ namespace Rewired
                         return;
                     }
 
-                    foreach (KeyMap map in player.loadedMaps)
+                    foreach (KeyMap map in player.maps)
                     {
                         if (map.category == categoryName && (layoutName == null || map.layout == layoutName))
                         {

@@ -13,7 +13,7 @@ namespace Steamworks
 
         private readonly DispatchDelegate func;
 
-        public Callback(DispatchDelegate func, bool bGameServer = false)
+        private Callback(DispatchDelegate func)
         {
             this.func = func;
             registered.Add(this);

@@ -83,18 +83,20 @@ namespace Steamworks
 
                 client.NoDelay = true;
                 tcp = client;
-                stream = client.GetStream();
-                inbox = new ConcurrentQueue<KeyValuePair<Op, BinaryReader>>();
+                Stream linkStream = client.GetStream();
+                ConcurrentQueue<KeyValuePair<Op, BinaryReader>> linkInbox = new ConcurrentQueue<KeyValuePair<Op, BinaryReader>>();
+                stream = linkStream;
+                inbox = linkInbox;
                 Send(Op.Hello, w =>
                 {
                     w.Write(user.m_SteamID);
                     w.Write(name);
                 });
 
-                Thread reader = new Thread(ReadLoop);
+                Thread reader = new Thread(() => ReadLoop(linkStream, linkInbox));
                 reader.IsBackground = true;
                 reader.Name = "Steam stand-in client";
-                reader.Start(KeyValuePair.Create(stream, inbox));
+                reader.Start();
             }
         }
 
@@ -108,16 +110,15 @@ namespace Steamworks
             stream = null;
         }
 
-        private static void ReadLoop(object state)
+        private static void ReadLoop(Stream linkStream, ConcurrentQueue<KeyValuePair<Op, BinaryReader>> linkInbox)
         {
-            KeyValuePair<Stream, ConcurrentQueue<KeyValuePair<Op, BinaryReader>>> link = (KeyValuePair<Stream, ConcurrentQueue<KeyValuePair<Op, BinaryReader>>>)state;
             try
             {
                 Op op;
                 BinaryReader payload;
-                while (Frame.Read(link.Key, out op, out payload))
+                while (Frame.Read(linkStream, out op, out payload))
                 {
-                    link.Value.Enqueue(KeyValuePair.Create(op, payload));
+                    linkInbox.Enqueue(KeyValuePair.Create(op, payload));
                 }
             }
             catch (IOException)
@@ -126,7 +127,7 @@ namespace Steamworks
             catch (ObjectDisposedException)
             {
             }
-            link.Value.Enqueue(KeyValuePair.Create(Op.Disconnected, (BinaryReader)null));
+            linkInbox.Enqueue(KeyValuePair.Create(Op.Disconnected, (BinaryReader)null));
         }
 
         public bool Send(Op op, Action<BinaryWriter> payload)
@@ -192,7 +193,7 @@ namespace Steamworks
                 case Op.P2PFail:
                     ulong to = payload.ReadUInt64();
                     sessions.Remove(to);
-                    CallbackQueue.Post(new P2PSessionConnectFail_t { m_steamIDRemote = new CSteamID(to), m_eP2PSessionError = (byte)EP2PSessionError.k_EP2PSessionErrorDestinationNotLoggedIn });
+                    CallbackQueue.Post(new P2PSessionConnectFail_t { m_steamIDRemote = new CSteamID(to) });
                     break;
                 case Op.Invited:
                     ulong lobbyId = payload.ReadUInt64();
@@ -263,8 +264,7 @@ namespace Steamworks
                     data[key] = value;
                 }
             }
-            ulong changed = op == Op.LobbyData ? lobbyId : setter;
-            CallbackQueue.Post(new LobbyDataUpdate_t { m_ulSteamIDLobby = lobbyId, m_ulSteamIDMember = changed, m_bSuccess = 1 });
+            CallbackQueue.Post(new LobbyDataUpdate_t { m_ulSteamIDLobby = lobbyId });
         }
 
         private void ApplyMemberChange(BinaryReader payload)
@@ -272,7 +272,7 @@ namespace Steamworks
             ulong lobbyId = payload.ReadUInt64();
             ulong changed = payload.ReadUInt64();
             string memberName = payload.ReadString();
-            EChatMemberStateChange change = (EChatMemberStateChange)payload.ReadInt32();
+            bool entered = payload.ReadBoolean();
             ulong owner = payload.ReadUInt64();
             if (!IsMember(lobbyId))
             {
@@ -282,18 +282,12 @@ namespace Steamworks
             LobbyState lobby = lobbies[lobbyId];
             lobby.owner = owner;
             lobby.members.RemoveAll(m => m.id == changed);
-            if (change == EChatMemberStateChange.k_EChatMemberStateChangeEntered)
+            if (entered)
             {
                 lobby.members.Add(new LobbyState.Member { id = changed, name = memberName });
                 names[changed] = memberName;
             }
-            CallbackQueue.Post(new LobbyChatUpdate_t
-            {
-                m_ulSteamIDLobby = lobbyId,
-                m_ulSteamIDUserChanged = changed,
-                m_ulSteamIDMakingChange = changed,
-                m_rgfChatMemberStateChange = (uint)change
-            });
+            CallbackQueue.Post(new LobbyChatUpdate_t { m_ulSteamIDLobby = lobbyId });
         }
 
         // Lobbies
@@ -311,13 +305,9 @@ namespace Steamworks
             return lobby;
         }
 
-        public void CreateLobby(ELobbyType type, int maxMembers)
+        public void CreateLobby(int maxMembers)
         {
-            if (!Send(Op.CreateLobby, w =>
-            {
-                w.Write((int)type);
-                w.Write(maxMembers);
-            }))
+            if (!Send(Op.CreateLobby, w => w.Write(maxMembers)))
             {
                 CallbackQueue.Post(new LobbyCreated_t { m_eResult = EResult.k_EResultNoConnection });
             }

@@ -108,13 +108,13 @@ namespace Steamworks
                     users[peer.user] = peer;
                     break;
                 case Op.CreateLobby:
-                    CreateLobby(peer, (ELobbyType)payload.ReadInt32(), payload.ReadInt32());
+                    CreateLobby(peer, payload.ReadInt32());
                     break;
                 case Op.JoinLobby:
                     JoinLobby(peer, payload.ReadUInt64());
                     break;
                 case Op.LeaveLobby:
-                    Leave(peer.user, payload.ReadUInt64(), EChatMemberStateChange.k_EChatMemberStateChangeLeft);
+                    Leave(peer.user, payload.ReadUInt64());
                     break;
                 case Op.SetLobbyData:
                     SetData(peer, payload.ReadUInt64(), payload.ReadString(), payload.ReadString(), false);
@@ -134,11 +134,10 @@ namespace Steamworks
             }
         }
 
-        private void CreateLobby(Peer peer, ELobbyType type, int maxMembers)
+        private void CreateLobby(Peer peer, int maxMembers)
         {
             LobbyState lobby = new LobbyState();
             lobby.id = nextLobbyId++;
-            lobby.type = type;
             lobby.maxMembers = maxMembers;
             lobby.owner = peer.user;
             lobby.members.Add(new LobbyState.Member { id = peer.user, name = peer.name });
@@ -170,7 +169,7 @@ namespace Steamworks
                 }
 
                 lobby.members.Add(new LobbyState.Member { id = peer.user, name = peer.name });
-                SendMemberChange(lobby, peer.user, peer.name, EChatMemberStateChange.k_EChatMemberStateChangeEntered);
+                SendMemberChange(lobby, peer.user, peer.name, true);
             }
             SendEnter(peer, lobbyId, EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess, lobby);
         }
@@ -188,7 +187,7 @@ namespace Steamworks
             });
         }
 
-        private void Leave(ulong user, ulong lobbyId, EChatMemberStateChange change)
+        private void Leave(ulong user, ulong lobbyId)
         {
             LobbyState lobby;
             if (!lobbies.TryGetValue(lobbyId, out lobby))
@@ -214,17 +213,17 @@ namespace Steamworks
             {
                 lobby.owner = lobby.members[0].id;
             }
-            SendMemberChange(lobby, user, member.name, change);
+            SendMemberChange(lobby, user, member.name, false);
         }
 
-        private void SendMemberChange(LobbyState lobby, ulong user, string name, EChatMemberStateChange change)
+        private void SendMemberChange(LobbyState lobby, ulong user, string name, bool entered)
         {
             Broadcast(lobby, Op.MemberChange, w =>
             {
                 w.Write(lobby.id);
                 w.Write(user);
                 w.Write(name);
-                w.Write((int)change);
+                w.Write(entered);
                 w.Write(lobby.owner);
             });
         }
@@ -378,7 +377,7 @@ namespace Steamworks
             users.Remove(peer.user);
             foreach (LobbyState lobby in new List<LobbyState>(lobbies.Values))
             {
-                Leave(peer.user, lobby.id, EChatMemberStateChange.k_EChatMemberStateChangeDisconnected);
+                Leave(peer.user, lobby.id);
             }
         }
     }

@@ -11,7 +11,7 @@ namespace Steamworks
     {
         // game process -> hub
         Hello = 1,          // user, name
-        CreateLobby,        // type, max members
+        CreateLobby,        // max members
         JoinLobby,          // lobby
         LeaveLobby,         // lobby
         SetLobbyData,       // lobby, key, value
@@ -26,7 +26,7 @@ namespace Steamworks
         LobbyList,          // count, lobby state*
         LobbyData,          // lobby, setter, key, value
         MemberData,         // lobby, member, key, value
-        MemberChange,       // lobby, user, name, state change, owner
+        MemberChange,       // lobby, user, name, entered (or left), owner
         P2P,                // from, channel, data
         P2PFail,            // to
         Invited,            // lobby, friend, friend name
@@ -114,7 +114,6 @@ namespace Steamworks
         }
 
         public ulong id;
-        public ELobbyType type;
         public int maxMembers;
         public ulong owner;
         public Dictionary<string, string> data = new Dictionary<string, string>();
@@ -128,7 +127,6 @@ namespace Steamworks
         public void Write(BinaryWriter writer)
         {
             writer.Write(id);
-            writer.Write((int)type);
             writer.Write(maxMembers);
             writer.Write(owner);
             WriteData(writer, data);
@@ -145,7 +143,6 @@ namespace Steamworks
         {
             LobbyState lobby = new LobbyState();
             lobby.id = reader.ReadUInt64();
-            lobby.type = (ELobbyType)reader.ReadInt32();
             lobby.maxMembers = reader.ReadInt32();
             lobby.owner = reader.ReadUInt64();
             ReadData(reader, lobby.data);

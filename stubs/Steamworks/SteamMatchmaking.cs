@@ -6,9 +6,10 @@ namespace Steamworks
     {
         private static ulong lastCall;
 
+        // Every user on this machine is everyone's friend, so the lobby type changes nothing
         public static SteamAPICall_t CreateLobby(ELobbyType eLobbyType, int cMaxMembers)
         {
-            SteamAPI.Client.CreateLobby(eLobbyType, cMaxMembers);
+            SteamAPI.Client.CreateLobby(cMaxMembers);
             return new SteamAPICall_t(++lastCall);
         }
 

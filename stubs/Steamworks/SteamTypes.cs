@@ -61,7 +61,6 @@ namespace Steamworks
     public enum EResult
     {
         k_EResultOK = 1,
-        k_EResultFail = 2,
         k_EResultNoConnection = 3,
     }
 
@@ -84,26 +83,9 @@ namespace Steamworks
         k_EChatRoomEnterResponseError = 5,
     }
 
-    [System.Flags]
-    public enum EChatMemberStateChange
-    {
-        k_EChatMemberStateChangeEntered = 0x0001,
-        k_EChatMemberStateChangeLeft = 0x0002,
-        k_EChatMemberStateChangeDisconnected = 0x0004,
-    }
-
     public enum EP2PSend
     {
-        k_EP2PSendUnreliable = 0,
-        k_EP2PSendUnreliableNoDelay = 1,
         k_EP2PSendReliable = 2,
-        k_EP2PSendReliableWithBuffering = 3,
-    }
-
-    public enum EP2PSessionError
-    {
-        k_EP2PSessionErrorNone = 0,
-        k_EP2PSessionErrorDestinationNotLoggedIn = 3,
     }
 
     public struct LobbyCreated_t
@@ -126,16 +108,11 @@ namespace Steamworks
     public struct LobbyDataUpdate_t
     {
         public ulong m_ulSteamIDLobby;
-        public ulong m_ulSteamIDMember;
-        public byte m_bSuccess;
     }
 
     public struct LobbyChatUpdate_t
     {
         public ulong m_ulSteamIDLobby;
-        public ulong m_ulSteamIDUserChanged;
-        public ulong m_ulSteamIDMakingChange;
-        public uint m_rgfChatMemberStateChange;
     }
 
     public struct P2PSessionRequest_t
@@ -146,7 +123,6 @@ namespace Steamworks
     public struct P2PSessionConnectFail_t
     {
         public CSteamID m_steamIDRemote;
-        public byte m_eP2PSessionError;
     }
 
     public struct GameLobbyJoinRequested_t

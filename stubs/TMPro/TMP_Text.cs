@@ -4,16 +4,12 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public abstract class TMP_Asset : ScriptableObject
-    {
-    }
-
-    public class TMP_FontAsset : TMP_Asset
+    public class TMP_FontAsset : ScriptableObject
     {
     }
 
     // Text, colour and font of a label; nothing is laid out or drawn.
-    public abstract class TMP_Text : MaskableGraphic
+    public abstract class TMP_Text : Graphic
     {
         [SerializeField] protected string m_text = "";
         [SerializeField] protected TMP_FontAsset m_fontAsset;

@@ -4,24 +4,14 @@ using UnityEngine;
 
 namespace Shared.DebugInfo
 {
-    // Runs debug options from keyboard shortcuts. F1 shows the list of options through DrawHelper.
-    public class DebugInfoManager : MonoBehaviour
+    // Runs debug options from keyboard shortcuts; subclasses register them in Start.
+    public abstract class DebugInfoManager : MonoBehaviour
     {
         public Transform playerVehicle;
 
         readonly List<DebugInfoOption> options = new List<DebugInfoOption>();
-        bool showOptions;
 
-        protected virtual void Start()
-        {
-            RegisterDebugInfoOption(KeyCode.F1, false, false, false, "Show Debug Options", OnShowOptions);
-
-            DrawHelper drawHelper = FindObjectOfType<DrawHelper>();
-            if (drawHelper != null)
-            {
-                drawHelper.DebugRenderEvent += DebugRender;
-            }
-        }
+        protected abstract void Start();
 
         protected void RegisterDebugInfoOption(KeyCode key, bool ctrl, bool shift, bool alt, string desc, Action<DebugInfoOption> callback)
         {
@@ -40,24 +30,6 @@ namespace Shared.DebugInfo
                 {
                     option.callback(option);
                 }
-            }
-        }
-
-        void OnShowOptions(DebugInfoOption option)
-        {
-            showOptions = !showOptions;
-        }
-
-        void DebugRender()
-        {
-            if (!showOptions)
-            {
-                return;
-            }
-
-            foreach (DebugInfoOption option in options)
-            {
-                DrawHelper.DrawTextLine(option.KeysName + ": " + option.description);
             }
         }
     }

@@ -22,14 +22,5 @@ namespace Shared.DebugInfo
             this.description = description;
             this.callback = callback;
         }
-
-        // "Ctrl+Alt+T"-like name of the key combination
-        public string KeysName
-        {
-            get
-            {
-                return (ctrl ? "Ctrl+" : "") + (shift ? "Shift+" : "") + (alt ? "Alt+" : "") + key;
-            }
-        }
     }
 }

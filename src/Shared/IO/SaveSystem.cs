@@ -106,7 +106,6 @@ namespace Shared.IO
             string tempPath = path + ".tmp";
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
                 using (var stream = new FileStream(tempPath, FileMode.Create, FileAccess.Write))
                 using (var writer = new BinaryWriter(stream))
                 {
@@ -170,15 +169,8 @@ namespace Shared.IO
 
         private static bool HasHeader(byte[] data)
         {
-            for (int i = 0; i < FileMagic.Length; i++)
-            {
-                if (data[i] != FileMagic[i])
-                {
-                    return false;
-                }
-            }
-
-            return BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(FileMagic.Length)) == FileVersion;
+            return data.AsSpan(0, FileMagic.Length).SequenceEqual(FileMagic) &&
+                   BinaryPrimitives.ReadInt32LittleEndian(data.AsSpan(FileMagic.Length)) == FileVersion;
         }
 
         private static string GetFilePath(string fileName)

@@ -47,29 +47,9 @@ namespace Shared.Inputs
             vibrations.Remove(player);
         }
 
-        public float GetVibration(InputType inputType)
-        {
-            return GetVibration((object)inputType);
-        }
-
-        public float GetVibration(global::Rewired.Player player)
-        {
-            return GetVibration((object)player);
-        }
-
         private void SetVibration(object pad, float level, float duration)
         {
             vibrations[pad] = new Vibration { level = Mathf.Clamp01(level), endTime = Time.realtimeSinceStartup + duration };
-        }
-
-        private float GetVibration(object pad)
-        {
-            Vibration vibration;
-            if (vibrations.TryGetValue(pad, out vibration) && Time.realtimeSinceStartup < vibration.endTime)
-            {
-                return vibration.level;
-            }
-            return 0.0f;
         }
     }
 }

@@ -4,34 +4,29 @@ namespace Shared.Maths
 {
     public static class MathUtils
     {
-        const float TwoPi = (float)(2.0 * System.Math.PI);
-
         // Same angle in (-PI, PI]
         public static float NormalizeAngle(float rad)
         {
-            float a = rad % TwoPi;
-            if (a > Mathf.PI)
-            {
-                a -= TwoPi;
-            }
-            else if (a <= -Mathf.PI)
-            {
-                a += TwoPi;
-            }
-            return a;
+            return WrapAngle(rad, Mathf.PI);
         }
 
         // Same angle in (-180, 180]
         public static float NormalizeAngleDegs(float degs)
         {
-            float a = degs % 360.0f;
-            if (a > 180.0f)
+            return WrapAngle(degs, 180.0f);
+        }
+
+        // Same angle in (-halfTurn, halfTurn]
+        static float WrapAngle(float a, float halfTurn)
+        {
+            a %= 2.0f * halfTurn;
+            if (a > halfTurn)
             {
-                a -= 360.0f;
+                a -= 2.0f * halfTurn;
             }
-            else if (a <= -180.0f)
+            else if (a <= -halfTurn)
             {
-                a += 360.0f;
+                a += 2.0f * halfTurn;
             }
             return a;
         }

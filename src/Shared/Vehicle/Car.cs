@@ -12,7 +12,6 @@ namespace Shared.Vehicle
     // to the Rigidbody.
     public abstract class Car : MonoBehaviour
     {
-        private const float MsToKmh = 3.6f;
         private const float DragScale = 0.01f;              // Drag force = DragScale * mass * dragMultiplier * v^2 (per local axis)
         private const float BackwardsDrag = 2.0f;           // 1/s, stops the car rolling against its gear
         private const float AirAngularDrag = 1.5f;          // 1/s
@@ -479,7 +478,7 @@ namespace Shared.Vehicle
             GetFrictionCurvesExternalModifiers(out forwardModifier, out rearSidewaysModifier, out frontSidewaysModifier);
 
             TyreConfig tyres = tyreConfig;
-            float speedKmh = groundSpeed * MsToKmh;
+            float speedKmh = groundSpeed.MsToKmh();
             float steer = Steer;
 
             // Time steering the same way
@@ -544,7 +543,7 @@ namespace Shared.Vehicle
         // Handbrake while steering at speed starts a drift; it lasts until the car straightens with the handbrake released
         protected void UpdateDriftingSystem(float dt, Vector3 relativeVelocity)
         {
-            float speedKmh = groundSpeed * MsToKmh;
+            float speedKmh = groundSpeed.MsToKmh();
             driftAngle = (groundSpeed > 1.0f) ? Mathf.Atan2(relativeVelocity.x, relativeVelocity.z) : 0.0f;
             bool grounded = numWheelsOnGround > 0;
 
@@ -609,7 +608,7 @@ namespace Shared.Vehicle
             float maxDelta = (returning ? SteerReturnSpeed : SteerSpeed) * dt;
             currSteer += Mathf.Clamp(target - currSteer, -maxDelta, maxDelta);
 
-            float speedT = Mathf.Clamp01(groundSpeed * MsToKmh / SpeedForMinSteerAngleKmh);
+            float speedT = Mathf.Clamp01(groundSpeed.MsToKmh() / SpeedForMinSteerAngleKmh);
             float steerAngle = currSteer * Mathf.Lerp(MaxSteerAngleDegs, MinSteerAngleDegs, speedT);
 
             for (int i = 0; i < wheels.Length; ++i)
@@ -714,21 +713,16 @@ namespace Shared.Vehicle
         // Average slip ratio of the drive wheels (0 rolling, 0.4 and up skidding)
         public float GetDriveWheelsAvgFwdSlipRatio()
         {
-            float sum = 0.0f;
-            int count = 0;
-            for (int i = 0; i < wheels.Length; ++i)
-            {
-                if (IsDriveWheel(wheels[i].wheelCol))
-                {
-                    sum += Mathf.Abs(wheels[i].wheelCol.ForwardSlip);
-                    count++;
-                }
-            }
-
-            return (count > 0) ? sum / count : 0.0f;
+            return DriveWheelsAverage(w => w.ForwardSlip);
         }
 
         internal float GetDriveWheelsAvgRPM()
+        {
+            return DriveWheelsAverage(w => w.RPM);
+        }
+
+        // Average of the absolute value over the drive wheels
+        private float DriveWheelsAverage(Func<WheelSim, float> value)
         {
             float sum = 0.0f;
             int count = 0;
@@ -736,7 +730,7 @@ namespace Shared.Vehicle
             {
                 if (IsDriveWheel(wheels[i].wheelCol))
                 {
-                    sum += Mathf.Abs(wheels[i].wheelCol.RPM);
+                    sum += Mathf.Abs(value(wheels[i].wheelCol));
                     count++;
                 }
             }
@@ -755,7 +749,7 @@ namespace Shared.Vehicle
             if (RenderTelemetry)
             {
                 DrawHelper.DrawTextLine(string.Format("{0}: {1:0.0} km/h, gear {2}, {3:0} rpm, {4} wheels on ground, fwd slip {5:0.00}",
-                    name, groundSpeed * MsToKmh, gearbox.CurrentGear, engine.RPM, numWheelsOnGround, GetDriveWheelsAvgFwdSlipRatio()));
+                    name, groundSpeed.MsToKmh(), gearbox.CurrentGear, engine.RPM, numWheelsOnGround, GetDriveWheelsAvgFwdSlipRatio()));
             }
 
             if (RenderDriftingInfo)

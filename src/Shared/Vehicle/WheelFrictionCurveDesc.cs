@@ -1,4 +1,5 @@
 using System;
+using Shared.Maths;
 
 namespace Shared.Vehicle
 {
@@ -32,8 +33,7 @@ namespace Shared.Vehicle
             }
             else if (slip < asymptoteSlip)
             {
-                float t = (slip - extremumSlip) / (asymptoteSlip - extremumSlip);
-                t = t * t * (3.0f - 2.0f * t);
+                float t = BasicInterpolation.Interpolate(InterpolationType.SmoothStep, (slip - extremumSlip) / (asymptoteSlip - extremumSlip));
                 value = extremumValue + (asymptoteValue - extremumValue) * t;
             }
             else

@@ -1,15 +1,10 @@
 // Stand-in for Unity.Collections' NativeArray and its enums and attributes (native memory is a managed array here).
 using System;
-using System.Collections;
-using System.Collections.Generic;
 
 namespace Unity.Collections
 {
     public enum Allocator
     {
-        Invalid = 0,
-        None = 1,
-        Temp = 2,
         TempJob = 3,
         Persistent = 4
     }
@@ -26,7 +21,7 @@ namespace Unity.Collections
     }
 
     // Copies of the struct share the same array, as copies of a native array share memory.
-    public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
+    public struct NativeArray<T> : IDisposable where T : struct
     {
         private T[] m_Array;
 
@@ -55,44 +50,9 @@ namespace Unity.Collections
             m_Array = null;
         }
 
-        public static void Copy(NativeArray<T> src, NativeArray<T> dst)
-        {
-            Array.Copy(src.m_Array, dst.m_Array, src.Length);
-        }
-
-        public static void Copy(T[] src, NativeArray<T> dst)
-        {
-            Array.Copy(src, dst.m_Array, src.Length);
-        }
-
-        public static void Copy(NativeArray<T> src, T[] dst)
-        {
-            Array.Copy(src.m_Array, dst, src.Length);
-        }
-
-        public static void Copy(NativeArray<T> src, int srcIndex, NativeArray<T> dst, int dstIndex, int length)
-        {
-            Array.Copy(src.m_Array, srcIndex, dst.m_Array, dstIndex, length);
-        }
-
-        public static void Copy(T[] src, int srcIndex, NativeArray<T> dst, int dstIndex, int length)
-        {
-            Array.Copy(src, srcIndex, dst.m_Array, dstIndex, length);
-        }
-
         public static void Copy(NativeArray<T> src, int srcIndex, T[] dst, int dstIndex, int length)
         {
             Array.Copy(src.m_Array, srcIndex, dst, dstIndex, length);
-        }
-
-        public IEnumerator<T> GetEnumerator()
-        {
-            return ((IEnumerable<T>)m_Array).GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 }

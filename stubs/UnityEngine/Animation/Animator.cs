@@ -1,6 +1,4 @@
 // Stand-in for UnityEngine's Animator, AnimatorStateInfo and HumanBodyBones (Unity engine is not rebuilt; see README).
-using System.Collections.Generic;
-
 namespace UnityEngine
 {
     public enum HumanBodyBones
@@ -31,17 +29,15 @@ namespace UnityEngine
         }
     }
 
-    // Parameters and the current state, without a controller asset: there are no transitions, so a trigger stays set
-    // until reset, and the state is the one last played. Every state lasts stateLength seconds of game time.
+    // The current state, without a controller asset: there are no transitions, so the parameters drive nothing and
+    // are not kept, and the state is the one last played. Every state lasts StateLength seconds of game time.
     public class Animator : Behaviour
     {
-        private readonly Dictionary<int, float> m_Floats = new Dictionary<int, float>();
-        private readonly HashSet<int> m_Triggers = new HashSet<int>();
+        private const float StateLength = 1f;
+
         private int m_StateHash;
         private float m_StateStartNormalized;
         private float m_StateStartTime;
-
-        internal float stateLength = 1f;
 
         // A stable 32-bit hash of the name (FNV-1a), the same every run.
         public static int StringToHash(string name)
@@ -57,10 +53,10 @@ namespace UnityEngine
         // Seconds into the current state.
         public float playbackTime
         {
-            get { return NormalizedTime() * stateLength; }
+            get { return NormalizedTime() * StateLength; }
             set
             {
-                m_StateStartNormalized = value / stateLength;
+                m_StateStartNormalized = value / StateLength;
                 m_StateStartTime = Time.time;
             }
         }
@@ -85,31 +81,14 @@ namespace UnityEngine
         {
             AnimatorStateInfo info = new AnimatorStateInfo();
             info.m_FullPathHash = m_StateHash;
-            info.m_Length = stateLength;
+            info.m_Length = StateLength;
             info.m_NormalizedTime = NormalizedTime();
             return info;
         }
 
-        public void SetTrigger(int id)
-        {
-            m_Triggers.Add(id);
-        }
-
-        public void ResetTrigger(int id)
-        {
-            m_Triggers.Remove(id);
-        }
-
-        public void SetFloat(int id, float value)
-        {
-            m_Floats[id] = value;
-        }
-
-        public float GetFloat(int id)
-        {
-            float value;
-            return m_Floats.TryGetValue(id, out value) ? value : 0f;
-        }
+        public void SetTrigger(int id) { }
+        public void ResetTrigger(int id) { }
+        public void SetFloat(int id, float value) { }
 
         // No avatar asset: a bone is the descendant transform named after it (e.g. "LeftUpperArm"), or null.
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)
@@ -127,7 +106,7 @@ namespace UnityEngine
 
         private float NormalizedTime()
         {
-            return m_StateStartNormalized + (Time.time - m_StateStartTime) / stateLength;
+            return m_StateStartNormalized + (Time.time - m_StateStartTime) / StateLength;
         }
     }
 }

@@ -7,18 +7,12 @@ namespace UnityEngine
     public enum AudioRolloffMode
     {
         Logarithmic = 0,
-        Linear = 1,
-        Custom = 2
+        Linear = 1
     }
 
     public enum FFTWindow
     {
-        Rectangular = 0,
-        Triangle = 1,
-        Hamming = 2,
-        Hanning = 3,
-        Blackman = 4,
-        BlackmanHarris = 5
+        Rectangular = 0
     }
 
     // A clip is only its length here: there is no sample data and no sound output.
@@ -28,38 +22,25 @@ namespace UnityEngine
         {
         }
 
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
+        public float length { get; private set; }
 
-        public float length
-        {
-            get { return frequency > 0 ? (float)samples / frequency : 0f; }
-        }
-
-        // Unity's factory for clips made in code; the scene builders use it for placeholder clips.
+        // Unity's factory for clips made in code, for placeholder clips made by the scene builders.
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
             AudioClip clip = new AudioClip();
             clip.name = name;
-            clip.samples = lengthSamples;
-            clip.channels = channels;
-            clip.frequency = frequency;
+            clip.length = frequency > 0 ? (float)lengthSamples / frequency : 0f;
             return clip;
         }
     }
 
-    public class AudioBehaviour : Behaviour
-    {
-    }
-
-    public sealed class AudioListener : AudioBehaviour
+    public sealed class AudioListener : Behaviour
     {
     }
 
     // Play state without sound output. Playback time runs on the real-time clock (audio ignores Time.timeScale) at the
     // pitch; a non-looping clip stops at its end, and one-shots keep the source playing until theirs.
-    public sealed class AudioSource : AudioBehaviour
+    public sealed class AudioSource : Behaviour
     {
         [SerializeField] private float m_Pitch = 1f;
         private bool m_Playing;

@@ -44,11 +44,6 @@ namespace UnityEngine
             return Engine.StartCoroutine(this, routine);
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            Engine.StopCoroutines(this, routine);
-        }
-
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null)
@@ -59,7 +54,7 @@ namespace UnityEngine
 
         public void StopAllCoroutines()
         {
-            Engine.StopCoroutines(this, null);
+            Engine.StopCoroutines(this);
         }
     }
 }

@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine's Component (Unity engine is not rebuilt; see README).
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -19,12 +18,6 @@ namespace UnityEngine
             get { return go.tr; }
         }
 
-        public string tag
-        {
-            get { return go.tag; }
-            set { go.tag = value; }
-        }
-
         public bool CompareTag(string tag)
         {
             return go.CompareTag(tag);
@@ -33,11 +26,6 @@ namespace UnityEngine
         public T GetComponent<T>()
         {
             return go.GetComponent<T>();
-        }
-
-        public Component GetComponent(Type type)
-        {
-            return go.GetComponent(type);
         }
 
         public T[] GetComponents<T>()
@@ -70,19 +58,9 @@ namespace UnityEngine
             go.GetComponentsInChildren<T>(false, results);
         }
 
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
-        {
-            go.GetComponentsInChildren<T>(includeInactive, result);
-        }
-
         public T GetComponentInParent<T>()
         {
             return go.GetComponentInParent<T>(false);
-        }
-
-        public T GetComponentInParent<T>(bool includeInactive)
-        {
-            return go.GetComponentInParent<T>(includeInactive);
         }
     }
 }

@@ -24,7 +24,6 @@ namespace UnityEngine
         }
 
         internal readonly MonoBehaviour owner;
-        internal readonly IEnumerator routine;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal Wait wait;
         internal object waitObject;
@@ -36,7 +35,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            this.routine = routine;
             stack.Push(routine);
         }
     }
@@ -61,23 +59,9 @@ namespace UnityEngine
     }
 
     // Waits while keepWaiting is true (checked once a frame after Update).
-    public abstract class CustomYieldInstruction : IEnumerator
+    public abstract class CustomYieldInstruction
     {
         public abstract bool keepWaiting { get; }
-
-        public object Current
-        {
-            get { return null; }
-        }
-
-        public bool MoveNext()
-        {
-            return keepWaiting;
-        }
-
-        public virtual void Reset()
-        {
-        }
     }
 
     // Waits in unscaled time (the host's clock).
@@ -116,7 +100,6 @@ namespace UnityEngine
         internal bool done;
         internal float prog;
         internal string sceneName;
-        internal LoadSceneMode mode;
         internal SceneData unload;
 
         public bool isDone
@@ -130,7 +113,5 @@ namespace UnityEngine
         }
 
         public bool allowSceneActivation { get; set; } = true;
-
-        public int priority { get; set; }
     }
 }

@@ -16,22 +16,12 @@ namespace UnityEngine
             Write("", message);
         }
 
-        public static void Log(object message, Object context)
-        {
-            Write("", message);
-        }
-
         public static void LogFormat(string format, params object[] args)
         {
             Write("", string.Format(format, args));
         }
 
         public static void LogWarning(object message)
-        {
-            Write("Warning: ", message);
-        }
-
-        public static void LogWarning(object message, Object context)
         {
             Write("Warning: ", message);
         }
@@ -46,16 +36,6 @@ namespace UnityEngine
             Write("Error: ", message);
         }
 
-        public static void LogError(object message, Object context)
-        {
-            Write("Error: ", message);
-        }
-
-        public static void LogErrorFormat(string format, params object[] args)
-        {
-            Write("Error: ", string.Format(format, args));
-        }
-
         public static void LogException(Exception exception)
         {
             Write("Exception: ", exception);
@@ -67,39 +47,6 @@ namespace UnityEngine
             {
                 Write("Assertion failed", "");
             }
-        }
-
-        public static void Assert(bool condition, object message)
-        {
-            if (!condition)
-            {
-                Write("Assertion failed: ", message);
-            }
-        }
-
-        // Debug lines are drawn in the editor's scene view only; headless they leave no trace.
-        public static void DrawLine(Vector3 start, Vector3 end)
-        {
-        }
-
-        public static void DrawLine(Vector3 start, Vector3 end, Color color)
-        {
-        }
-
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration)
-        {
-        }
-
-        public static void DrawRay(Vector3 start, Vector3 dir)
-        {
-        }
-
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color)
-        {
-        }
-
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration)
-        {
         }
     }
 }

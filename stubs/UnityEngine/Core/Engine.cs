@@ -125,17 +125,6 @@ namespace UnityEngine
         // First live component of the type on an active object, in creation order.
         internal static Object FindFirst(Type type)
         {
-            if (type == typeof(GameObject))
-            {
-                foreach (GameObject go in LiveObjects())
-                {
-                    if (go.activeHier)
-                    {
-                        return go;
-                    }
-                }
-                return null;
-            }
             Component best = null;
             foreach (List<Component> bucket in Buckets(type))
             {
@@ -158,17 +147,6 @@ namespace UnityEngine
         internal static List<Object> FindAll(Type type, bool activeOnly)
         {
             List<Object> result = new List<Object>();
-            if (type == typeof(GameObject))
-            {
-                foreach (GameObject go in LiveObjects())
-                {
-                    if (!activeOnly || go.activeHier)
-                    {
-                        result.Add(go);
-                    }
-                }
-                return result;
-            }
             List<Component>[] buckets = Buckets(type);
             foreach (List<Component> bucket in buckets)
             {
@@ -196,12 +174,9 @@ namespace UnityEngine
                 List<Type> list = new List<Type>();
                 foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
                 {
-                    foreach (Type t in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
+                    if (!list.Contains(r.m_Type0))
                     {
-                        if (t != null && !list.Contains(t))
-                        {
-                            list.Add(t);
-                        }
+                        list.Add(r.m_Type0);
                     }
                 }
                 types = list.ToArray();
@@ -497,7 +472,7 @@ namespace UnityEngine
                     if (!active)
                     {
                         Deactivate(mb);
-                        StopCoroutines(mb, null);
+                        StopCoroutines(mb);
                     }
                     else if (deferDepth > 0)
                     {
@@ -612,7 +587,7 @@ namespace UnityEngine
                 if (mb != null)
                 {
                     Deactivate(mb);
-                    StopCoroutines(mb, null);
+                    StopCoroutines(mb);
                     if (mb.awoken)
                     {
                         Call(mb, Info(mb.GetType()).onDestroy);
@@ -659,7 +634,7 @@ namespace UnityEngine
                     MonoBehaviour mb = c as MonoBehaviour;
                     if (mb != null && !mb.destroyed)
                     {
-                        StopCoroutines(mb, null);
+                        StopCoroutines(mb);
                         if (mb.awoken)
                         {
                             Call(mb, Info(mb.GetType()).onDestroy);
@@ -769,11 +744,11 @@ namespace UnityEngine
             return co;
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner, IEnumerator routine)
+        internal static void StopCoroutines(MonoBehaviour owner)
         {
             foreach (Coroutine co in coroutines)
             {
-                if (ReferenceEquals(co.owner, owner) && (routine == null || co.routine == routine))
+                if (ReferenceEquals(co.owner, owner))
                 {
                     co.done = true;
                 }
@@ -1027,7 +1002,7 @@ namespace UnityEngine
             }
         }
 
-        // ---- Quit and reset
+        // ---- Quit
 
         internal static void RequestQuit()
         {
@@ -1050,11 +1025,6 @@ namespace UnityEngine
                     Call(mb, Info(mb.GetType()).onApplicationQuit);
                 }
             }
-            DestroyAll();
-        }
-
-        static void DestroyAll()
-        {
             foreach (GameObject go in sceneObjects.ToArray())
             {
                 if (!go.destroyed && go.tr.parentTr == null)
@@ -1062,60 +1032,6 @@ namespace UnityEngine
                     DestroyNow(go);
                 }
             }
-        }
-
-        internal static void Reset()
-        {
-            inFrame = false;
-            deferDepth = 0;
-            prefabDepth = 0;
-            pendingAwake.Clear();
-            DestroyAll();
-            foreach (GameObject go in sceneObjects.ToArray())
-            {
-                MarkDestroyed(go);
-            }
-            foreach (GameObject go in prefabObjects.ToArray())
-            {
-                MarkDestroyed(go);
-            }
-            sceneObjects.Clear();
-            prefabObjects.Clear();
-            byType.Clear();
-            componentTypes.Clear();
-            queryCache.Clear();
-            fixedList.Clear();
-            updateList.Clear();
-            lateList.Clear();
-            pendingStart.Clear();
-            waitingStart.Clear();
-            pendingAwake.Clear();
-            coroutines.Clear();
-            destroyQueue.Clear();
-            listsDirty = false;
-            deferDepth = 0;
-            prefabDepth = 0;
-            phase = 0;
-            fixedAccumulator = 0.0;
-            quitRequested = false;
-            quitDone = false;
-            lastId = 0;
-            Time.Reset();
-            Input.Reset();
-            Screen.Reset();
-            Cursor.Reset();
-            Application.runInBackground = false;
-            Random.InitState(0);
-            SceneManager.Reset();
-        }
-
-        static void MarkDestroyed(GameObject go)
-        {
-            foreach (Component c in go.components)
-            {
-                c.destroyed = true;
-            }
-            go.destroyed = true;
         }
     }
 }

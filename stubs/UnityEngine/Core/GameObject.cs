@@ -49,11 +49,6 @@ namespace UnityEngine
             get { return tr; }
         }
 
-        public Scene scene
-        {
-            get { return new Scene(sceneData != null ? sceneData.handle : 0); }
-        }
-
         public bool activeSelf
         {
             get { return activeSelfFlag; }
@@ -183,11 +178,6 @@ namespace UnityEngine
             return result.ToArray();
         }
 
-        public T GetComponentInChildren<T>()
-        {
-            return GetComponentInChildren<T>(false);
-        }
-
         // Self first, then the children depth first; inactive objects only when asked.
         public T GetComponentInChildren<T>(bool includeInactive)
         {
@@ -221,11 +211,6 @@ namespace UnityEngine
             List<T> result = new List<T>();
             GetComponentsInChildren(includeInactive, result);
             return result.ToArray();
-        }
-
-        public void GetComponentsInChildren<T>(List<T> results)
-        {
-            GetComponentsInChildren(false, results);
         }
 
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
@@ -280,35 +265,14 @@ namespace UnityEngine
             Engine.SendMessage(this, methodName, value, options);
         }
 
-        public void SendMessage(string methodName, SendMessageOptions options)
-        {
-            Engine.SendMessage(this, methodName, null, options);
-        }
-
-        // First active object with this name; "a/b" walks from a root named a.
+        // First active object with this name.
         public static GameObject Find(string name)
         {
-            string[] parts = name.Split('/', StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length == 0)
-            {
-                return null;
-            }
-            bool path = name.IndexOf('/') >= 0;
-            string rest = string.Join("/", parts, 1, parts.Length - 1);
             foreach (GameObject go in Engine.LiveObjects())
             {
-                if (!go.activeHier || go.objectName != parts[0] || (path && go.tr.parentTr != null))
-                {
-                    continue;
-                }
-                if (!path)
+                if (go.activeHier && go.objectName == name)
                 {
                     return go;
-                }
-                Transform t = go.tr.Find(rest);
-                if (t != null && t.go.activeHier)
-                {
-                    return t.go;
                 }
             }
             return null;

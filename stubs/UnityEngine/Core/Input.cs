@@ -117,12 +117,5 @@ namespace UnityEngine
             previous.Clear();
             previous.UnionWith(held);
         }
-
-        internal static void Reset()
-        {
-            held.Clear();
-            previous.Clear();
-            pressed.Clear();
-        }
     }
 }

@@ -126,27 +126,12 @@ namespace UnityEngine
         // Instantiate: deep clone (see Serializer), then Awake/OnEnable for the active clone.
         public static Object Instantiate(Object original)
         {
-            return Serializer.Instantiate(original, null, false, false, Vector3.zero, Quaternion.identity);
+            return Serializer.Instantiate(original, null);
         }
 
         public static Object Instantiate(Object original, Transform parent)
         {
-            return Serializer.Instantiate(original, parent, false, false, Vector3.zero, Quaternion.identity);
-        }
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-        {
-            return Serializer.Instantiate(original, parent, instantiateInWorldSpace, false, Vector3.zero, Quaternion.identity);
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-        {
-            return Serializer.Instantiate(original, null, false, true, position, rotation);
-        }
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-        {
-            return Serializer.Instantiate(original, parent, false, true, position, rotation);
+            return Serializer.Instantiate(original, parent);
         }
 
         public static T Instantiate<T>(T original) where T : Object
@@ -157,21 +142,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             return (T)Instantiate((Object)original, parent);
-        }
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-        {
-            return (T)Instantiate((Object)original, parent, worldPositionStays);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-        {
-            return (T)Instantiate((Object)original, position, rotation);
-        }
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return (T)Instantiate((Object)original, position, rotation, parent);
         }
 
         // Look-ups: live scene objects on active GameObjects (prefab assets are not found).
@@ -192,23 +162,6 @@ namespace UnityEngine
             for (int i = 0; i < result.Length; i++)
             {
                 result[i] = (T)found[i];
-            }
-            return result;
-        }
-
-        public static Object[] FindObjectsOfType(Type type)
-        {
-            return Engine.FindAll(type, true).ToArray();
-        }
-
-        // For the other stand-ins (physics): every live scene component of type T, active or not, enabled or not.
-        internal static IEnumerable<T> AllLive<T>() where T : Object
-        {
-            List<Object> found = Engine.FindAll(typeof(T), false);
-            List<T> result = new List<T>(found.Count);
-            for (int i = 0; i < found.Count; i++)
-            {
-                result.Add((T)found[i]);
             }
             return result;
         }

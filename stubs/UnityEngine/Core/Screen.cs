@@ -5,12 +5,6 @@ namespace UnityEngine
     {
         public int width { get; set; }
         public int height { get; set; }
-        public int refreshRate { get; set; }
-
-        public override string ToString()
-        {
-            return width + " x " + height + " @ " + refreshRate + "Hz";
-        }
     }
 
     // A virtual display: its modes, the current one and the window state.
@@ -18,12 +12,12 @@ namespace UnityEngine
     {
         static readonly Resolution[] modes =
         {
-            new Resolution { width = 1280, height = 720, refreshRate = 60 },
-            new Resolution { width = 1600, height = 900, refreshRate = 60 },
-            new Resolution { width = 1920, height = 1080, refreshRate = 60 }
+            new Resolution { width = 1280, height = 720 },
+            new Resolution { width = 1600, height = 900 },
+            new Resolution { width = 1920, height = 1080 }
         };
 
-        internal static Resolution current = modes[2];
+        static Resolution current = modes[2];
 
         public static int width
         {
@@ -49,22 +43,15 @@ namespace UnityEngine
 
         public static void SetResolution(int width, int height, bool fullscreen)
         {
-            current = new Resolution { width = width, height = height, refreshRate = current.refreshRate };
+            current = new Resolution { width = width, height = height };
             fullScreen = fullscreen;
-        }
-
-        internal static void Reset()
-        {
-            current = modes[2];
-            fullScreen = true;
         }
     }
 
     public enum CursorLockMode
     {
         None = 0,
-        Locked = 1,
-        Confined = 2
+        Locked = 1
     }
 
     public static class Cursor
@@ -72,11 +59,5 @@ namespace UnityEngine
         public static bool visible { get; set; } = true;
 
         public static CursorLockMode lockState { get; set; }
-
-        internal static void Reset()
-        {
-            visible = true;
-            lockState = CursorLockMode.None;
-        }
     }
 }

@@ -308,7 +308,8 @@ namespace UnityEngine
             }
         }
 
-        internal static Object Instantiate(Object original, Transform parent, bool worldStays, bool hasPose, Vector3 position, Quaternion rotation)
+        // With a parent the clone keeps the original's local pose under it, else the original's world pose.
+        internal static Object Instantiate(Object original, Transform parent)
         {
             if (original == null)
             {
@@ -335,22 +336,13 @@ namespace UnityEngine
                 {
                     CopyComponent(sources[i], clones[i], map);
                 }
-                Transform rt = root.tr;
-                if (hasPose)
+                if (parent != null)
                 {
-                    rt.SetParent(parent, false);
-                    rt.SetPositionAndRotation(position, rotation);
-                }
-                else if (parent != null && !worldStays)
-                {
-                    rt.SetParent(parent, false);
+                    root.tr.SetParent(parent, false);
                 }
                 else
                 {
-                    Vector3 worldPos = srcRoot.tr.position;
-                    Quaternion worldRot = srcRoot.tr.rotation;
-                    rt.SetParent(parent, false);
-                    rt.SetPositionAndRotation(worldPos, worldRot);
+                    root.tr.SetPositionAndRotation(srcRoot.tr.position, srcRoot.tr.rotation);
                 }
             }
             finally

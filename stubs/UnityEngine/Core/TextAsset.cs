@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine's TextAsset and HideFlags (Unity engine is not rebuilt; see README).
 using System;
-using System.Text;
 
 namespace UnityEngine
 {
@@ -8,10 +7,6 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         string content;
-
-        public TextAsset() : this("")
-        {
-        }
 
         public TextAsset(string text)
         {
@@ -21,11 +16,6 @@ namespace UnityEngine
         public string text
         {
             get { return content; }
-        }
-
-        public byte[] bytes
-        {
-            get { return Encoding.UTF8.GetBytes(content); }
         }
 
         public override string ToString()
@@ -38,13 +28,6 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61
     }
 }

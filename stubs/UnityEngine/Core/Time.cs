@@ -42,19 +42,5 @@ namespace UnityEngine
         }
 
         public static int frameCount { get; internal set; }
-
-        internal static void Reset()
-        {
-            timeD = 0.0;
-            fixedTimeD = 0.0;
-            unscaledTimeD = 0.0;
-            levelLoadTimeD = 0.0;
-            frameDelta = 0f;
-            unscaledDelta = 0f;
-            inFixedStep = false;
-            fixedDeltaTime = 0.02f;
-            timeScale = 1f;
-            frameCount = 0;
-        }
     }
 }

@@ -1,11 +1,10 @@
 // Stand-in for UnityEngine's Transform and RectTransform (Unity engine is not rebuilt; see README).
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
     // Local pose relative to the parent; world values are computed through the parent chain.
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform parentTr;
         internal List<Transform> children = new List<Transform>();
@@ -98,11 +97,6 @@ namespace UnityEngine
             set { SetParent(value, true); }
         }
 
-        public void SetParent(Transform parent)
-        {
-            SetParent(parent, true);
-        }
-
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (ReferenceEquals(parent, parentTr))
@@ -167,25 +161,6 @@ namespace UnityEngine
             return parentTr == null ? v : parentTr.TransformVector(v);
         }
 
-        public Vector3 InverseTransformVector(Vector3 vector)
-        {
-            if (parentTr != null)
-            {
-                vector = parentTr.InverseTransformVector(vector);
-            }
-            return Divide(Quaternion.Inverse(localRot) * vector, localScl);
-        }
-
-        public void LookAt(Transform target)
-        {
-            LookAt(target.position, Vector3.up);
-        }
-
-        public void LookAt(Transform target, Vector3 worldUp)
-        {
-            LookAt(target.position, worldUp);
-        }
-
         public void LookAt(Vector3 worldPosition)
         {
             LookAt(worldPosition, Vector3.up);
@@ -210,37 +185,17 @@ namespace UnityEngine
             return children[index];
         }
 
-        // Path of child names separated by '/', inactive children included.
+        // The direct child with this name, inactive children included.
         public Transform Find(string n)
         {
-            Transform t = this;
-            foreach (string part in n.Split('/'))
+            foreach (Transform c in children)
             {
-                if (part.Length == 0)
+                if (c.go.objectName == n)
                 {
-                    continue;
+                    return c;
                 }
-                Transform found = null;
-                foreach (Transform c in t.children)
-                {
-                    if (c.go.objectName == part)
-                    {
-                        found = c;
-                        break;
-                    }
-                }
-                if (found == null)
-                {
-                    return null;
-                }
-                t = found;
             }
-            return t;
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return children.ToArray().GetEnumerator();
+            return null;
         }
 
         // Moves the hierarchy links and pose of another transform onto this one (Transform -> RectTransform).

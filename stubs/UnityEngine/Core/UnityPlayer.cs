@@ -30,7 +30,7 @@ namespace UnityEngine
         // Like the player opening scene 0: built at once, Start comes with the first frame.
         public static void LoadFirstScene(string name)
         {
-            SceneManager.LoadNow(name, LoadSceneMode.Single);
+            SceneManager.LoadNow(name);
         }
 
         // One player-loop frame of unscaled dt.
@@ -47,12 +47,6 @@ namespace UnityEngine
             {
                 Engine.Frame(frameDt);
             }
-        }
-
-        // Destroys everything and resets Time, Input, Screen, Cursor, Random and the loaded scenes; registered builders stay.
-        public static void Reset()
-        {
-            Engine.Reset();
         }
 
         // Objects created inside are prefab assets: no scene, no callbacks, not found, survive scene loads.

@@ -12,11 +12,6 @@ namespace UnityEngine.EventSystems
         void OnPointerClick(PointerEventData eventData);
     }
 
-    public interface ISubmitHandler : IEventSystemHandler
-    {
-        void OnSubmit(BaseEventData eventData);
-    }
-
     public abstract class UIBehaviour : MonoBehaviour
     {
         public virtual bool IsActive()
@@ -25,45 +20,34 @@ namespace UnityEngine.EventSystems
         }
     }
 
-    // The first enabled event system is "current", as in Unity; it keeps the selected object.
+    // The first enabled event system is "current", as in Unity. Nothing sends navigation or submit events to the
+    // selected object here, so the selection is not kept.
     public class EventSystem : UIBehaviour
     {
-        private static readonly List<EventSystem> s_EventSystems = new List<EventSystem>();
-
         public static EventSystem current
         {
             get
             {
-                s_EventSystems.RemoveAll(es => es == null);
-                return s_EventSystems.Count > 0 ? s_EventSystems[0] : null;
+                foreach (EventSystem es in FindObjectsOfType<EventSystem>())
+                {
+                    if (es.enabled)
+                    {
+                        return es;
+                    }
+                }
+                return null;
             }
         }
 
-        public GameObject currentSelectedGameObject { get; private set; }
-
         public void SetSelectedGameObject(GameObject selected)
         {
-            currentSelectedGameObject = selected;
-        }
-
-        private void OnEnable()
-        {
-            s_EventSystems.Add(this);
-        }
-
-        private void OnDisable()
-        {
-            s_EventSystems.Remove(this);
         }
     }
 
     public class BaseEventData
     {
-        protected readonly EventSystem m_EventSystem;
-
         public BaseEventData(EventSystem eventSystem)
         {
-            m_EventSystem = eventSystem;
         }
     }
 
@@ -83,16 +67,11 @@ namespace UnityEngine.EventSystems
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
 
         private static readonly EventFunction<IPointerClickHandler> s_PointerClickHandler =
-            (handler, eventData) => handler.OnPointerClick(ValidateEventData<PointerEventData>(eventData));
+            (handler, eventData) => handler.OnPointerClick(eventData as PointerEventData);
 
         public static EventFunction<IPointerClickHandler> pointerClickHandler
         {
             get { return s_PointerClickHandler; }
-        }
-
-        public static T ValidateEventData<T>(BaseEventData data) where T : class
-        {
-            return data as T;
         }
 
         // Calls the functor on every component of the target that implements T (behaviours only when active and enabled).

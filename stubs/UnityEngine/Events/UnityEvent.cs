@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Events (UnityEvent, UnityEvent<T0>, UnityAction) (Unity engine is not rebuilt; see README).
+// Stand-in for UnityEngine.Events (UnityEvent, UnityAction) (Unity engine is not rebuilt; see README).
 using System;
 using System.Collections.Generic;
 
@@ -6,61 +6,23 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
 
-    public delegate void UnityAction<T0>(T0 arg0);
-
     // Runtime listeners, called in the order they were added (not copied by Instantiate, as in Unity).
     [Serializable]
-    public abstract class UnityEventBase
+    public class UnityEvent
     {
         [NonSerialized]
-        internal List<Delegate> listeners = new List<Delegate>();
+        List<UnityAction> listeners = new List<UnityAction>();
 
-        internal Delegate[] Snapshot()
-        {
-            return listeners.ToArray();
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent : UnityEventBase
-    {
         public void AddListener(UnityAction call)
         {
             listeners.Add(call);
         }
 
-        public void RemoveListener(UnityAction call)
-        {
-            listeners.Remove(call);
-        }
-
         public void Invoke()
         {
-            foreach (Delegate d in Snapshot())
+            foreach (UnityAction call in listeners.ToArray())
             {
-                ((UnityAction)d)();
-            }
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0> call)
-        {
-            listeners.Add(call);
-        }
-
-        public void RemoveListener(UnityAction<T0> call)
-        {
-            listeners.Remove(call);
-        }
-
-        public void Invoke(T0 arg0)
-        {
-            foreach (Delegate d in Snapshot())
-            {
-                ((UnityAction<T0>)d)(arg0);
+                call();
             }
         }
     }

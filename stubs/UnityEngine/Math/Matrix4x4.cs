@@ -34,8 +34,6 @@ namespace UnityEngine
             m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
         }
 
-        public static Matrix4x4 zero { get { return new Matrix4x4(); } }
-
         public static Matrix4x4 identity
         {
             get { return new Matrix4x4(new Vector4(1f, 0f, 0f, 0f), new Vector4(0f, 1f, 0f, 0f), new Vector4(0f, 0f, 1f, 0f), new Vector4(0f, 0f, 0f, 1f)); }
@@ -122,16 +120,6 @@ namespace UnityEngine
         public static Matrix4x4 Rotate(Quaternion q)
         {
             return TRS(Vector3.zero, q, Vector3.one);
-        }
-
-        public static Matrix4x4 Scale(Vector3 vector)
-        {
-            return TRS(Vector3.zero, Quaternion.identity, vector);
-        }
-
-        public static Matrix4x4 Translate(Vector3 vector)
-        {
-            return TRS(vector, Quaternion.identity, Vector3.one);
         }
 
         public Vector3 MultiplyPoint(Vector3 point)

@@ -4,29 +4,14 @@ using System;
 namespace UnityEngine
 {
     // Xorshift128 generator. Unity seeds it randomly at start-up; the stand-in starts from a fixed seed
-    // so that runs repeat, and Random.InitState reseeds it.
+    // so that runs repeat.
     public static class Random
     {
-        private static uint s0;
-        private static uint s1;
-        private static uint s2;
-        private static uint s3;
-
-        static Random()
-        {
-            InitState(0);
-        }
-
-        public static void InitState(int seed)
-        {
-            unchecked
-            {
-                s0 = (uint)seed;
-                s1 = s0 * 1812433253u + 1u;
-                s2 = s1 * 1812433253u + 1u;
-                s3 = s2 * 1812433253u + 1u;
-            }
-        }
+        // The state of seed 0 (each word = previous * 1812433253 + 1).
+        private static uint s0 = 0u;
+        private static uint s1 = 1u;
+        private static uint s2 = 1812433254u;
+        private static uint s3 = 1900727103u;
 
         private static uint NextUInt()
         {

@@ -1,33 +1,8 @@
-// Stand-in for UnityEngine.Assertions (Unity engine is not rebuilt; see README).
+// Stand-in for the UnityEngine.Assertions namespace (only imported by the game, no members used).
 namespace UnityEngine.Assertions
 {
-    // A failed assertion is logged as an error, as Unity does by default.
-    public static class Assert
+    // Marker so that the namespace exists for `using`: an empty namespace is not visible from another assembly.
+    internal static class NamespaceMarker
     {
-        public static void IsTrue(bool condition)
-        {
-            IsTrue(condition, null);
-        }
-
-        public static void IsTrue(bool condition, string message)
-        {
-            if (!condition)
-            {
-                Debug.LogError("Assertion failed. Value was False" + (message != null ? ": " + message : ""));
-            }
-        }
-
-        public static void IsFalse(bool condition)
-        {
-            IsFalse(condition, null);
-        }
-
-        public static void IsFalse(bool condition, string message)
-        {
-            if (condition)
-            {
-                Debug.LogError("Assertion failed. Value was True" + (message != null ? ": " + message : ""));
-            }
-        }
     }
 }

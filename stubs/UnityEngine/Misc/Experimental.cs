@@ -1,10 +1,8 @@
-// Stand-in for UnityEngine.Experimental.Rendering.Universal (only imported by the game) (Unity engine is not rebuilt; see README).
+// Stand-in for the UnityEngine.Experimental.Rendering.Universal namespace (only imported by the game, no members used).
 namespace UnityEngine.Experimental.Rendering.Universal
 {
-    // URP's render-objects queue choice, the namespace's smallest real type.
-    public enum RenderQueueType
+    // Marker so that the namespace exists for `using`: an empty namespace is not visible from another assembly.
+    internal static class NamespaceMarker
     {
-        Opaque = 0,
-        Transparent = 1
     }
 }

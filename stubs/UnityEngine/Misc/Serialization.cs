@@ -1,17 +1,8 @@
-// Stand-in for UnityEngine.Serialization (Unity engine is not rebuilt; see README).
-using System;
-
+// Stand-in for the UnityEngine.Serialization namespace (only imported by the game, no members used).
 namespace UnityEngine.Serialization
 {
-    // Old field name for data saved before a rename; nothing is loaded from Unity data here.
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true, Inherited = false)]
-    public class FormerlySerializedAsAttribute : Attribute
+    // Marker so that the namespace exists for `using`: an empty namespace is not visible from another assembly.
+    internal static class NamespaceMarker
     {
-        public FormerlySerializedAsAttribute(string oldName)
-        {
-            this.oldName = oldName;
-        }
-
-        public string oldName { get; }
     }
 }

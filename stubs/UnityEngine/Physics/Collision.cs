@@ -25,7 +25,6 @@ namespace UnityEngine
         public Collider collider { get { return m_Collider; } }
         public Rigidbody rigidbody { get { return m_Rigidbody; } }
         public GameObject gameObject { get { return m_Rigidbody != null ? m_Rigidbody.gameObject : m_Collider.gameObject; } }
-        public Transform transform { get { return m_Rigidbody != null ? m_Rigidbody.transform : m_Collider.transform; } }
         public Vector3 relativeVelocity { get { return m_RelativeVelocity; } }
         public int contactCount { get { return m_Contacts.Length; } }
         public ContactPoint[] contacts { get { return m_Contacts; } }

@@ -17,11 +17,6 @@ namespace UnityEngine
             set { m_Mask = value; }
         }
 
-        public static implicit operator int(LayerMask mask)
-        {
-            return mask.m_Mask;
-        }
-
         public static implicit operator LayerMask(int intVal)
         {
             LayerMask mask;

@@ -24,23 +24,10 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
-            hitInfo = new RaycastHit();
-            bool found = false;
-            Vector3 dir = direction.normalized;
-            if (dir.sqrMagnitude == 0f)
-            {
-                return false;
-            }
-            foreach (Collider col in Queryable(layerMask, queryTriggerInteraction))
-            {
-                RaycastHit hit;
-                if (col.RayTest(origin, dir, maxDistance, out hit) && (!found || hit.distance < hitInfo.distance))
-                {
-                    hitInfo = hit;
-                    found = true;
-                }
-            }
-            return found;
+            List<RaycastHit> hits = new List<RaycastHit>();
+            RayAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction, hits);
+            hitInfo = hits.Count > 0 ? hits[0] : new RaycastHit();
+            return hits.Count > 0;
         }
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,

@@ -14,14 +14,5 @@ namespace UnityEngine
         public float distance { get { return m_Distance; } set { m_Distance = value; } }
         public Vector2 textureCoord { get { return m_UV; } }
         public Collider collider { get { return m_Collider; } }
-        public Rigidbody rigidbody { get { return m_Collider != null ? m_Collider.attachedRigidbody : null; } }
-        public Transform transform
-        {
-            get
-            {
-                Rigidbody body = rigidbody;
-                return body != null ? body.transform : m_Collider != null ? m_Collider.transform : null;
-            }
-        }
     }
 }

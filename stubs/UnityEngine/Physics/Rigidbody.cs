@@ -10,9 +10,8 @@ namespace UnityEngine
 
         // Pushes gathered until the next step: linear as acceleration and velocity change, angular by force mode.
         Vector3 linAcc, linDv, torque, angImpulse, angAcc, angDv;
-        bool hasMovePos, hasMoveRot;
+        bool hasMovePos;
         Vector3 movePos;
-        Quaternion moveRot;
 
         // Mass frame and motion of the current step (centre of mass in local space, diagonal inverse inertia).
         internal bool frameReady;
@@ -120,12 +119,6 @@ namespace UnityEngine
             hasMovePos = true;
         }
 
-        public void MoveRotation(Quaternion rot)
-        {
-            moveRot = rot;
-            hasMoveRot = true;
-        }
-
         internal Vector3 WorldCenterOfMass()
         {
             Transform t = transform;
@@ -196,11 +189,7 @@ namespace UnityEngine
             {
                 t.position = movePos;
             }
-            if (hasMoveRot)
-            {
-                t.rotation = moveRot;
-            }
-            hasMovePos = hasMoveRot = false;
+            hasMovePos = false;
             Vector3 pos = t.position;
             stepRot = t.rotation;
             Vector3 v = velocity + linDv + (linAcc + (useGravity ? Physics.gravity : new Vector3(0f, 0f, 0f))) * dt;
@@ -225,15 +214,15 @@ namespace UnityEngine
             t.SetPositionAndRotation(com - stepRot * stepCom, stepRot);
         }
 
-        // Kinematic body: follows its transform (and MovePosition/MoveRotation); its motion gives the contact velocities.
+        // Kinematic body: follows its transform (and MovePosition); its motion gives the contact velocities.
         internal void Follow(float dt)
         {
             Transform t = transform;
-            if (hasMovePos || hasMoveRot)
+            if (hasMovePos)
             {
-                t.SetPositionAndRotation(hasMovePos ? movePos : t.position, hasMoveRot ? moveRot : t.rotation);
+                t.position = movePos;
             }
-            hasMovePos = hasMoveRot = false;
+            hasMovePos = false;
             linAcc = linDv = torque = angImpulse = angAcc = angDv = new Vector3(0f, 0f, 0f);
             Vector3 pos = t.position;
             stepRot = t.rotation;

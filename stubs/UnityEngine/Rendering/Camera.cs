@@ -1,5 +1,4 @@
 // Stand-in for UnityEngine's Camera and its enums (Unity engine is not rebuilt; see README).
-using System.Collections.Generic;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -7,24 +6,18 @@ namespace UnityEngine
     public enum CameraClearFlags
     {
         Skybox = 1,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
+        SolidColor = 2
     }
 
     public enum RenderingPath
     {
         UsePlayerSettings = -1,
-        VertexLit = 0,
-        Forward = 1,
-        DeferredShading = 3
+        Forward = 1
     }
 
-    // Keeps its settings and command buffers; there is no renderer, so Render() produces no image.
+    // Keeps its settings; there is no renderer, so command buffers are not kept and Render() produces no image.
     public class Camera : Behaviour
     {
-        private readonly List<KeyValuePair<CameraEvent, CommandBuffer>> m_CommandBuffers = new List<KeyValuePair<CameraEvent, CommandBuffer>>();
-
         // The first enabled camera on an active object tagged "MainCamera".
         public static Camera main
         {
@@ -55,20 +48,9 @@ namespace UnityEngine
         [field: SerializeField] public RenderTexture targetTexture { get; set; }
         [field: SerializeField] public bool useOcclusionCulling { get; set; } = true;
 
-        public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer)
-        {
-            m_CommandBuffers.Add(new KeyValuePair<CameraEvent, CommandBuffer>(evt, buffer));
-        }
-
-        public void RemoveAllCommandBuffers()
-        {
-            m_CommandBuffers.Clear();
-        }
-
-        // No renderer: nothing is drawn into targetTexture.
-        public void Render()
-        {
-        }
+        public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) { }
+        public void RemoveAllCommandBuffers() { }
+        public void Render() { }
     }
 }
 

@@ -7,7 +7,6 @@ namespace UnityEngine.Rendering
     {
         Off = 0,
         On = 1,
-        TwoSided = 2,
         ShadowsOnly = 3
     }
 

@@ -49,14 +49,12 @@ namespace UnityEngine.Rendering
     public enum ReflectionProbeMode
     {
         Baked = 0,
-        Realtime = 1,
-        Custom = 2
+        Realtime = 1
     }
 
     public enum ReflectionProbeRefreshMode
     {
         OnAwake = 0,
-        EveryFrame = 1,
         ViaScripting = 2
     }
 

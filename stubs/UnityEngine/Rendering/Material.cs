@@ -40,20 +40,17 @@ namespace UnityEngine
 
     public sealed class ShaderVariantCollection : Object
     {
-        public bool isWarmedUp { get; private set; }
-
-        // No GPU: warming up only records that it was done.
+        // No GPU: there is nothing to warm up.
         public void WarmUp()
         {
-            isWarmedUp = true;
         }
     }
 
     // Values set on a material, by property id; no shader is compiled, so a property exists once it has a value.
+    // Keywords only select shader variants, so none are kept.
     public class Material : Object
     {
         private readonly Dictionary<int, object> m_Values = new Dictionary<int, object>();
-        private readonly HashSet<string> m_Keywords = new HashSet<string>();
         private int m_RenderQueue = 2000;
 
         public Material(Shader shader)
@@ -71,7 +68,6 @@ namespace UnityEngine
             {
                 m_Values.Add(pair.Key, pair.Value);
             }
-            m_Keywords.UnionWith(source.m_Keywords);
         }
 
         public Shader shader { get; set; }
@@ -84,19 +80,18 @@ namespace UnityEngine
 
         public Color color
         {
-            get { return GetColor("_Color"); }
+            get { return Get(Shader.PropertyToID("_Color"), new Color(0f, 0f, 0f, 0f)); }
             set { SetColor("_Color", value); }
         }
 
         public Texture mainTexture
         {
-            get { return GetTexture("_MainTex"); }
+            get { return Get<Texture>(Shader.PropertyToID("_MainTex"), null); }
             set { SetTexture("_MainTex", value); }
         }
 
         public void EnableKeyword(string keyword)
         {
-            m_Keywords.Add(keyword);
         }
 
         public bool HasProperty(string name) { return HasProperty(Shader.PropertyToID(name)); }
@@ -104,33 +99,25 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) { SetFloat(Shader.PropertyToID(name), value); }
         public void SetFloat(int nameID, float value) { m_Values[nameID] = value; }
-        public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
         public float GetFloat(int nameID) { return Get(nameID, 0f); }
 
         public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
         public void SetColor(int nameID, Color value) { m_Values[nameID] = value; }
-        public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
-        public Color GetColor(int nameID) { return Get(nameID, new Color(0f, 0f, 0f, 0f)); }
 
         public void SetVector(string name, Vector4 value) { SetVector(Shader.PropertyToID(name), value); }
         public void SetVector(int nameID, Vector4 value) { m_Values[nameID] = value; }
-        public Vector4 GetVector(string name) { return GetVector(Shader.PropertyToID(name)); }
-        public Vector4 GetVector(int nameID) { return Get(nameID, new Vector4(0f, 0f, 0f, 0f)); }
+        public Vector4 GetVector(string name) { return Get(Shader.PropertyToID(name), new Vector4(0f, 0f, 0f, 0f)); }
 
         public void SetTexture(string name, Texture value) { SetTexture(Shader.PropertyToID(name), value); }
         public void SetTexture(int nameID, Texture value) { m_Values[nameID] = value; }
-        public Texture GetTexture(string name) { return GetTexture(Shader.PropertyToID(name)); }
-        public Texture GetTexture(int nameID) { return Get<Texture>(nameID, null); }
 
         // Offset and scale live in the texture's "_ST" vector (scale in xy, offset in zw), kept under the negated id.
-        public void SetTextureOffset(string name, Vector2 value) { SetTextureOffset(Shader.PropertyToID(name), value); }
         public void SetTextureOffset(int nameID, Vector2 value)
         {
             Vector4 st = GetST(nameID);
             m_Values[-nameID] = new Vector4(st.x, st.y, value.x, value.y);
         }
 
-        public void SetTextureScale(string name, Vector2 value) { SetTextureScale(Shader.PropertyToID(name), value); }
         public void SetTextureScale(int nameID, Vector2 value)
         {
             Vector4 st = GetST(nameID);

@@ -3,14 +3,13 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    // Real vertex and index data (the physics stand-in raycasts it); nothing is uploaded anywhere.
+    // Real vertex and index data (the physics stand-in raycasts it); nothing is uploaded anywhere, so what only
+    // shaders read (tangents, extra uv channels) is not kept.
     public sealed class Mesh : Object
     {
         private Vector3[] m_Vertices = new Vector3[0];
         private Vector3[] m_Normals = new Vector3[0];
-        private Vector4[] m_Tangents = new Vector4[0];
         private Vector2[] m_UV = new Vector2[0];
-        private readonly Dictionary<int, Vector2[]> m_ExtraUVs = new Dictionary<int, Vector2[]>();
         private List<int[]> m_SubMeshes = new List<int[]> { new int[0] };
         private Bounds m_Bounds;
 
@@ -25,12 +24,7 @@ namespace UnityEngine
             name = source.name;
             m_Vertices = source.vertices;
             m_Normals = source.normals;
-            m_Tangents = (Vector4[])source.m_Tangents.Clone();
             m_UV = source.uv;
-            foreach (KeyValuePair<int, Vector2[]> pair in source.m_ExtraUVs)
-            {
-                m_ExtraUVs.Add(pair.Key, (Vector2[])pair.Value.Clone());
-            }
             m_SubMeshes = new List<int[]>();
             foreach (int[] indices in source.m_SubMeshes)
             {
@@ -49,12 +43,6 @@ namespace UnityEngine
         {
             get { return (Vector3[])m_Normals.Clone(); }
             set { m_Normals = (Vector3[])value.Clone(); }
-        }
-
-        public Vector4[] tangents
-        {
-            get { return (Vector4[])m_Tangents.Clone(); }
-            set { m_Tangents = (Vector4[])value.Clone(); }
         }
 
         public Vector2[] uv
@@ -125,10 +113,6 @@ namespace UnityEngine
             {
                 m_UV = uvs.ToArray();
             }
-            else
-            {
-                m_ExtraUVs[channel] = uvs.ToArray();
-            }
         }
 
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true, int baseVertex = 0)
@@ -159,9 +143,7 @@ namespace UnityEngine
         {
             m_Vertices = new Vector3[0];
             m_Normals = new Vector3[0];
-            m_Tangents = new Vector4[0];
             m_UV = new Vector2[0];
-            m_ExtraUVs.Clear();
             for (int i = 0; i < m_SubMeshes.Count; i++)
             {
                 m_SubMeshes[i] = new int[0];
@@ -186,39 +168,8 @@ namespace UnityEngine
             m_Bounds = new Bounds((min + max) * 0.5f, max - min);
         }
 
-        // Per-vertex tangents from the triangles' uv gradients (w = handedness).
         public void RecalculateTangents()
         {
-            int count = m_Vertices.Length;
-            Vector3[] tan = new Vector3[count];
-            Vector3[] bitan = new Vector3[count];
-            if (m_UV.Length == count)
-            {
-                int[] tris = triangles;
-                for (int i = 0; i + 2 < tris.Length; i += 3)
-                {
-                    int a = tris[i], b = tris[i + 1], c = tris[i + 2];
-                    Vector3 e1 = m_Vertices[b] - m_Vertices[a];
-                    Vector3 e2 = m_Vertices[c] - m_Vertices[a];
-                    Vector2 d1 = m_UV[b] - m_UV[a];
-                    Vector2 d2 = m_UV[c] - m_UV[a];
-                    float det = d1.x * d2.y - d2.x * d1.y;
-                    float r = Mathf.Abs(det) > 1e-12f ? 1f / det : 0f;
-                    Vector3 t = (e1 * d2.y - e2 * d1.y) * r;
-                    Vector3 bt = (e2 * d1.x - e1 * d2.x) * r;
-                    tan[a] += t; tan[b] += t; tan[c] += t;
-                    bitan[a] += bt; bitan[b] += bt; bitan[c] += bt;
-                }
-            }
-            m_Tangents = new Vector4[count];
-            for (int i = 0; i < count; i++)
-            {
-                Vector3 n = i < m_Normals.Length ? m_Normals[i] : Vector3.up;
-                Vector3 t = tan[i] - n * Vector3.Dot(n, tan[i]);
-                t = t.sqrMagnitude > 1e-12f ? t.normalized : Vector3.right;
-                float w = Vector3.Dot(Vector3.Cross(n, t), bitan[i]) < 0f ? -1f : 1f;
-                m_Tangents[i] = new Vector4(t.x, t.y, t.z, w);
-            }
         }
     }
 }

@@ -27,7 +27,8 @@ namespace UnityEngine
         {
             get
             {
-                Mesh mesh = BoundsMesh;
+                MeshFilter filter = GetComponent<MeshFilter>();
+                Mesh mesh = filter != null ? filter.sharedMesh : null;
                 if (mesh == null)
                 {
                     return new Bounds(transform.position, Vector3.zero);
@@ -40,15 +41,6 @@ namespace UnityEngine
                     Mathf.Abs(m.m10) * e.x + Mathf.Abs(m.m11) * e.y + Mathf.Abs(m.m12) * e.z,
                     Mathf.Abs(m.m20) * e.x + Mathf.Abs(m.m21) * e.y + Mathf.Abs(m.m22) * e.z);
                 return new Bounds(m.MultiplyPoint3x4(local.center), extents * 2f);
-            }
-        }
-
-        internal virtual Mesh BoundsMesh
-        {
-            get
-            {
-                MeshFilter filter = GetComponent<MeshFilter>();
-                return filter != null ? filter.sharedMesh : null;
             }
         }
 
@@ -113,23 +105,11 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         [SerializeField] private Transform[] m_Bones = new Transform[0];
-        [SerializeField] private Mesh m_Mesh;
 
         public Transform[] bones
         {
             get { return (Transform[])m_Bones.Clone(); }
             set { m_Bones = (Transform[])value.Clone(); }
-        }
-
-        public Mesh sharedMesh
-        {
-            get { return m_Mesh; }
-            set { m_Mesh = value; }
-        }
-
-        internal override Mesh BoundsMesh
-        {
-            get { return m_Mesh; }
         }
     }
 

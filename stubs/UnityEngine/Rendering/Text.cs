@@ -1,30 +1,20 @@
 // Stand-in for UnityEngine's Font, CharacterInfo and TextMesh (Unity engine is not rebuilt; see README).
-using System.Collections.Generic;
-
 namespace UnityEngine
 {
     public enum FontStyle
     {
-        Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        BoldAndItalic = 3
+        Normal = 0
     }
 
     public enum TextAlignment
     {
         Left = 0,
-        Center = 1,
-        Right = 2
+        Center = 1
     }
 
     public struct CharacterInfo
     {
-        public int index;
-        public int size;
-        public FontStyle style;
         public int advance { get; set; }
-        public int glyphWidth { get; set; }
         public int glyphHeight { get; set; }
         public int minX { get; set; }
         public int maxX { get; set; }
@@ -37,37 +27,23 @@ namespace UnityEngine
     }
 
     // No font files: glyphs are a fixed-pitch grid (advance 0.6 em, one em high) laid out 16 x 16 by character code
-    // in the font texture. As in Unity, a glyph is only known once requested for its size and style.
+    // in the font texture, so every glyph is known without being requested first.
     public sealed class Font : Object
     {
-        private readonly HashSet<long> m_Requested = new HashSet<long>();
-
         [field: SerializeField] public Material material { get; set; }
 
         public void RequestCharactersInTexture(string characters, int size = 0, FontStyle style = FontStyle.Normal)
         {
-            foreach (char ch in characters)
-            {
-                m_Requested.Add(Key(ch, size, style));
-            }
         }
 
         public bool GetCharacterInfo(char ch, out CharacterInfo info, int size = 0, FontStyle style = FontStyle.Normal)
         {
             info = new CharacterInfo();
-            if (!m_Requested.Contains(Key(ch, size, style)))
-            {
-                return false;
-            }
             int advance = Mathf.RoundToInt(0.6f * size);
             float cell = 1f / 16f;
             float u = (ch % 16) * cell;
             float v = 1f - ((ch / 16) % 16 + 1) * cell;
-            info.index = ch;
-            info.size = size;
-            info.style = style;
             info.advance = advance;
-            info.glyphWidth = advance;
             info.glyphHeight = size;
             info.minX = 0;
             info.maxX = advance;
@@ -78,11 +54,6 @@ namespace UnityEngine
             info.uvTopLeft = new Vector2(u, v + cell);
             info.uvTopRight = new Vector2(u + cell, v + cell);
             return true;
-        }
-
-        private static long Key(char ch, int size, FontStyle style)
-        {
-            return ((long)size << 24) | ((long)style << 16) | ch;
         }
     }
 

@@ -1,13 +1,10 @@
 // Stand-in for UnityEngine's textures, their formats and Sprite (Unity engine is not rebuilt; see README).
-using System.Collections.Generic;
-
 namespace UnityEngine
 {
     public enum FilterMode
     {
         Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
+        Bilinear = 1
     }
 
     public enum TextureFormat
@@ -52,37 +49,23 @@ namespace UnityEngine
         [field: SerializeField] public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
-    // Pixels the code sets are kept; there is no GPU copy to upload to.
+    // Only its size: nothing reads pixels back and there is no GPU copy to upload to or read from.
     public sealed class Texture2D : Texture
     {
-        private Color32[] m_Pixels;
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
-            m_Pixels = new Color32[width * height];
         }
 
-        public TextureFormat format { get; private set; }
-
-        public void SetPixels32(Color32[] colors)
-        {
-            m_Pixels = (Color32[])colors.Clone();
-        }
-
-        // Uploads to the GPU in Unity; no GPU here.
+        public void SetPixels32(Color32[] colors) { }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
-
-        // Reads RenderTexture.active back in Unity; nothing renders into render textures here, so the pixels stay as they are.
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true) { }
     }
 
+    // Its size and settings; nothing renders into it, so there is no GPU memory to pool or release.
     public class RenderTexture : Texture
     {
-        private static readonly List<RenderTexture> s_FreeTemporaries = new List<RenderTexture>();
-
         public RenderTexture(int width, int height, int depth)
             : this(width, height, depth, RenderTextureFormat.Default)
         {
@@ -97,46 +80,22 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            this.depth = depth;
-            this.format = format;
-            sRGB = readWrite == RenderTextureReadWrite.sRGB;
         }
 
         public static RenderTexture active { get; set; }
 
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
-        public bool sRGB { get; private set; }
         public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; } = true;
 
-        // Frees GPU memory in Unity; there is none here.
         public void Release() { }
 
-        // Reuses a released temporary of the same description, as Unity's pool does.
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0,
             RenderTextureFormat format = RenderTextureFormat.Default, RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default)
         {
-            bool srgb = readWrite == RenderTextureReadWrite.sRGB;
-            for (int i = 0; i < s_FreeTemporaries.Count; i++)
-            {
-                RenderTexture rt = s_FreeTemporaries[i];
-                if (rt != null && rt.width == width && rt.height == height && rt.depth == depthBuffer && rt.format == format && rt.sRGB == srgb)
-                {
-                    s_FreeTemporaries.RemoveAt(i);
-                    return rt;
-                }
-            }
             return new RenderTexture(width, height, depthBuffer, format, readWrite);
         }
 
-        public static void ReleaseTemporary(RenderTexture temp)
-        {
-            if (temp != null && !s_FreeTemporaries.Contains(temp))
-            {
-                s_FreeTemporaries.Add(temp);
-            }
-        }
+        public static void ReleaseTemporary(RenderTexture temp) { }
     }
 
     public sealed class Sprite : Object
@@ -145,17 +104,13 @@ namespace UnityEngine
         {
         }
 
-        public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
 
-        // Unity's factory; the scene builders use it for placeholder art.
+        // Unity's factory, for placeholder art made by the scene builders.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
             Sprite sprite = new Sprite();
-            sprite.texture = texture;
             sprite.rect = rect;
-            sprite.pivot = pivot;
             return sprite;
         }
     }

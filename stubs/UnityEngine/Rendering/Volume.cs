@@ -147,12 +147,9 @@ namespace UnityEngine.Rendering.Universal
 
     public class UniversalAdditionalCameraData : MonoBehaviour
     {
-        [SerializeField] private int m_RendererIndex = -1;
-
-        // Chooses which renderer of the pipeline draws this camera (-1 = the default one).
+        // Chooses which renderer of the pipeline draws this camera; there is no pipeline here.
         public void SetRenderer(int index)
         {
-            m_RendererIndex = index;
         }
     }
 }

@@ -6,8 +6,7 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode
     {
-        Single = 0,
-        Additive = 1
+        Single = 0
     }
 
     // One loaded (or unloaded) scene; GameObjects point to it.
@@ -15,7 +14,6 @@ namespace UnityEngine.SceneManagement
     {
         internal int handle;
         internal string name;
-        internal int buildIndex;
         internal bool isLoaded;
     }
 
@@ -43,16 +41,6 @@ namespace UnityEngine.SceneManagement
             get { return Data != null && Data.isLoaded; }
         }
 
-        public int buildIndex
-        {
-            get { return Data != null ? Data.buildIndex : -1; }
-        }
-
-        public bool IsValid()
-        {
-            return Data != null;
-        }
-
         public GameObject[] GetRootGameObjects()
         {
             return Data != null ? Engine.Roots(Data).ToArray() : new GameObject[0];
@@ -63,7 +51,6 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         static readonly Dictionary<string, Action> builders = new Dictionary<string, Action>();
-        static readonly List<string> buildOrder = new List<string>();
         static readonly Dictionary<int, SceneData> scenes = new Dictionary<int, SceneData>();
         static readonly List<SceneData> loaded = new List<SceneData>();
         static readonly List<AsyncOperation> operations = new List<AsyncOperation>();
@@ -80,7 +67,7 @@ namespace UnityEngine.SceneManagement
 
         static SceneData NewScene(string name)
         {
-            SceneData data = new SceneData { handle = ++lastHandle, name = name, buildIndex = buildOrder.IndexOf(name), isLoaded = true };
+            SceneData data = new SceneData { handle = ++lastHandle, name = name, isLoaded = true };
             scenes[data.handle] = data;
             return data;
         }
@@ -111,10 +98,6 @@ namespace UnityEngine.SceneManagement
 
         internal static void Register(string name, Action build)
         {
-            if (!builders.ContainsKey(name))
-            {
-                buildOrder.Add(name);
-            }
             builders[name] = build;
         }
 
@@ -149,26 +132,6 @@ namespace UnityEngine.SceneManagement
             return new Scene(0);
         }
 
-        public static void LoadScene(string sceneName)
-        {
-            LoadScene(sceneName, LoadSceneMode.Single);
-        }
-
-        // Unity finishes a plain load at the end of the current frame.
-        public static void LoadScene(string sceneName, LoadSceneMode mode)
-        {
-            AsyncOperation op = LoadSceneAsync(sceneName, mode);
-            if (op != null)
-            {
-                op.prog = 0.9f;
-            }
-        }
-
-        public static AsyncOperation LoadSceneAsync(string sceneName)
-        {
-            return LoadSceneAsync(sceneName, LoadSceneMode.Single);
-        }
-
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
         {
             if (!builders.ContainsKey(sceneName))
@@ -176,7 +139,7 @@ namespace UnityEngine.SceneManagement
                 Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings.");
                 return null;
             }
-            AsyncOperation op = new AsyncOperation { sceneName = sceneName, mode = mode };
+            AsyncOperation op = new AsyncOperation { sceneName = sceneName };
             operations.Add(op);
             return op;
         }
@@ -235,33 +198,26 @@ namespace UnityEngine.SceneManagement
                 }
                 else
                 {
-                    LoadNow(op.sceneName, op.mode);
+                    LoadNow(op.sceneName);
                     op.prog = 1f;
                 }
                 op.done = true;
             }
         }
 
-        // Single mode first unloads every loaded scene (DontDestroyOnLoad objects stay); Awake/OnEnable run after the builder.
-        internal static void LoadNow(string name, LoadSceneMode mode)
+        // A single-mode load first unloads every loaded scene (DontDestroyOnLoad objects stay); Awake/OnEnable run after the builder.
+        internal static void LoadNow(string name)
         {
-            if (mode == LoadSceneMode.Single)
+            foreach (SceneData data in loaded.ToArray())
             {
-                foreach (SceneData data in loaded.ToArray())
-                {
-                    Engine.DestroyScene(data);
-                    data.isLoaded = false;
-                }
-                loaded.Clear();
-                active = null;
+                Engine.DestroyScene(data);
+                data.isLoaded = false;
             }
+            loaded.Clear();
             SceneData scene = NewScene(name);
             scene.isLoaded = false;
             loaded.Add(scene);
-            if (active == null)
-            {
-                active = scene;
-            }
+            active = scene;
             building = scene;
             Engine.BeginDefer();
             try
@@ -297,16 +253,6 @@ namespace UnityEngine.SceneManagement
             {
                 active = loaded[0];
             }
-        }
-
-        internal static void Reset()
-        {
-            scenes.Clear();
-            loaded.Clear();
-            operations.Clear();
-            active = null;
-            dontDestroy = null;
-            building = null;
         }
     }
 }

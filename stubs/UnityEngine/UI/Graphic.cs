@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI's graphics (Graphic, MaskableGraphic, Image, RawImage) and UnityEngine's Canvas (Unity engine is not rebuilt; see README).
+// Stand-in for UnityEngine.UI's graphics (Graphic, Image, RawImage) and UnityEngine's Canvas (Unity engine is not rebuilt; see README).
 using UnityEngine.EventSystems;
 
 namespace UnityEngine
@@ -54,11 +54,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-    }
-
-    public class Image : MaskableGraphic
+    public class Image : Graphic
     {
         [SerializeField] private Sprite m_Sprite;
         [SerializeField] private float m_FillAmount = 1f;
@@ -85,7 +81,7 @@ namespace UnityEngine.UI
         }
     }
 
-    public class RawImage : MaskableGraphic
+    public class RawImage : Graphic
     {
         [SerializeField] private Texture m_Texture;
 

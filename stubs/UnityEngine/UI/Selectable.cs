@@ -14,15 +14,10 @@ namespace UnityEngine.UI
             get { return m_Interactable; }
             set { m_Interactable = value; }
         }
-
-        public virtual bool IsInteractable()
-        {
-            return m_Interactable;
-        }
     }
 
-    // A click or submit invokes onClick when the button is active and interactable.
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    // A click invokes onClick when the button is active and interactable.
+    public class Button : Selectable, IPointerClickHandler
     {
         [Serializable]
         public class ButtonClickedEvent : UnityEvent
@@ -39,35 +34,19 @@ namespace UnityEngine.UI
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
-            Press();
-        }
-
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
-            Press();
-        }
-
-        private void Press()
-        {
-            if (IsActive() && IsInteractable())
+            if (IsActive() && interactable)
             {
                 m_OnClick.Invoke();
             }
         }
     }
 
-    // Value kept within [minValue, maxValue]; a change invokes onValueChanged.
+    // Value kept within [minValue, maxValue].
     public class Slider : Selectable
     {
-        [Serializable]
-        public class SliderEvent : UnityEvent<float>
-        {
-        }
-
         [SerializeField] private float m_MinValue;
         [SerializeField] private float m_MaxValue = 1f;
         [SerializeField] private float m_Value;
-        [SerializeField] private SliderEvent m_OnValueChanged = new SliderEvent();
 
         public float minValue
         {
@@ -92,63 +71,26 @@ namespace UnityEngine.UI
         public virtual float value
         {
             get { return m_Value; }
-            set
-            {
-                float clamped = Mathf.Clamp(value, m_MinValue, m_MaxValue);
-                if (clamped != m_Value)
-                {
-                    m_Value = clamped;
-                    m_OnValueChanged.Invoke(m_Value);
-                }
-            }
-        }
-
-        public SliderEvent onValueChanged
-        {
-            get { return m_OnValueChanged; }
-            set { m_OnValueChanged = value; }
+            set { m_Value = Mathf.Clamp(value, m_MinValue, m_MaxValue); }
         }
     }
 
-    // A click or submit flips isOn when active and interactable; a change invokes onValueChanged.
-    public class Toggle : Selectable, IPointerClickHandler, ISubmitHandler
+    // A click flips isOn when active and interactable.
+    public class Toggle : Selectable, IPointerClickHandler
     {
-        [Serializable]
-        public class ToggleEvent : UnityEvent<bool>
-        {
-        }
-
         [SerializeField] private bool m_IsOn;
-        public ToggleEvent onValueChanged = new ToggleEvent();
 
         public bool isOn
         {
             get { return m_IsOn; }
-            set
-            {
-                if (m_IsOn != value)
-                {
-                    m_IsOn = value;
-                    onValueChanged.Invoke(m_IsOn);
-                }
-            }
+            set { m_IsOn = value; }
         }
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
-            InternalToggle();
-        }
-
-        public virtual void OnSubmit(BaseEventData eventData)
-        {
-            InternalToggle();
-        }
-
-        private void InternalToggle()
-        {
-            if (IsActive() && IsInteractable())
+            if (IsActive() && interactable)
             {
-                isOn = !isOn;
+                m_IsOn = !m_IsOn;
             }
         }
     }
