@@ -98,14 +98,14 @@ namespace STC2
 			if (!SteamManager.Initialized)
 				return;
 
-			if (!SteamUserStats.SetStat("num_races_won", totalEventsWon))
+			if (!SteamUserStats.SetStat("total_events_won", totalEventsWon))
 			{
-				Logger.Log(LogChannels.Steam, "Error setting stat num_races_won");
+				Logger.Log(LogChannels.Steam, "Error setting stat total_events_won");
 			}
 			
-			if (!SteamUserStats.SetStat("num_races_played", totalEventsPlayed))
+			if (!SteamUserStats.SetStat("total_races_played", totalEventsPlayed))
 			{
-				Logger.Log(LogChannels.Steam, "Error setting stat num_races_played");
+				Logger.Log(LogChannels.Steam, "Error setting stat total_races_played");
 			}
 			
 			if (!SteamUserStats.SetStat("total_powerups_used", totalPowerUpsUsed))
