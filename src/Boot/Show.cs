@@ -10,7 +10,9 @@ using Shared.Menus;
 namespace Boot
 {
     // What the screen holds, as text: the active scene, the language of the texts, then every active object that
-    // shows something (its path, its text, the alpha of its colour, a slider's value) and every active menu screen.
+    // shows something (its path, its text, the alpha of its colour, a slider's value, a toggle's state, the clip an
+    // audio source plays) and every active menu screen
+    // with its focused widget, in the loaded scenes and among the objects kept with DontDestroyOnLoad.
     public static class Show
     {
         public static void Print(TextWriter output)
@@ -20,9 +22,10 @@ namespace Boot
             {
                 output.WriteLine("language " + LocalizationManager.Instance.Language + ", options " + GameSetupInfo.Instance.UserInfo.optionsInfo.Language);
             }
-            for (int i = 0; i < SceneManager.sceneCount; i++)
+            for (int i = 0; i <= SceneManager.sceneCount; i++)
             {
-                foreach (GameObject root in SceneManager.GetSceneAt(i).GetRootGameObjects())
+                Scene scene = i < SceneManager.sceneCount ? SceneManager.GetSceneAt(i) : UnityPlayer.DontDestroyOnLoadScene;
+                foreach (GameObject root in scene.GetRootGameObjects())
                 {
                     Print(output, root.transform, root.name);
                 }
@@ -41,7 +44,11 @@ namespace Boot
             {
                 if (comp.enabled && IsScreen(comp.GetType()))
                 {
-                    output.WriteLine("  screen " + comp.GetType().Name);
+                    // The focused widget of the screen, if any
+                    GameObject[] widgets = (GameObject[])comp.GetType().GetField("iterativeWidgets").GetValue(comp);
+                    int focused = (int)comp.GetType().GetProperty("FocusedWidget").GetValue(comp);
+                    string focus = focused >= 0 && focused < widgets.Length ? ", focus " + widgets[focused].name : "";
+                    output.WriteLine("  screen " + comp.GetType().Name + focus);
                 }
             }
 
@@ -50,7 +57,13 @@ namespace Boot
             TextMesh textMesh = t.GetComponent<TextMesh>();
             Graphic graphic = t.GetComponent<Graphic>();
             Slider slider = t.GetComponent<Slider>();
-            if (label != null)
+            Toggle toggle = t.GetComponent<Toggle>();
+            if (label != null && label.text.Length == 0)
+            {
+                // An empty label shows nothing
+                graphic = null;
+            }
+            else if (label != null)
             {
                 line = "\"" + label.text + "\"";
             }
@@ -69,6 +82,15 @@ namespace Boot
             if (slider != null)
             {
                 line = (line == null ? "" : line + " ") + "slider " + slider.value.ToString("0.00", CultureInfo.InvariantCulture);
+            }
+            AudioSource audio = t.GetComponent<AudioSource>();
+            if (audio != null && audio.isPlaying && audio.clip != null)
+            {
+                line = (line == null ? "" : line + " ") + "playing \"" + audio.clip.name + "\"";
+            }
+            if (toggle != null)
+            {
+                line = (line == null ? "" : line + " ") + (toggle.isOn ? "toggle on" : "toggle off");
             }
             if (line != null)
             {

@@ -50,6 +50,12 @@ namespace UnityEngine
         }
 
         // Objects created inside are prefab assets: no scene, no callbacks, not found, survive scene loads.
+        // The scene that holds the objects kept with DontDestroyOnLoad (Unity's editor lists it beside the loaded scenes).
+        public static SceneManagement.Scene DontDestroyOnLoadScene
+        {
+            get { return new SceneManagement.Scene(SceneManagement.SceneManager.DontDestroyScene().handle); }
+        }
+
         public static IDisposable PrefabScope()
         {
             Engine.prefabDepth++;

@@ -41,9 +41,15 @@ namespace UnityEngine.UI
         }
     }
 
-    // Value kept within [minValue, maxValue].
+    // Value kept within [minValue, maxValue]; a change calls onValueChanged.
     public class Slider : Selectable
     {
+        [Serializable]
+        public class SliderEvent : UnityEvent<float>
+        {
+        }
+
+        [SerializeField] private SliderEvent m_OnValueChanged = new SliderEvent();
         [SerializeField] private float m_MinValue;
         [SerializeField] private float m_MaxValue = 1f;
         [SerializeField] private float m_Value;
@@ -71,26 +77,57 @@ namespace UnityEngine.UI
         public virtual float value
         {
             get { return m_Value; }
-            set { m_Value = Mathf.Clamp(value, m_MinValue, m_MaxValue); }
+            set
+            {
+                float old = m_Value;
+                m_Value = Mathf.Clamp(value, m_MinValue, m_MaxValue);
+                if (m_Value != old)
+                {
+                    m_OnValueChanged.Invoke(m_Value);
+                }
+            }
+        }
+
+        public SliderEvent onValueChanged
+        {
+            get { return m_OnValueChanged; }
         }
     }
 
-    // A click flips isOn when active and interactable.
+    // A click flips isOn when active and interactable; a change calls onValueChanged.
     public class Toggle : Selectable, IPointerClickHandler
     {
+        [Serializable]
+        public class ToggleEvent : UnityEvent<bool>
+        {
+        }
+
+        [SerializeField] private ToggleEvent m_OnValueChanged = new ToggleEvent();
         [SerializeField] private bool m_IsOn;
 
         public bool isOn
         {
             get { return m_IsOn; }
-            set { m_IsOn = value; }
+            set
+            {
+                if (m_IsOn != value)
+                {
+                    m_IsOn = value;
+                    m_OnValueChanged.Invoke(value);
+                }
+            }
+        }
+
+        public ToggleEvent onValueChanged
+        {
+            get { return m_OnValueChanged; }
         }
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
             if (IsActive() && interactable)
             {
-                m_IsOn = !m_IsOn;
+                isOn = !isOn;
             }
         }
     }
