@@ -245,7 +245,7 @@ namespace Boot
             options.prevSubscreenButton = SceneBuilder.KeyButton(options.transform, "prevSubscreenButton", GamepadButtonType.L1, null, options.OnPrevSubScreen);
             options.nextSubscreenButton = SceneBuilder.KeyButton(options.transform, "nextSubscreenButton", GamepadButtonType.R1, null, options.OnNextSubScreen);
 
-            OptionsSubScreen gameplay = OptionsPage(options, "gameplayOptions", "GAMEPLAY_OPTIONS", 3);
+            OptionsSubScreen gameplay = OptionsPage(options, "gameplayOptions", "GAMEPLAY", 3);
             options.gameplayOptions = gameplay;
             options.sfxSlider = OptionsSlider(gameplay, "sfxSlider", "SFX_VOLUME", 0);
             options.sfxSlider.onValueChanged.AddListener(value => options.OnSFXVolumeChanged());
@@ -255,7 +255,7 @@ namespace Boot
             options.languageButtonLabel = language.GetComponent<TextMeshProUGUI>();
             OptionsRow(gameplay, 2, language, "LANGUAGE");
 
-            OptionsSubScreen graphics = OptionsPage(options, "graphicsOptions", "GRAPHICS_OPTIONS", 4);
+            OptionsSubScreen graphics = OptionsPage(options, "graphicsOptions", "GRAPHICS", 4);
             options.graphicsOptions = graphics;
             options.resolutionButton = SceneBuilder.Button(graphics.transform, "resolutionButton", null, options.OnResolutionClick);
             options.resolutionButtonLabel = options.resolutionButton.GetComponent<TextMeshProUGUI>();
