@@ -28,6 +28,13 @@ namespace Boot
             MenuManagerUUI manager = canvas.AddComponent<MenuManagerUUI>();
             manager.saveIconPanel = SceneBuilder.Child(canvas.transform, "saveIconPanel").gameObject.AddComponent<Canvas>();
             manager.saveIconPanel.gameObject.SetActive(false);
+            using (UnityPlayer.PrefabScope())
+            {
+                UUIButtonIconSprites icons = new GameObject("UUIButtonIconSprites").AddComponent<UUIButtonIconSprites>();
+                icons.gamepadSprites = BlankSprites((int)GamepadButtonType.RightStick + 1);
+                icons.keyboardSprites = BlankSprites((int)GamepadButtonType.RightStick + 1);
+                manager.uuiButtonIconSpritesPrefab = icons.gameObject;
+            }
 
             BuildOverlays(manager);
             BuildFrontEndScreens(canvas.transform, music);
@@ -86,6 +93,11 @@ namespace Boot
                 textures[i] = new Texture2D(64, 64, TextureFormat.RGBA32, false);
             }
             return textures;
+        }
+
+        static Sprite[] BlankSprites(int count)
+        {
+            return System.Array.ConvertAll(BlankTextures(count), texture => Sprite.Create(texture, new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f)));
         }
 
         static AudioClip BlankClip(string name)
@@ -224,11 +236,7 @@ namespace Boot
             songs.prevButton.onClick.AddListener(songs.OnSelectPrevSong);
             songs.nextButton.onClick.AddListener(songs.OnSelectNextSong);
             songs.playlistBg.material = new Material(Shader.Find("UI/Desaturate"));
-            songs.playlistsSprites = new Sprite[music.playingLists.Length];
-            for (int i = 0; i < songs.playlistsSprites.Length; i++)
-            {
-                songs.playlistsSprites[i] = Sprite.Create(BlankTextures(1)[0], new Rect(0, 0, 64, 64), new Vector2(0.5f, 0.5f));
-            }
+            songs.playlistsSprites = BlankSprites(music.playingLists.Length);
 
             AskHelpFirstTimeScreen askHelp = SceneBuilder.Screen<AskHelpFirstTimeScreen>(canvas);
             SceneBuilder.Label(askHelp.transform, "question", "ASK_HELP_FIRST_TIME");
