@@ -78,8 +78,8 @@ namespace Menus
             string lobbyTypeName = "";
             switch( lobbyType )
             {
-                case LobbyType.FRIENDS_ONLY: lobbyTypeName = LocManager.Get("PUBLIC"); break;
-                case LobbyType.PUBLIC: lobbyTypeName = LocManager.Get("FRIENDS_ONLY"); break;
+                case LobbyType.FRIENDS_ONLY: lobbyTypeName = LocManager.Get("FRIENDS_ONLY"); break;
+                case LobbyType.PUBLIC: lobbyTypeName = LocManager.Get("PUBLIC"); break;
             }
 
             lobbyTypeButtonLabel.text = lobbyTypeName;
