@@ -59,6 +59,7 @@ namespace Boot
             VehicleManager vehicles = new GameObject("VehicleManager").AddComponent<VehicleManager>();
             SceneBuilder.LoadFields(vehicles, SceneBuilder.DataText("Vehicles", "vehicles.txt"));
             VehicleManager.Create();
+            vehicles.vehicleClassSprites = BlankSprites(5);
             using (UnityPlayer.PrefabScope())
             {
                 foreach (FieldInfo field in typeof(PowerUpPrefabs).GetFields())
