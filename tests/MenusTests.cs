@@ -85,19 +85,25 @@ namespace STC2.Tests
         }
 
         [Fact]
-        public void Extras_CreditsScroll_HelpPagesTurn_ResetProgressAsksFirst()
+        public void Extras_CreditsScroll_HelpPagesTurn_ResetProgressAsksFirstAndResetsTheSavedCareer()
         {
-            string[] shows = GameProcess.Shows(GameProcess.Play(ToMainMenu + MainMenuEntry(4) +
-                "key Space\nwait 4\nshow\nkey Escape\nwait 1\n" +
+            string data = GameProcess.NewDataFolder();
+            string buyFirstCar = "key Space\nwait 1.5\nkey Space\nwait 1.5\nkey Space\nwait 1\nkey Space\nwait 1\nkey Space\nwait 1\n";
+            string[] shows = GameProcess.Shows(GameProcess.Play(ToMainMenu + buyFirstCar + "show\nkey Escape\nwait 1\nkey Escape\nwait 1\n" +
+                MainMenuEntry(-2) + "key Space\nwait 4\nshow\nkey Escape\nwait 1\n" +
                 "key DownArrow\nwait 0.3\nkey DownArrow\nwait 0.3\nkey Space\nwait 1\nshow\nkey X\nwait 1\nshow\nkey Escape\nwait 1\n" +
-                "key DownArrow\nwait 0.3\nkey DownArrow\nwait 0.3\nkey DownArrow\nwait 0.3\nkey Space\nwait 1\nshow\nkey Space\nwait 1\nshow\n"));
+                "key DownArrow\nwait 0.3\nkey DownArrow\nwait 0.3\nkey DownArrow\nwait 0.3\nkey Space\nwait 1\nshow\nkey Space\nwait 1\nshow\n", data));
 
-            Assert.Contains("CreditsScreen/linesRoot/CreditLine000", shows[0]);
-            Assert.Contains("CreditsScreen/linesRoot/CreditLine002", shows[0]);
-            Assert.Contains("HelpScreen/buttonTip0", shows[1]);
-            Assert.Contains("HelpScreen/buttonTip1", shows[2]);
-            Assert.Contains("screen ConfirmResetProgressScreen", shows[3]);
-            Assert.Contains("screen MainMenuScreen", shows[4]);
+            Assert.Contains("careerInfoOverlay/moneyLabel  \"4000\"", shows[0]);
+            Assert.Contains("CreditsScreen/linesRoot/CreditLine000", shows[1]);
+            Assert.Contains("CreditsScreen/linesRoot/CreditLine002", shows[1]);
+            Assert.Contains("HelpScreen/buttonTip0", shows[2]);
+            Assert.Contains("HelpScreen/buttonTip1", shows[3]);
+            Assert.Contains("screen ConfirmResetProgressScreen", shows[4]);
+            Assert.Contains("screen MainMenuScreen", shows[5]);
+
+            string career = GameProcess.Play("wait 10\nkey Return\nwait 3\nkey Space\nwait 1.5\nshow\n", data);
+            Assert.Contains("careerInfoOverlay/moneyLabel  \"10000\"", career);
         }
 
         [Fact]
