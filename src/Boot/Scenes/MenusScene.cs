@@ -80,7 +80,6 @@ namespace Boot
             }
 
             new GameObject("SaveSystem", typeof(SaveSystem));
-            new GameObject("AsianFontManager", typeof(AsianFontManager));
             new GameObject("GenericUserManager", typeof(GenericUserManager));
             return music;
         }
