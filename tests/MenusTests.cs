@@ -49,10 +49,10 @@ namespace STC2.Tests
         }
 
         [Fact]
-        public void BackGoesToTheTitleScreen_ExitAsksFirstAndThenQuits()
+        public void BackGoesToTheTitleScreen_WhereBackDoesNothing_ExitAsksFirstAndThenQuits()
         {
             string[] shows = GameProcess.Shows(GameProcess.Play(ToMainMenu +
-                "key Escape\nwait 1\nshow\nkey Return\nwait 3\n" + MainMenuEntry(-1) + "show\nkey Escape\nwait 1\nshow\n" +
+                "key Escape\nwait 1\nkey Escape\nwait 1\nshow\nkey Return\nwait 3\n" + MainMenuEntry(-1) + "show\nkey Escape\nwait 1\nshow\n" +
                 MainMenuEntry(-1) + "key Space\nwait 1\nshow\n"));
 
             Assert.Contains("screen InitialScreen", shows[0]);

@@ -203,7 +203,7 @@ namespace Shared.Menus
 
             if (inputs.backPressed || inputs.bJustReleased)
             {
-                OnCancel();
+                SendCancel();
                 timeSinceLastPress = 0.0f;
             }
         }
@@ -322,7 +322,7 @@ namespace Shared.Menus
 
         // Back sends OnCancel to the focused widget, or to the screen itself when nothing is focused,
         // as the UI's cancel event does
-        private void OnCancel()
+        private void SendCancel()
         {
             GameObject target = FocusedObject != null ? FocusedObject : gameObject;
             target.SendMessage("OnCancel", null, SendMessageOptions.DontRequireReceiver);
