@@ -11,6 +11,11 @@ namespace Boot
         {
             UnityPlayer.RegisterScene(Intro, IntroScene.Build);
             UnityPlayer.RegisterScene(GameConstants.MenusScene, MenusScene.Build);
+            UnityPlayer.RegisterScene(GameConstants.LoadingScene, LoadingScene.Build);
+            foreach (TrackInfo track in LevelManager.ParseTracks(SceneBuilder.DataText("Tracks", "tracks.txt").text))
+            {
+                UnityPlayer.RegisterScene(track.sceneName, () => TrackScene.Build(track));
+            }
         }
     }
 }

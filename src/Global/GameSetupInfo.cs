@@ -31,6 +31,8 @@ public class GameSetupInfo : BaseGameSetupInfo
 
     public bool enableVibration = true;
 
+    private AsyncOperation loadingSceneLoad;
+
     // Navigation requests read by the menus, the loading screen and the race
     public bool wantsToGoBackToMenus;
     public bool wantsToGoToControllerDisconnectedScreen;
@@ -195,15 +197,24 @@ public class GameSetupInfo : BaseGameSetupInfo
     // Goes to the race in levelName through the loading scene
     public void LoadNextLevel()
     {
-        levelToLoad = levelName;
-        SceneManager.LoadSceneAsync(GameConstants.LoadingScene, LoadSceneMode.Single);
+        LoadThroughLoadingScene(levelName);
     }
 
     // Goes back to the menus through the loading scene
     public void LoadMenus()
     {
-        levelToLoad = GameConstants.MenusScene;
-        SceneManager.LoadSceneAsync(GameConstants.LoadingScene, LoadSceneMode.Single);
+        LoadThroughLoadingScene(GameConstants.MenusScene);
+    }
+
+    // A request while the loading scene is on its way is the same request again (screens ask every frame)
+    private void LoadThroughLoadingScene(string level)
+    {
+        if (loadingSceneLoad != null && !loadingSceneLoad.isDone)
+        {
+            return;
+        }
+        levelToLoad = level;
+        loadingSceneLoad = SceneManager.LoadSceneAsync(GameConstants.LoadingScene, LoadSceneMode.Single);
     }
 
     // A game started by accepting a Steam invite gets the lobby on its command line ("+connect_lobby <id>"):

@@ -5,7 +5,8 @@ using UnityEngine;
 
 // The list of tracks (kept across scenes). The tracks come from the inspector array or from
 // tracksFile, one track a line: sceneName;nonLocName;event types (RaceType names separated by
-// commas, or All);laps by default;time trial lap time at skill 0;at skill 1. '#' starts a comment.
+// commas, or All);laps by default;time trial lap time at skill 0;at skill 1;layout (the centre line's
+// points "x,z" separated by spaces). '#' starts a comment.
 public class LevelManager : MonoBehaviour
 {
     // Size of the blank placeholder for the track images
@@ -94,7 +95,7 @@ public class LevelManager : MonoBehaviour
         return null;
     }
 
-    private static TrackInfo[] ParseTracks(string text)
+    public static TrackInfo[] ParseTracks(string text)
     {
         var list = new List<TrackInfo>();
         foreach (string rawLine in text.Split('\n'))
@@ -113,12 +114,19 @@ public class LevelManager : MonoBehaviour
             track.numLapsByDefault = int.Parse(fields[3], CultureInfo.InvariantCulture);
             track.timeTrialSkill0Time = float.Parse(fields[4], CultureInfo.InvariantCulture);
             track.timeTrialSkill1Time = float.Parse(fields[5], CultureInfo.InvariantCulture);
+            track.layout = Array.ConvertAll(fields[6].Split(' ', StringSplitOptions.RemoveEmptyEntries), ParsePoint);
             track.image = new Texture2D(ImageWidth, ImageHeight, TextureFormat.RGBA32, false);
             track.loadingTextures = new Texture2D[0];
             list.Add(track);
         }
 
         return list.ToArray();
+    }
+
+    private static Vector3 ParsePoint(string field)
+    {
+        string[] xz = field.Split(',');
+        return new Vector3(float.Parse(xz[0], CultureInfo.InvariantCulture), 0.0f, float.Parse(xz[1], CultureInfo.InvariantCulture));
     }
 
     private static RaceTypeMask ParseEventTypes(string field)

@@ -18,6 +18,9 @@ public class TrackInfo
     public float timeTrialSkill0Time = 60.0f;
     public float timeTrialSkill1Time = 45.0f;
 
+    // The track's centre line: a closed ring of points in race order, the start line on the first
+    public Vector3[] layout = new Vector3[0];
+
     public Texture image;
     public Texture2D[] loadingTextures;
 

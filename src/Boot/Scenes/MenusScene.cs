@@ -60,6 +60,10 @@ namespace Boot
             SceneBuilder.LoadFields(vehicles, SceneBuilder.DataText("Vehicles", "vehicles.txt"));
             VehicleManager.Create();
             vehicles.vehicleClassSprites = BlankSprites(5);
+            foreach (VehicleInfo vehicle in vehicles.vehicles)
+            {
+                vehicle.prefab = CarPrefab.Build(vehicle);
+            }
             using (UnityPlayer.PrefabScope())
             {
                 foreach (FieldInfo field in typeof(PowerUpPrefabs).GetFields())

@@ -1,0 +1,103 @@
+using System;
+using UnityEngine;
+using Menus;
+using Vehicle;
+
+namespace Boot
+{
+    // A track scene, built from the track's layout (src/Data/Tracks/tracks.txt): the ground, the logic and AI tracks
+    // along the centre line, the road, the start grid, the ring of lap triggers, the race manager and what it finds
+    // (cameras, effects, sounds and the in-game UI).
+    public static partial class TrackScene
+    {
+        const float RoadWidth = 16.0f;
+        const float TriggerDepth = 8.0f;
+        const float TriggerHeight = 10.0f;
+        const int NumCheckpoints = 3;
+
+        public static void Build(TrackInfo track)
+        {
+            Vector3[] layout = track.layout;
+
+            GameObject ground = new GameObject("Ground");
+            ground.layer = LayerMask.NameToLayer("Ground");
+            ground.AddComponent<BoxCollider>().size = new Vector3(1000.0f, 1.0f, 1000.0f);
+            ground.transform.position = new Vector3(0.0f, -0.5f, 0.0f);
+
+            // The logic track and the AI track follow the centre line, one node a point, closed on the first
+            TrackSection logicTrack = new GameObject("LogicTrack").AddComponent<TrackSection>();
+            AITrackSection aiTrack = new GameObject("AITrack").AddComponent<AITrackSection>();
+            TrackNode[] logicNodes = new TrackNode[layout.Length];
+            AITrackNode[] aiNodes = new AITrackNode[layout.Length];
+            for (int i = 0; i < layout.Length; i++)
+            {
+                logicNodes[i] = Node(logicTrack.transform, "TrackNode" + i, layout, i).AddComponent<TrackNode>();
+                logicNodes[i].width = RoadWidth + TrackSection.ExtraWidthNodes;
+                aiNodes[i] = Node(aiTrack.transform, "AITrackNode" + i, layout, i).AddComponent<AITrackNode>();
+                aiNodes[i].width = RoadWidth;
+            }
+            for (int i = 0; i < layout.Length; i++)
+            {
+                logicNodes[i].next = logicNodes[(i + 1) % layout.Length];
+                aiNodes[i].next = new[] { aiNodes[(i + 1) % layout.Length] };
+            }
+            aiNodes[0].forceFullThrottle = true;
+            logicTrack.startNode = logicNodes[0];
+            logicTrack.endNode = logicNodes[0];
+            logicTrack.aiTrackSection = aiTrack;
+            aiTrack.startNode = aiNodes[0];
+
+            Road road = new GameObject("Road").AddComponent<Road>();
+            road.track = aiTrack;
+            aiTrack.associatedRoad = road;
+
+            StartGrid grid = Node(null, "StartGrid", layout, 0).AddComponent<StartGrid>();
+            grid.transform.position -= grid.transform.forward * 4.0f;
+
+            // The start line and the checkpoints, each leading to the next one around the track
+            TrackProgressTrigger[] triggers = new TrackProgressTrigger[NumCheckpoints + 1];
+            for (int i = 0; i < triggers.Length; i++)
+            {
+                int point = i * layout.Length / triggers.Length;
+                GameObject trigger = Node(null, i == 0 ? "StartLine" : "Checkpoint" + i, layout, point);
+                BoxCollider box = trigger.AddComponent<BoxCollider>();
+                box.isTrigger = true;
+                box.size = new Vector3(RoadWidth * 2.0f, TriggerHeight, TriggerDepth);
+                box.center = new Vector3(0.0f, 0.5f * TriggerHeight, 0.0f);
+                triggers[i] = trigger.AddComponent<TrackProgressTrigger>();
+            }
+            for (int i = 0; i < triggers.Length; i++)
+            {
+                triggers[i].nextTrigger = triggers[(i + 1) % triggers.Length];
+            }
+
+            GameObject cameras = new GameObject("CameraManager");
+            SceneBuilder.Child(cameras.transform, "RacingCamera").gameObject.AddComponent<Camera>().gameObject.AddComponent<RacingCamera>();
+            cameras.AddComponent<CameraManager>();
+
+            VehicleGenericFXManager effects = new GameObject("VehicleGenericFXManager").AddComponent<VehicleGenericFXManager>();
+            effects.sparksVFX = SceneBuilder.Child(effects.transform, "sparksVFX").gameObject.AddComponent<ParticleSystem>();
+
+            new GameObject("STC2SFXManager").AddComponent<STC2SFXManager>().sfxEvents = new Shared.Audio.SFXManager.SFXEvent[0];
+
+            BuildInGameUI();
+
+            RaceManager race = new GameObject("RaceManager").AddComponent<RaceManager>();
+            race.grid = grid;
+            race.startLineTrigger = triggers[0];
+            race.logicTrack = logicTrack;
+            race.aiTrack = aiTrack;
+            race.road = road;
+        }
+
+        // An object on the centre line's point, facing the next point
+        static GameObject Node(Transform parent, string name, Vector3[] layout, int point)
+        {
+            GameObject node = new GameObject(name);
+            node.transform.SetParent(parent, false);
+            node.transform.position = layout[point];
+            node.transform.rotation = Quaternion.LookRotation(layout[(point + 1) % layout.Length] - layout[point]);
+            return node;
+        }
+    }
+}
