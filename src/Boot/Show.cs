@@ -5,11 +5,14 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using TMPro;
+using Shared;
 using Shared.Menus;
+using Vehicle;
 
 namespace Boot
 {
-    // What the screen holds, as text: the active scene, the language of the texts, then every active object that
+    // What the screen holds, as text: the active scene, the language of the texts, the race (its state, each car's
+    // place, lap, speed and gear), then every active object that
     // shows something (its path, its text, the alpha of its colour, a slider's value, a toggle's state, the clip an
     // audio source plays) and every active menu screen
     // with its focused widget, in the loaded scenes and among the objects kept with DontDestroyOnLoad.
@@ -22,6 +25,7 @@ namespace Boot
             {
                 output.WriteLine("language " + LocalizationManager.Instance.Language + ", options " + GameSetupInfo.Instance.UserInfo.optionsInfo.Language);
             }
+            PrintRace(output);
             for (int i = 0; i <= SceneManager.sceneCount; i++)
             {
                 Scene scene = i < SceneManager.sceneCount ? SceneManager.GetSceneAt(i) : UnityPlayer.DontDestroyOnLoadScene;
@@ -31,6 +35,26 @@ namespace Boot
                 }
             }
             output.Flush();
+        }
+
+        // The race in the track scene: its state and clock, then each car's place, lap, speed and gear
+        static void PrintRace(TextWriter output)
+        {
+            RaceManager race = ObjectTracker.GetObject<RaceManager>();
+            if (race == null || !race.Initialized)
+            {
+                return;
+            }
+
+            output.WriteLine(string.Format(CultureInfo.InvariantCulture, "race {0}, {1}, time {2:0.00}, {3} laps", race.RaceType, race.CurrState, race.RaceTime, race.NumLaps));
+            foreach (RaceCar car in race.Cars)
+            {
+                LogicPlayer player = car.Player;
+                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  car {0} {1} ({2}): place {3}, lap {4}, {5:0} km/h, gear {6}{7}{8}",
+                    player.PlayerIndex, GameSetupInfo.Instance.players[player.PlayerIndex].name, car.InputType,
+                    race.GetCurrentRacePosition(player) + 1, player.CurrLap, car.RB.velocity.magnitude * 3.6f, car.gearbox.CurrentGear,
+                    player.InWrongDirection ? ", wrong way" : "", player.FinishedRace ? ", finished" : ""));
+            }
         }
 
         static void Print(TextWriter output, Transform t, string path)
