@@ -87,6 +87,17 @@ namespace Boot
             return label;
         }
 
+        // Count children named name0, name1..., each holding a T
+        public static T[] Leaves<T>(Transform parent, string name, int count) where T : Component
+        {
+            T[] leaves = new T[count];
+            for (int i = 0; i < count; i++)
+            {
+                leaves[i] = Child(parent, name + i).gameObject.AddComponent<T>();
+            }
+            return leaves;
+        }
+
         // A button with a localized label whose onClick calls the screen's callback, as the editor wired it
         public static Button Button(Transform parent, string name, string locId, UnityAction onClick)
         {

@@ -97,7 +97,9 @@ namespace Boot
             }
             else if (graphic != null)
             {
-                line = graphic.GetType().Name;
+                // An image shows its picture (a blank placeholder named after what it stands for)
+                UnityEngine.Object picture = graphic is Image image ? image.sprite : graphic is RawImage raw ? raw.texture : null;
+                line = graphic.GetType().Name + (picture != null && picture.name.Length > 0 ? " \"" + picture.name + "\"" : "");
             }
             if (graphic != null)
             {

@@ -115,8 +115,8 @@ public class LevelManager : MonoBehaviour
             track.timeTrialSkill0Time = float.Parse(fields[4], CultureInfo.InvariantCulture);
             track.timeTrialSkill1Time = float.Parse(fields[5], CultureInfo.InvariantCulture);
             track.layout = Array.ConvertAll(fields[6].Split(' ', StringSplitOptions.RemoveEmptyEntries), ParsePoint);
-            track.image = new Texture2D(ImageWidth, ImageHeight, TextureFormat.RGBA32, false);
-            track.loadingTextures = new Texture2D[0];
+            track.image = new Texture2D(ImageWidth, ImageHeight, TextureFormat.RGBA32, false) { name = track.sceneName };
+            track.loadingTextures = new[] { (Texture2D)track.image };
             list.Add(track);
         }
 

@@ -35,8 +35,8 @@ namespace Boot
             continueCup.nextButton = SceneBuilder.Button(continueCup.transform, "nextButton", "SELECT_CAR", continueCup.OnSelectCar);
             continueCup.abandonButton = SceneBuilder.Button(continueCup.transform, "abandonButton", "ABANDON_CUP", continueCup.OnAbandonCup);
             continueCup.backButton = SceneBuilder.Button(continueCup.transform, "backButton", "BACK", continueCup.OnGoBack);
-            continueCup.nameLabels = Leaves<TextMeshProUGUI>(continueCup.transform, "nameLabel", CareerDefinition.NumContestantsPerCup);
-            continueCup.pointLabels = Leaves<TextMeshProUGUI>(continueCup.transform, "pointLabel", CareerDefinition.NumContestantsPerCup);
+            continueCup.nameLabels = SceneBuilder.Leaves<TextMeshProUGUI>(continueCup.transform, "nameLabel", CareerDefinition.NumContestantsPerCup);
+            continueCup.pointLabels = SceneBuilder.Leaves<TextMeshProUGUI>(continueCup.transform, "pointLabel", CareerDefinition.NumContestantsPerCup);
             SceneBuilder.FillUILeaves(continueCup);
             Nest(continueCup.forcedCarPanel, continueCup.forcedCarNameLabel);
 
@@ -48,8 +48,8 @@ namespace Boot
             CareerCupFinishedScreen cupFinished = SceneBuilder.Screen<CareerCupFinishedScreen>(canvas);
             cupFinished.goBackButton = SceneBuilder.Button(cupFinished.transform, "goBackButton", "BACK", cupFinished.OnGoBackToMenu);
             cupFinished.numberTextures = BlankSprites(CareerDefinition.NumContestantsPerCup);
-            cupFinished.nameLabels = Leaves<TextMeshProUGUI>(cupFinished.transform, "nameLabel", CareerDefinition.NumContestantsPerCup);
-            cupFinished.pointLabels = Leaves<TextMeshProUGUI>(cupFinished.transform, "pointLabel", CareerDefinition.NumContestantsPerCup);
+            cupFinished.nameLabels = SceneBuilder.Leaves<TextMeshProUGUI>(cupFinished.transform, "nameLabel", CareerDefinition.NumContestantsPerCup);
+            cupFinished.pointLabels = SceneBuilder.Leaves<TextMeshProUGUI>(cupFinished.transform, "pointLabel", CareerDefinition.NumContestantsPerCup);
             SceneBuilder.FillUILeaves(cupFinished);
 
             CareerGarageMenuScreen garage = SceneBuilder.Screen<CareerGarageMenuScreen>(canvas);
@@ -93,19 +93,19 @@ namespace Boot
                 buyUpgrade.OnSelectEngineUpgrade, buyUpgrade.OnSelectTyresUpgrade, buyUpgrade.OnSelectBoostUpgrade,
                 buyUpgrade.OnSelectGearboxUpgrade, buyUpgrade.OnSelectWeightUpgrade, buyUpgrade.OnSelectDriftUpgrade
             };
-            buyUpgrade.upgradeSprites = Leaves<Image>(buyUpgrade.transform, "upgradeSprite", (int)UpgradeType.Count);
+            buyUpgrade.upgradeSprites = SceneBuilder.Leaves<Image>(buyUpgrade.transform, "upgradeSprite", (int)UpgradeType.Count);
             buyUpgrade.upgradeLabels = new TextMeshProUGUI[(int)UpgradeType.Count];
             for (int i = 0; i < buyUpgrade.upgradeLabels.Length; i++)
             {
                 buyUpgrade.upgradeLabels[i] = SceneBuilder.Button(buyUpgrade.upgradeSprites[i].transform, "upgradeLabel", ((UpgradeType)i).ToString().ToUpper(), selectUpgrade[i]).GetComponent<TextMeshProUGUI>();
             }
             int levels = VehicleManager.Instance.vehicles.Max(vehicle => Enumerable.Range(0, (int)UpgradeType.Count).Max(i => vehicle.GetUpgradeConfig((UpgradeType)i).numUpgradeLevels));
-            buyUpgrade.engineSlots = Leaves<Image>(buyUpgrade.upgradeSprites[(int)UpgradeType.Engine].transform, "slot", levels);
-            buyUpgrade.tyresSlots = Leaves<Image>(buyUpgrade.upgradeSprites[(int)UpgradeType.Tyres].transform, "slot", levels);
-            buyUpgrade.boostSlots = Leaves<Image>(buyUpgrade.upgradeSprites[(int)UpgradeType.Boost].transform, "slot", levels);
-            buyUpgrade.gearboxSlots = Leaves<Image>(buyUpgrade.upgradeSprites[(int)UpgradeType.Gearbox].transform, "slot", levels);
-            buyUpgrade.weightSlots = Leaves<Image>(buyUpgrade.upgradeSprites[(int)UpgradeType.Weight].transform, "slot", levels);
-            buyUpgrade.driftSlots = Leaves<Image>(buyUpgrade.upgradeSprites[(int)UpgradeType.Drift].transform, "slot", levels);
+            buyUpgrade.engineSlots = SceneBuilder.Leaves<Image>(buyUpgrade.upgradeSprites[(int)UpgradeType.Engine].transform, "slot", levels);
+            buyUpgrade.tyresSlots = SceneBuilder.Leaves<Image>(buyUpgrade.upgradeSprites[(int)UpgradeType.Tyres].transform, "slot", levels);
+            buyUpgrade.boostSlots = SceneBuilder.Leaves<Image>(buyUpgrade.upgradeSprites[(int)UpgradeType.Boost].transform, "slot", levels);
+            buyUpgrade.gearboxSlots = SceneBuilder.Leaves<Image>(buyUpgrade.upgradeSprites[(int)UpgradeType.Gearbox].transform, "slot", levels);
+            buyUpgrade.weightSlots = SceneBuilder.Leaves<Image>(buyUpgrade.upgradeSprites[(int)UpgradeType.Weight].transform, "slot", levels);
+            buyUpgrade.driftSlots = SceneBuilder.Leaves<Image>(buyUpgrade.upgradeSprites[(int)UpgradeType.Drift].transform, "slot", levels);
             SceneBuilder.FillUILeaves(buyUpgrade);
             Nest(buyUpgrade.confirmBuyCarDialog, buyUpgrade.confirmBuyUpgradeMsgLabel, buyUpgrade.confirmBuyUpgradeButton, buyUpgrade.cancelBuyUpgradeButton);
 
@@ -133,20 +133,9 @@ namespace Boot
         static VehicleCareerStatsWidget CareerStats(Transform screen)
         {
             VehicleCareerStatsWidget stats = SceneBuilder.Child(screen, "vehicleStats").gameObject.AddComponent<VehicleCareerStatsWidget>();
-            stats.progressBars = Leaves<Slider>(stats.transform, "progressBar", 5);
-            stats.carProgressBars = Leaves<Slider>(stats.transform, "carProgressBar", 5);
+            stats.progressBars = SceneBuilder.Leaves<Slider>(stats.transform, "progressBar", 5);
+            stats.carProgressBars = SceneBuilder.Leaves<Slider>(stats.transform, "carProgressBar", 5);
             return stats;
-        }
-
-        // Count children named name0, name1..., each holding a T
-        static T[] Leaves<T>(Transform parent, string name, int count) where T : Component
-        {
-            T[] leaves = new T[count];
-            for (int i = 0; i < count; i++)
-            {
-                leaves[i] = SceneBuilder.Child(parent, name + i).gameObject.AddComponent<T>();
-            }
-            return leaves;
         }
 
         // Puts the leaves inside their panel, as the scene nested them: hiding the panel hides them

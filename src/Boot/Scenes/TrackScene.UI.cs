@@ -83,8 +83,8 @@ namespace Boot
 
             CareerProgressScreen career = SceneBuilder.Screen<CareerProgressScreen>(canvas.transform);
             SceneBuilder.Label(career.transform, "title", "CUP_STANDINGS");
-            career.nameLabels = Leaves<TextMeshProUGUI>(career.transform, "nameLabel", CareerDefinition.NumContestantsPerCup);
-            career.pointLabels = Leaves<TextMeshProUGUI>(career.transform, "pointLabel", CareerDefinition.NumContestantsPerCup);
+            career.nameLabels = SceneBuilder.Leaves<TextMeshProUGUI>(career.transform, "nameLabel", CareerDefinition.NumContestantsPerCup);
+            career.pointLabels = SceneBuilder.Leaves<TextMeshProUGUI>(career.transform, "pointLabel", CareerDefinition.NumContestantsPerCup);
             SceneBuilder.Label(career.transform, "moneyRewardTitle", "MONEY_EARNED");
             SceneBuilder.Label(career.transform, "userMoneyTitle", "YOUR_MONEY");
             career.backToMenusButton = SceneBuilder.KeyButton(career.transform, "backToMenusButton", GamepadButtonType.B, "BACK_TO_MENUS", career.OnGoBackToMenus);
@@ -166,12 +166,6 @@ namespace Boot
         static T Widget<T>(Transform parent, string name) where T : Component
         {
             return SceneBuilder.FillUILeaves(SceneBuilder.Child(parent, name).gameObject.AddComponent<T>());
-        }
-
-        // Count children named name0, name1..., each holding a T
-        static T[] Leaves<T>(Transform parent, string name, int count) where T : Component
-        {
-            return Enumerable.Range(0, count).Select(i => SceneBuilder.Child(parent, name + i).gameObject.AddComponent<T>()).ToArray();
         }
 
         // A blank picture standing for the art, named after what it shows

@@ -88,6 +88,7 @@ namespace Boot
             race.logicTrack = logicTrack;
             race.aiTrack = aiTrack;
             race.road = road;
+            race.minimap = Minimap(track);
         }
 
         // An object on the centre line's point, facing the next point

@@ -63,7 +63,7 @@ namespace Shared.Menus
                 }
 
                 // A screen outside the table keeps the visibility it has in the scene
-                screen.InitScreen(this, !inTable && screen.gameObject.activeSelf);
+                screen.InitScreen(this, inTable, !inTable && screen.gameObject.activeSelf);
             }
 
             initialized = true;

@@ -30,6 +30,7 @@ namespace Shared.Menus
         protected ScreenFadeState fadeState = ScreenFadeState.Deactivated;
 
         private int focusedWidget = -1;
+        private bool initPending = false;
         private float fadeTimer = 0.0f;
         private float deltaTime = 0.0f;
 
@@ -62,11 +63,16 @@ namespace Shared.Menus
             get { return focusedWidget >= 0 && focusedWidget < iterativeWidgets.Length ? iterativeWidgets[focusedWidget] : null; }
         }
 
-        // Called by the manager once, when it initializes
-        internal void InitScreen(BaseMenuManager<T> manager, bool shown)
+        // Called by the manager once, when it initializes. A screen outside the manager's table that is hidden
+        // (the in-game HUDs) initializes when it is first shown, once its owner has given it what it shows.
+        internal void InitScreen(BaseMenuManager<T> manager, bool inTable, bool shown)
         {
             this.manager = manager;
-            Init();
+            initPending = !inTable && !shown;
+            if (!initPending)
+            {
+                Init();
+            }
 
             fadeState = shown ? ScreenFadeState.Active : ScreenFadeState.Deactivated;
             if (!shown)
@@ -116,6 +122,11 @@ namespace Shared.Menus
 
         public virtual void ActivateScreen()
         {
+            if (initPending)
+            {
+                initPending = false;
+                Init();
+            }
             gameObject.SetActive(true);
 
             fadeState = ScreenFadeState.FadingIn;
