@@ -60,9 +60,14 @@ namespace Boot
             SceneBuilder.LoadFields(vehicles, SceneBuilder.DataText("Vehicles", "vehicles.txt"));
             VehicleManager.Create();
             vehicles.vehicleClassSprites = BlankSprites(5);
+            vehicles.visualParams.playersNameFont = new Font { material = new Material(Shader.Find("GUI/Text Shader")) };
             foreach (VehicleInfo vehicle in vehicles.vehicles)
             {
                 vehicle.prefab = CarPrefab.Build(vehicle);
+                foreach (PaintjobInfo paintjob in vehicle.paintjobs)
+                {
+                    paintjob.material = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = paintjob.name };
+                }
             }
             using (UnityPlayer.PrefabScope())
             {

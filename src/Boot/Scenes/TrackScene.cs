@@ -72,7 +72,11 @@ namespace Boot
             }
 
             GameObject cameras = new GameObject("CameraManager");
-            SceneBuilder.Child(cameras.transform, "RacingCamera").gameObject.AddComponent<Camera>().gameObject.AddComponent<RacingCamera>();
+            GameObject racingCamera = SceneBuilder.Child(cameras.transform, "RacingCamera").gameObject;
+            racingCamera.AddComponent<Camera>();
+            racingCamera.AddComponent<Shared.Cameras.CameraShake>();
+            racingCamera.AddComponent<CameraPostProController>();
+            racingCamera.AddComponent<RacingCamera>().normalBoostPartSystem = SceneBuilder.Child(racingCamera.transform, "normalBoostPartSystem").gameObject.AddComponent<ParticleSystem>();
             cameras.AddComponent<CameraManager>();
 
             VehicleGenericFXManager effects = new GameObject("VehicleGenericFXManager").AddComponent<VehicleGenericFXManager>();
