@@ -30,6 +30,8 @@ namespace Shared.Vehicle
         private const float DriftYawResponse = 8.0f;        // 1/s
         private const float DriftSpeedLossFactor = 0.5f;
         private const float DriftSidewaysGripFactor = 0.5f; // Tyres' sideways grip while drifting (the drift pull takes over)
+        private const float FrontSidewaysGripBias = 0.8f;   // Front tyres' sideways grip against the rear's: at the limit the
+                                                            // front lets go first and the rear keeps the car pointing along its path
         private const float MaxHeightOverGround = 1000.0f;
         private const float HeightRayStartOffset = 0.5f;
 
@@ -54,7 +56,7 @@ namespace Shared.Vehicle
         [SerializeField] protected float defaultSuspensionRestPosFactor = 0.5f;  // Rest position between min and max
         [SerializeField] protected float suspensionDamper = 4.0f;
         [SerializeField] protected float wheelsMassProportion = 0.1f;
-        [SerializeField] protected PhysicMaterial wheelsPhysicMat;
+        public PhysicMaterial wheelsPhysicMat;
         public float suspensionWheelInGroundForceFactor = 20.0f;
 
         [Header("Drifting")]
@@ -500,7 +502,7 @@ namespace Shared.Vehicle
             float constantSteeringT = Mathf.Clamp01((timeSteering - tyres.timeSteeringToStartConstantSteering) /
                 (tyres.timeSteeringForMaxConstantSteering - tyres.timeSteeringToStartConstantSteering));
             float steeringFactor = Mathf.Lerp(1.0f, tyres.constantSteeringFrictionFactor, constantSteeringT);
-            float frontFactor = steeringFactor;
+            float frontFactor = steeringFactor * FrontSidewaysGripBias;
             float rearFactor = (sign == 0) ? 1.0f + tyres.extraLateralFrictionNoSteering : steeringFactor;
 
             float rearExtremum = sideExtremum;
@@ -714,6 +716,13 @@ namespace Shared.Vehicle
         public float GetDriveWheelsAvgFwdSlipRatio()
         {
             return DriveWheelsAverage(w => w.ForwardSlip);
+        }
+
+        // Engine RPM the car's forward speed gives through a total gear ratio, the drive wheels rolling without slip
+        internal float RollingEngineRPM(float totalRatio)
+        {
+            float radius = DriveWheelsAverage(w => w.radius);
+            return (radius > 0.0f) ? Mathf.Abs(relativeVelocity.z) / radius * totalRatio * (60.0f / (2.0f * Mathf.PI)) : 0.0f;
         }
 
         internal float GetDriveWheelsAvgRPM()

@@ -10,6 +10,7 @@ namespace Shared.Vehicle
     {
         private const float UpShiftRPMFactor = 0.9f;      // Of the engine's RPM range
         private const float DownShiftRPMFactor = 0.35f;
+        private const float ShiftMargin = 0.1f;
         private const float PedalPressed = 0.5f;
         private const float PedalReleased = 0.1f;
         private const float SpeedToChangeDirection = 0.5f; // m/s
@@ -76,18 +77,28 @@ namespace Shared.Vehicle
             }
             else if (currentGear >= 1 && car.DriveWheelsGrounded)
             {
+                // Up when the engine revs high, but only if the road speed keeps the next gear above the down-shift RPM
+                // (spinning wheels rev the engine); down on the road speed alone
                 Engine engine = car.engine;
-                float rpmNorm = (engine.RPM - engine.minEngineRPM) / (engine.maxEngineRPM - engine.minEngineRPM);
+                float engineNorm = NormalizedRPM(engine.RPM);
+                float rollingNorm = NormalizedRPM(car.RollingEngineRPM(CurrentGearRatio * differentialRatio));
 
-                if (rpmNorm > UpShiftRPMFactor && currentGear < gearRatios.Length)
+                if (currentGear < gearRatios.Length && Mathf.Max(engineNorm, rollingNorm) > UpShiftRPMFactor &&
+                    NormalizedRPM(car.RollingEngineRPM(gearRatios[currentGear] * differentialRatio)) > DownShiftRPMFactor + ShiftMargin)
                 {
                     ShiftTo(currentGear + 1);
                 }
-                else if (rpmNorm < DownShiftRPMFactor && currentGear > 1)
+                else if (rollingNorm < DownShiftRPMFactor && currentGear > 1)
                 {
                     ShiftTo(currentGear - 1);
                 }
             }
+        }
+
+        private float NormalizedRPM(float rpm)
+        {
+            Engine engine = car.engine;
+            return (rpm - engine.minEngineRPM) / (engine.maxEngineRPM - engine.minEngineRPM);
         }
 
         private void ShiftTo(int gear)

@@ -441,16 +441,12 @@ namespace Shared.Vehicle
             float sideForce = Mathf.Min(sidewaysFriction.Evaluate(sidewaysSlip) * load, stopMass * Mathf.Abs(vLat) / dt);
             sideForce = -Mathf.Sign(vLat) * sideForce;
 
-            // Friction circle
+            // Friction circle: the grip holding the car on its line comes first, drive and brake get what is left
             float maxForce = Mathf.Max(forwardFriction.extremumValue * forwardFriction.stiffness,
                 sidewaysFriction.extremumValue * sidewaysFriction.stiffness) * load;
-            float totalForce = Mathf.Sqrt(fwdForce * fwdForce + sideForce * sideForce);
-            if (totalForce > maxForce)
-            {
-                float scale = maxForce / totalForce;
-                fwdForce *= scale;
-                sideForce *= scale;
-            }
+            sideForce = Mathf.Clamp(sideForce, -maxForce, maxForce);
+            float maxFwdLeft = Mathf.Sqrt(maxForce * maxForce - sideForce * sideForce);
+            fwdForce = Mathf.Clamp(fwdForce, -maxFwdLeft, maxFwdLeft);
 
             tyreForce = fwdForce * wheelFwd + sideForce * wheelRight;
 

@@ -10,9 +10,10 @@ namespace UnityEngine
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
 
-        // The project's layer collision matrix: colliders moved to this layer during jumps ignore the ground.
-        static readonly int noGroundLayer = LayerMask.NameToLayer("VehicleNoGroundCollisions");
-        static readonly int groundLayer = LayerMask.NameToLayer("Ground");
+        // The project's layer collision matrix, one mask of ignored layers per layer: car colliders moved to
+        // VehicleNoGroundCollisions during jumps ignore the ground; a car just respawned (VehicleInvulnerable) goes
+        // through the other cars but still lands on the ground and passes triggers.
+        static readonly int[] ignoredLayers = BuildCollisionMatrix();
 
         const int Iterations = 8;
         const float Slop = 0.005f;
@@ -55,16 +56,25 @@ namespace UnityEngine
         // One hit per collider along the ray, nearest first.
         internal static void RayAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction query, List<RaycastHit> hits)
         {
+            RayAll(origin, direction, maxDistance, layerMask, Queryable(layerMask, query), hits);
+        }
+
+        // The same against colliders whose world shapes are up to date (a batch's snapshot), skipping the other layers.
+        internal static void RayAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, IEnumerable<Collider> colliders, List<RaycastHit> hits)
+        {
             hits.Clear();
             Vector3 dir = direction.normalized;
             if (dir.sqrMagnitude == 0f)
             {
                 return;
             }
-            foreach (Collider col in Queryable(layerMask, query))
+            Vector3 end = origin + dir * System.Math.Min(maxDistance, 1e6f);
+            Vector3 segMin = Vector3.Min(origin, end), segMax = Vector3.Max(origin, end);
+            foreach (Collider col in colliders)
             {
                 RaycastHit hit;
-                if (col.RayTest(origin, dir, maxDistance, out hit))
+                if (((1 << col.gameObject.layer) & layerMask) != 0 && PhysicsShapes.Overlap(segMin, segMax, col.bmin, col.bmax)
+                    && col.RayTest(origin, dir, maxDistance, out hit))
                 {
                     hits.Add(hit);
                 }
@@ -73,7 +83,7 @@ namespace UnityEngine
         }
 
         // Live colliders passing the layer mask and the trigger rule, with their world shapes refreshed.
-        static IEnumerable<Collider> Queryable(int layerMask, QueryTriggerInteraction query)
+        internal static IEnumerable<Collider> Queryable(int layerMask, QueryTriggerInteraction query)
         {
             bool hitTriggers = query == QueryTriggerInteraction.Collide || (query == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
             foreach (Collider col in Object.FindObjectsOfType<Collider>())
@@ -175,8 +185,25 @@ namespace UnityEngine
 
         static bool IgnoresLayers(Collider a, Collider b)
         {
-            int la = a.gameObject.layer, lb = b.gameObject.layer;
-            return (la == noGroundLayer && lb == groundLayer) || (la == groundLayer && lb == noGroundLayer);
+            return (ignoredLayers[a.gameObject.layer] & (1 << b.gameObject.layer)) != 0;
+        }
+
+        static int[] BuildCollisionMatrix()
+        {
+            int[] ignored = new int[32];
+            IgnoreLayers(ignored, "VehicleNoGroundCollisions", "Ground");
+            foreach (string layer in new[] { "Vehicles", "Wheels", "VehicleNoGroundCollisions", "VehicleInvulnerable" })
+            {
+                IgnoreLayers(ignored, "VehicleInvulnerable", layer);
+            }
+            return ignored;
+        }
+
+        static void IgnoreLayers(int[] ignored, string a, string b)
+        {
+            int la = LayerMask.NameToLayer(a), lb = LayerMask.NameToLayer(b);
+            ignored[la] |= 1 << lb;
+            ignored[lb] |= 1 << la;
         }
 
         static float InvMass(Rigidbody body)

@@ -24,12 +24,15 @@ namespace UnityEngine
         // Results of command i fill [i * maxHits, (i + 1) * maxHits), nearest first; unused slots have a null collider.
         public static JobHandle ScheduleBatch(NativeArray<RaycastCommand> commands, NativeArray<RaycastHit> results, int minCommandsPerJob, JobHandle dependsOn = default(JobHandle))
         {
+            // The batch runs against one snapshot of the world, as the job does
+            System.Collections.Generic.List<Collider> colliders = new System.Collections.Generic.List<Collider>(
+                Physics.Queryable(~0, QueryTriggerInteraction.UseGlobal));
             System.Collections.Generic.List<RaycastHit> hits = new System.Collections.Generic.List<RaycastHit>();
             for (int i = 0; i < commands.Length; i++)
             {
                 RaycastCommand cmd = commands[i];
                 int maxHits = System.Math.Max(cmd.maxHits, 1);
-                Physics.RayAll(cmd.from, cmd.direction, cmd.distance, cmd.layerMask, QueryTriggerInteraction.UseGlobal, hits);
+                Physics.RayAll(cmd.from, cmd.direction, cmd.distance, cmd.layerMask, colliders, hits);
                 for (int k = 0; k < maxHits && i * maxHits + k < results.Length; k++)
                 {
                     results[i * maxHits + k] = k < hits.Count ? hits[k] : new RaycastHit();

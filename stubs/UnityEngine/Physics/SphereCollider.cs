@@ -8,11 +8,11 @@ namespace UnityEngine
 
         internal override void UpdateWorld()
         {
-            Matrix4x4 m = transform.localToWorldMatrix;
-            Vector3 scale = WorldScale(m);
+            Transform t = transform;
+            Vector3 scale = t.lossyScale;
             kind = ShapeKind.Rounded;
-            segA = segB = centre = m.MultiplyPoint(center);
-            worldRadius = System.Math.Abs(radius) * System.Math.Max(scale.x, System.Math.Max(scale.y, scale.z));
+            segA = segB = centre = t.TransformPoint(center);
+            worldRadius = System.Math.Abs(radius) * System.Math.Max(System.Math.Abs(scale.x), System.Math.Max(System.Math.Abs(scale.y), System.Math.Abs(scale.z)));
             Vector3 r = new Vector3(worldRadius, worldRadius, worldRadius);
             bmin = centre - r;
             bmax = centre + r;
