@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Numerics;
+using System.Text.RegularExpressions;
 
 namespace STC2.Tests
 {
@@ -18,6 +21,81 @@ namespace STC2.Tests
         }
 
         public static string Play(string script, string dataFolder = null, IDictionary<string, string> env = null)
+        {
+            using (Process game = Process.Start(StartInfo(dataFolder, env)))
+            {
+                game.StandardInput.Write(script);
+                game.StandardInput.Close();
+                return Finish(game);
+            }
+        }
+
+        // Plays the script, then drives the player's car around the track's centre line until it has done the
+        // laps, steering from the car's position and heading that each show prints, then plays the rest
+        public static string PlayAndDriveLaps(string script, Vector2[] centreLine, int laps, string rest)
+        {
+            using (Process game = Process.Start(StartInfo(null, null)))
+            {
+                game.StandardInput.Write(script);
+                for (int step = 0; step < 1000; step++)
+                {
+                    game.StandardInput.WriteLine("show");
+                    Match car;
+                    do
+                    {
+                        string line = game.StandardOutput.ReadLine() ?? throw new Exception("the game ended while driving");
+                        car = Regex.Match(line, @"car 0 .*lap (-?\d+), (\d+) km/h, gear -?\d+, at \((\S+), (\S+)\) heading (\d+)");
+                    }
+                    while (!car.Success);
+                    if (int.Parse(car.Groups[1].Value) >= laps)
+                    {
+                        break;
+                    }
+
+                    Vector2 position = new Vector2(float.Parse(car.Groups[3].Value, CultureInfo.InvariantCulture), float.Parse(car.Groups[4].Value, CultureInfo.InvariantCulture));
+                    Vector2 target = PointAhead(centreLine, position, 14.0f) - position;
+                    double error = (Math.Atan2(target.X, target.Y) * 180.0 / Math.PI - int.Parse(car.Groups[5].Value) + 540.0) % 360.0 - 180.0;
+                    string keys = (int.Parse(car.Groups[2].Value) < 80 ? "+UpArrow" : "") + (error > 4.0 ? "+RightArrow" : error < -4.0 ? "+LeftArrow" : "");
+                    game.StandardInput.WriteLine(keys.Length > 0 ? "hold " + keys.Substring(1) + " 0.1" : "wait 0.1");
+                }
+                game.StandardInput.Write(rest);
+                game.StandardInput.Close();
+                return Finish(game);
+            }
+        }
+
+        // The point of the closed line the given distance ahead of the point of it nearest to position
+        static Vector2 PointAhead(Vector2[] line, Vector2 position, float distance)
+        {
+            int nearest = 0;
+            float nearestT = 0.0f, nearestDist = float.MaxValue;
+            for (int i = 0; i < line.Length; i++)
+            {
+                Vector2 a = line[i], b = line[(i + 1) % line.Length];
+                float t = Math.Clamp(Vector2.Dot(position - a, b - a) / (b - a).LengthSquared(), 0.0f, 1.0f);
+                float dist = Vector2.Distance(a + t * (b - a), position);
+                if (dist < nearestDist)
+                {
+                    nearest = i;
+                    nearestT = t;
+                    nearestDist = dist;
+                }
+            }
+
+            float along = nearestT * Vector2.Distance(line[nearest], line[(nearest + 1) % line.Length]) + distance;
+            for (int i = nearest; ; i = (i + 1) % line.Length)
+            {
+                Vector2 a = line[i], b = line[(i + 1) % line.Length];
+                float length = Vector2.Distance(a, b);
+                if (along <= length)
+                {
+                    return a + along / length * (b - a);
+                }
+                along -= length;
+            }
+        }
+
+        static ProcessStartInfo StartInfo(string dataFolder, IDictionary<string, string> env)
         {
             var psi = new ProcessStartInfo("dotnet")
             {
@@ -38,19 +116,19 @@ namespace STC2.Tests
                 }
             }
 
-            using (Process game = Process.Start(psi))
+            return psi;
+        }
+
+        static string Finish(Process game)
+        {
+            var stderr = game.StandardError.ReadToEndAsync();
+            string output = game.StandardOutput.ReadToEnd();
+            game.WaitForExit();
+            if (game.ExitCode != 0)
             {
-                game.StandardInput.Write(script);
-                game.StandardInput.Close();
-                var stderr = game.StandardError.ReadToEndAsync();
-                string output = game.StandardOutput.ReadToEnd();
-                game.WaitForExit();
-                if (game.ExitCode != 0)
-                {
-                    throw new Exception("the game exited with " + game.ExitCode + ":\n" + stderr.Result);
-                }
-                return output;
+                throw new Exception("the game exited with " + game.ExitCode + ":\n" + stderr.Result);
             }
+            return output;
         }
 
         // The stages printed by each "show" of the script.

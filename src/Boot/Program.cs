@@ -8,8 +8,8 @@ namespace Boot
     // The start: plays the Unity player's part. It registers the scene builders, opens the intro and runs frames
     // at a fixed step, reading an input script from standard input, one command a line:
     //   wait S       advance S seconds of game time
-    //   key K        press the key named by Unity's KeyCode for one frame
-    //   hold K S     hold the key for S seconds
+    //   key K        press the key named by Unity's KeyCode for one frame (K1+K2: keys pressed together)
+    //   hold K S     hold the key (or keys) for S seconds
     //   show         print the active scene, the active screens and their visible texts
     //   quit         stop (so does the end of the input)
     public static class Program
@@ -50,17 +50,15 @@ namespace Boot
                         break;
 
                     case "key":
-                        KeyCode key = ParseKey(words[1]);
-                        UnityPlayer.SetKey(key, true);
+                        SetKeys(words[1], true);
                         UnityPlayer.Frame(FrameTime);
-                        UnityPlayer.SetKey(key, false);
+                        SetKeys(words[1], false);
                         break;
 
                     case "hold":
-                        KeyCode held = ParseKey(words[1]);
-                        UnityPlayer.SetKey(held, true);
+                        SetKeys(words[1], true);
                         UnityPlayer.Run(float.Parse(words[2], CultureInfo.InvariantCulture), FrameTime);
-                        UnityPlayer.SetKey(held, false);
+                        SetKeys(words[1], false);
                         break;
 
                     case "show":
@@ -77,9 +75,13 @@ namespace Boot
             }
         }
 
-        static KeyCode ParseKey(string name)
+        // One key, or several pressed together joined by '+' (UpArrow+LeftControl)
+        static void SetKeys(string names, bool down)
         {
-            return (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+            foreach (string name in names.Split('+'))
+            {
+                UnityPlayer.SetKey((KeyCode)Enum.Parse(typeof(KeyCode), name, true), down);
+            }
         }
     }
 }

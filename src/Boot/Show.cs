@@ -12,7 +12,7 @@ using Vehicle;
 namespace Boot
 {
     // What the screen holds, as text: the active scene, the language of the texts, the race (its state, each car's
-    // place, lap, speed and gear), then every active object that
+    // place, lap, speed, gear, position and heading), then every active object that
     // shows something (its path, its text, the alpha of its colour, a slider's value, a toggle's state, the clip an
     // audio source plays) and every active menu screen
     // with its focused widget, in the loaded scenes and among the objects kept with DontDestroyOnLoad.
@@ -37,7 +37,7 @@ namespace Boot
             output.Flush();
         }
 
-        // The race in the track scene: its state and clock, then each car's place, lap, speed and gear
+        // The race in the track scene: its state and clock, then each car's place, lap, speed, gear, position and heading
         static void PrintRace(TextWriter output)
         {
             RaceManager race = ObjectTracker.GetObject<RaceManager>();
@@ -50,10 +50,11 @@ namespace Boot
             foreach (RaceCar car in race.Cars)
             {
                 LogicPlayer player = car.Player;
-                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  car {0} {1} ({2}): place {3}, lap {4}, {5:0} km/h, gear {6}{7}{8}",
+                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  car {0} {1} ({2}): place {3}, lap {4}, {5:0} km/h, gear {6}, at ({9:0.0}, {10:0.0}) heading {11:0}{12}{7}{8}",
                     player.PlayerIndex, GameSetupInfo.Instance.players[player.PlayerIndex].name, car.InputType,
                     race.GetCurrentRacePosition(player) + 1, player.CurrLap, car.RB.velocity.magnitude * 3.6f, car.gearbox.CurrentGear,
-                    player.InWrongDirection ? ", wrong way" : "", player.FinishedRace ? ", finished" : ""));
+                    player.InWrongDirection ? ", wrong way" : "", player.FinishedRace ? ", finished" : "",
+                    car.transform.position.x, car.transform.position.z, car.transform.eulerAngles.y, car.IsDrifting ? ", drifting" : ""));
             }
         }
 

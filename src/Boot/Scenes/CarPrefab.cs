@@ -18,10 +18,6 @@ namespace Boot
         {
             using (UnityPlayer.PrefabScope())
             {
-                // The font of the name tags over the cars (PlayerName)
-                VehicleVisualParams visualParams = VehicleManager.Instance.visualParams;
-                visualParams.playersNameFont ??= new Font { material = new Material(Shader.Find("GUI/Text Shader")) };
-
                 GameObject car = new GameObject(vehicle.id);
                 car.layer = LayerMask.NameToLayer("Vehicles");
                 car.AddComponent<Rigidbody>();
@@ -59,7 +55,7 @@ namespace Boot
                 // The body painted with the paintjob's material (RaceCarVisuals.AssignPaintjob)
                 foreach (PaintjobInfo paintjob in vehicle.paintjobs)
                 {
-                    paintjob.material ??= new Material(Shader.Find(visuals.ValidPaintjobShaders[2])) { name = paintjob.name };
+                    paintjob.material = new Material(Shader.Find(visuals.ValidPaintjobShaders[2])) { name = paintjob.name };
                 }
                 SceneBuilder.Child(visuals.visualsRoot, "Body").gameObject.AddComponent<MeshRenderer>().sharedMaterial = vehicle.paintjobs[0].material;
                 visuals.wheelsRoot = wheels;

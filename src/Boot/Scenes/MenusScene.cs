@@ -64,10 +64,6 @@ namespace Boot
             foreach (VehicleInfo vehicle in vehicles.vehicles)
             {
                 vehicle.prefab = CarPrefab.Build(vehicle);
-                foreach (PaintjobInfo paintjob in vehicle.paintjobs)
-                {
-                    paintjob.material = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = paintjob.name };
-                }
             }
             using (UnityPlayer.PrefabScope())
             {

@@ -14,6 +14,7 @@ namespace Boot
         const float TriggerDepth = 8.0f;
         const float TriggerHeight = 10.0f;
         const int NumCheckpoints = 3;
+        const float CornerAcceleration = 12.0f;  // m/s^2 the cars hold in a turn
 
         public static void Build(TrackInfo track)
         {
@@ -42,6 +43,15 @@ namespace Boot
                 aiNodes[i].next = new[] { aiNodes[(i + 1) % layout.Length] };
             }
             aiNodes[0].forceFullThrottle = true;
+
+            // The speed the cars can hold through each node's turn (the turn's radius from the points around it)
+            for (int i = 0; i < layout.Length; i++)
+            {
+                Vector3 before = layout[i] - layout[(i + layout.Length - 1) % layout.Length];
+                Vector3 after = layout[(i + 1) % layout.Length] - layout[i];
+                float radius = 0.5f * (before.magnitude + after.magnitude) / Mathf.Max(Vector3.Angle(before, after) * Mathf.Deg2Rad, 1e-3f);
+                aiNodes[i].maxSpeedKmh = Mathf.Min(aiNodes[i].maxSpeedKmh, 3.6f * Mathf.Sqrt(CornerAcceleration * radius));
+            }
             logicTrack.startNode = logicNodes[0];
             logicTrack.endNode = logicNodes[0];
             logicTrack.aiTrackSection = aiTrack;
@@ -53,6 +63,7 @@ namespace Boot
 
             StartGrid grid = Node(null, "StartGrid", layout, 0).AddComponent<StartGrid>();
             grid.transform.position -= grid.transform.forward * 4.0f;
+            grid.carHeight = 0.1f;
 
             // The start line and the checkpoints, each leading to the next one around the track
             TrackProgressTrigger[] triggers = new TrackProgressTrigger[NumCheckpoints + 1];
@@ -63,7 +74,7 @@ namespace Boot
                 BoxCollider box = trigger.AddComponent<BoxCollider>();
                 box.isTrigger = true;
                 box.size = new Vector3(RoadWidth * 2.0f, TriggerHeight, TriggerDepth);
-                box.center = new Vector3(0.0f, 0.5f * TriggerHeight, 0.0f);
+                box.center = new Vector3(0.0f, 0.5f * TriggerHeight, 0.5f * TriggerDepth);
                 triggers[i] = trigger.AddComponent<TrackProgressTrigger>();
             }
             for (int i = 0; i < triggers.Length; i++)
