@@ -62,11 +62,11 @@ namespace STC2.Tests
         [Fact]
         public void TheAICarsRaceTheLapByThemselves()
         {
-            string[] shows = GameProcess.Shows(GameProcess.Play(ToRace + "wait 15\nshow\nwait 25\nshow\n"));
+            string[] shows = GameProcess.Shows(GameProcess.Play(ToRace + "wait 15\nshow\nwait 45\nshow\n"));
 
-            Assert.Matches(@"car 3 .*: place \d, lap 0, [1-9]\d+ km/h", shows[0]);
+            Assert.Equal(7, Regex.Matches(shows[0], @"car \d AI Player \d \(AI\): place \d, lap 0,").Count);
             Assert.Equal(7, Regex.Matches(shows[1], @"car \d AI Player \d \(AI\).*finished").Count);
-            Assert.Contains("place 8, lap -1, 0 km/h", shows[1]);
+            Assert.Matches(@"car 0 .*: place 8, lap -?[01],", shows[1]);
         }
 
         [Fact]

@@ -15,6 +15,7 @@ namespace Boot
         const float TriggerHeight = 10.0f;
         const int NumCheckpoints = 3;
         const float CornerAcceleration = 12.0f;  // m/s^2 the cars hold in a turn
+        const float TightTurnSpeedKmh = 80.0f;
 
         public static void Build(TrackInfo track)
         {
@@ -52,6 +53,19 @@ namespace Boot
                 float radius = 0.5f * (before.magnitude + after.magnitude) / Mathf.Max(Vector3.Angle(before, after) * Mathf.Deg2Rad, 1e-3f);
                 aiNodes[i].maxSpeedKmh = Mathf.Min(aiNodes[i].maxSpeedKmh, 3.6f * Mathf.Sqrt(CornerAcceleration * radius));
             }
+
+            // A drift zone where each tight turn begins, for the AI to drift through it
+            for (int i = 0; i < layout.Length; i++)
+            {
+                int prev = (i + layout.Length - 1) % layout.Length;
+                if (aiNodes[i].maxSpeedKmh < TightTurnSpeedKmh && aiNodes[prev].maxSpeedKmh >= TightTurnSpeedKmh)
+                {
+                    DriftAITrigger drift = Zone(Node(null, "DriftZone" + i, layout, prev)).AddComponent<DriftAITrigger>();
+                    drift.minSpeedForDriftingKmh = TightTurnSpeedKmh - 10.0f;
+                    drift.timeToKeepHandbrakePressed = 0.8f;
+                    drift.driftRight = Vector3.Cross(layout[i] - layout[prev], layout[(i + 1) % layout.Length] - layout[i]).y > 0.0f;
+                }
+            }
             logicTrack.startNode = logicNodes[0];
             logicTrack.endNode = logicNodes[0];
             logicTrack.aiTrackSection = aiTrack;
@@ -70,12 +84,7 @@ namespace Boot
             for (int i = 0; i < triggers.Length; i++)
             {
                 int point = i * layout.Length / triggers.Length;
-                GameObject trigger = Node(null, i == 0 ? "StartLine" : "Checkpoint" + i, layout, point);
-                BoxCollider box = trigger.AddComponent<BoxCollider>();
-                box.isTrigger = true;
-                box.size = new Vector3(RoadWidth * 2.0f, TriggerHeight, TriggerDepth);
-                box.center = new Vector3(0.0f, 0.5f * TriggerHeight, 0.5f * TriggerDepth);
-                triggers[i] = trigger.AddComponent<TrackProgressTrigger>();
+                triggers[i] = Zone(Node(null, i == 0 ? "StartLine" : "Checkpoint" + i, layout, point)).AddComponent<TrackProgressTrigger>();
             }
             for (int i = 0; i < triggers.Length; i++)
             {
@@ -104,6 +113,16 @@ namespace Boot
             race.aiTrack = aiTrack;
             race.road = road;
             race.minimap = Minimap(track);
+        }
+
+        // A trigger box across the road, just ahead of the object
+        static GameObject Zone(GameObject node)
+        {
+            BoxCollider box = node.AddComponent<BoxCollider>();
+            box.isTrigger = true;
+            box.size = new Vector3(RoadWidth * 2.0f, TriggerHeight, TriggerDepth);
+            box.center = new Vector3(0.0f, 0.5f * TriggerHeight, 0.5f * TriggerDepth);
+            return node;
         }
 
         // An object on the centre line's point, facing the next point
