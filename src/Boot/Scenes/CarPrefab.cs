@@ -6,7 +6,7 @@ namespace Boot
 {
     // A vehicle's car prefab (VehicleInfo.prefab): the rigidbody, the race car with its four wheels, the player
     // logic, the AI, the damage, the visuals and the effects, and the body colliders on layer "Vehicles".
-    public static class CarPrefab
+    public static partial class CarPrefab
     {
         static readonly Vector3[] WheelPositions =
         {

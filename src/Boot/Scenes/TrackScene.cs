@@ -91,13 +91,9 @@ namespace Boot
                 triggers[i].nextTrigger = triggers[(i + 1) % triggers.Length];
             }
 
-            GameObject cameras = new GameObject("CameraManager");
-            GameObject racingCamera = SceneBuilder.Child(cameras.transform, "RacingCamera").gameObject;
-            racingCamera.AddComponent<Camera>();
-            racingCamera.AddComponent<Shared.Cameras.CameraShake>();
-            racingCamera.AddComponent<CameraPostProController>();
-            racingCamera.AddComponent<RacingCamera>().normalBoostPartSystem = SceneBuilder.Child(racingCamera.transform, "normalBoostPartSystem").gameObject.AddComponent<ParticleSystem>();
-            cameras.AddComponent<CameraManager>();
+            BuildCameras();
+            BuildWalls(track);
+            BuildEventObjects(track);
 
             VehicleGenericFXManager effects = new GameObject("VehicleGenericFXManager").AddComponent<VehicleGenericFXManager>();
             effects.sparksVFX = SceneBuilder.Child(effects.transform, "sparksVFX").gameObject.AddComponent<ParticleSystem>();
@@ -114,6 +110,10 @@ namespace Boot
             race.road = road;
             race.minimap = Minimap(track);
         }
+
+        // The walls along the track (TrackScene.Walls.cs) and what each event type needs on it (TrackScene.Events.cs)
+        static partial void BuildWalls(TrackInfo track);
+        static partial void BuildEventObjects(TrackInfo track);
 
         // A trigger box across the road, just ahead of the object
         static GameObject Zone(GameObject node)
