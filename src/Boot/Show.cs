@@ -37,7 +37,8 @@ namespace Boot
             output.Flush();
         }
 
-        // The race in the track scene: its state and clock, then each car's place, lap, speed, gear, position and heading
+        // The race in the track scene: its state and clock, then each car's place, lap, speed, gear, position,
+        // heading, health and state
         static void PrintRace(TextWriter output)
         {
             RaceManager race = ObjectTracker.GetObject<RaceManager>();
@@ -50,11 +51,13 @@ namespace Boot
             foreach (RaceCar car in race.Cars)
             {
                 LogicPlayer player = car.Player;
-                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  car {0} {1} ({2}): place {3}, lap {4}, {5:0} km/h, gear {6}, at ({9:0.0}, {10:0.0}) heading {11:0}{12}{7}{8}",
+                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  car {0} {1} ({2}): place {3}, lap {4}, {5:0} km/h, gear {6}, at ({9:0.0}, {10:0.0}) heading {11:0}, health {13:0}{12}{14}{7}{8}",
                     player.PlayerIndex, GameSetupInfo.Instance.players[player.PlayerIndex].name, car.InputType,
                     race.GetCurrentRacePosition(player) + 1, player.CurrLap, car.RB.velocity.magnitude * 3.6f, car.gearbox.CurrentGear,
                     player.InWrongDirection ? ", wrong way" : "", player.FinishedRace ? ", finished" : "",
-                    car.transform.position.x, car.transform.position.z, car.transform.eulerAngles.y, car.IsDrifting ? ", drifting" : ""));
+                    car.transform.position.x, car.transform.position.z, car.transform.eulerAngles.y, car.IsDrifting ? ", drifting" : "",
+                    car.GetComponent<RaceCarDestruction>().Health,
+                    (car.InCrash ? ", crashed" : "") + (player.InPostRespawnInvulnerability ? ", invulnerable" : "") + (player.Eliminated ? ", eliminated" : "")));
             }
         }
 
