@@ -38,7 +38,7 @@ namespace Boot
         }
 
         // The race in the track scene: its state and clock, then each car's place, lap, speed, gear, position,
-        // heading, health and state
+        // heading, health and state, and the cameras
         static void PrintRace(TextWriter output)
         {
             RaceManager race = ObjectTracker.GetObject<RaceManager>();
@@ -58,6 +58,14 @@ namespace Boot
                     car.transform.position.x, car.transform.position.z, car.transform.eulerAngles.y, car.IsDrifting ? ", drifting" : "",
                     car.GetComponent<RaceCarDestruction>().Health,
                     (car.InCrash ? ", crashed" : "") + (player.InPostRespawnInvulnerability ? ", invulnerable" : "") + (player.Eliminated ? ", eliminated" : "")));
+            }
+
+            // Each active camera: the car its racing camera follows and its part of the screen
+            foreach (Camera camera in race.CamMgr.ActiveCameras)
+            {
+                RacingCamera racingCamera = camera.GetComponent<RacingCamera>();
+                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  camera {0} on car {1}: rect {2}",
+                    camera.name, racingCamera != null && racingCamera.target != null ? racingCamera.target.Player.PlayerIndex.ToString() : "-", camera.rect));
             }
         }
 
