@@ -201,7 +201,10 @@ public class InRaceState : BaseRaceState
 		{
 			case RaceType.BattleRace:
 			case RaceType.NormalRace:
-			case RaceType.TimeTrial:				CheckStateIsOver();
+			case RaceType.TimeTrial:
+			case RaceType.DeathRace:
+			case RaceType.DestructionDerby:
+			case RaceType.Destruction:				CheckStateIsOver();
 				break;
 
 			case RaceType.Elimination:
