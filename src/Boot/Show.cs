@@ -38,7 +38,7 @@ namespace Boot
         }
 
         // The race in the track scene: its state and clock, then each car's place, lap, speed, gear, position,
-        // heading, health and state, and the cameras
+        // heading, health and state, a destruction's dummy cars, and the cameras
         static void PrintRace(TextWriter output)
         {
             RaceManager race = ObjectTracker.GetObject<RaceManager>();
@@ -58,6 +58,16 @@ namespace Boot
                     car.transform.position.x, car.transform.position.z, car.transform.eulerAngles.y, car.IsDrifting ? ", drifting" : "",
                     car.GetComponent<RaceCarDestruction>().Health,
                     (car.InCrash ? ", crashed" : "") + (player.InPostRespawnInvulnerability ? ", invulnerable" : "") + (player.Eliminated ? ", eliminated" : "")));
+            }
+
+            // The dummy cars of a destruction event
+            if (race.DummyCarMgr != null)
+            {
+                foreach (RaceCar dummy in race.DummyCarMgr.ActiveCars)
+                {
+                    output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  dummy car at ({0:0.0}, {1:0.0}), health {2:0}{3}",
+                        dummy.transform.position.x, dummy.transform.position.z, dummy.GetComponent<RaceCarDestruction>().Health, dummy.InCrash ? ", crashed" : ""));
+                }
             }
 
             // Each active camera: the car its racing camera follows and its part of the screen

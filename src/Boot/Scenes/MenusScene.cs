@@ -65,6 +65,7 @@ namespace Boot
             {
                 vehicle.prefab = CarPrefab.Build(vehicle);
             }
+            vehicles.dummyCarPrefab = CarPrefab.BuildDummy();
             using (UnityPlayer.PrefabScope())
             {
                 foreach (FieldInfo field in typeof(PowerUpPrefabs).GetFields())

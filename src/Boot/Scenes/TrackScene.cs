@@ -13,6 +13,7 @@ namespace Boot
         const float RoadWidth = 16.0f;
         const float TriggerDepth = 8.0f;
         const float TriggerHeight = 10.0f;
+        const float TriggerOffset = 3.0f;  // A car's centre is past its node when its body reaches the box
         const int NumCheckpoints = 3;
         const float CornerAcceleration = 12.0f;  // m/s^2 the cars hold in a turn
         const float TightTurnSpeedKmh = 80.0f;
@@ -115,13 +116,13 @@ namespace Boot
         static partial void BuildWalls(TrackInfo track);
         static partial void BuildEventObjects(TrackInfo track);
 
-        // A trigger box across the road, just ahead of the object
+        // A trigger box across the road, ahead of the object
         static GameObject Zone(GameObject node)
         {
             BoxCollider box = node.AddComponent<BoxCollider>();
             box.isTrigger = true;
             box.size = new Vector3(RoadWidth * 2.0f, TriggerHeight, TriggerDepth);
-            box.center = new Vector3(0.0f, 0.5f * TriggerHeight, 0.5f * TriggerDepth);
+            box.center = new Vector3(0.0f, 0.5f * TriggerHeight, 0.5f * TriggerDepth + TriggerOffset);
             return node;
         }
 
