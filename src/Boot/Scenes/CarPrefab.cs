@@ -5,7 +5,7 @@ using Vehicle;
 namespace Boot
 {
     // A vehicle's car prefab (VehicleInfo.prefab): the rigidbody, the race car with its four wheels, the player
-    // logic, the AI, the damage, the visuals and the effects, and the body colliders on layer "Vehicles".
+    // logic, the AI, the damage and the parts it breaks, the visuals and the effects, and the body colliders on layer "Vehicles".
     public static partial class CarPrefab
     {
         static readonly Vector3[] WheelPositions =
@@ -23,9 +23,11 @@ namespace Boot
                 car.AddComponent<Rigidbody>();
                 RaceCar raceCar = car.AddComponent<RaceCar>();
 
-                // The body slides along other cars and walls; the wheels' spheres only touch when the suspension bottoms out.
+                // The body slides along other cars and walls, and bounces off them as the hard plastic toy it is (the speed a hit
+                // leaves between two cars is what RaceCar and RaceCarDestruction read); the wheels' spheres only touch when the
+                // suspension bottoms out.
                 // The stick-to-ground body takes the normal one's place in StuckToGroundTriggers.
-                PhysicMaterial bodyMaterial = new PhysicMaterial { name = "CarBody", dynamicFriction = 0.1f };
+                PhysicMaterial bodyMaterial = new PhysicMaterial { name = "CarBody", dynamicFriction = 0.1f, bounciness = 0.75f };
                 raceCar.normalCols = new[] { Body(car, "LowerBody", bodyMaterial) };
                 raceCar.stickToGroundCols = new[] { Body(car, "StickToGroundBody", bodyMaterial) };
                 raceCar.stickToGroundCols[0].SetActive(false);
@@ -58,6 +60,7 @@ namespace Boot
                     paintjob.material = new Material(Shader.Find(visuals.ValidPaintjobShaders[2])) { name = paintjob.name };
                 }
                 SceneBuilder.Child(visuals.visualsRoot, "Body").gameObject.AddComponent<MeshRenderer>().sharedMaterial = vehicle.paintjobs[0].material;
+                Parts(visuals.visualsRoot, wheelVisuals);
                 visuals.wheelsRoot = wheels;
                 visuals.frontLeftWheel = wheelVisuals[0];
                 visuals.frontRightWheel = wheelVisuals[1];
@@ -68,6 +71,80 @@ namespace Boot
                 SceneBuilder.Child(car.transform, "Effects").gameObject.AddComponent<VehicleEffectsController>();
                 return car;
             }
+        }
+
+        // The parts the car's damage is shared among (RaceCarDestruction): bumpers that come off (the front one with the
+        // headlights), a bonnet that comes loose and flaps before it comes off, a windscreen that cracks, and the wheels
+        static void Parts(Transform visualsRoot, WheelVisualInfo[] wheels)
+        {
+            DetachablePart frontBumper = Detachable(Part<DetachablePart>(visualsRoot, "FrontBumper", new Vector3(0.0f, 0.4f, 2.1f)), new Vector3(1.8f, 0.3f, 0.3f));
+            Detachable(Part<DetachablePart>(visualsRoot, "RearBumper", new Vector3(0.0f, 0.4f, -2.1f)), new Vector3(1.8f, 0.3f, 0.3f));
+            foreach (float side in new[] { -1.0f, 1.0f })
+            {
+                DestructiblePart headlight = Part<DestructiblePart>(frontBumper.transform, side < 0.0f ? "HeadlightL" : "HeadlightR", new Vector3(0.6f * side, 0.2f, 0.0f));
+                headlight.totalHealth = 50.0f;
+                frontBumper.dependencies.Add(headlight);
+            }
+
+            LooseDetachablePart bonnet = Detachable(Part<LooseDetachablePart>(visualsRoot, "Bonnet", new Vector3(0.0f, 0.95f, 1.3f)), new Vector3(1.6f, 0.1f, 1.4f));
+            bonnet.flappingVisuals = SceneBuilder.Child(bonnet.transform, "Flapping").gameObject;
+            bonnet.flappingVisuals.SetActive(false);
+            // Hinged at its back edge, on the windscreen; the time it hangs open wears it off
+            LooseVehiclePiece hinge = SceneBuilder.Child(bonnet.flappingVisuals.transform, "Hinge").gameObject.AddComponent<LooseVehiclePiece>();
+            hinge.transform.localPosition = new Vector3(0.0f, 0.0f, -0.7f);
+            hinge.flappingAxis = Axis.X;
+            hinge.flappingRoot = Visual(hinge.transform, "Panel").transform;
+            hinge.healthLostPerSecMaxOpen = 10.0f;
+            bonnet.flappingActualObj = hinge.flappingRoot;
+
+            BreakableGlassPart windscreen = Part<BreakableGlassPart>(visualsRoot, "Windscreen", new Vector3(0.0f, 1.1f, 0.4f));
+            Material glass = new Material(Shader.Find("Vehicle/Vehicle Glass")) { name = "Glass" };
+            glass.SetFloat("_DestructionProgress", BreakableGlassPart.GlassProgressClean);
+            windscreen.normalVisuals.GetComponent<MeshRenderer>().sharedMaterial = glass;
+
+            foreach (WheelVisualInfo wheel in wheels)
+            {
+                DetachableWheelPart part = wheel.gameObject.AddComponent<DetachableWheelPart>();
+                part.normalVisuals = wheel.wheel.gameObject;
+                part.wheelRadius = 0.35f;
+                part.destroyedVisuals = Debris(wheel.transform, new Vector3(0.3f, 0.7f, 0.7f));
+                part.destroyedVisuals.AddComponent<CrashWheel>();
+            }
+        }
+
+        static T Part<T>(Transform parent, string name, Vector3 position) where T : BaseCarPart
+        {
+            T part = SceneBuilder.Child(parent, name).gameObject.AddComponent<T>();
+            part.transform.localPosition = position;
+            part.normalVisuals = Visual(part.transform, "Mesh");
+            return part;
+        }
+
+        // A detachable part's copy that comes off, popping up
+        static T Detachable<T>(T part, Vector3 size) where T : DetachablePart
+        {
+            part.destroyedVisuals = Debris(part.transform, size);
+            part.initialExtraForceMode = ForceMode.VelocityChange;
+            part.initialExtraForceLocal = new Vector3(0.0f, 3.0f, 0.0f);
+            return part;
+        }
+
+        // A part's loose body, hidden until it comes off; on layer VehicleParts, which the cars go through
+        static GameObject Debris(Transform part, Vector3 size)
+        {
+            GameObject debris = Visual(part, "Debris");
+            debris.layer = LayerMask.NameToLayer("VehicleParts");
+            debris.AddComponent<Rigidbody>().mass = 10.0f;
+            debris.AddComponent<BoxCollider>().size = size;
+            debris.SetActive(false);
+            return debris;
+        }
+
+        static GameObject Visual(Transform parent, string name)
+        {
+            GameObject visual = SceneBuilder.Child(parent, name).gameObject;
+            visual.AddComponent<MeshRenderer>();
+            return visual;
         }
 
         // A body collider on the car's layer

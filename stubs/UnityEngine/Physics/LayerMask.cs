@@ -29,6 +29,11 @@ namespace UnityEngine
             return layerName == null ? -1 : Array.IndexOf(names, layerName);
         }
 
+        public static string LayerToName(int layer)
+        {
+            return layer >= 0 && layer < names.Length ? names[layer] ?? "" : "";
+        }
+
         public static int GetMask(params string[] layerNames)
         {
             int mask = 0;

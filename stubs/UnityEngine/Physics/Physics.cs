@@ -12,7 +12,8 @@ namespace UnityEngine
 
         // The project's layer collision matrix, one mask of ignored layers per layer: car colliders moved to
         // VehicleNoGroundCollisions during jumps ignore the ground; a car just respawned (VehicleInvulnerable) goes
-        // through the other cars but still lands on the ground and passes triggers.
+        // through the other cars but still lands on the ground and passes triggers; the parts a car loses (VehicleParts)
+        // fall to the ground, through the cars.
         static readonly int[] ignoredLayers = BuildCollisionMatrix();
 
         const int Iterations = 8;
@@ -195,6 +196,7 @@ namespace UnityEngine
             foreach (string layer in new[] { "Vehicles", "Wheels", "VehicleNoGroundCollisions", "VehicleInvulnerable" })
             {
                 IgnoreLayers(ignored, "VehicleInvulnerable", layer);
+                IgnoreLayers(ignored, "VehicleParts", layer);
             }
             return ignored;
         }

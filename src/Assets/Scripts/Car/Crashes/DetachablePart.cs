@@ -74,9 +74,9 @@ public class DetachablePart : BaseCarPart
         foreach (var renderer in hiddenUntilDetached) {
             renderer.enabled = false;
         }
+        destroyedVisuals.transform.parent = transform;
         destroyedVisuals.transform.localPosition = defaultDestroyedPos;
         destroyedVisuals.transform.localRotation = defaultDestroyedRot;
-        destroyedVisuals.transform.parent = transform;
         destroyedVisuals.SetActive(false);
     }
 }
