@@ -73,7 +73,7 @@ namespace STC2.Tests
         public void WrongWayIsShownAndARespawnPutsTheCarBackOnTheTrackFacingTheRightWay()
         {
             string[] shows = GameProcess.Shows(GameProcess.Play(ToRace +
-                "hold UpArrow 1.5\nhold UpArrow+LeftArrow 4.5\nhold UpArrow 1.5\nshow\nhold Backspace 0.6\nwait 0.3\nshow\n"));
+                "hold UpArrow 1\nhold UpArrow+LeftArrow+LeftControl 2\nhold UpArrow 1.5\nshow\nhold Backspace 0.6\nwait 0.3\nshow\n"));
 
             Assert.Contains("wrong way", PlayerCar(shows[0]).Groups[8].Value);
             Assert.Contains("player1HUD/wrongDirectionMsg/label  \"Wrong way!\"", shows[0]);

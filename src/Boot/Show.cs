@@ -47,7 +47,8 @@ namespace Boot
                 return;
             }
 
-            output.WriteLine(string.Format(CultureInfo.InvariantCulture, "race {0}, {1}, time {2:0.00}, {3} laps", race.RaceType, race.CurrState, race.RaceTime, race.NumLaps));
+            output.WriteLine(string.Format(CultureInfo.InvariantCulture, "race {0}, {1}, time {2:0.00}, {3} laps{4}", race.RaceType, race.CurrState, race.RaceTime, race.NumLaps,
+                Time.timeScale != 1.0f ? string.Format(CultureInfo.InvariantCulture, ", time scale {0:0.00}", Time.timeScale) : ""));
             foreach (RaceCar car in race.Cars)
             {
                 LogicPlayer player = car.Player;
@@ -56,8 +57,9 @@ namespace Boot
                     race.GetCurrentRacePosition(player) + 1, player.CurrLap, car.RB.velocity.magnitude * 3.6f, car.gearbox.CurrentGear,
                     player.InWrongDirection ? ", wrong way" : "", player.FinishedRace ? ", finished" : "",
                     car.transform.position.x, car.transform.position.z, car.transform.eulerAngles.y, car.IsDrifting ? ", drifting" : "",
-                    car.GetComponent<RaceCarDestruction>().Health,
-                    (car.InCrash ? ", crashed" : "") + (player.InPostRespawnInvulnerability ? ", invulnerable" : "") + (player.Eliminated ? ", eliminated" : "")));
+                    car.DestructionController.Health,
+                    PartsOff(car) + (car.InCrash ? ", crashed (" + car.CrashAnimCtrl.AnimType + ")" : "") +
+                    (player.InPostRespawnInvulnerability ? ", invulnerable" : "") + (player.Eliminated ? ", eliminated" : "")));
             }
 
             // The dummy cars of a destruction event
@@ -77,6 +79,13 @@ namespace Boot
                 output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  camera {0} on car {1}: rect {2}",
                     camera.name, racingCamera != null && racingCamera.target != null ? racingCamera.target.Player.PlayerIndex.ToString() : "-", camera.rect));
             }
+        }
+
+        // The car's parts that came off
+        static string PartsOff(RaceCar car)
+        {
+            string[] off = Array.ConvertAll(Array.FindAll(car.DestructionController.Parts, part => part.IsDestroyed), part => part.name);
+            return off.Length > 0 ? ", parts off " + string.Join(" ", off) : "";
         }
 
         static void Print(TextWriter output, Transform t, string path)

@@ -60,6 +60,8 @@ namespace Boot
             SceneBuilder.LoadFields(vehicles, SceneBuilder.DataText("Vehicles", "vehicles.txt"));
             VehicleManager.Create();
             vehicles.vehicleClassSprites = BlankSprites(5);
+            // The crash slow motion: down to a quarter of the speed at once, back to normal over the last 40% of its time
+            vehicles.crashAnimsConfig.slowDownConfig.crashSlowDown = new AnimationCurve(new Keyframe(0.0f, 1.0f), new Keyframe(0.05f, 0.25f), new Keyframe(0.6f, 0.25f), new Keyframe(1.0f, 1.0f));
             vehicles.visualParams.playersNameFont = new Font { material = new Material(Shader.Find("GUI/Text Shader")) };
             foreach (VehicleInfo vehicle in vehicles.vehicles)
             {

@@ -75,8 +75,13 @@ namespace UnityEngine
             set { transform.rotation = value; }
         }
 
+        // A body whose object is inactive is not in the physics scene: forces on it are lost
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
+            if (!gameObject.activeInHierarchy)
+            {
+                return;
+            }
             switch (mode)
             {
                 case ForceMode.Force: linAcc += force / mass; break;
@@ -88,6 +93,10 @@ namespace UnityEngine
 
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
+            if (!gameObject.activeInHierarchy)
+            {
+                return;
+            }
             switch (mode)
             {
                 case ForceMode.Force: this.torque += torque; break;
