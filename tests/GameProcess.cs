@@ -31,12 +31,14 @@ namespace STC2.Tests
         }
 
         // Plays the script, then drives the player's car around the track's centre line until it has done the
-        // laps, steering from the car's position and heading that each show prints, then plays the rest
+        // laps, steering from the car's position and heading that each show prints (respawning when stuck), then
+        // plays the rest
         public static string PlayAndDriveLaps(string script, Vector2[] centreLine, int laps, string rest)
         {
             using (Process game = Process.Start(StartInfo(null, null)))
             {
                 game.StandardInput.Write(script);
+                int stuckSteps = 0;
                 for (int step = 0; step < 1000; step++)
                 {
                     game.StandardInput.WriteLine("show");
@@ -50,6 +52,15 @@ namespace STC2.Tests
                     if (int.Parse(car.Groups[1].Value) >= laps)
                     {
                         break;
+                    }
+
+                    // Stuck (against a wall, under another car): respawn, as a player would
+                    stuckSteps = int.Parse(car.Groups[2].Value) < 5 ? stuckSteps + 1 : 0;
+                    if (stuckSteps > 20)
+                    {
+                        game.StandardInput.WriteLine("hold Backspace 0.6");
+                        stuckSteps = 0;
+                        continue;
                     }
 
                     Vector2 position = new Vector2(float.Parse(car.Groups[3].Value, CultureInfo.InvariantCulture), float.Parse(car.Groups[4].Value, CultureInfo.InvariantCulture));
