@@ -1,3 +1,8 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Numerics;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -14,6 +19,72 @@ namespace STC2.Tests
 
         // Past the loading screen (Start) and the briefing (A), through the countdown
         const string IntoTheRace = "key Return\nwait 1\nkey Space\nwait 4\n";
+
+        // Track_Bedroom's centre line, from the game's data
+        static readonly Vector2[] Bedroom = Array.ConvertAll(
+            Array.Find(File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "Data", "Tracks", "tracks.txt")), line => line.StartsWith("Track_Bedroom;")).Split(';')[6].Split(' '),
+            point => new Vector2(float.Parse(point.Split(',')[0], CultureInfo.InvariantCulture), float.Parse(point.Split(',')[1], CultureInfo.InvariantCulture)));
+
+        // The event type n places below the normal race (above when negative), one lap, into the race
+        static string Race(int steps)
+        {
+            string move = string.Concat(Enumerable.Repeat(steps > 0 ? "key DownArrow\nwait 0.3\n" : "key UpArrow\nwait 0.3\n", Math.Abs(steps)));
+            return ToEventTypes + move + OneLapToVehicles + "key Space\nwait 2\n" + IntoTheRace;
+        }
+
+        static string Last(string output)
+        {
+            string[] shows = GameProcess.Shows(output);
+            return shows[shows.Length - 1];
+        }
+
+        [Theory]
+        [InlineData(-1, "BattleRace", 8)]
+        [InlineData(1, "TimeTrial", 1)]
+        [InlineData(5, "DeathRace", 8)]
+        public void ALapRaceEndsWhenThePlayerHasDoneTheLap(int steps, string type, int rows)
+        {
+            string results = Last(GameProcess.PlayAndDriveLaps(Race(steps), Bedroom, 1, "wait 2\nshow\n"));
+
+            Assert.Contains("race " + type + ", RaceFinished", results);
+            Assert.Equal(rows, Regex.Matches(results, @"ResultsScreen/row\d/nameLabel").Count);
+        }
+
+        [Fact]
+        public void Elimination_TheLastCarIsOutAfter30Seconds()
+        {
+            string[] shows = GameProcess.Shows(GameProcess.Play(Race(2) + "wait 25\nshow\nwait 7\nshow\n"));
+
+            Assert.Contains("eliminationInfo/infoLabel  \"Next player eliminated in\"", shows[0]);
+            Assert.Contains("eliminationInfo/timeLeftLabel  \"5\"", shows[0]);
+            Assert.Matches(@"car 0 .*eliminated", shows[1]);
+            Assert.Contains("race Elimination, RaceFinished", shows[1]);
+            Assert.Contains("ResultsScreen/row7/nameLabel  \"root\"", shows[1]);
+        }
+
+        [Fact]
+        public void DestructionDerby_Lasts120Seconds_AWreckedCarRespawnsInvulnerable()
+        {
+            string drive = string.Concat(Enumerable.Repeat("hold UpArrow 1\nshow\n", 40));
+            string[] shows = GameProcess.Shows(GameProcess.Play(Race(3) + drive + "wait 120\nshow\n"));
+
+            int crash = Array.FindIndex(shows, show => Regex.IsMatch(show, @"car \d .*crashed \("));
+            Assert.True(crash >= 0, "a car is wrecked");
+            string wrecked = Regex.Match(shows[crash], @"car (\d) .*crashed \(").Groups[1].Value;
+            int respawn = Array.FindIndex(shows, crash, show => Regex.IsMatch(show, "car " + wrecked + @" .*health 500, invulnerable"));
+            Assert.True(respawn > crash, "it respawns invulnerable");
+            Assert.Contains("race DestructionDerby, RaceFinished", shows[shows.Length - 1]);
+        }
+
+        [Fact]
+        public void Destruction_DummyCarsStayAroundThePlayerFor60Seconds()
+        {
+            string[] shows = GameProcess.Shows(GameProcess.Play(Race(4) + "wait 10\nshow\nwait 55\nshow\n"));
+
+            Assert.Equal(6, Regex.Matches(shows[0], "dummy car at").Count);
+            Assert.Contains("race Destruction, RaceFinished", shows[1]);
+            Assert.Contains("ResultsScreen/row0/nameLabel  \"root\"", shows[1]);
+        }
 
         [Fact]
         public void TwoPlayers_TheSecondJoinsCanLeaveAndRejoin_ThenSplitScreenWithTwoHUDs()
