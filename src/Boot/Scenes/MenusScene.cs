@@ -75,6 +75,7 @@ namespace Boot
                     field.SetValue(vehicles.powerUpPrefabs, new GameObject(field.Name));
                 }
             }
+            BuildPowerUpPrefabs(vehicles.powerUpPrefabs);
 
             LevelManager levels = new GameObject("LevelManager").AddComponent<LevelManager>();
             levels.tracksFile = SceneBuilder.DataText("Tracks", "tracks.txt");
@@ -91,6 +92,9 @@ namespace Boot
             new GameObject("GenericUserManager", typeof(GenericUserManager));
             return music;
         }
+
+        // The power-ups' prefabs (MenusScene.PowerUps.cs), in place of the blank ones
+        static partial void BuildPowerUpPrefabs(PowerUpPrefabs prefabs);
 
         // Blank placeholders for the art
         static Texture2D[] BlankTextures(int count)

@@ -95,6 +95,9 @@ namespace Boot
             BuildCameras();
             BuildWalls(track);
             BuildEventObjects(track);
+            BuildPickUps(track);
+            BuildPads(track);
+            BuildToys(track);
 
             VehicleGenericFXManager effects = new GameObject("VehicleGenericFXManager").AddComponent<VehicleGenericFXManager>();
             effects.sparksVFX = SceneBuilder.Child(effects.transform, "sparksVFX").gameObject.AddComponent<ParticleSystem>();
@@ -115,6 +118,12 @@ namespace Boot
         // The walls along the track (TrackScene.Walls.cs) and what each event type needs on it (TrackScene.Events.cs)
         static partial void BuildWalls(TrackInfo track);
         static partial void BuildEventObjects(TrackInfo track);
+
+        // The power-up pick-ups (TrackScene.PickUps.cs), the speed-up pads and trigger volumes (TrackScene.Pads.cs),
+        // the arena toys and props (TrackScene.Toys.cs)
+        static partial void BuildPickUps(TrackInfo track);
+        static partial void BuildPads(TrackInfo track);
+        static partial void BuildToys(TrackInfo track);
 
         // A trigger box across the road, ahead of the object
         static GameObject Zone(GameObject node)
