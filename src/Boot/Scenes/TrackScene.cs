@@ -18,6 +18,12 @@ namespace Boot
         const float CornerAcceleration = 12.0f;  // m/s^2 the cars hold in a turn
         const float TightTurnSpeedKmh = 80.0f;
 
+        static readonly string[] SFXEvents =
+        {
+            "RaceCountDown", "PowerUpAquired", "BoostActivated", "MissileFired", "MissileExplosion", "IncomingMissile", "EMPActivated",
+            "ShieldUp", "CarHealing", "Ball8Roll", "DefaultCarCrash", "MinorCarCrash", "BigCarCrash", "CarDestroyed", "ScissorsClosing"
+        };
+
         public static void Build(TrackInfo track)
         {
             Vector3[] layout = track.layout;
@@ -102,7 +108,9 @@ namespace Boot
             VehicleGenericFXManager effects = new GameObject("VehicleGenericFXManager").AddComponent<VehicleGenericFXManager>();
             effects.sparksVFX = SceneBuilder.Child(effects.transform, "sparksVFX").gameObject.AddComponent<ParticleSystem>();
 
-            new GameObject("STC2SFXManager").AddComponent<STC2SFXManager>().sfxEvents = new Shared.Audio.SFXManager.SFXEvent[0];
+            // The sound effects the race code plays by name, each a blank one-second clip
+            new GameObject("STC2SFXManager").AddComponent<STC2SFXManager>().sfxEvents = Array.ConvertAll(SFXEvents,
+                name => new Shared.Audio.SFXManager.SFXEvent { name = name, clip = AudioClip.Create(name, 44100, 1, 44100, false) });
 
             BuildInGameUI();
 

@@ -1,0 +1,30 @@
+using Xunit;
+
+namespace STC2.Tests
+{
+    // What the race tracks hold besides the road: power-ups, pads, volumes, toys, props, grass, music and sound.
+    public class TrackObjectsTests
+    {
+        // Sign in, single race: the event type n places below the normal race (above when negative), one lap, into
+        // the race just after the briefing
+        static string Race(int steps)
+        {
+            string script = "wait 10\nkey Return\nwait 3\nkey Escape\nwait 1.5\nkey DownArrow\nwait 0.3\nkey Space\nwait 1.5\n";
+            for (int i = 0; i < System.Math.Abs(steps); i++)
+            {
+                script += steps > 0 ? "key DownArrow\nwait 0.3\n" : "key UpArrow\nwait 0.3\n";
+            }
+            return script + "key Space\nwait 1.5\nkey Backspace\nwait 0.5\nkey Space\nwait 1.5\nkey Space\nwait 2\nkey Return\nwait 1\nkey Space\n";
+        }
+
+        [Fact]
+        public void TheRacePlaysAFavouriteSongFirstAndShowsItsInfo_TheCountdownSounds()
+        {
+            string[] shows = GameProcess.Shows(GameProcess.Play(Race(0) + "wait 0.5\nshow\n"));
+
+            Assert.Contains("STC2SFXManager/SFX Source 0  playing \"RaceCountDown\"", shows[0]);
+            Assert.Matches("STC2MusicManager/Main Music Source  playing \"(Carpet Burn|Pixel Drift)\"", shows[0]);
+            Assert.Matches("songInfoNotification/titleLabel  \"(Carpet Burn|Pixel Drift)\"", shows[0]);
+        }
+    }
+}
