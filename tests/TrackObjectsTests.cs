@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace STC2.Tests
@@ -15,6 +16,26 @@ namespace STC2.Tests
                 script += steps > 0 ? "key DownArrow\nwait 0.3\n" : "key UpArrow\nwait 0.3\n";
             }
             return script + "key Space\nwait 1.5\nkey Backspace\nwait 0.5\nkey Space\nwait 1.5\nkey Space\nwait 2\nkey Return\nwait 1\nkey Space\n";
+        }
+
+        [Fact]
+        public void ArenaToysMoveAndCarsPushProps()
+        {
+            string[] shows = GameProcess.Shows(GameProcess.Play(Race(3) + "wait 5\nshow\nhold UpArrow 2.2\nwait 1\nshow\n"));
+
+            string before = Regex.Match(shows[0], @"toy DrivableRoulette .*currAngle (\S+)").Groups[1].Value;
+            string after = Regex.Match(shows[1], @"toy DrivableRoulette .*currAngle (\S+)").Groups[1].Value;
+            Assert.NotEqual(before, after);
+            Assert.Matches(@"toy ToyScissors at \(-38.0, -38.0\): state \d timer", shows[1]);
+            Assert.Contains("toy ToyOctopus", shows[1]);
+            Assert.Matches(@"prop ToyBlock\d at .*, [1-9]\d*\.\d m/s", shows[1]);
+        }
+
+        [Fact]
+        public void ABattleRaceKeepsTheToysRunning_ANormalRaceStopsThem()
+        {
+            Assert.Matches(@"toy MovingToyTrain at \([^)]*\): distance", GameProcess.Play(Race(-1) + "wait 3\nshow\n"));
+            Assert.Matches(@"toy MovingToyTrain at \([^)]*\), off: distance", GameProcess.Play(Race(0) + "wait 3\nshow\n"));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -26,6 +27,7 @@ namespace Boot
                 output.WriteLine("language " + LocalizationManager.Instance.Language + ", options " + GameSetupInfo.Instance.UserInfo.optionsInfo.Language);
             }
             PrintRace(output);
+            PrintToys(output);
             for (int i = 0; i <= SceneManager.sceneCount; i++)
             {
                 Scene scene = i < SceneManager.sceneCount ? SceneManager.GetSceneAt(i) : UnityPlayer.DontDestroyOnLoadScene;
@@ -78,6 +80,30 @@ namespace Boot
                 RacingCamera racingCamera = camera.GetComponent<RacingCamera>();
                 output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  camera {0} on car {1}: rect {2}",
                     camera.name, racingCamera != null && racingCamera.target != null ? racingCamera.target.Player.PlayerIndex.ToString() : "-", camera.rect));
+            }
+        }
+
+        // The arena toys, with the state they keep for replays, and the props with their speed
+        static void PrintToys(TextWriter output)
+        {
+            foreach (BaseInteractiveElem toy in UnityEngine.Object.FindObjectsOfType<BaseInteractiveElem>())
+            {
+                BaseInteractiveElemState state = toy.GetState();
+                string fields = "";
+                foreach (FieldInfo field in state.GetType().GetFields())
+                {
+                    if (field.DeclaringType != typeof(BaseInteractiveElemState))
+                    {
+                        fields += string.Format(CultureInfo.InvariantCulture, " {0} {1:0.##}", field.Name, field.GetValue(state));
+                    }
+                }
+                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  toy {0} at ({1:0.0}, {2:0.0}){3}:{4}",
+                    toy.GetType().Name, toy.transform.position.x, toy.transform.position.z, state.active ? "" : ", off", fields));
+            }
+            foreach (DynamicObj prop in UnityEngine.Object.FindObjectsOfType<DynamicObj>())
+            {
+                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  prop {0} at ({1:0.0}, {2:0.0}, {3:0.0}), {4:0.0} m/s{5}",
+                    prop.name, prop.RB.position.x, prop.RB.position.y, prop.RB.position.z, prop.RB.velocity.magnitude, prop.Grabbed ? ", grabbed" : ""));
             }
         }
 
