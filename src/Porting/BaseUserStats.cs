@@ -1,4 +1,5 @@
 using Shared.Serialization;
+using Steamworks;
 
 namespace Porting
 {
@@ -17,5 +18,16 @@ namespace Porting
         public abstract void Serialize(IBasicSerializer serializer, string attribName);
 
         public abstract bool Deserialize(IBasicDeserializer deserializer);
+
+        // Saving the user saves the stats (the game's Serialize sends them to the platform), then the platform
+        // stores what it was sent
+        void ISerializable.Serialize(IBasicSerializer serializer, string attribName)
+        {
+            Serialize(serializer, attribName);
+            if (SteamManager.Initialized)
+            {
+                SteamUserStats.StoreStats();
+            }
+        }
     }
 }

@@ -1007,8 +1007,8 @@ public class RaceManager : MonoBehaviour
 		UserStats totalStats = setupInfo.UserInfo.Stats;
 		totalStats.totalEventsPlayed++;
 		totalStats.racesPlayedPerEventType[(int)setupInfo.eventSetup.eventType]++;
-		int playerIndex = results.playerResults[0].playerIndex;
-		if( GamepadInputs.IsLocalPlayer( cars[playerIndex].InputType ) )
+		int playerIndex = results.PlayersSorted[0].playerIndex;
+		if( playerIndex >= 0 && GamepadInputs.IsLocalPlayer( cars[playerIndex].InputType ) )
 		{
 			totalStats.totalEventsWon++;
 			totalStats.racesWonPerEventType[(int)setupInfo.eventSetup.eventType]++;
