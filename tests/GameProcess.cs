@@ -33,9 +33,9 @@ namespace STC2.Tests
         // Plays the script, then drives the player's car around the track's centre line until it has done the
         // laps, steering from the car's position and heading that each show prints (respawning when stuck), then
         // plays the rest
-        public static string PlayAndDriveLaps(string script, Vector2[] centreLine, int laps, string rest)
+        public static string PlayAndDriveLaps(string script, Vector2[] centreLine, int laps, string rest, string dataFolder = null)
         {
-            using (Process game = Process.Start(StartInfo(null, null)))
+            using (Process game = Process.Start(StartInfo(dataFolder, null)))
             {
                 game.StandardInput.Write(script);
                 int stuckSteps = 0;

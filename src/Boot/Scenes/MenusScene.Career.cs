@@ -48,6 +48,10 @@ namespace Boot
             CareerCupFinishedScreen cupFinished = SceneBuilder.Screen<CareerCupFinishedScreen>(canvas);
             cupFinished.goBackButton = SceneBuilder.Button(cupFinished.transform, "goBackButton", "BACK", cupFinished.OnGoBackToMenu);
             cupFinished.numberTextures = BlankSprites(CareerDefinition.NumContestantsPerCup);
+            for (int i = 0; i < cupFinished.numberTextures.Length; i++)
+            {
+                cupFinished.numberTextures[i].name = "Position" + (i + 1);
+            }
             cupFinished.nameLabels = SceneBuilder.Leaves<TextMeshProUGUI>(cupFinished.transform, "nameLabel", CareerDefinition.NumContestantsPerCup);
             cupFinished.pointLabels = SceneBuilder.Leaves<TextMeshProUGUI>(cupFinished.transform, "pointLabel", CareerDefinition.NumContestantsPerCup);
             SceneBuilder.FillUILeaves(cupFinished);
