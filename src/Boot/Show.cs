@@ -61,7 +61,9 @@ namespace Boot
                     car.transform.position.x, car.transform.position.z, car.transform.eulerAngles.y, car.IsDrifting ? ", drifting" : "",
                     car.DestructionController.Health,
                     PartsOff(car) + (car.InCrash ? ", crashed (" + car.CrashAnimCtrl.AnimType + ")" : "") +
-                    (player.InPostRespawnInvulnerability ? ", invulnerable" : "") + (player.Eliminated ? ", eliminated" : "")));
+                    (player.InPostRespawnInvulnerability ? ", invulnerable" : "") + (player.Eliminated ? ", eliminated" : "") +
+                    (player.BoostState != LogicPlayer.BoostType.NotBoosting ? ", boost " + player.BoostState : "") +
+                    (car.MustStickToGround ? ", stuck to ground" : "") + (car.NumWheelsInGrass > 0 ? ", " + car.NumWheelsInGrass + " wheels in grass" : "")));
             }
 
             // The dummy cars of a destruction event
