@@ -39,6 +39,14 @@ namespace STC2.Tests
         }
 
         [Fact]
+        public void ASpeedUpPadPushesTheCarPastItsUsualSpeed()
+        {
+            string show = GameProcess.Play(Race(1) + "wait 4\nhold UpArrow 4.5\nshow\n");
+
+            Assert.Matches(@"car 0 .*: place \d, lap 0, 1[0-9]\d km/h", show);
+        }
+
+        [Fact]
         public void TheRacePlaysAFavouriteSongFirstAndShowsItsInfo_TheCountdownSounds()
         {
             string[] shows = GameProcess.Shows(GameProcess.Play(Race(0) + "wait 0.5\nshow\n"));
