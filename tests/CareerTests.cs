@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.IO;
 using System.Numerics;
 using Xunit;
@@ -15,9 +14,7 @@ namespace STC2.Tests
         // Buy the first car (the Buggy) and go back to the career menu
         const string BuyFirstCar = ToShop + "key Space\nwait 1\nkey Space\nwait 1.5\nkey Escape\nwait 1.5\n";
 
-        static readonly Vector2[] Bedroom = Array.ConvertAll(
-            Array.Find(File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "Data", "Tracks", "tracks.txt")), line => line.StartsWith("Track_Bedroom;")).Split(';')[6].Split(' '),
-            point => new Vector2(float.Parse(point.Split(',')[0], CultureInfo.InvariantCulture), float.Parse(point.Split(',')[1], CultureInfo.InvariantCulture)));
+        static readonly Vector2[] Bedroom = GameProcess.CentreLine("Track_Bedroom");
 
         [Fact]
         public void Garage_BuyACar_NotOneWithoutTheMoney_ThenAnUpgrade()

@@ -1,6 +1,4 @@
 using System;
-using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Numerics;
 using System.Text.RegularExpressions;
@@ -20,10 +18,7 @@ namespace STC2.Tests
         // Past the loading screen (Start) and the briefing (A), through the countdown
         const string IntoTheRace = "key Return\nwait 1\nkey Space\nwait 4\n";
 
-        // Track_Bedroom's centre line, from the game's data
-        static readonly Vector2[] Bedroom = Array.ConvertAll(
-            Array.Find(File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "Data", "Tracks", "tracks.txt")), line => line.StartsWith("Track_Bedroom;")).Split(';')[6].Split(' '),
-            point => new Vector2(float.Parse(point.Split(',')[0], CultureInfo.InvariantCulture), float.Parse(point.Split(',')[1], CultureInfo.InvariantCulture)));
+        static readonly Vector2[] Bedroom = GameProcess.CentreLine("Track_Bedroom");
 
         // The event type n places below the normal race (above when negative), one lap, into the race
         static string Race(int steps)

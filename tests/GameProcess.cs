@@ -75,6 +75,14 @@ namespace STC2.Tests
             }
         }
 
+        // A track's centre line, from the game's data (src/Data/Tracks/tracks.txt)
+        public static Vector2[] CentreLine(string sceneName)
+        {
+            string track = Array.Find(File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "Data", "Tracks", "tracks.txt")), line => line.StartsWith(sceneName + ";"));
+            return Array.ConvertAll(track.Split(';')[6].Split(' '),
+                point => new Vector2(float.Parse(point.Split(',')[0], CultureInfo.InvariantCulture), float.Parse(point.Split(',')[1], CultureInfo.InvariantCulture)));
+        }
+
         // The point of the closed line the given distance ahead of the point of it nearest to position
         static Vector2 PointAhead(Vector2[] line, Vector2 position, float distance)
         {

@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using System.IO;
 using System.Numerics;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -18,10 +17,7 @@ namespace STC2.Tests
         // Past the loading screen (Start) and the briefing (A), through the countdown
         const string ToRace = ToLoadedTrack + "key Return\nwait 1\nkey Space\nwait 4\n";
 
-        // Track_Bedroom's centre line, from the game's data
-        static readonly Vector2[] Bedroom = Array.ConvertAll(
-            Array.Find(File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "Data", "Tracks", "tracks.txt")), line => line.StartsWith("Track_Bedroom;")).Split(';')[6].Split(' '),
-            point => new Vector2(float.Parse(point.Split(',')[0], CultureInfo.InvariantCulture), float.Parse(point.Split(',')[1], CultureInfo.InvariantCulture)));
+        static readonly Vector2[] Bedroom = GameProcess.CentreLine("Track_Bedroom");
 
         // The player's car line of a show: its lap, speed, gear and heading
         static Match PlayerCar(string show)
