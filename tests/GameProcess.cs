@@ -39,7 +39,7 @@ namespace STC2.Tests
             {
                 game.StandardInput.Write(script);
                 int stuckSteps = 0;
-                for (int step = 0; step < 1000; step++)
+                for (int step = 0; step < 2000; step++)
                 {
                     game.StandardInput.WriteLine("show");
                     Match car;
