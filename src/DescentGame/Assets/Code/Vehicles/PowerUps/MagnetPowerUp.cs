@@ -304,6 +304,7 @@ public class MagnetPowerUp : BasePowerUp {
 		if (state == State.GrabbingObject || state == State.ObjectOnTop) {
 			state = State.RestoreScale;
 			timer = 0.0f;
+			selectedObj.SetGrabbedByPlayer(null);
 
 			if (magnetFX != null) {
 				magnetFX.Release();
