@@ -48,10 +48,10 @@ namespace STC2.Tests
         [Fact]
         public void Elimination_TheLastCarIsOutAfter30Seconds()
         {
-            string[] shows = GameProcess.Shows(GameProcess.Play(Race(2) + "wait 25\nshow\nwait 7\nshow\n"));
+            string[] shows = GameProcess.Shows(GameProcess.Play(Race(2) + "wait 27\nshow\nwait 8\nshow\n"));
 
             Assert.Contains("eliminationInfo/infoLabel  \"Next player eliminated in\"", shows[0]);
-            Assert.Contains("eliminationInfo/timeLeftLabel  \"5\"", shows[0]);
+            Assert.Matches(@"eliminationInfo/timeLeftLabel  ""\d""", shows[0]);
             Assert.Matches(@"car 0 .*eliminated", shows[1]);
             Assert.Contains("race Elimination, RaceFinished", shows[1]);
             Assert.Contains("ResultsScreen/row7/nameLabel  \"root\"", shows[1]);

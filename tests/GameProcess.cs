@@ -46,10 +46,10 @@ namespace STC2.Tests
                     do
                     {
                         string line = game.StandardOutput.ReadLine() ?? throw new Exception("the game ended while driving");
-                        car = Regex.Match(line, @"car 0 .*lap (-?\d+), (\d+) km/h, gear -?\d+, at \((\S+), (\S+)\) heading (\d+)");
+                        car = Regex.Match(line, @"car 0 .*lap (-?\d+), (\d+) km/h, gear -?\d+, at \((\S+), (\S+)\) heading (\d+).*");
                     }
                     while (!car.Success);
-                    if (int.Parse(car.Groups[1].Value) >= laps)
+                    if (int.Parse(car.Groups[1].Value) >= laps || car.Value.Contains(", eliminated"))
                     {
                         break;
                     }
