@@ -31,12 +31,13 @@ namespace STC2.Tests
         }
 
         // Plays the script, then drives the player's car around the track's centre line until it has done the
-        // laps, steering from the car's position and heading that each show prints (respawning when stuck), then
-        // plays the rest
-        public static string PlayAndDriveLaps(string script, Vector2[] centreLine, int laps, string rest, string dataFolder = null)
+        // laps, steering from the car's position and heading that each show prints (respawning when stuck, firing
+        // the power-up it holds if asked), then plays the rest; returns all the game printed
+        public static string PlayAndDriveLaps(string script, Vector2[] centreLine, int laps, string rest, string dataFolder = null, bool fire = false)
         {
             using (Process game = Process.Start(StartInfo(dataFolder, null)))
             {
+                var driving = new System.Text.StringBuilder();
                 game.StandardInput.Write(script);
                 int stuckSteps = 0;
                 for (int step = 0; step < 2000; step++)
@@ -46,6 +47,7 @@ namespace STC2.Tests
                     do
                     {
                         string line = game.StandardOutput.ReadLine() ?? throw new Exception("the game ended while driving");
+                        driving.AppendLine(line);
                         car = Regex.Match(line, @"car 0 .*lap (-?\d+), (\d+) km/h, gear -?\d+, at \((\S+), (\S+)\) heading (\d+).*");
                     }
                     while (!car.Success);
@@ -66,12 +68,13 @@ namespace STC2.Tests
                     Vector2 position = new Vector2(float.Parse(car.Groups[3].Value, CultureInfo.InvariantCulture), float.Parse(car.Groups[4].Value, CultureInfo.InvariantCulture));
                     Vector2 target = PointAhead(centreLine, position, 14.0f) - position;
                     double error = (Math.Atan2(target.X, target.Y) * 180.0 / Math.PI - int.Parse(car.Groups[5].Value) + 540.0) % 360.0 - 180.0;
-                    string keys = (int.Parse(car.Groups[2].Value) < 80 ? "+UpArrow" : "") + (error > 4.0 ? "+RightArrow" : error < -4.0 ? "+LeftArrow" : "");
+                    string keys = (int.Parse(car.Groups[2].Value) < 80 ? "+UpArrow" : "") + (error > 4.0 ? "+RightArrow" : error < -4.0 ? "+LeftArrow" : "") +
+                                  (fire && car.Value.Contains(", holds ") ? "+Space" : "");
                     game.StandardInput.WriteLine(keys.Length > 0 ? "hold " + keys.Substring(1) + " 0.1" : "wait 0.1");
                 }
                 game.StandardInput.Write(rest);
                 game.StandardInput.Close();
-                return Finish(game);
+                return driving + Finish(game);
             }
         }
 

@@ -32,10 +32,34 @@ namespace STC2.Tests
         }
 
         [Fact]
-        public void ABattleRaceKeepsTheToysRunning_ANormalRaceStopsThem()
+        public void ABattleRaceKeepsTheToysRunningAndThePickUps_ANormalRaceStopsTheToysAndRemovesThePickUps()
         {
-            Assert.Matches(@"toy MovingToyTrain at \([^)]*\): distance", GameProcess.Play(Race(-1) + "wait 3\nshow\n"));
-            Assert.Matches(@"toy MovingToyTrain at \([^)]*\), off: distance", GameProcess.Play(Race(0) + "wait 3\nshow\n"));
+            string battle = GameProcess.Play(Race(-1) + "wait 3\nshow\n"), normal = GameProcess.Play(Race(0) + "wait 3\nshow\n");
+
+            Assert.Matches(@"toy MovingToyTrain at \([^)]*\): distance", battle);
+            Assert.Contains("pick-up boxes Idle: 16", battle);
+            Assert.Matches(@"toy MovingToyTrain at \([^)]*\), off: distance", normal);
+            Assert.DoesNotContain("pick-up boxes", normal);
+        }
+
+        [Fact]
+        public void ACarInTheGrassIsSlowed()
+        {
+            string[] shows = GameProcess.Shows(GameProcess.Play(Race(1) + "wait 4\nhold UpArrow 3\nhold UpArrow+LeftArrow 0.5\nhold UpArrow 1\nshow\nhold UpArrow 0.5\nshow\n"));
+
+            Match before = Regex.Match(shows[shows.Length - 2], @"car 0 .*, (\d+) km/h, .*, 4 wheels in grass"), after = Regex.Match(shows[shows.Length - 1], @"car 0 .*, (\d+) km/h, .*, 4 wheels in grass");
+            Assert.True(after.Success, "in the grass");
+            Assert.True(int.Parse(after.Groups[1].Value) < int.Parse(before.Groups[1].Value), "slowed with the throttle down");
+        }
+
+        [Fact]
+        public void APickUpBoxGivesItsPowerUp_FiringTheBoostSpeedsTheCarUp()
+        {
+            string output = GameProcess.PlayAndDriveLaps(Race(1) + "wait 4\n", GameProcess.CentreLine("Track_Bedroom"), 1, "", fire: true);
+
+            Assert.Contains("pick-up boxes Hidden: 1", output);
+            Assert.Matches(@"car 0 .*, holds Boost", output);
+            Assert.Matches(@"car 0 .*, 2\d\d km/h, .*, boost NormalBoost", output);
         }
 
         [Fact]

@@ -63,7 +63,9 @@ namespace Boot
                     PartsOff(car) + (car.InCrash ? ", crashed (" + car.CrashAnimCtrl.AnimType + ")" : "") +
                     (player.InPostRespawnInvulnerability ? ", invulnerable" : "") + (player.Eliminated ? ", eliminated" : "") +
                     (player.BoostState != LogicPlayer.BoostType.NotBoosting ? ", boost " + player.BoostState : "") +
-                    (car.MustStickToGround ? ", stuck to ground" : "") + (car.NumWheelsInGrass > 0 ? ", " + car.NumWheelsInGrass + " wheels in grass" : "")));
+                    (car.MustStickToGround ? ", stuck to ground" : "") + (car.NumWheelsInGrass > 0 ? ", " + car.NumWheelsInGrass + " wheels in grass" : "") +
+                    (player.CurrPowerUp != PowerUpType.Invalid ? ", holds " + player.CurrPowerUp : "") +
+                    (car.DestructionController.Shield != null ? ", shield" : "") + (car.InFlippingAnim ? ", flipping" : "")));
             }
 
             // The dummy cars of a destruction event
@@ -85,9 +87,24 @@ namespace Boot
             }
         }
 
-        // The arena toys, with the state they keep for replays, and the props with their speed
+        // The arena toys, with the state they keep for replays, the props with their speed, the power-ups out of their
+        // pools and the pick-up boxes by state
         static void PrintToys(TextWriter output)
         {
+            foreach (PooledObject powerUp in UnityEngine.Object.FindObjectsOfType<PooledObject>())
+            {
+                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  power-up {0} at ({1:0.0}, {2:0.0}, {3:0.0})",
+                    powerUp.name, powerUp.transform.position.x, powerUp.transform.position.y, powerUp.transform.position.z));
+            }
+            PowerUpPickUp[] boxes = UnityEngine.Object.FindObjectsOfType<PowerUpPickUp>();
+            foreach (PowerUpPickUp.State state in Enum.GetValues(typeof(PowerUpPickUp.State)))
+            {
+                int count = Array.FindAll(boxes, box => box.CurrState == state).Length;
+                if (count > 0)
+                {
+                    output.WriteLine("  pick-up boxes " + state + ": " + count);
+                }
+            }
             foreach (BaseInteractiveElem toy in UnityEngine.Object.FindObjectsOfType<BaseInteractiveElem>())
             {
                 BaseInteractiveElemState state = toy.GetState();
