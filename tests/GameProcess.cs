@@ -48,7 +48,7 @@ namespace STC2.Tests
                     {
                         string line = game.StandardOutput.ReadLine() ?? throw new Exception("the game ended while driving");
                         driving.AppendLine(line);
-                        car = Regex.Match(line, @"car 0 .*lap (-?\d+), (\d+) km/h, gear -?\d+, at \((\S+), (\S+)\) heading (\d+).*");
+                        car = PlayerCar(line);
                     }
                     while (!car.Success);
                     if (int.Parse(car.Groups[1].Value) >= laps || car.Value.Contains(", eliminated"))
@@ -56,26 +56,37 @@ namespace STC2.Tests
                         break;
                     }
 
-                    // Stuck (against a wall, under another car): respawn, as a player would
-                    stuckSteps = int.Parse(car.Groups[2].Value) < 5 ? stuckSteps + 1 : 0;
-                    if (stuckSteps > 20)
-                    {
-                        game.StandardInput.WriteLine("hold Backspace 0.6");
-                        stuckSteps = 0;
-                        continue;
-                    }
-
-                    Vector2 position = new Vector2(float.Parse(car.Groups[3].Value, CultureInfo.InvariantCulture), float.Parse(car.Groups[4].Value, CultureInfo.InvariantCulture));
-                    Vector2 target = PointAhead(centreLine, position, 14.0f) - position;
-                    double error = (Math.Atan2(target.X, target.Y) * 180.0 / Math.PI - int.Parse(car.Groups[5].Value) + 540.0) % 360.0 - 180.0;
-                    string keys = (int.Parse(car.Groups[2].Value) < 80 ? "+UpArrow" : "") + (error > 4.0 ? "+RightArrow" : error < -4.0 ? "+LeftArrow" : "") +
-                                  (fire && car.Value.Contains(", holds ") ? "+Space" : "");
-                    game.StandardInput.WriteLine(keys.Length > 0 ? "hold " + keys.Substring(1) + " 0.1" : "wait 0.1");
+                    game.StandardInput.WriteLine(Steer(car, centreLine, fire, ref stuckSteps));
                 }
                 game.StandardInput.Write(rest);
                 game.StandardInput.Close();
                 return driving + Finish(game);
             }
+        }
+
+        // The player's car line printed by show: lap, speed, position and heading
+        public static Match PlayerCar(string line)
+        {
+            return Regex.Match(line, @"car 0 .*lap (-?\d+), (\d+) km/h, gear -?\d+, at \((\S+), (\S+)\) heading (\d+).*");
+        }
+
+        // The keys that steer the car of that line towards the centre line ahead, throttle under 80 km/h (respawning when
+        // stuck against a wall or under another car, as a player would)
+        public static string Steer(Match car, Vector2[] centreLine, bool fire, ref int stuckSteps)
+        {
+            stuckSteps = int.Parse(car.Groups[2].Value) < 5 ? stuckSteps + 1 : 0;
+            if (stuckSteps > 20)
+            {
+                stuckSteps = 0;
+                return "hold Backspace 0.6";
+            }
+
+            Vector2 position = new Vector2(float.Parse(car.Groups[3].Value, CultureInfo.InvariantCulture), float.Parse(car.Groups[4].Value, CultureInfo.InvariantCulture));
+            Vector2 target = PointAhead(centreLine, position, 14.0f) - position;
+            double error = (Math.Atan2(target.X, target.Y) * 180.0 / Math.PI - int.Parse(car.Groups[5].Value) + 540.0) % 360.0 - 180.0;
+            string keys = (int.Parse(car.Groups[2].Value) < 80 ? "+UpArrow" : "") + (error > 4.0 ? "+RightArrow" : error < -4.0 ? "+LeftArrow" : "") +
+                          (fire && car.Value.Contains(", holds ") ? "+Space" : "");
+            return keys.Length > 0 ? "hold " + keys.Substring(1) + " 0.1" : "wait 0.1";
         }
 
         // A track's centre line, from the game's data (src/Data/Tracks/tracks.txt)
@@ -117,7 +128,7 @@ namespace STC2.Tests
             }
         }
 
-        static ProcessStartInfo StartInfo(string dataFolder, IDictionary<string, string> env)
+        internal static ProcessStartInfo StartInfo(string dataFolder, IDictionary<string, string> env)
         {
             var psi = new ProcessStartInfo("dotnet")
             {
@@ -159,7 +170,7 @@ namespace STC2.Tests
             return output.Split("scene ", StringSplitOptions.RemoveEmptyEntries);
         }
 
-        static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -78,6 +78,17 @@ namespace Boot
                 }
             }
 
+            // Online: each remote player's connection, readiness to start and lag (its pings' round trips)
+            if (race.OnlineController != null)
+            {
+                foreach (Online.OnlinePlayerController remote in race.OnlineController.RemotePlayers)
+                {
+                    output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  online player {0} {1}: {2}{3}, lag {4:0} ms, tick {5}", remote.PlayerIndex,
+                        remote.NetworkPlayer.Name, remote.PlayerConnected ? "connected" : "disconnected", remote.ReadyToStartRace ? ", ready" : "",
+                        remote.AvgLag * 1000.0f, race.OnlineController.TicksSinceGameStart));
+                }
+            }
+
             // Each active camera: the car its racing camera follows and its part of the screen
             foreach (Camera camera in race.CamMgr.ActiveCameras)
             {

@@ -422,7 +422,7 @@ namespace Online {
 
         public void HandlePingMessage(MsgPing msg) {
             if (!msg.ack) {
-                if (msg.playerIndex == playerIndex) {
+                if (msg.playerIndex == onlineRaceCtrl.LocalPlayer.PlayerIndex) {
                     //send it back
                     msg.ack = true;
                     msg.SendMessage(networkPlayer);

@@ -162,7 +162,7 @@ namespace Online
             {
                 case MessageType.Ping:
                     pingMsg = (MsgPing)msg;
-                    remPlayer = FindRemotePlayer(pingMsg.playerIndex);
+                    remPlayer = FindRemotePlayer(from);
                     if(remPlayer != null)
                     {
                         remPlayer.HandlePingMessage(pingMsg);
