@@ -3,6 +3,8 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.Universal;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using TMPro;
@@ -28,6 +30,7 @@ namespace Boot
             }
             PrintRace(output);
             PrintToys(output);
+            PrintRender(output);
             for (int i = 0; i <= SceneManager.sceneCount; i++)
             {
                 Scene scene = i < SceneManager.sceneCount ? SceneManager.GetSceneAt(i) : UnityPlayer.DontDestroyOnLoadScene;
@@ -123,6 +126,45 @@ namespace Boot
             {
                 output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  prop {0} at ({1:0.0}, {2:0.0}, {3:0.0}), {4:0.0} m/s{5}",
                     prop.name, prop.RB.position.x, prop.RB.position.y, prop.RB.position.z, prop.RB.velocity.magnitude, prop.Grabbed ? ", grabbed" : ""));
+            }
+        }
+
+        // What the rendering helpers make of the screen: each racing camera's post-process (its saturation, on or off),
+        // fade, highlighted object and the motion blur; the sky's time and sun; the start-line sign; the slot machine;
+        // the scrolling screen, the flags, the glass, the scenery culled; the menu camera and the cars' name plaques
+        static void PrintRender(TextWriter output)
+        {
+            FieldInfo fadeState = typeof(BaseFadableBehaviour).GetField("fadeState", BindingFlags.NonPublic | BindingFlags.Instance);
+            foreach (RacingCamera camera in UnityEngine.Object.FindObjectsOfType<RacingCamera>())
+            {
+                Transform volume = camera.transform.Find(CameraPostProController.PostProVolumeName);
+                ColorAdjustments adjustments = volume != null ? (ColorAdjustments)volume.GetComponent<Volume>().profile.components[0] : null;
+                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  render camera {0}: saturation {1:0}, post-pro {2}, fade {3}, highlight {4}, motion blur {5:0.00}",
+                    camera.name, adjustments != null && adjustments.active ? adjustments.saturation.value : 0.0f, camera.GetComponent<Volume>().enabled ? "on" : "off",
+                    fadeState.GetValue(camera.FadeController), camera.HighlightController.SelectedObj != null ? camera.HighlightController.SelectedObj.name : "-",
+                    FinalCompositionManager.Instance.MotionBlurIntensity));
+            }
+            ProceduralSky sky = UnityEngine.Object.FindObjectOfType<ProceduralSky>();
+            CasinoStartLineLightsController sign = UnityEngine.Object.FindObjectOfType<CasinoStartLineLightsController>();
+            SlotMachineVisualController slots = UnityEngine.Object.FindObjectOfType<SlotMachineVisualController>();
+            if (sky != null)
+            {
+                Material letters = sign.lights[0].sharedMaterial;
+                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  render sky {0:00}:{1:00}, sun {2:0.00}; sign letters {3:0.00}, border {4:0}, neon {5:0.00}; slot machine light {6}, slots {7:0.00} {8:0.00} {9:0.00}",
+                    sky.hour, sky.minute, sky.sunLight.intensity, letters.GetFloat("_LettersIllum"), letters.GetFloat("_BorderIllum"), sign.neonTubes.sharedMaterial.GetFloat("_NeonTubesProp"),
+                    slots.slotMachineLight.color, slots.SlotMats[0].GetFloat("_SlotOffset"), slots.SlotMats[1].GetFloat("_SlotOffset"), slots.SlotMats[2].GetFloat("_SlotOffset")));
+                VisibilityZone zone = UnityEngine.Object.FindObjectOfType<VisibilityZone>();
+                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  render screen offset {0:0.00}, flags frame {1:0.00}, glass centre {2}, road spectrum {3}, scenery hidden {4}",
+                    UnityEngine.Object.FindObjectOfType<UVCrawler>().GetComponent<Renderer>().sharedMaterial.GetTextureOffset("_MainTex").x,
+                    UnityEngine.Object.FindObjectOfType<PerVertexAnimController>().GetComponent<Renderer>().sharedMaterial.GetFloat("_AnimTime"),
+                    GameObject.Find("Glass").GetComponent<Renderer>().sharedMaterial.GetVector("_ProjectionCenter"),
+                    GameObject.Find("Road Mesh").GetComponent<Renderer>().sharedMaterial.GetTexture("_SpectrumMap")?.name ?? "-", zone.culledObjs.FindAll(r => !r.enabled).Count));
+            }
+            MenuBackground background = UnityEngine.Object.FindObjectOfType<MenuBackground>();
+            if (background != null)
+            {
+                Texture plaque = background.singleRaceCarNames[0].GetComponent<Renderer>().sharedMaterial.GetTexture("_MainTex");
+                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  render menu camera at {0}, plaque {1}", background.menuCamera.transform.position, plaque != null ? plaque.name : "-"));
             }
         }
 

@@ -141,7 +141,11 @@ namespace Boot
                 background.cupGizmos[i] = SceneBuilder.Child(shelf, "cupGizmo" + i).gameObject.AddComponent<CupGizmo>();
                 background.cupGizmos[i].dropVFX = new GameObject("dropVFX");
             }
+            BuildBackgroundExtras(background);
         }
+
+        // The camera's drift at each of its positions and the cars' name plaques (MenusScene.Extras.cs)
+        static partial void BuildBackgroundExtras(MenuBackground background);
 
         // The overlays above the screens: money and stars, the career tutorials and the unlock notifications
         static void BuildOverlays(MenuManagerUUI manager)

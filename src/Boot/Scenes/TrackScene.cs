@@ -121,6 +121,7 @@ namespace Boot
             race.aiTrack = aiTrack;
             race.road = road;
             race.minimap = Minimap(track);
+            BuildRender(track);
         }
 
         // The walls along the track (TrackScene.Walls.cs) and what each event type needs on it (TrackScene.Events.cs)
@@ -132,6 +133,9 @@ namespace Boot
         static partial void BuildPickUps(TrackInfo track);
         static partial void BuildPads(TrackInfo track);
         static partial void BuildToys(TrackInfo track);
+
+        // The scenery's rendering helpers and the development tools, after the race manager (TrackScene.Render.cs)
+        static partial void BuildRender(TrackInfo track);
 
         // A trigger box across the road, ahead of the object
         static GameObject Zone(GameObject node)

@@ -100,9 +100,11 @@ namespace UnityEngine
         public void SetFloat(string name, float value) { SetFloat(Shader.PropertyToID(name), value); }
         public void SetFloat(int nameID, float value) { m_Values[nameID] = value; }
         public float GetFloat(int nameID) { return Get(nameID, 0f); }
+        public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
 
         public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
         public void SetColor(int nameID, Color value) { m_Values[nameID] = value; }
+        public Color GetColor(string name) { return Get(Shader.PropertyToID(name), new Color(0f, 0f, 0f, 0f)); }
 
         public void SetVector(string name, Vector4 value) { SetVector(Shader.PropertyToID(name), value); }
         public void SetVector(int nameID, Vector4 value) { m_Values[nameID] = value; }
@@ -110,6 +112,8 @@ namespace UnityEngine
 
         public void SetTexture(string name, Texture value) { SetTexture(Shader.PropertyToID(name), value); }
         public void SetTexture(int nameID, Texture value) { m_Values[nameID] = value; }
+        public Texture GetTexture(string name) { return Get<Texture>(Shader.PropertyToID(name), null); }
+        public Vector2 GetTextureOffset(string name) { Vector4 st = GetST(Shader.PropertyToID(name)); return new Vector2(st.z, st.w); }
 
         // Offset and scale live in the texture's "_ST" vector (scale in xy, offset in zw), kept under the negated id.
         public void SetTextureOffset(int nameID, Vector2 value)
