@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -66,6 +67,7 @@ namespace Boot
                     (car.MustStickToGround ? ", stuck to ground" : "") + (car.NumWheelsInGrass > 0 ? ", " + car.NumWheelsInGrass + " wheels in grass" : "") +
                     (player.CurrPowerUp != PowerUpType.Invalid ? ", holds " + player.CurrPowerUp : "") +
                     (car.DestructionController.Shield != null ? ", shield" : "") + (car.InFlippingAnim ? ", flipping" : "")));
+                PrintLooks(output, car);
             }
 
             // The dummy cars of a destruction event
@@ -85,6 +87,23 @@ namespace Boot
                 output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  camera {0} on car {1}: rect {2}",
                     camera.name, racingCamera != null && racingCamera.target != null ? racingCamera.target.Player.PlayerIndex.ToString() : "-", camera.rect));
             }
+        }
+
+        // What a player sees and hears of a car: its body's material (the paintjob's, or the invulnerability's...), its loudest engine sound, its drift smoke and sparks, the coat
+        // effect it shows, its steering wheel's turn and the rumble of its pad
+        static void PrintLooks(TextWriter output, RaceCar car)
+        {
+            RaceCarVisuals visuals = car.GetComponent<RaceCarVisuals>();
+            VehicleEffectsController effects = car.GetComponentInChildren<VehicleEffectsController>(true);
+            AudioSource[] engine = car.transform.Find("Engine Audio Sources").GetComponents<AudioSource>();
+            AudioSource loudest = Array.Find(engine, source => source.volume == engine.Max(s => s.volume));
+            RaceCarRumbling rumbling = car.GetComponent<RaceCarRumbling>();
+            output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  looks car {0}: body {1}, engine \"{2}\" pitch {3:0.00} volume {4:0.00}{10}, drift smoke {5}, sparks {6}, coat {7}, steering wheel {8:0}{9}",
+                car.Player.PlayerIndex, visuals.visualsRoot.Find("Body").GetComponent<Renderer>().sharedMaterial.name, loudest.clip.name, loudest.pitch, loudest.volume,
+                effects.normalDriftFX[0].isEmitting ? "on" : "off", effects.GetComponentInChildren<WheelDriftVFXController>(true).ChargingTier, effects.coatFX.CurrEffect,
+                Mathf.Repeat(visuals.steeringWheel.localEulerAngles.y + 180.0f, 360.0f) - 180.0f,
+                rumbling.enabled ? string.Format(CultureInfo.InvariantCulture, ", rumble {0:0.00}", typeof(RaceCarRumbling).GetField("currVibration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rumbling)) : "",
+                loudest.isPlaying ? "" : " (paused)"));
         }
 
         // The arena toys, with the state they keep for replays, the props with their speed, the power-ups out of their

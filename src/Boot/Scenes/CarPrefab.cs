@@ -59,7 +59,8 @@ namespace Boot
                 {
                     paintjob.material = new Material(Shader.Find(visuals.ValidPaintjobShaders[2])) { name = paintjob.name };
                 }
-                SceneBuilder.Child(visuals.visualsRoot, "Body").gameObject.AddComponent<MeshRenderer>().sharedMaterial = vehicle.paintjobs[0].material;
+                GameObject body = SceneBuilder.Child(visuals.visualsRoot, "Body").gameObject;
+                body.AddComponent<SkinnedMeshRenderer>().sharedMaterial = vehicle.paintjobs[0].material;
                 Parts(visuals.visualsRoot, wheelVisuals);
                 visuals.wheelsRoot = wheels;
                 visuals.frontLeftWheel = wheelVisuals[0];
@@ -68,10 +69,14 @@ namespace Boot
                 visuals.rearRightWheel = wheelVisuals[3];
                 visuals.invulnerabilityMat = new Material(Shader.Find("Vehicle/Vehicle Invulnerability Shader"));
                 visuals.eliminatedMat = new Material(Shader.Find("Vehicle/Vehicle Eliminated Shader"));
-                SceneBuilder.Child(car.transform, "Effects").gameObject.AddComponent<VehicleEffectsController>();
+                VehicleEffectsController effects = SceneBuilder.Child(car.transform, "Effects").gameObject.AddComponent<VehicleEffectsController>();
+                BuildLooksAndSounds(vehicle, visuals, body, effects, wheelVisuals);
                 return car;
             }
         }
+
+        // The paintjobs' decals, the driver, the dents, the coat and drift effects, the sounds and the rumble (CarPrefab.Visuals.cs)
+        static partial void BuildLooksAndSounds(VehicleInfo vehicle, RaceCarVisuals visuals, GameObject body, VehicleEffectsController effects, WheelVisualInfo[] wheels);
 
         // The parts the car's damage is shared among (RaceCarDestruction): bumpers that come off (the front one with the
         // headlights), a bonnet that comes loose and flaps before it comes off, a windscreen that cracks, and the wheels

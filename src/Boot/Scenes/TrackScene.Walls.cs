@@ -4,7 +4,7 @@ namespace Boot
 {
     // The side walls: static boxes tagged "SideWall" (RaceCar.HandleCarToEnvCollision, RaceCarDestruction, RacingCamera)
     // along both edges of the logic track around the centre line; an arena (a Destruction Derby track) has only the
-    // outer one, its boundary (on the right: the layouts run anticlockwise).
+    // outer one, its boundary (on the right: the layouts run anticlockwise). A car hitting one plays its crash sound (CustomCrashAudio).
     public static partial class TrackScene
     {
         // High, for a car thrown by a crash to stay in; as deep in the ground and thick, for a car hitting a wall hard to be
@@ -39,6 +39,7 @@ namespace Boot
                         + EdgeNormal(layout, i) * (side * 0.5f * WallThickness);
                     wall.transform.rotation = Quaternion.LookRotation(along);
                     wall.AddComponent<BoxCollider>().size = new Vector3(WallThickness, 2.0f * WallHeight, along.magnitude + WallThickness);
+                    wall.AddComponent<CustomCrashAudio>();
                 }
             }
         }
