@@ -195,6 +195,11 @@ namespace Boot
             {
                 Texture plaque = background.singleRaceCarNames[0].GetComponent<Renderer>().sharedMaterial.GetTexture("_MainTex");
                 output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  render menu camera at {0}, plaque {1}", background.menuCamera.transform.position, plaque != null ? plaque.name : "-"));
+                foreach (RaceCarVisuals car in UnityEngine.Object.FindObjectsOfType<RaceCarVisuals>())
+                {
+                    PaintjobPart decal = car.GetComponentInChildren<PaintjobPart>();
+                    output.WriteLine("  showroom car " + car.name + ": body " + car.visualsRoot.Find("Body").GetComponent<Renderer>().material.name + (decal != null ? ", " + decal.name : ""));
+                }
             }
         }
 

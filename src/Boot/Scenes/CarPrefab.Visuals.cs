@@ -14,10 +14,7 @@ namespace Boot
         // pad's rumble
         static partial void BuildLooksAndSounds(VehicleInfo vehicle, RaceCarVisuals visuals, GameObject body, VehicleEffectsController effects, WheelVisualInfo[] wheels)
         {
-            for (int i = 1; i < vehicle.paintjobs.Length; i++)
-            {
-                Visual(visuals.visualsRoot, vehicle.paintjobs[i].name + "Decal").AddComponent<PaintjobPart>().paintjobsForPart = new[] { vehicle.paintjobs[i].name };
-            }
+            Decals(vehicle, visuals);
 
             // A flat steering wheel turning about its up axis; the driver's arms (bones found by name, as an avatar's) reach its rim
             visuals.steeringWheel = Visual(visuals.visualsRoot, "SteeringWheel").transform;
@@ -107,6 +104,15 @@ namespace Boot
 
         // An arm of three bones along their up axes from the shoulder to the hand (the IK turns each bone's up to the next one), the first
         // named as the avatar's; returns the hand's target on the wheel's rim
+        // A decal for each paintjob but the default one
+        static void Decals(VehicleInfo vehicle, RaceCarVisuals visuals)
+        {
+            for (int i = 1; i < vehicle.paintjobs.Length; i++)
+            {
+                Visual(visuals.visualsRoot, vehicle.paintjobs[i].name + "Decal").AddComponent<PaintjobPart>().paintjobsForPart = new[] { vehicle.paintjobs[i].name };
+            }
+        }
+
         static Transform Arm(Transform driver, string shoulderName, Transform wheel, float side)
         {
             Transform bone = SceneBuilder.Child(driver, shoulderName);

@@ -75,6 +75,22 @@ namespace Boot
             }
         }
 
+        // The car the menus show in the garage and on the vehicle screens (VehicleInfo.menuPrefab): its looks alone, painted
+        // with the paintjob chosen there (MenuBackground)
+        public static GameObject BuildMenuCar(VehicleInfo vehicle)
+        {
+            using (UnityPlayer.PrefabScope())
+            {
+                GameObject car = new GameObject(vehicle.id + "Showroom");
+                RaceCarVisuals visuals = car.AddComponent<RaceCarVisuals>();
+                visuals.visualsRoot = SceneBuilder.Child(car.transform, "Visuals");
+                visuals.wheelsRoot = SceneBuilder.Child(car.transform, "Wheels");
+                SceneBuilder.Child(visuals.visualsRoot, "Body").gameObject.AddComponent<MeshRenderer>().sharedMaterial = vehicle.paintjobs[0].material;
+                Decals(vehicle, visuals);
+                return car;
+            }
+        }
+
         // The paintjobs' decals, the driver, the dents, the coat and drift effects, the sounds and the rumble (CarPrefab.Visuals.cs)
         static partial void BuildLooksAndSounds(VehicleInfo vehicle, RaceCarVisuals visuals, GameObject body, VehicleEffectsController effects, WheelVisualInfo[] wheels);
 

@@ -66,6 +66,7 @@ namespace Boot
             foreach (VehicleInfo vehicle in vehicles.vehicles)
             {
                 vehicle.prefab = CarPrefab.Build(vehicle);
+                vehicle.menuPrefab = CarPrefab.BuildMenuCar(vehicle);
             }
             vehicles.dummyCarPrefab = CarPrefab.BuildDummy();
             using (UnityPlayer.PrefabScope())
