@@ -102,8 +102,6 @@ namespace Boot
             visuals.gameObject.AddComponent<RaceCarRumbling>();
         }
 
-        // An arm of three bones along their up axes from the shoulder to the hand (the IK turns each bone's up to the next one), the first
-        // named as the avatar's; returns the hand's target on the wheel's rim
         // A decal for each paintjob but the default one
         static void Decals(VehicleInfo vehicle, RaceCarVisuals visuals)
         {
@@ -113,6 +111,8 @@ namespace Boot
             }
         }
 
+        // An arm of three bones along their up axes from the shoulder to the hand (the IK turns each bone's up to the next one), the first
+        // named as the avatar's; returns the hand's target on the wheel's rim
         static Transform Arm(Transform driver, string shoulderName, Transform wheel, float side)
         {
             Transform bone = SceneBuilder.Child(driver, shoulderName);
