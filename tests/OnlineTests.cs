@@ -23,7 +23,7 @@ namespace STC2.Tests
         {
             readonly Process process;
             readonly StringBuilder output = new StringBuilder();
-            int mark;
+            int mark, showStart;
 
             public int Shows { get; private set; }
 
@@ -37,8 +37,12 @@ namespace STC2.Tests
                     {
                         lock (output)
                         {
+                            if (line.StartsWith("scene "))
+                            {
+                                Shows++;
+                                showStart = output.Length;
+                            }
                             output.AppendLine(line);
-                            Shows += line.StartsWith("scene ") ? 1 : 0;
                         }
                     }
                 }) { IsBackground = true }.Start();
@@ -50,17 +54,18 @@ namespace STC2.Tests
                 process.StandardInput.Flush();
             }
 
-            // What the game printed since the last match, if it matches
+            // What the game printed since the last match up to the show it is printing (the shows before it are whole),
+            // if it matches
             public string Match(string pattern)
             {
                 lock (output)
                 {
-                    string text = output.ToString(mark, output.Length - mark);
+                    string text = output.ToString(mark, Math.Max(showStart - mark, 0));
                     if (!Regex.IsMatch(text, pattern))
                     {
                         return null;
                     }
-                    mark = output.Length;
+                    mark = showStart;
                     return text;
                 }
             }
@@ -86,11 +91,7 @@ namespace STC2.Tests
                 {
                     Thread.Sleep(5);
                 }
-                for (int i = 0; i < 40 && text == null; i++)
-                {
-                    Thread.Sleep(5);
-                    text = game.Match(pattern);
-                }
+                text = game.Match(pattern);
             }
             return text ?? throw new Exception("never printed " + pattern);
         }

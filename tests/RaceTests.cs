@@ -45,8 +45,10 @@ namespace STC2.Tests
         [Fact]
         public void TheKeyboardDrivesThePlayersCar_ThrottleThroughTheGears_BrakeSteerAndDrift()
         {
-            string[] shows = GameProcess.Shows(GameProcess.Play(ToRace +
-                "hold UpArrow 4\nshow\nhold UpArrow+LeftArrow+LeftControl 0.4\nshow\nhold DownArrow 2\nshow\n"));
+            // A time trial: the car alone on the track (the AI cars of a race, seeded from the clock, may get in its way)
+            string timeTrial = ToRace.Replace("wait 1.5\nkey Space\nwait 1.5\nkey Backspace", "wait 1.5\nkey DownArrow\nwait 0.3\nkey Space\nwait 1.5\nkey Backspace");
+            string[] shows = GameProcess.Shows(GameProcess.Play(timeTrial +
+                "hold UpArrow 4\nshow\nhold UpArrow+LeftArrow+LeftControl 0.4\nshow\nhold DownArrow 2.5\nshow\n"));
 
             Match fast = PlayerCar(shows[0]), drift = PlayerCar(shows[1]), braked = PlayerCar(shows[2]);
             Assert.True(int.Parse(fast.Groups[3].Value) > 70 && int.Parse(fast.Groups[4].Value) >= 2, shows[0]);
