@@ -96,16 +96,23 @@ namespace STC2.Tests
             return text ?? throw new Exception("never printed " + pattern);
         }
 
+        // The host creates its lobby, the client searches until it lists it; returns what the host printed in its lobby
+        static string FindTheHostsLobby(Game host, Game client)
+        {
+            host.Send(CreateLobby);
+            string lobby = Until(host, client, "screen OnlineInLobbyScreen");
+            client.Send(SearchLobbies);
+            Until(client, host, "OnlineChooseLobbyScreen/lobbyNameLabel\\d  \"Hosty");
+            return lobby;
+        }
+
         [Fact]
         public void ALobbyIsCreated_TheOtherGameListsAndJoinsIt_ChoosesACar_ThenLeaves()
         {
             int port = GameProcess.FreePort();
             using (Game host = new Game(port, "Hosty"), client = new Game(port, "Clienty"))
             {
-                host.Send(CreateLobby);
-                string lobby = Until(host, client, "screen OnlineInLobbyScreen");
-                client.Send(SearchLobbies);
-                Until(client, host, "OnlineChooseLobbyScreen/lobbyNameLabel\\d  \"Hosty");
+                string lobby = FindTheHostsLobby(host, client);
                 client.Send("key Space\nwait 3\n");
                 Until(client, host, "lobbyPlayer1/nameLabel  \"Clienty\"");
                 client.Send("key RightArrow\nwait 1\n");
@@ -125,10 +132,7 @@ namespace STC2.Tests
             int port = GameProcess.FreePort();
             using (Game host = new Game(port, "Hosty"), client = new Game(port, "Clienty"))
             {
-                host.Send(CreateLobby);
-                Until(host, client, "screen OnlineInLobbyScreen");
-                client.Send(SearchLobbies);
-                Until(client, host, "OnlineChooseLobbyScreen/lobbyNameLabel\\d  \"Hosty");
+                FindTheHostsLobby(host, client);
                 client.Send("key Space\nwait 3\nkey Space\nwait 1\n");
                 Until(host, client, "lobbyPlayer1/nameLabel  \"Clienty\"");
                 host.Send("wait 1\nkey Space\nwait 1\n");
@@ -178,10 +182,7 @@ namespace STC2.Tests
             int port = GameProcess.FreePort();
             using (Game host = new Game(port, "Hosty"), client = new Game(port, "Clienty"))
             {
-                host.Send(CreateLobby);
-                Until(host, client, "screen OnlineInLobbyScreen");
-                client.Send(SearchLobbies);
-                Until(client, host, "OnlineChooseLobbyScreen/lobbyNameLabel\\d  \"Hosty");
+                FindTheHostsLobby(host, client);
                 host.Dispose();
 
                 Assert.Contains("OnlineErrorScreen/errorMsgLabel  \"The connection to Steam was lost\"", Until(client, null, "screen OnlineErrorScreen"));
