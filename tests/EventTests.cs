@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Numerics;
 using System.Text.RegularExpressions;
@@ -34,15 +35,17 @@ namespace STC2.Tests
         }
 
         [Theory]
-        [InlineData(-1, "BattleRace", 8)]
-        [InlineData(1, "TimeTrial", 1)]
-        [InlineData(5, "DeathRace", 8)]
-        public void ALapRaceEndsWhenThePlayerHasDoneTheLap(int steps, string type, int rows)
+        [InlineData(-1, "BattleRace", 8, "int total_races_played 1")]
+        [InlineData(1, "TimeTrial", 1, "achievement WIN1RACE")]
+        [InlineData(5, "DeathRace", 8, "int total_races_played 1")]
+        public void ALapRaceEndsWhenThePlayerHasDoneTheLap_TheStatsAndAchievementsAreKept(int steps, string type, int rows, string stat)
         {
-            string results = Last(GameProcess.PlayAndDriveLaps(Race(steps), Bedroom, 1, "wait 2\nshow\n"));
+            string data = GameProcess.NewDataFolder();
+            string results = Last(GameProcess.PlayAndDriveLaps(Race(steps), Bedroom, 1, "wait 2\nshow\n", data));
 
             Assert.Contains("race " + type + ", RaceFinished", results);
             Assert.Equal(rows, Regex.Matches(results, @"ResultsScreen/row\d/nameLabel").Count);
+            Assert.Contains(stat, File.ReadAllText(Path.Combine(data, "steam_stats.txt")));
         }
 
         [Fact]

@@ -107,6 +107,22 @@ namespace STC2.Tests
         }
 
         [Fact]
+        public void SingleRaceSetup_TrackLapsDifficultyAndCarReachTheRace_TheLockedPaintjobsAreSkipped()
+        {
+            string[] shows = GameProcess.Shows(GameProcess.Play(ToMainMenu + MainMenuEntry(1) + "key Space\nwait 1.5\n" +
+                "key RightArrow\nwait 0.5\nkey Backspace\nwait 0.5\nkey Backspace\nwait 0.5\nkey X\nwait 0.5\nshow\nkey Space\nwait 1.5\n" +
+                "key RightArrow\nwait 0.5\nkey X\nwait 0.5\nshow\nkey Space\nwait 2\nshow\n"));
+
+            Assert.Contains("trackSelector/trackName  \"Kitchen\"", shows[0]);
+            Assert.Contains("numLapsButton  \"Laps: 2\"", shows[0]);
+            Assert.Contains("difficultyButton  \"Hard\"", shows[0]);
+            Assert.Contains("showroom car CorvetteShowroom(Clone): body Default", shows[1]);
+            Assert.StartsWith("Track_Kitchen", shows[2]);
+            Assert.Contains("race NormalRace, PreRace, time 0.00, 2 laps", shows[2]);
+            Assert.Contains("Corvette(Clone)/Player Name  \"root\"", shows[2]);
+        }
+
+        [Fact]
         public void MusicSettings_APlaylistAndASongDisabled_APreviewPlays_KeptWithTheProfile()
         {
             string data = GameProcess.NewDataFolder();
