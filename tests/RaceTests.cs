@@ -115,7 +115,8 @@ namespace STC2.Tests
         {
             string[] shows = GameProcess.Shows(GameProcess.Play(ToRace +
                 "hold UpArrow 1\nkey Escape\nwait 1\nshow\nwait 2\nshow\nkey Escape\nwait 1\nshow\n" +
-                "key Escape\nwait 1\nkey DownArrow\nwait 0.3\nkey Space\nwait 1\nshow\nkey Space\nwait 3\nshow\n"));
+                "key Escape\nwait 1\nkey DownArrow\nwait 0.3\nkey Space\nwait 1\nshow\nkey Space\nwait 3\nshow\n" +
+                "key Space\nwait 1.5\nkey Space\nwait 1\nshow\n"));
 
             Assert.Contains("race NormalRace, Paused", shows[0]);
             Assert.Contains("screen PauseScreen, focus", shows[0]);
@@ -125,6 +126,8 @@ namespace STC2.Tests
             Assert.Contains("screen ConfirmExitInGameScreen", shows[3]);
             Assert.StartsWith("Menus", shows[4]);
             Assert.Contains("screen MainMenuScreen", shows[4]);
+            // The menus' time runs again: the career's welcome tutorial (timed in game time) takes A
+            Assert.Contains("careerTutorialOverlay/buyCarTutorialMessage", shows[5]);
         }
     }
 }

@@ -200,9 +200,11 @@ public class GameSetupInfo : BaseGameSetupInfo
         LoadThroughLoadingScene(levelName);
     }
 
-    // Goes back to the menus through the loading scene
+    // Goes back to the menus through the loading scene; a race left from its pause screen has stopped the game's
+    // time, which the menus run in
     public void LoadMenus()
     {
+        Time.timeScale = 1.0f;
         LoadThroughLoadingScene(GameConstants.MenusScene);
     }
 
