@@ -104,7 +104,7 @@ namespace Boot
         }
 
         // What a player sees and hears of a car: its body's material (the paintjob's, or the invulnerability's...), its loudest engine sound, its drift smoke and sparks, the coat
-        // effect it shows, its steering wheel's turn and the rumble of its pad
+        // effect it shows, its exhaust flames, the count of its materials fed the last frame's reflections, its steering wheel's turn and the rumble of its pad
         static void PrintLooks(TextWriter output, RaceCar car)
         {
             RaceCarVisuals visuals = car.GetComponent<RaceCarVisuals>();
@@ -112,16 +112,19 @@ namespace Boot
             AudioSource[] engine = car.transform.Find("Engine Audio Sources").GetComponents<AudioSource>();
             AudioSource loudest = Array.Find(engine, source => source.volume == engine.Max(s => s.volume));
             RaceCarRumbling rumbling = car.GetComponent<RaceCarRumbling>();
-            output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  looks car {0}: body {1}, engine \"{2}\" pitch {3:0.00} volume {4:0.00}{10}, drift smoke {5}, sparks {6}, coat {7}, steering wheel {8:0}{9}",
+            Render.LastFrameReflections reflections = car.GetComponent<Render.LastFrameReflections>();
+            output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  looks car {0}: body {1}, engine \"{2}\" pitch {3:0.00} volume {4:0.00}{10}, drift smoke {5}, sparks {6}, coat {7}, exhaust {11}, reflections {12}, steering wheel {8:0}{9}",
                 car.Player.PlayerIndex, visuals.visualsRoot.Find("Body").GetComponent<Renderer>().sharedMaterial.name, loudest.clip.name, loudest.pitch, loudest.volume,
                 effects.normalDriftFX[0].isEmitting ? "on" : "off", effects.GetComponentInChildren<WheelDriftVFXController>(true).ChargingTier, effects.coatFX.CurrEffect,
                 Mathf.Repeat(visuals.steeringWheel.localEulerAngles.y + 180.0f, 360.0f) - 180.0f,
                 rumbling.enabled ? string.Format(CultureInfo.InvariantCulture, ", rumble {0:0.00}", typeof(RaceCarRumbling).GetField("currVibration", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rumbling)) : "",
-                loudest.isPlaying ? "" : " (paused)"));
+                loudest.isPlaying ? "" : " (paused)",
+                Array.Exists(effects.exhaustEffects, fx => fx.gameObject.activeInHierarchy && fx.transform.localScale.x > 0.0f) ? "burning" : "off",
+                reflections != null ? ((System.Collections.IList)typeof(Render.LastFrameReflections).GetField("reflectionMats", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(reflections)).Count : 0));
         }
 
-        // The arena toys, with the state they keep for replays, the props with their speed, the power-ups out of their
-        // pools and the pick-up boxes by state
+        // The arena toys, with the state they keep for replays, the toy robot's lights, the props with their speed, the
+        // power-ups out of their pools and the pick-up boxes by state
         static void PrintToys(TextWriter output)
         {
             foreach (PooledObject powerUp in UnityEngine.Object.FindObjectsOfType<PooledObject>())
@@ -151,6 +154,10 @@ namespace Boot
                 }
                 output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  toy {0} at ({1:0.0}, {2:0.0}){3}:{4}",
                     toy.GetType().Name, toy.transform.position.x, toy.transform.position.z, state.active ? "" : ", off", fields));
+            }
+            foreach (ToyRobotLightsController robot in UnityEngine.Object.FindObjectsOfType<ToyRobotLightsController>())
+            {
+                output.WriteLine("  toy robot lights " + robot.GetComponentInChildren<MeshRenderer>().sharedMaterial.GetTexture("_EmissionMap").name);
             }
             foreach (DynamicObj prop in UnityEngine.Object.FindObjectsOfType<DynamicObj>())
             {
@@ -193,8 +200,8 @@ namespace Boot
             MenuBackground background = UnityEngine.Object.FindObjectOfType<MenuBackground>();
             if (background != null)
             {
-                Texture plaque = background.singleRaceCarNames[0].GetComponent<Renderer>().sharedMaterial.GetTexture("_MainTex");
-                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  render menu camera at {0}, plaque {1}", background.menuCamera.transform.position, plaque != null ? plaque.name : "-"));
+                string plaque = (string)typeof(CarBaseNameGenerator).GetField("plaqueName", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(background.singleRaceCarNames[0]);
+                output.WriteLine(string.Format(CultureInfo.InvariantCulture, "  render menu camera at {0}, plaque {1}", background.menuCamera.transform.position, plaque.Length > 0 ? plaque : "-"));
                 foreach (RaceCarVisuals car in UnityEngine.Object.FindObjectsOfType<RaceCarVisuals>())
                 {
                     PaintjobPart decal = car.GetComponentInChildren<PaintjobPart>();

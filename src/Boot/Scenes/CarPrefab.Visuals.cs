@@ -10,8 +10,8 @@ namespace Boot
     {
         // What the car looks and sounds like: a decal for each paintjob but the default one (RaceCarVisuals.AssignPaintjob
         // shows the chosen one's), the steering wheel and the driver's arms reaching it, the suspension arms, the body's
-        // dents, the coat effects of the power-ups, the drift smoke and sparks at the rear wheels, the engine sounds and the
-        // pad's rumble
+        // dents, the coat effects of the power-ups, the drift smoke and sparks at the rear wheels, the exhaust flames, the
+        // engine sounds and the pad's rumble
         static partial void BuildLooksAndSounds(VehicleInfo vehicle, RaceCarVisuals visuals, GameObject body, VehicleEffectsController effects, WheelVisualInfo[] wheels)
         {
             Decals(vehicle, visuals);
@@ -87,6 +87,17 @@ namespace Boot
                         field.SetValue(sparks, SceneBuilder.Child(at, field.Name).gameObject.AddComponent<AutoDisablePartSystem>());
                     }
                 }
+            }
+
+            // Two exhausts whose flames burn at the gear shifts and in the boosts (VehicleEffectsController turns them on)
+            effects.exhaustEffects = new ExhaustFireFX[2];
+            for (int i = 0; i < effects.exhaustEffects.Length; i++)
+            {
+                GameObject exhaust = Visual(effects.transform, "Exhaust" + i);
+                exhaust.transform.localPosition = new Vector3(0.4f * (2 * i - 1), 0.4f, -2.2f);
+                SceneBuilder.Child(exhaust.transform, "Flame").gameObject.AddComponent<ParticleSystem>();
+                effects.exhaustEffects[i] = exhaust.AddComponent<ExhaustFireFX>();
+                exhaust.SetActive(false);
             }
 
             // The engine: a low slab fading out as the revs rise and a high one fading in, both pitched up with the revs

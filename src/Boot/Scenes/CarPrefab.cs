@@ -57,7 +57,7 @@ namespace Boot
                 // The body painted with the paintjob's material (RaceCarVisuals.AssignPaintjob)
                 foreach (PaintjobInfo paintjob in vehicle.paintjobs)
                 {
-                    paintjob.material = new Material(Shader.Find(visuals.ValidPaintjobShaders[2])) { name = paintjob.name };
+                    paintjob.material = Reflective(new Material(Shader.Find(visuals.ValidPaintjobShaders[2])) { name = paintjob.name });
                 }
                 GameObject body = SceneBuilder.Child(visuals.visualsRoot, "Body").gameObject;
                 body.AddComponent<SkinnedMeshRenderer>().sharedMaterial = vehicle.paintjobs[0].material;
@@ -119,7 +119,7 @@ namespace Boot
             bonnet.flappingActualObj = hinge.flappingRoot;
 
             BreakableGlassPart windscreen = Part<BreakableGlassPart>(visualsRoot, "Windscreen", new Vector3(0.0f, 1.1f, 0.4f));
-            Material glass = new Material(Shader.Find("Vehicle/Vehicle Glass")) { name = "Glass" };
+            Material glass = Reflective(new Material(Shader.Find("Vehicle/Vehicle Glass")) { name = "Glass" });
             glass.SetFloat("_DestructionProgress", BreakableGlassPart.GlassProgressClean);
             windscreen.normalVisuals.GetComponent<MeshRenderer>().sharedMaterial = glass;
 
@@ -159,6 +159,15 @@ namespace Boot
             debris.AddComponent<BoxCollider>().size = size;
             debris.SetActive(false);
             return debris;
+        }
+
+        // A material of the car's shaders that can show the last frame's reflections (RaceCarVisuals switches them on,
+        // LastFrameReflections feeds them the frame)
+        static Material Reflective(Material material)
+        {
+            material.SetFloat("_UseScreenReflections", 0.0f);
+            material.SetTexture("_ScreenReflTex", null);
+            return material;
         }
 
         static GameObject Visual(Transform parent, string name)

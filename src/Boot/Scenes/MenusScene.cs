@@ -43,7 +43,7 @@ namespace Boot
             BuildOnlineScreens(canvas.transform);
         }
 
-        // What the game reads its data from: the cups, the vehicles, the tracks and the music
+        // What the game reads its data from: the cups, the vehicles, the AI drivers, the tracks and the music
         static STC2MusicManager BuildDataObjects()
         {
             CareerDefinition career = new GameObject("CareerDefinition").AddComponent<CareerDefinition>();
@@ -62,6 +62,9 @@ namespace Boot
             vehicles.vehicleClassSprites = BlankSprites(5);
             // The crash slow motion: down to a quarter of the speed at once, back to normal over the last 40% of its time
             vehicles.crashAnimsConfig.slowDownConfig.crashSlowDown = new AnimationCurve(new Keyframe(0.0f, 1.0f), new Keyframe(0.05f, 0.25f), new Keyframe(0.6f, 0.25f), new Keyframe(1.0f, 1.0f));
+            // Respawned cars set off at the toy cars' speeds (the default, 200 km/h, is above their top speeds)
+            vehicles.respawnInfo.defaultRespawnSpeed = 60.0f;
+            vehicles.respawnInfo.minSpeedToRespawnMoving = 20.0f;
             vehicles.visualParams.playersNameFont = new Font { material = new Material(Shader.Find("GUI/Text Shader")) };
             foreach (VehicleInfo vehicle in vehicles.vehicles)
             {
@@ -78,6 +81,9 @@ namespace Boot
             }
             BuildPowerUpPrefabs(vehicles.powerUpPrefabs);
 
+            AIPlayersDefinition aiPlayers = new GameObject("AIPlayersDefinition").AddComponent<AIPlayersDefinition>();
+            SceneBuilder.LoadFields(aiPlayers, SceneBuilder.DataText("Vehicles", "aiplayers.txt"));
+
             LevelManager levels = new GameObject("LevelManager").AddComponent<LevelManager>();
             levels.tracksFile = SceneBuilder.DataText("Tracks", "tracks.txt");
 
@@ -89,7 +95,6 @@ namespace Boot
                 playlist.songs.ForEach(song => song.clip = BlankClip(song.title));
             }
 
-            new GameObject("SaveSystem", typeof(SaveSystem));
             new GameObject("GenericUserManager", typeof(GenericUserManager));
             return music;
         }

@@ -57,6 +57,17 @@ namespace Boot
                 Box(crossingTrigger.gameObject, Vector3.zero, new Vector3(30.0f, 6.0f, 30.0f)).isTrigger = true;
                 crossingTrigger.barrier = Barrier(crossingTrigger.transform);
                 crossingTrigger.fadeDuration = 1.5f;
+
+                // A toy robot beside the road after the first turn, its lights switching through its emission maps
+                ToyRobotLightsController robot = Toy<ToyRobotLightsController>(toys, layout[4] + EdgeNormal(layout, 4) * 12.0f, -EdgeNormal(layout, 4));
+                robot.emissionMaps = new Texture2D[3];
+                for (int i = 0; i < robot.emissionMaps.Length; i++)
+                {
+                    robot.emissionMaps[i] = new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = "RobotLights" + i };
+                }
+                Material robotBody = new Material(Shader.Find("Universal Render Pipeline/Lit"));
+                robotBody.SetTexture("_EmissionMap", robot.emissionMaps[0]);
+                SceneBuilder.Child(robot.transform, "Body").gameObject.AddComponent<MeshRenderer>().sharedMaterial = robotBody;
             }
             else if (track.sceneName == "Track_Kitchen")
             {

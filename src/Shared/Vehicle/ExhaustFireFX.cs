@@ -2,8 +2,8 @@ using UnityEngine;
 
 namespace Shared.Vehicle
 {
-    // Exhaust flame: fades in, burns for a while and fades out. The flame grows and shrinks with its intensity
-    // and its particle systems emit while it burns.
+    // Exhaust flame: fades in, burns for a while (a duration of 0: until it is told to fade out, as in a boost) and
+    // fades out. The flame grows and shrinks with its intensity and its particle systems emit while it burns.
     public class ExhaustFireFX : MonoBehaviour
     {
         private enum State
@@ -92,7 +92,7 @@ namespace Shared.Vehicle
 
                 case State.Burning:
                     SetIntensity(1.0f);
-                    if (timer >= burnDuration)
+                    if (burnDuration > 0.0f && timer >= burnDuration)
                     {
                         StartFadeOut(fadeOutDuration);
                     }
