@@ -75,12 +75,19 @@ namespace Boot
             }
         }
 
-        // One key, or several pressed together joined by '+' (UpArrow+LeftControl)
+        // One key, or several pressed together joined by '+' (UpArrow+LeftControl); a name that is no key is told and skipped
         static void SetKeys(string names, bool down)
         {
             foreach (string name in names.Split('+'))
             {
-                UnityPlayer.SetKey((KeyCode)Enum.Parse(typeof(KeyCode), name, true), down);
+                if (Enum.TryParse(name, true, out KeyCode key))
+                {
+                    UnityPlayer.SetKey(key, down);
+                }
+                else if (down)
+                {
+                    Console.Error.WriteLine("unknown key: " + name);
+                }
             }
         }
     }

@@ -114,6 +114,9 @@ namespace Boot
 
             BuildInGameUI();
 
+            // The cars' physics and per-frame logic, in the scene before the race manager (VehiclesPhysicsSystem.Create finds it)
+            new GameObject("Vehicle Physics System", typeof(VehiclesPhysicsSystem));
+
             RaceManager race = new GameObject("RaceManager").AddComponent<RaceManager>();
             race.grid = grid;
             race.startLineTrigger = triggers[0];

@@ -89,6 +89,7 @@ public class DummyCarManager
 		{
 			GameObject go = GameObject.Instantiate(vehMgr.dummyCarPrefab);
 			go.name = string.Format("{0} {1}", "Dummy Car", (i+1));
+			go.SetActive(false);
 
 			dummyCars[i] = go.GetComponent<RaceCar>();
 
@@ -96,8 +97,6 @@ public class DummyCarManager
 			setup.index = idx;
 
 			dummyCars[i].Init(true, idx, setup);
-			go.GetComponent<RaceCarVisuals>().Init(null);
-			go.SetActive(false);
 
 			go.transform.position = raceMgr.grid.GetWorldPos(idx);
 			go.transform.rotation = raceMgr.grid.GetWorldRot(idx);

@@ -141,7 +141,8 @@ namespace Shared.Vehicle
 
         public virtual void Init()
         {
-            vehicle = GetComponentInParent<Car>();
+            // The car may be inactive yet (the destruction event's dummy cars are set up hidden)
+            vehicle = gameObject.GetComponentInParent<Car>(true);
             groundLayer = LayerMask.NameToLayer("Ground");
             vehiclesMask = LayerMask.GetMask("Vehicles");
             gameObject.layer = LayerMask.NameToLayer("Wheels");

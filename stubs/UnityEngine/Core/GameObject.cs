@@ -179,12 +179,9 @@ namespace UnityEngine
         }
 
         // Self first, then the children depth first; inactive objects only when asked.
+        // The object asked is searched even when inactive; its children only when active, unless includeInactive
         public T GetComponentInChildren<T>(bool includeInactive)
         {
-            if (!includeInactive && !activeHier)
-            {
-                return default(T);
-            }
             T found = GetComponent<T>();
             if (found != null)
             {
@@ -192,7 +189,8 @@ namespace UnityEngine
             }
             for (int i = 0; i < tr.children.Count; i++)
             {
-                found = tr.children[i].go.GetComponentInChildren<T>(includeInactive);
+                GameObject child = tr.children[i].go;
+                found = includeInactive || child.activeHier ? child.GetComponentInChildren<T>(includeInactive) : default(T);
                 if (found != null)
                 {
                     return found;
