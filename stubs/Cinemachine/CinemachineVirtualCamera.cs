@@ -5,10 +5,7 @@ namespace Cinemachine
 {
     public class CinemachineVirtualCamera : MonoBehaviour
     {
-        public Transform m_LookAt;
-        public Transform m_Follow;
-
-        public Transform LookAt { get { return m_LookAt; } set { m_LookAt = value; } }
-        public Transform Follow { get { return m_Follow; } set { m_Follow = value; } }
+        public Transform LookAt { get; set; }
+        public Transform Follow { get; set; }
     }
 }

@@ -64,33 +64,20 @@ namespace UnityEngine
         public abstract bool keepWaiting { get; }
     }
 
-    // Waits in unscaled time (the host's clock).
+    // Waits in unscaled time (the host's clock), counted from when it is made: the game makes a new one for
+    // each wait and yields it at once.
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
-        double waitUntil = -1.0;
+        readonly double end;
 
         public WaitForSecondsRealtime(float time)
         {
-            waitTime = time;
+            end = Time.unscaledTimeD + time;
         }
-
-        public float waitTime { get; set; }
 
         public override bool keepWaiting
         {
-            get
-            {
-                if (waitUntil < 0.0)
-                {
-                    waitUntil = Time.unscaledTimeD + waitTime;
-                }
-                if (Time.unscaledTimeD < waitUntil)
-                {
-                    return true;
-                }
-                waitUntil = -1.0;
-                return false;
-            }
+            get { return Time.unscaledTimeD < end; }
         }
     }
 

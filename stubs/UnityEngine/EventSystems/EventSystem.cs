@@ -66,12 +66,15 @@ namespace UnityEngine.EventSystems
     {
         public delegate void EventFunction<T1>(T1 handler, BaseEventData eventData);
 
-        private static readonly EventFunction<IPointerClickHandler> s_PointerClickHandler =
-            (handler, eventData) => handler.OnPointerClick(eventData as PointerEventData);
-
+        // Hands a click to one handler; the menus pass the pointer data of the click they make.
         public static EventFunction<IPointerClickHandler> pointerClickHandler
         {
-            get { return s_PointerClickHandler; }
+            get { return Click; }
+        }
+
+        static void Click(IPointerClickHandler handler, BaseEventData eventData)
+        {
+            handler.OnPointerClick((PointerEventData)eventData);
         }
 
         // Calls the functor on every component of the target that implements T (behaviours only when active and enabled).

@@ -19,18 +19,36 @@ namespace UnityEngine
         public Vector3 center { get { return m_Center; } set { m_Center = value; } }
         public Vector3 extents { get { return m_Extents; } set { m_Extents = value; } }
         public Vector3 size { get { return m_Extents * 2f; } set { m_Extents = value * 0.5f; } }
-        public Vector3 min { get { return m_Center - m_Extents; } set { SetMinMax(value, max); } }
-        public Vector3 max { get { return m_Center + m_Extents; } set { SetMinMax(min, value); } }
+        public Vector3 min { get { return m_Center - m_Extents; } }
+        public Vector3 max { get { return m_Center + m_Extents; } }
 
-        public void SetMinMax(Vector3 min, Vector3 max)
-        {
-            m_Extents = (max - min) * 0.5f;
-            m_Center = min + m_Extents;
-        }
-
+        // Grows the box just enough to take in the point, axis by axis.
         public void Encapsulate(Vector3 point)
         {
-            SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
+            TakeIn(ref m_Center.x, ref m_Extents.x, point.x);
+            TakeIn(ref m_Center.y, ref m_Extents.y, point.y);
+            TakeIn(ref m_Center.z, ref m_Extents.z, point.z);
+        }
+
+        // Widens the span centre +- half to reach value, moving the centre to the middle of the wider span.
+        static void TakeIn(ref float centre, ref float half, float value)
+        {
+            float low = centre - half;
+            float high = centre + half;
+            if (value < low)
+            {
+                low = value;
+            }
+            else if (value > high)
+            {
+                high = value;
+            }
+            else
+            {
+                return;
+            }
+            centre = 0.5f * (low + high);
+            half = 0.5f * (high - low);
         }
 
         public bool Contains(Vector3 point)

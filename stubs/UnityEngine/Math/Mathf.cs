@@ -6,8 +6,9 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float PI = (float)Math.PI;
-        public const float Deg2Rad = PI * 2f / 360f;
-        public const float Rad2Deg = 1f / Deg2Rad;
+        // A half turn is 180 degrees and pi radians.
+        public const float Deg2Rad = (float)(Math.PI / 180.0);
+        public const float Rad2Deg = (float)(180.0 / Math.PI);
         public static readonly float Epsilon = float.Epsilon;
 
         public static float Sin(float f) { return (float)Math.Sin(f); }
@@ -55,9 +56,12 @@ namespace UnityEngine
             return a + (b - a) * Clamp01(t);
         }
 
+        // t wrapped into 0..length (a positive length), as an angle wraps into 0..360. The remainder keeps t's
+        // sign; a negative one is a length short of the wrapped value (and may round up to length itself).
         public static float Repeat(float t, float length)
         {
-            return Clamp(t - (float)Math.Floor(t / length) * length, 0f, length);
+            float rest = t % length;
+            return rest < 0f ? rest + length : rest;
         }
 
         // Classic 2D gradient noise, mapped to about 0..1.

@@ -57,7 +57,7 @@ namespace UnityEngine
         {
             if ((uint)index >= 16u)
             {
-                throw new IndexOutOfRangeException("Invalid matrix index!");
+                throw new IndexOutOfRangeException("A Matrix4x4 has elements 0 to 15 (row + 4 * column), not " + index);
             }
             return ref Unsafe.Add(ref m00, index);
         }
@@ -67,42 +67,67 @@ namespace UnityEngine
             return new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
         }
 
-        // General inverse by cofactors; a singular matrix gives zero (as Unity does).
+        // Gauss-Jordan elimination on the rows of [M | I], in doubles, taking each column's largest remaining
+        // entry as its pivot; when M has become [I | X], X is the inverse. A singular matrix (a column with no
+        // pivot left) gives the zero matrix, as Unity's does.
         public Matrix4x4 inverse
         {
             get
             {
-                float[] m = new float[16];
-                for (int i = 0; i < 16; i++)
+                double[,] rows = new double[4, 8];
+                for (int r = 0; r < 4; r++)
                 {
-                    m[i] = this[i];
+                    for (int c = 0; c < 4; c++)
+                    {
+                        rows[r, c] = this[r, c];
+                    }
+                    rows[r, 4 + r] = 1.0;
                 }
-                float[] inv = new float[16];
-                inv[0] = m[5] * m[10] * m[15] - m[5] * m[11] * m[14] - m[9] * m[6] * m[15] + m[9] * m[7] * m[14] + m[13] * m[6] * m[11] - m[13] * m[7] * m[10];
-                inv[4] = -m[4] * m[10] * m[15] + m[4] * m[11] * m[14] + m[8] * m[6] * m[15] - m[8] * m[7] * m[14] - m[12] * m[6] * m[11] + m[12] * m[7] * m[10];
-                inv[8] = m[4] * m[9] * m[15] - m[4] * m[11] * m[13] - m[8] * m[5] * m[15] + m[8] * m[7] * m[13] + m[12] * m[5] * m[11] - m[12] * m[7] * m[9];
-                inv[12] = -m[4] * m[9] * m[14] + m[4] * m[10] * m[13] + m[8] * m[5] * m[14] - m[8] * m[6] * m[13] - m[12] * m[5] * m[10] + m[12] * m[6] * m[9];
-                inv[1] = -m[1] * m[10] * m[15] + m[1] * m[11] * m[14] + m[9] * m[2] * m[15] - m[9] * m[3] * m[14] - m[13] * m[2] * m[11] + m[13] * m[3] * m[10];
-                inv[5] = m[0] * m[10] * m[15] - m[0] * m[11] * m[14] - m[8] * m[2] * m[15] + m[8] * m[3] * m[14] + m[12] * m[2] * m[11] - m[12] * m[3] * m[10];
-                inv[9] = -m[0] * m[9] * m[15] + m[0] * m[11] * m[13] + m[8] * m[1] * m[15] - m[8] * m[3] * m[13] - m[12] * m[1] * m[11] + m[12] * m[3] * m[9];
-                inv[13] = m[0] * m[9] * m[14] - m[0] * m[10] * m[13] - m[8] * m[1] * m[14] + m[8] * m[2] * m[13] + m[12] * m[1] * m[10] - m[12] * m[2] * m[9];
-                inv[2] = m[1] * m[6] * m[15] - m[1] * m[7] * m[14] - m[5] * m[2] * m[15] + m[5] * m[3] * m[14] + m[13] * m[2] * m[7] - m[13] * m[3] * m[6];
-                inv[6] = -m[0] * m[6] * m[15] + m[0] * m[7] * m[14] + m[4] * m[2] * m[15] - m[4] * m[3] * m[14] - m[12] * m[2] * m[7] + m[12] * m[3] * m[6];
-                inv[10] = m[0] * m[5] * m[15] - m[0] * m[7] * m[13] - m[4] * m[1] * m[15] + m[4] * m[3] * m[13] + m[12] * m[1] * m[7] - m[12] * m[3] * m[5];
-                inv[14] = -m[0] * m[5] * m[14] + m[0] * m[6] * m[13] + m[4] * m[1] * m[14] - m[4] * m[2] * m[13] - m[12] * m[1] * m[6] + m[12] * m[2] * m[5];
-                inv[3] = -m[1] * m[6] * m[11] + m[1] * m[7] * m[10] + m[5] * m[2] * m[11] - m[5] * m[3] * m[10] - m[9] * m[2] * m[7] + m[9] * m[3] * m[6];
-                inv[7] = m[0] * m[6] * m[11] - m[0] * m[7] * m[10] - m[4] * m[2] * m[11] + m[4] * m[3] * m[10] + m[8] * m[2] * m[7] - m[8] * m[3] * m[6];
-                inv[11] = -m[0] * m[5] * m[11] + m[0] * m[7] * m[9] + m[4] * m[1] * m[11] - m[4] * m[3] * m[9] - m[8] * m[1] * m[7] + m[8] * m[3] * m[5];
-                inv[15] = m[0] * m[5] * m[10] - m[0] * m[6] * m[9] - m[4] * m[1] * m[10] + m[4] * m[2] * m[9] + m[8] * m[1] * m[6] - m[8] * m[2] * m[5];
-                float det = m[0] * inv[0] + m[1] * inv[4] + m[2] * inv[8] + m[3] * inv[12];
+                for (int col = 0; col < 4; col++)
+                {
+                    int pivot = col;
+                    for (int r = col + 1; r < 4; r++)
+                    {
+                        if (Math.Abs(rows[r, col]) > Math.Abs(rows[pivot, col]))
+                        {
+                            pivot = r;
+                        }
+                    }
+                    if (rows[pivot, col] == 0.0)
+                    {
+                        return new Matrix4x4();
+                    }
+                    for (int c = 0; c < 8; c++)
+                    {
+                        double swap = rows[col, c];
+                        rows[col, c] = rows[pivot, c];
+                        rows[pivot, c] = swap;
+                    }
+                    double scale = 1.0 / rows[col, col];
+                    for (int c = 0; c < 8; c++)
+                    {
+                        rows[col, c] *= scale;
+                    }
+                    for (int r = 0; r < 4; r++)
+                    {
+                        double factor = rows[r, col];
+                        if (r == col || factor == 0.0)
+                        {
+                            continue;
+                        }
+                        for (int c = 0; c < 8; c++)
+                        {
+                            rows[r, c] -= factor * rows[col, c];
+                        }
+                    }
+                }
                 Matrix4x4 result = new Matrix4x4();
-                if (det == 0f)
+                for (int r = 0; r < 4; r++)
                 {
-                    return result;
-                }
-                for (int i = 0; i < 16; i++)
-                {
-                    result[i] = inv[i] / det;
+                    for (int c = 0; c < 4; c++)
+                    {
+                        result[r, c] = (float)rows[r, 4 + c];
+                    }
                 }
                 return result;
             }

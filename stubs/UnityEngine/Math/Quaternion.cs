@@ -7,8 +7,6 @@ namespace UnityEngine
     // Unity's conventions: left-handed, Euler angles applied Z, then X, then Y, angles in degrees.
     public struct Quaternion : IEquatable<Quaternion>
     {
-        public const float kEpsilon = 0.000001f;
-
         public float x;
         public float y;
         public float z;
@@ -30,14 +28,16 @@ namespace UnityEngine
             set { this = Euler(value); }
         }
 
-        public static Quaternion Normalize(Quaternion q)
+        // q brought back to length 1 after rounding has drifted it; the zero quaternion gives no rotation.
+        internal static Quaternion ToUnit(Quaternion q)
         {
-            float mag = (float)Math.Sqrt(Dot(q, q));
-            if (mag < Mathf.Epsilon)
+            float lengthSq = Dot(q, q);
+            if (lengthSq == 0f)
             {
                 return identity;
             }
-            return new Quaternion(q.x / mag, q.y / mag, q.z / mag, q.w / mag);
+            float length = (float)Math.Sqrt(lengthSq);
+            return new Quaternion(q.x / length, q.y / length, q.z / length, q.w / length);
         }
 
         public static float Dot(Quaternion a, Quaternion b)
@@ -80,7 +80,7 @@ namespace UnityEngine
         // Inverse of Euler: R = Ry * Rx * Rz, read back from the rotation matrix.
         private static Vector3 ToEuler(Quaternion q)
         {
-            q = Normalize(q);
+            q = ToUnit(q);
             float m02 = 2f * (q.x * q.z + q.w * q.y);
             float m10 = 2f * (q.x * q.y + q.w * q.z);
             float m11 = 1f - 2f * (q.x * q.x + q.z * q.z);
@@ -130,7 +130,7 @@ namespace UnityEngine
                 float s = (float)Math.Sqrt(1f + forward.z - right.x - up.y) * 2f;
                 q = new Quaternion((forward.x + right.z) / s, (forward.y + up.z) / s, 0.25f * s, (right.y - up.x) / s);
             }
-            return Normalize(q);
+            return ToUnit(q);
         }
 
         public static Quaternion LookRotation(Vector3 forward)
@@ -138,43 +138,58 @@ namespace UnityEngine
             return LookRotation(forward, Vector3.up);
         }
 
+        // Z along forward and Y as close to upwards as that allows: upwards less its part along forward.
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
-            forward = Vector3.Normalize(forward);
-            if (forward.sqrMagnitude < Mathf.Epsilon)
+            Vector3 axisZ = Vector3.Normalize(forward);
+            if (axisZ.sqrMagnitude < 0.5f)
+            {
+                // Normalize gives zero for a vector with no direction.
+                return identity;
+            }
+            Vector3 axisY = upwards - axisZ * Vector3.Dot(upwards, axisZ);
+            if (axisY.sqrMagnitude <= upwards.sqrMagnitude * 1e-14f)
+            {
+                // Upwards runs along forward (or is zero) and fixes no roll: take the shortest turn from the Z axis.
+                return FromToRotation(Vector3.forward, axisZ);
+            }
+            axisY.Normalize();
+            return FromAxes(Vector3.Cross(axisY, axisZ), axisY, axisZ);
+        }
+
+        // The shortest turn from one direction to the other. With u and v the two unit directions, h = u + v
+        // bisects them, and the quaternion (u x h, u . h) is the turn by twice the angle from u to h, that is from
+        // u to v, about their normal, scaled by |h|. As u and v are unit, u . h = |h|^2 / 2, which stays accurate
+        // when they are nearly opposite (and h short).
+        public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
+        {
+            float lengthFrom = fromDirection.magnitude;
+            float lengthTo = toDirection.magnitude;
+            if (lengthFrom == 0f || lengthTo == 0f)
             {
                 return identity;
             }
-            Vector3 right = Vector3.Cross(upwards, forward);
-            if (right.sqrMagnitude < Vector3.kEpsilonNormalSqrt)
+            Vector3 u = fromDirection / lengthFrom;
+            Vector3 h = u + toDirection / lengthTo;
+            Vector3 n = Vector3.Cross(u, h);
+            if (n.sqrMagnitude <= 1e-14f && h.sqrMagnitude < 1f)
             {
-                // Up is parallel to forward: take the shortest turn from the Z axis.
-                return FromToRotation(Vector3.forward, forward);
+                // Opposite directions, the normal lost in rounding: half a turn about an axis across u, the one
+                // across the x axis too (the y axis if u lies along x).
+                Vector3 other = Math.Abs(u.x) < 0.9f ? Vector3.right : Vector3.up;
+                n = Vector3.Normalize(Vector3.Cross(u, other));
+                return new Quaternion(n.x, n.y, n.z, 0f);
             }
-            right.Normalize();
-            return FromAxes(right, Vector3.Cross(forward, right), forward);
+            return ToUnit(new Quaternion(n.x, n.y, n.z, 0.5f * h.sqrMagnitude));
         }
 
-        public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
-        {
-            Vector3 axis = Vector3.Cross(fromDirection, toDirection);
-            float angle = Vector3.Angle(fromDirection, toDirection);
-            if (axis.sqrMagnitude < Vector3.kEpsilonNormalSqrt)
-            {
-                if (angle < 90f)
-                {
-                    return identity;
-                }
-                // Opposite directions: half a turn around any perpendicular axis.
-                axis = Vector3.Cross(fromDirection, Math.Abs(fromDirection.x) < 0.9f * fromDirection.magnitude ? Vector3.right : Vector3.up);
-            }
-            return AngleAxis(angle, axis);
-        }
-
+        // In degrees, 0 to 180: the angle of the turn b * Inverse(a) that takes a to b. A turn by t has
+        // w = cos(t / 2) and x, y, z of length sin(t / 2); q and -q are the same turn.
         public static float Angle(Quaternion a, Quaternion b)
         {
-            float dot = Math.Min(Math.Abs(Dot(a, b)), 1f);
-            return dot > 1f - kEpsilon ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
+            Quaternion turn = b * Inverse(a);
+            double sinHalf = Math.Sqrt((double)turn.x * turn.x + (double)turn.y * turn.y + (double)turn.z * turn.z);
+            return (float)(2.0 * Math.Atan2(sinHalf, Math.Abs((double)turn.w)) * (180.0 / Math.PI));
         }
 
         public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
@@ -188,7 +203,7 @@ namespace UnityEngine
             {
                 b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
             }
-            return Normalize(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
+            return ToUnit(new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t));
         }
 
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
@@ -198,8 +213,8 @@ namespace UnityEngine
 
         public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
         {
-            a = Normalize(a);
-            b = Normalize(b);
+            a = ToUnit(a);
+            b = ToUnit(b);
             float dot = Dot(a, b);
             if (dot < 0f)
             {
@@ -232,17 +247,6 @@ namespace UnityEngine
             Vector3 q = new Vector3(rotation.x, rotation.y, rotation.z);
             Vector3 t = 2f * Vector3.Cross(q, point);
             return point + rotation.w * t + Vector3.Cross(q, t);
-        }
-
-        // Unity treats rotations as equal when their dot product is nearly 1.
-        public static bool operator ==(Quaternion lhs, Quaternion rhs)
-        {
-            return Dot(lhs, rhs) > 1f - kEpsilon;
-        }
-
-        public static bool operator !=(Quaternion lhs, Quaternion rhs)
-        {
-            return !(lhs == rhs);
         }
 
         public bool Equals(Quaternion other)

@@ -6,7 +6,8 @@ namespace UnityEngine
 {
     public struct Vector2 : IEquatable<Vector2>
     {
-        public const float kEpsilon = 0.00001f;
+        // Vectors closer than this count as equal; shorter ones have no direction.
+        const float Tiny = 1e-5f;
 
         public float x;
         public float y;
@@ -22,10 +23,18 @@ namespace UnityEngine
         public float sqrMagnitude { get { return x * x + y * y; } }
         public float magnitude { get { return (float)Math.Sqrt(x * x + y * y); } }
 
+        // Scales to length 1, or to zero when too short to have a direction.
         public void Normalize()
         {
-            float mag = magnitude;
-            this = mag > kEpsilon ? this / mag : zero;
+            float length = magnitude;
+            if (length <= Tiny)
+            {
+                x = 0f;
+                y = 0f;
+                return;
+            }
+            x /= length;
+            y /= length;
         }
 
         public static float Dot(Vector2 lhs, Vector2 rhs)
@@ -39,15 +48,13 @@ namespace UnityEngine
             return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
         }
 
+        // In degrees, 0 to 180 (unsigned); 0 when either vector is zero. Found from the tangent, the 2D cross
+        // product over the dot product.
         public static float Angle(Vector2 from, Vector2 to)
         {
-            float denominator = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-            if (denominator < Vector3.kEpsilonNormalSqrt)
-            {
-                return 0f;
-            }
-            float dot = Mathf.Clamp(Dot(from, to) / denominator, -1f, 1f);
-            return (float)Math.Acos(dot) * Mathf.Rad2Deg;
+            double cross = (double)from.x * to.y - (double)from.y * to.x;
+            double dot = (double)from.x * to.x + (double)from.y * to.y;
+            return (float)(Math.Atan2(Math.Abs(cross), dot) * (180.0 / Math.PI));
         }
 
         public static Vector2 operator +(Vector2 a, Vector2 b) { return new Vector2(a.x + b.x, a.y + b.y); }
@@ -58,7 +65,7 @@ namespace UnityEngine
 
         public static bool operator ==(Vector2 lhs, Vector2 rhs)
         {
-            return (lhs - rhs).sqrMagnitude < kEpsilon * kEpsilon;
+            return (lhs - rhs).sqrMagnitude < Tiny * Tiny;
         }
 
         public static bool operator !=(Vector2 lhs, Vector2 rhs)

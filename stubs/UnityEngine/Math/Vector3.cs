@@ -6,8 +6,8 @@ namespace UnityEngine
 {
     public struct Vector3 : IEquatable<Vector3>
     {
-        public const float kEpsilon = 0.00001f;
-        public const float kEpsilonNormalSqrt = 1e-15f;
+        // Shorter vectors count as zero; vectors closer than this count as equal.
+        const float Tiny = 1e-5f;
 
         public float x;
         public float y;
@@ -37,24 +37,44 @@ namespace UnityEngine
         {
             get
             {
-                switch (index)
+                if (index == 0)
                 {
-                    case 0: return x;
-                    case 1: return y;
-                    case 2: return z;
-                    default: throw new IndexOutOfRangeException("Invalid Vector3 index!");
+                    return x;
                 }
+                if (index == 1)
+                {
+                    return y;
+                }
+                if (index == 2)
+                {
+                    return z;
+                }
+                throw NoComponent(index);
             }
             set
             {
-                switch (index)
+                if (index == 0)
                 {
-                    case 0: x = value; break;
-                    case 1: y = value; break;
-                    case 2: z = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid Vector3 index!");
+                    x = value;
+                }
+                else if (index == 1)
+                {
+                    y = value;
+                }
+                else if (index == 2)
+                {
+                    z = value;
+                }
+                else
+                {
+                    throw NoComponent(index);
                 }
             }
+        }
+
+        static IndexOutOfRangeException NoComponent(int index)
+        {
+            return new IndexOutOfRangeException("A Vector3 has components 0 (x), 1 (y) and 2 (z), not " + index);
         }
 
         public float sqrMagnitude { get { return x * x + y * y + z * z; } }
@@ -66,10 +86,15 @@ namespace UnityEngine
             this = Normalize(this);
         }
 
+        // The unit vector along value; zero when value is too short to have a direction.
         public static Vector3 Normalize(Vector3 value)
         {
-            float mag = value.magnitude;
-            return mag > kEpsilon ? value / mag : zero;
+            float length = value.magnitude;
+            if (length <= Tiny)
+            {
+                return zero;
+            }
+            return new Vector3(value.x / length, value.y / length, value.z / length);
         }
 
         public static float Dot(Vector3 lhs, Vector3 rhs)
@@ -112,43 +137,50 @@ namespace UnityEngine
             return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
         }
 
-        // Rotates a towards b (direction) while interpolating the length.
+        // Turns a's direction towards b's through the angle between them, by the fraction t, while the length
+        // goes linearly from a's to b's. The turn stays in the plane of the two directions: side is the unit
+        // vector of that plane at right angles to a's direction.
         public static Vector3 Slerp(Vector3 a, Vector3 b, float t)
         {
             t = Mathf.Clamp01(t);
-            float magA = a.magnitude;
-            float magB = b.magnitude;
-            if (magA < kEpsilon || magB < kEpsilon)
+            float lengthA = a.magnitude;
+            float lengthB = b.magnitude;
+            if (lengthA <= Tiny || lengthB <= Tiny)
             {
                 return LerpUnclamped(a, b, t);
             }
-            Vector3 dirA = a / magA;
-            Vector3 dirB = b / magB;
-            float dot = Mathf.Clamp(Dot(dirA, dirB), -1f, 1f);
-            float mag = magA + (magB - magA) * t;
-            if (dot > 1f - kEpsilon)
+            Vector3 from = a / lengthA;
+            Vector3 to = b / lengthB;
+            float along = Dot(from, to);
+            Vector3 side = to - from * along;
+            float across = side.magnitude;
+            if (across > 1e-7f)
             {
-                return LerpUnclamped(dirA, dirB, t).normalized * mag;
+                side /= across;
             }
-            Vector3 axis = Cross(dirA, dirB);
-            if (axis.sqrMagnitude < kEpsilonNormalSqrt)
+            else if (along > 0f)
             {
-                // Opposite directions: turn around any axis perpendicular to a.
-                axis = Cross(dirA, Math.Abs(dirA.x) < 0.9f ? right : up);
+                side = zero;
             }
-            float angle = (float)Math.Acos(dot) * Mathf.Rad2Deg * t;
-            return Quaternion.AngleAxis(angle, axis) * dirA * mag;
+            else
+            {
+                // Opposite directions: any side will do; take the one towards the x axis (the y axis if a lies along x).
+                Vector3 towards = Math.Abs(from.x) < 0.9f ? right : up;
+                side = Normalize(towards - from * Dot(from, towards));
+            }
+            double turn = Math.Atan2(across, along) * t;
+            return (from * (float)Math.Cos(turn) + side * (float)Math.Sin(turn)) * (lengthA + (lengthB - lengthA) * t);
         }
 
+        // In degrees, 0 to 180; 0 when either vector is zero. The cross product's length over the dot product
+        // is the tangent of the angle, which keeps small and near-straight angles accurate.
         public static float Angle(Vector3 from, Vector3 to)
         {
-            float denominator = (float)Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
-            if (denominator < kEpsilonNormalSqrt)
-            {
-                return 0f;
-            }
-            float dot = Mathf.Clamp(Dot(from, to) / denominator, -1f, 1f);
-            return (float)Math.Acos(dot) * Mathf.Rad2Deg;
+            double cx = (double)from.y * to.z - (double)from.z * to.y;
+            double cy = (double)from.z * to.x - (double)from.x * to.z;
+            double cz = (double)from.x * to.y - (double)from.y * to.x;
+            double dot = (double)from.x * to.x + (double)from.y * to.y + (double)from.z * to.z;
+            return (float)(Math.Atan2(Math.Sqrt(cx * cx + cy * cy + cz * cz), dot) * (180.0 / Math.PI));
         }
 
         public static Vector3 ClampMagnitude(Vector3 vector, float maxLength)
@@ -171,7 +203,7 @@ namespace UnityEngine
         // Unity compares vectors with a tolerance.
         public static bool operator ==(Vector3 lhs, Vector3 rhs)
         {
-            return (lhs - rhs).sqrMagnitude < kEpsilon * kEpsilon;
+            return (lhs - rhs).sqrMagnitude < Tiny * Tiny;
         }
 
         public static bool operator !=(Vector3 lhs, Vector3 rhs)

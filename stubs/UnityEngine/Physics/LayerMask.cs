@@ -17,11 +17,9 @@ namespace UnityEngine
             set { m_Mask = value; }
         }
 
-        public static implicit operator LayerMask(int intVal)
+        public static implicit operator LayerMask(int bits)
         {
-            LayerMask mask;
-            mask.m_Mask = intVal;
-            return mask;
+            return new LayerMask { m_Mask = bits };
         }
 
         public static int NameToLayer(string layerName)
@@ -29,23 +27,18 @@ namespace UnityEngine
             return layerName == null ? -1 : Array.IndexOf(names, layerName);
         }
 
-        public static string LayerToName(int layer)
-        {
-            return layer >= 0 && layer < names.Length ? names[layer] ?? "" : "";
-        }
-
+        // One bit for each layer of the table that is named in layerNames; names of no layer add nothing.
         public static int GetMask(params string[] layerNames)
         {
-            int mask = 0;
-            foreach (string layerName in layerNames)
+            int bits = 0;
+            for (int layer = 0; layer < names.Length; layer++)
             {
-                int layer = NameToLayer(layerName);
-                if (layer >= 0)
+                if (names[layer] != null && Array.IndexOf(layerNames, names[layer]) >= 0)
                 {
-                    mask |= 1 << layer;
+                    bits |= 1 << layer;
                 }
             }
-            return mask;
+            return bits;
         }
 
         static string[] BuildNames()

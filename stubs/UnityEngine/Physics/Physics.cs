@@ -8,7 +8,6 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = -5;
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
-        public static bool queriesHitTriggers { get; set; } = true;
 
         // The project's layer collision matrix, one mask of ignored layers per layer: car colliders moved to
         // VehicleNoGroundCollisions during jumps ignore the ground; a car just respawned (VehicleInvulnerable) goes
@@ -86,7 +85,8 @@ namespace UnityEngine
         // Live colliders passing the layer mask and the trigger rule, with their world shapes refreshed.
         internal static IEnumerable<Collider> Queryable(int layerMask, QueryTriggerInteraction query)
         {
-            bool hitTriggers = query == QueryTriggerInteraction.Collide || (query == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            // UseGlobal takes the project's setting, which is Unity's default: queries hit triggers.
+            bool hitTriggers = query != QueryTriggerInteraction.Ignore;
             foreach (Collider col in Object.FindObjectsOfType<Collider>())
             {
                 if (((1 << col.gameObject.layer) & layerMask) != 0 && (hitTriggers || !col.isTrigger) && col.IsLive)

@@ -31,44 +31,47 @@ namespace UnityEngine
             return a + ab * t;
         }
 
-        // Closest point of triangle abc to p, by Voronoi regions.
+        // Closest point of triangle abc to p. Dropped onto the triangle's plane, p becomes q, and the triangle's
+        // points are nearest to p in the order they are nearest to q. Inside all three edges, q is the answer.
+        // Past an edge, the foot of q on that edge is the answer when it falls between the edge's ends (the
+        // whole triangle lies behind the edge, away from q); when no edge has such a foot, a corner is nearest.
         public static Vector3 ClosestOnTriangle(Vector3 p, Vector3 a, Vector3 b, Vector3 c)
         {
-            Vector3 ab = b - a, ac = c - a, ap = p - a;
-            float d1 = Vector3.Dot(ab, ap), d2 = Vector3.Dot(ac, ap);
-            if (d1 <= 0f && d2 <= 0f)
+            Vector3 n = Vector3.Cross(b - a, c - a);
+            float area2 = Vector3.Dot(n, n);
+            if (area2 <= 1e-20f)
             {
-                return a;
+                // A sliver with no plane of its own: the nearest point of its three edges.
+                return Nearer(p, Nearer(p, ClosestOnSegment(p, a, b), ClosestOnSegment(p, b, c)), ClosestOnSegment(p, c, a));
             }
-            Vector3 bp = p - b;
-            float d3 = Vector3.Dot(ab, bp), d4 = Vector3.Dot(ac, bp);
-            if (d3 >= 0f && d4 <= d3)
+            Vector3 q = p - n * (Vector3.Dot(p - a, n) / area2);
+            bool pastAB = Vector3.Dot(Vector3.Cross(b - a, q - a), n) < 0f;
+            bool pastBC = Vector3.Dot(Vector3.Cross(c - b, q - b), n) < 0f;
+            bool pastCA = Vector3.Dot(Vector3.Cross(a - c, q - c), n) < 0f;
+            if (!pastAB && !pastBC && !pastCA)
             {
-                return b;
+                return q;
             }
-            float vc = d1 * d4 - d3 * d2;
-            if (vc <= 0f && d1 >= 0f && d3 <= 0f)
+            Vector3 foot;
+            if ((pastAB && FootWithin(q, a, b, out foot)) || (pastBC && FootWithin(q, b, c, out foot)) || (pastCA && FootWithin(q, c, a, out foot)))
             {
-                return a + ab * (d1 / (d1 - d3));
+                return foot;
             }
-            Vector3 cp = p - c;
-            float d5 = Vector3.Dot(ab, cp), d6 = Vector3.Dot(ac, cp);
-            if (d6 >= 0f && d5 <= d6)
-            {
-                return c;
-            }
-            float vb = d5 * d2 - d1 * d6;
-            if (vb <= 0f && d2 >= 0f && d6 <= 0f)
-            {
-                return a + ac * (d2 / (d2 - d6));
-            }
-            float va = d3 * d6 - d5 * d4;
-            if (va <= 0f && d4 - d3 >= 0f && d5 - d6 >= 0f)
-            {
-                return b + (c - b) * ((d4 - d3) / ((d4 - d3) + (d5 - d6)));
-            }
-            float denom = 1f / (va + vb + vc);
-            return a + ab * (vb * denom) + ac * (vc * denom);
+            return Nearer(q, Nearer(q, a, b), c);
+        }
+
+        // The foot of p on the line through the segment's ends, and whether it lies strictly between them.
+        static bool FootWithin(Vector3 p, Vector3 from, Vector3 to, out Vector3 foot)
+        {
+            Vector3 along = to - from;
+            float t = Vector3.Dot(p - from, along) / Vector3.Dot(along, along);
+            foot = from + along * t;
+            return t > 0f && t < 1f;
+        }
+
+        static Vector3 Nearer(Vector3 p, Vector3 x, Vector3 y)
+        {
+            return (y - p).sqrMagnitude < (x - p).sqrMagnitude ? y : x;
         }
 
         static Vector3 Axis(Collider box, int i)

@@ -24,12 +24,14 @@ namespace UnityEngine
         Vector3 lastPos;
         Quaternion lastRot;
 
+        // Unity's defaults for the spin's damping (per second) and top speed (radians per second); the game keeps them.
+        const float SpinDamping = 0.05f;
+        const float MaxSpin = 7f;
+
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
-        public float angularDrag { get; set; } = 0.05f;
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public float maxAngularVelocity { get; set; } = 7f;
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
 
@@ -204,10 +206,10 @@ namespace UnityEngine
             Vector3 v = velocity + linDv + (linAcc + (useGravity ? Physics.gravity : new Vector3(0f, 0f, 0f))) * dt;
             Vector3 w = angularVelocity + angDv + InvInertiaWorld(angImpulse) + (angAcc + InvInertiaWorld(torque)) * dt;
             v *= 1f / (1f + drag * dt);
-            w *= 1f / (1f + angularDrag * dt);
-            if (w.magnitude > maxAngularVelocity)
+            w *= 1f / (1f + SpinDamping * dt);
+            if (w.magnitude > MaxSpin)
             {
-                w = w.normalized * maxAngularVelocity;
+                w = w.normalized * MaxSpin;
             }
             velocity = v;
             angularVelocity = w;
@@ -217,7 +219,7 @@ namespace UnityEngine
             float angle = w.magnitude * dt;
             if (angle > 1e-9f)
             {
-                stepRot = Quaternion.Normalize(Quaternion.AngleAxis(angle * Mathf.Rad2Deg, w.normalized) * stepRot);
+                stepRot = Quaternion.ToUnit(Quaternion.AngleAxis(angle * Mathf.Rad2Deg, w.normalized) * stepRot);
             }
             worldCom = com;
             t.SetPositionAndRotation(com - stepRot * stepCom, stepRot);
