@@ -206,7 +206,7 @@ namespace Steamworks
                     lobbies.Clear();
                     sessions.Clear();
                     waiting.Clear();
-                    CallbackQueue.Post(new SteamServersDisconnected_t { m_eResult = EResult.k_EResultNoConnection });
+                    CallbackQueue.Post(new SteamServersDisconnected_t());
                     break;
             }
         }

@@ -4,19 +4,18 @@ namespace Steamworks
     // Results come as callbacks: LobbyCreated_t and LobbyEnter_t, LobbyMatchList_t, LobbyDataUpdate_t, LobbyChatUpdate_t
     public static class SteamMatchmaking
     {
-        private static ulong lastCall;
 
         // Every user on this machine is everyone's friend, so the lobby type changes nothing
         public static SteamAPICall_t CreateLobby(ELobbyType eLobbyType, int cMaxMembers)
         {
             SteamAPI.Client.CreateLobby(cMaxMembers);
-            return new SteamAPICall_t(++lastCall);
+            return new SteamAPICall_t();
         }
 
         public static SteamAPICall_t JoinLobby(CSteamID steamIDLobby)
         {
             SteamAPI.Client.JoinLobby(steamIDLobby);
-            return new SteamAPICall_t(++lastCall);
+            return new SteamAPICall_t();
         }
 
         public static void LeaveLobby(CSteamID steamIDLobby)
@@ -32,7 +31,7 @@ namespace Steamworks
         public static SteamAPICall_t RequestLobbyList()
         {
             SteamAPI.Client.RequestLobbyList();
-            return new SteamAPICall_t(++lastCall);
+            return new SteamAPICall_t();
         }
 
         public static CSteamID GetLobbyByIndex(int iLobby)

@@ -50,12 +50,6 @@ namespace Steamworks
 
     public struct SteamAPICall_t
     {
-        public ulong m_SteamAPICall;
-
-        public SteamAPICall_t(ulong value)
-        {
-            m_SteamAPICall = value;
-        }
     }
 
     public enum EResult
@@ -138,6 +132,5 @@ namespace Steamworks
 
     public struct SteamServersDisconnected_t
     {
-        public EResult m_eResult;
     }
 }

@@ -21,7 +21,6 @@ namespace Unity.Collections
         public T this[int index]
         {
             get { return m_List[index]; }
-            set { m_List[index] = value; }
         }
 
         public void Add(in T value)

@@ -98,7 +98,5 @@ namespace UnityEngine
         {
             get { return prog; }
         }
-
-        public bool allowSceneActivation { get; set; } = true;
     }
 }

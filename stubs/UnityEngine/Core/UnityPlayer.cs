@@ -72,7 +72,7 @@ namespace UnityEngine
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".stc2");
 
         // Folder of the shipped data (the copy of src/Data next to the program).
-        public static string DataPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "Data");
+        public static string DataPath { get; } = Path.Combine(AppContext.BaseDirectory, "Data");
 
         // Application.Quit() was called.
         public static bool QuitRequested

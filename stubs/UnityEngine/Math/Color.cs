@@ -43,8 +43,6 @@ namespace UnityEngine
 
         public static Color operator *(float b, Color a) { return new Color(a.r * b, a.g * b, a.b * b, a.a * b); }
 
-        public static implicit operator Vector4(Color c) { return new Vector4(c.r, c.g, c.b, c.a); }
-
         public bool Equals(Color other)
         {
             return r == other.r && g == other.g && b == other.b && a == other.a;

@@ -25,7 +25,6 @@ namespace UnityEngine
         public Vector3 eulerAngles
         {
             get { return ToEuler(this); }
-            set { this = Euler(value); }
         }
 
         // q brought back to length 1 after rounding has drifted it; the zero quaternion gives no rotation.

@@ -18,8 +18,8 @@ namespace UnityEngine
             m_Height = height;
         }
 
-        public float width { get { return m_Width; } set { m_Width = value; } }
-        public float height { get { return m_Height; } set { m_Height = value; } }
+        public float width { get { return m_Width; } }
+        public float height { get { return m_Height; } }
 
         public override string ToString()
         {

@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     public struct Vector2 : IEquatable<Vector2>
     {
-        // Vectors closer than this count as equal; shorter ones have no direction.
+        // Shorter vectors have no direction.
         const float Tiny = 1e-5f;
 
         public float x;
@@ -61,17 +61,6 @@ namespace UnityEngine
         public static Vector2 operator -(Vector2 a, Vector2 b) { return new Vector2(a.x - b.x, a.y - b.y); }
         public static Vector2 operator *(Vector2 a, float d) { return new Vector2(a.x * d, a.y * d); }
         public static Vector2 operator *(float d, Vector2 a) { return new Vector2(a.x * d, a.y * d); }
-        public static Vector2 operator /(Vector2 a, float d) { return new Vector2(a.x / d, a.y / d); }
-
-        public static bool operator ==(Vector2 lhs, Vector2 rhs)
-        {
-            return (lhs - rhs).sqrMagnitude < Tiny * Tiny;
-        }
-
-        public static bool operator !=(Vector2 lhs, Vector2 rhs)
-        {
-            return !(lhs == rhs);
-        }
 
         public static implicit operator Vector2(Vector3 v) { return new Vector2(v.x, v.y); }
 
@@ -107,15 +96,12 @@ namespace UnityEngine
             m_Y = y;
         }
 
-        public int x { get { return m_X; } set { m_X = value; } }
-        public int y { get { return m_Y; } set { m_Y = value; } }
-
-        public static bool operator ==(Vector2Int lhs, Vector2Int rhs) { return lhs.m_X == rhs.m_X && lhs.m_Y == rhs.m_Y; }
-        public static bool operator !=(Vector2Int lhs, Vector2Int rhs) { return !(lhs == rhs); }
+        public int x { get { return m_X; } }
+        public int y { get { return m_Y; } }
 
         public bool Equals(Vector2Int other)
         {
-            return this == other;
+            return m_X == other.m_X && m_Y == other.m_Y;
         }
 
         public override bool Equals(object other)

@@ -14,7 +14,6 @@ namespace UnityEngine
         public int value
         {
             get { return m_Mask; }
-            set { m_Mask = value; }
         }
 
         public static implicit operator LayerMask(int bits)

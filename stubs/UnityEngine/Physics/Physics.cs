@@ -7,7 +7,7 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = -5;
 
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+        public static Vector3 gravity { get; } = new Vector3(0f, -9.81f, 0f);
 
         // The project's layer collision matrix, one mask of ignored layers per layer: car colliders moved to
         // VehicleNoGroundCollisions during jumps ignore the ground; a car just respawned (VehicleInvulnerable) goes

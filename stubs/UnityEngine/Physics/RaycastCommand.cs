@@ -6,11 +6,11 @@ namespace UnityEngine
 {
     public struct RaycastCommand
     {
-        public Vector3 from { get; set; }
-        public Vector3 direction { get; set; }
-        public float distance { get; set; }
-        public int layerMask { get; set; }
-        public int maxHits { get; set; }
+        public Vector3 from { get; }
+        public Vector3 direction { get; }
+        public float distance { get; }
+        public int layerMask { get; }
+        public int maxHits { get; }
 
         public RaycastCommand(Vector3 from, Vector3 direction, float distance = float.MaxValue, int layerMask = Physics.DefaultRaycastLayers, int maxHits = 1)
         {

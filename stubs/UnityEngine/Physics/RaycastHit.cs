@@ -9,9 +9,9 @@ namespace UnityEngine
         internal Vector2 m_UV;
         internal Collider m_Collider;
 
-        public Vector3 point { get { return m_Point; } set { m_Point = value; } }
-        public Vector3 normal { get { return m_Normal; } set { m_Normal = value; } }
-        public float distance { get { return m_Distance; } set { m_Distance = value; } }
+        public Vector3 point { get { return m_Point; } }
+        public Vector3 normal { get { return m_Normal; } }
+        public float distance { get { return m_Distance; } }
         public Vector2 textureCoord { get { return m_UV; } }
         public Collider collider { get { return m_Collider; } }
     }

@@ -24,12 +24,12 @@ namespace UnityEngine
         Vector3 lastPos;
         Quaternion lastRot;
 
-        // Unity's defaults for the spin's damping (per second) and top speed (radians per second); the game keeps them.
+        // Unity's defaults, which the game keeps: no damping of the motion, the spin's damping (per second) and top
+        // speed (radians per second).
         const float SpinDamping = 0.05f;
         const float MaxSpin = 7f;
 
         public float mass { get; set; } = 1f;
-        public float drag { get; set; }
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
         public Vector3 velocity { get; set; }
@@ -68,13 +68,11 @@ namespace UnityEngine
         public Vector3 position
         {
             get { return transform.position; }
-            set { transform.position = value; }
         }
 
         public Quaternion rotation
         {
             get { return transform.rotation; }
-            set { transform.rotation = value; }
         }
 
         // A body whose object is inactive is not in the physics scene: forces on it are lost
@@ -205,7 +203,6 @@ namespace UnityEngine
             stepRot = t.rotation;
             Vector3 v = velocity + linDv + (linAcc + (useGravity ? Physics.gravity : new Vector3(0f, 0f, 0f))) * dt;
             Vector3 w = angularVelocity + angDv + InvInertiaWorld(angImpulse) + (angAcc + InvInertiaWorld(torque)) * dt;
-            v *= 1f / (1f + drag * dt);
             w *= 1f / (1f + SpinDamping * dt);
             if (w.magnitude > MaxSpin)
             {

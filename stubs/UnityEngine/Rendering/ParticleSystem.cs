@@ -43,7 +43,6 @@ namespace UnityEngine
             public int maxParticles
             {
                 get { return m_System.m_MaxParticles; }
-                set { m_System.m_MaxParticles = value; }
             }
         }
 

@@ -187,10 +187,6 @@ namespace UnityEngine.SceneManagement
                     op.prog = Math.Min(0.9f, op.prog + 0.3f);
                     return;
                 }
-                if (op.unload == null && !op.allowSceneActivation)
-                {
-                    return;
-                }
                 operations.RemoveAt(0);
                 if (op.unload != null)
                 {

@@ -29,7 +29,6 @@ namespace UnityEngine.UI
         public ButtonClickedEvent onClick
         {
             get { return m_OnClick; }
-            set { m_OnClick = value; }
         }
 
         public virtual void OnPointerClick(PointerEventData eventData)
@@ -57,21 +56,11 @@ namespace UnityEngine.UI
         public float minValue
         {
             get { return m_MinValue; }
-            set
-            {
-                m_MinValue = value;
-                this.value = m_Value;
-            }
         }
 
         public float maxValue
         {
             get { return m_MaxValue; }
-            set
-            {
-                m_MaxValue = value;
-                this.value = m_Value;
-            }
         }
 
         public virtual float value
