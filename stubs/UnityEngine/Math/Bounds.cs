@@ -16,21 +16,39 @@ namespace UnityEngine
             m_Extents = size * 0.5f;
         }
 
-        public Vector3 center { get { return m_Center; } set { m_Center = value; } }
-        public Vector3 extents { get { return m_Extents; } set { m_Extents = value; } }
+        public Vector3 center { get { return m_Center; } }
+        public Vector3 extents { get { return m_Extents; } }
         public Vector3 size { get { return m_Extents * 2f; } set { m_Extents = value * 0.5f; } }
-        public Vector3 min { get { return m_Center - m_Extents; } set { SetMinMax(value, max); } }
-        public Vector3 max { get { return m_Center + m_Extents; } set { SetMinMax(min, value); } }
+        public Vector3 min { get { return m_Center - m_Extents; } }
+        public Vector3 max { get { return m_Center + m_Extents; } }
 
-        public void SetMinMax(Vector3 min, Vector3 max)
-        {
-            m_Extents = (max - min) * 0.5f;
-            m_Center = min + m_Extents;
-        }
-
+        // Grows the box just enough to take in the point, axis by axis.
         public void Encapsulate(Vector3 point)
         {
-            SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
+            TakeIn(ref m_Center.x, ref m_Extents.x, point.x);
+            TakeIn(ref m_Center.y, ref m_Extents.y, point.y);
+            TakeIn(ref m_Center.z, ref m_Extents.z, point.z);
+        }
+
+        // Widens the span centre +- half to reach value, moving the centre to the middle of the wider span.
+        static void TakeIn(ref float centre, ref float half, float value)
+        {
+            float low = centre - half;
+            float high = centre + half;
+            if (value < low)
+            {
+                low = value;
+            }
+            else if (value > high)
+            {
+                high = value;
+            }
+            else
+            {
+                return;
+            }
+            centre = 0.5f * (low + high);
+            half = 0.5f * (high - low);
         }
 
         public bool Contains(Vector3 point)
@@ -39,9 +57,6 @@ namespace UnityEngine
             Vector3 hi = max;
             return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
         }
-
-        public static bool operator ==(Bounds lhs, Bounds rhs) { return lhs.m_Center == rhs.m_Center && lhs.m_Extents == rhs.m_Extents; }
-        public static bool operator !=(Bounds lhs, Bounds rhs) { return !(lhs == rhs); }
 
         public bool Equals(Bounds other)
         {
@@ -75,8 +90,8 @@ namespace UnityEngine
             m_Direction = direction.normalized;
         }
 
-        public Vector3 origin { get { return m_Origin; } set { m_Origin = value; } }
-        public Vector3 direction { get { return m_Direction; } set { m_Direction = value.normalized; } }
+        public Vector3 origin { get { return m_Origin; } }
+        public Vector3 direction { get { return m_Direction; } }
 
         public override string ToString()
         {
