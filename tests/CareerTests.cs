@@ -9,7 +9,7 @@ namespace STC2.Tests
     public class CareerTests
     {
         // Sign in, career: the welcome and the first car's tutorial dismissed, on the shop
-        const string ToShop = "wait 10\nkey Return\nwait 3\nkey Escape\nwait 1.5\nkey Space\nwait 1.5\nkey Space\nwait 1\nkey Space\nwait 1\n";
+        const string ToShop = GameProcess.SignIn + "key Space\nwait 1.5\nkey Space\nwait 1\nkey Space\nwait 1\n";
 
         // Buy the first car (the Buggy) and go back to the career menu
         const string BuyFirstCar = ToShop + "key Space\nwait 1\nkey Space\nwait 1.5\nkey Escape\nwait 1.5\n";

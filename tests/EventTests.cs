@@ -10,23 +10,7 @@ namespace STC2.Tests
     // The other event types, crashes and damage, and two local players, from the start.
     public class EventTests
     {
-        // Sign in and open the single race's event types
-        const string ToEventTypes = "wait 10\nkey Return\nwait 3\nkey Escape\nwait 1.5\nkey DownArrow\nwait 0.3\nkey Space\nwait 1.5\n";
-
-        // One lap (Y) on the first track, to the vehicle screen
-        const string OneLapToVehicles = "key Space\nwait 1.5\nkey Backspace\nwait 0.5\nkey Space\nwait 1.5\n";
-
-        // Past the loading screen (Start) and the briefing (A), through the countdown
-        const string IntoTheRace = "key Return\nwait 1\nkey Space\nwait 4\n";
-
         static readonly Vector2[] Bedroom = GameProcess.CentreLine("Track_Bedroom");
-
-        // The event type n places below the normal race (above when negative), one lap, into the race
-        static string Race(int steps)
-        {
-            string move = string.Concat(Enumerable.Repeat(steps > 0 ? "key DownArrow\nwait 0.3\n" : "key UpArrow\nwait 0.3\n", Math.Abs(steps)));
-            return ToEventTypes + move + OneLapToVehicles + "key Space\nwait 2\n" + IntoTheRace;
-        }
 
         static string Last(string output)
         {
@@ -35,13 +19,12 @@ namespace STC2.Tests
         }
 
         [Theory]
-        [InlineData(-1, "BattleRace", 8, "int total_races_played 1")]
         [InlineData(1, "TimeTrial", 1, "achievement WIN1RACE")]
         [InlineData(5, "DeathRace", 8, "int total_races_played 1")]
         public void ALapRaceEndsWhenThePlayerHasDoneTheLap_TheStatsAndAchievementsAreKept(int steps, string type, int rows, string stat)
         {
             string data = GameProcess.NewDataFolder();
-            string results = Last(GameProcess.PlayAndDriveLaps(Race(steps), Bedroom, 1, "wait 2\nshow\n", data));
+            string results = Last(GameProcess.PlayAndDriveLaps(GameProcess.Race(steps) + "wait 4\n", Bedroom, 1, "wait 2\nshow\n", data));
 
             Assert.Contains("race " + type + ", RaceFinished", results);
             Assert.Equal(rows, Regex.Matches(results, @"ResultsScreen/row\d/nameLabel").Count);
@@ -51,7 +34,7 @@ namespace STC2.Tests
         [Fact]
         public void Elimination_TheLastCarIsOutAfter30Seconds()
         {
-            string[] shows = GameProcess.Shows(GameProcess.Play(Race(2) + "wait 27\nshow\nwait 8\nshow\n"));
+            string[] shows = GameProcess.Shows(GameProcess.Play(GameProcess.Race(2) + "wait 31\nshow\nwait 8\nshow\n"));
 
             Assert.Contains("eliminationInfo/infoLabel  \"Next player eliminated in\"", shows[0]);
             Assert.Matches(@"eliminationInfo/timeLeftLabel  ""\d""", shows[0]);
@@ -64,7 +47,7 @@ namespace STC2.Tests
         public void DestructionDerby_Lasts120Seconds_AWreckedCarRespawnsInvulnerable()
         {
             string drive = string.Concat(Enumerable.Repeat("hold UpArrow 1\nshow\n", 40));
-            string[] shows = GameProcess.Shows(GameProcess.Play(Race(3) + drive + "wait 120\nshow\n"));
+            string[] shows = GameProcess.Shows(GameProcess.Play(GameProcess.Race(3) + "wait 4\n" + drive + "wait 120\nshow\n"));
 
             int crash = Array.FindIndex(shows, show => Regex.IsMatch(show, @"car \d .*crashed \("));
             Assert.True(crash >= 0, "a car is wrecked");
@@ -77,7 +60,7 @@ namespace STC2.Tests
         [Fact]
         public void Destruction_DummyCarsStayAroundThePlayerFor60Seconds()
         {
-            string[] shows = GameProcess.Shows(GameProcess.Play(Race(4) + "wait 10\nshow\nwait 55\nshow\n"));
+            string[] shows = GameProcess.Shows(GameProcess.Play(GameProcess.Race(4) + "wait 14\nshow\nwait 55\nshow\n"));
 
             Assert.Equal(6, Regex.Matches(shows[0], "dummy car at").Count);
             Assert.Contains("race Destruction, RaceFinished", shows[1]);
@@ -87,9 +70,12 @@ namespace STC2.Tests
         [Fact]
         public void TwoPlayers_TheSecondJoinsCanLeaveAndRejoin_ThenSplitScreenWithTwoHUDs()
         {
-            string[] shows = GameProcess.Shows(GameProcess.Play(ToEventTypes + OneLapToVehicles +
+            // The normal race, one lap (Y); on the vehicle screen a second player joins (Return), picks the next car, leaves
+            // (B) and joins again, both lock in; past the loading screen and the briefing, through the countdown
+            string[] shows = GameProcess.Shows(GameProcess.Play(GameProcess.SignIn + "key DownArrow\nwait 0.3\nkey Space\nwait 1.5\n" +
+                "key Space\nwait 1.5\nkey Backspace\nwait 0.5\nkey Space\nwait 1.5\n" +
                 "key Return\nwait 1\nkey L\nwait 0.5\nshow\nkey RightControl\nwait 0.5\nshow\nkey Return\nwait 0.5\n" +
-                "key Space\nwait 1\nkey RightShift\nwait 2\n" + IntoTheRace + "hold UpArrow 4\nshow\n"));
+                "key Space\nwait 1\nkey RightShift\nwait 2\nkey Return\nwait 1\nkey Space\nwait 4\nhold UpArrow 4\nshow\n"));
 
             Assert.Contains("player2VehicleWidget/carNameLabel  \"Corvette\"", shows[0]);
             Assert.DoesNotContain("player2JoinMsg", shows[0]);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Numerics;
@@ -13,6 +14,18 @@ namespace STC2.Tests
     // Runs the game from its start (the README's run command) on an input script, in a save folder of its own.
     public static class GameProcess
     {
+        // Through the intro to the title screen, "Join Game" (Return), then past the first run's help offer (B)
+        public const string SignIn = "wait 10\nkey Return\nwait 3\nkey Escape\nwait 1.5\n";
+
+        // Sign in, single race: the event type n places below the normal race (above when negative), one lap (Y) on the
+        // first track, lock in the car, past the loading screen (Start) and the briefing (A): the countdown's start
+        public static string Race(int steps)
+        {
+            string move = string.Concat(Enumerable.Repeat(steps > 0 ? "key DownArrow\nwait 0.3\n" : "key UpArrow\nwait 0.3\n", Math.Abs(steps)));
+            return SignIn + "key DownArrow\nwait 0.3\nkey Space\nwait 1.5\n" + move +
+                   "key Space\nwait 1.5\nkey Backspace\nwait 0.5\nkey Space\nwait 1.5\nkey Space\nwait 2\nkey Return\nwait 1\nkey Space\n";
+        }
+
         public static string NewDataFolder()
         {
             string dir = Path.Combine(Path.GetTempPath(), "stc2-tests", Guid.NewGuid().ToString("N"));
@@ -51,7 +64,7 @@ namespace STC2.Tests
                         car = PlayerCar(line);
                     }
                     while (!car.Success);
-                    if (int.Parse(car.Groups[1].Value) >= laps || car.Value.Contains(", eliminated"))
+                    if (int.Parse(car.Groups[2].Value) >= laps || car.Value.Contains(", eliminated"))
                     {
                         break;
                     }
@@ -64,27 +77,27 @@ namespace STC2.Tests
             }
         }
 
-        // The player's car line printed by show: lap, speed, position and heading
-        public static Match PlayerCar(string line)
+        // The player's car line of a show: its place, lap, speed, gear, position and heading, then the rest
+        public static Match PlayerCar(string show)
         {
-            return Regex.Match(line, @"car 0 .*lap (-?\d+), (\d+) km/h, gear -?\d+, at \((\S+), (\S+)\) heading (\d+).*");
+            return Regex.Match(show, @"car 0 .*: place (\d), lap (-?\d+), (\d+) km/h, gear (-?\d+), at \((-?[\d.]+), (-?[\d.]+)\) heading (\d+)(.*)");
         }
 
         // The keys that steer the car of that line towards the centre line ahead, throttle under 80 km/h (respawning when
         // stuck against a wall or under another car, as a player would)
         public static string Steer(Match car, Vector2[] centreLine, bool fire, ref int stuckSteps)
         {
-            stuckSteps = int.Parse(car.Groups[2].Value) < 5 ? stuckSteps + 1 : 0;
+            stuckSteps = int.Parse(car.Groups[3].Value) < 5 ? stuckSteps + 1 : 0;
             if (stuckSteps > 20)
             {
                 stuckSteps = 0;
                 return "hold Backspace 0.6";
             }
 
-            Vector2 position = new Vector2(float.Parse(car.Groups[3].Value, CultureInfo.InvariantCulture), float.Parse(car.Groups[4].Value, CultureInfo.InvariantCulture));
+            Vector2 position = new Vector2(float.Parse(car.Groups[5].Value, CultureInfo.InvariantCulture), float.Parse(car.Groups[6].Value, CultureInfo.InvariantCulture));
             Vector2 target = PointAhead(centreLine, position, 14.0f) - position;
-            double error = (Math.Atan2(target.X, target.Y) * 180.0 / Math.PI - int.Parse(car.Groups[5].Value) + 540.0) % 360.0 - 180.0;
-            string keys = (int.Parse(car.Groups[2].Value) < 80 ? "+UpArrow" : "") + (error > 4.0 ? "+RightArrow" : error < -4.0 ? "+LeftArrow" : "") +
+            double error = (Math.Atan2(target.X, target.Y) * 180.0 / Math.PI - int.Parse(car.Groups[7].Value) + 540.0) % 360.0 - 180.0;
+            string keys = (int.Parse(car.Groups[3].Value) < 80 ? "+UpArrow" : "") + (error > 4.0 ? "+RightArrow" : error < -4.0 ? "+LeftArrow" : "") +
                           (fire && car.Value.Contains(", holds ") ? "+Space" : "");
             return keys.Length > 0 ? "hold " + keys.Substring(1) + " 0.1" : "wait 0.1";
         }

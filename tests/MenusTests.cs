@@ -6,9 +6,6 @@ namespace STC2.Tests
     // The front end, from the start: sign-in and profile, quitting, options, extras and music settings.
     public class MenusTests
     {
-        // Through the intro to the initial screen, "Join Game" (Return), then past the first run's help offer (B)
-        const string ToMainMenu = "wait 10\nkey Return\nwait 3\nkey Escape\nwait 1.5\n";
-
         // From the main menu's first button, n steps down (or up when negative) and A
         static string MainMenuEntry(int steps)
         {
@@ -51,7 +48,7 @@ namespace STC2.Tests
         [Fact]
         public void BackGoesToTheTitleScreen_WhereBackDoesNothing_ExitAsksFirstAndThenQuits()
         {
-            string[] shows = GameProcess.Shows(GameProcess.Play(ToMainMenu +
+            string[] shows = GameProcess.Shows(GameProcess.Play(GameProcess.SignIn +
                 "key Escape\nwait 1\nkey Escape\nwait 1\nshow\nkey Return\nwait 3\n" + MainMenuEntry(-1) + "show\nkey Escape\nwait 1\nshow\n" +
                 MainMenuEntry(-1) + "key Space\nwait 1\nshow\n"));
 
@@ -65,7 +62,7 @@ namespace STC2.Tests
         public void Options_VolumesLanguageAndGraphics_AreAppliedSavedAndThereAfterARestart()
         {
             string data = GameProcess.NewDataFolder();
-            GameProcess.Play(ToMainMenu + MainMenuEntry(3) +
+            GameProcess.Play(GameProcess.SignIn + MainMenuEntry(3) +
                 "hold LeftArrow 0.25\nwait 0.3\nkey DownArrow\nwait 0.3\nhold LeftArrow 0.45\nwait 0.3\n" +
                 "key DownArrow\nwait 0.3\nkey Space\nwait 0.5\n" +
                 "key E\nwait 0.5\nkey Space\nwait 0.4\nkey DownArrow\nwait 0.3\nkey Space\nwait 0.4\n" +
@@ -89,7 +86,7 @@ namespace STC2.Tests
         {
             string data = GameProcess.NewDataFolder();
             string buyFirstCar = "key Space\nwait 1.5\nkey Space\nwait 1.5\nkey Space\nwait 1\nkey Space\nwait 1\nkey Space\nwait 1\n";
-            string[] shows = GameProcess.Shows(GameProcess.Play(ToMainMenu + buyFirstCar + "show\nkey Escape\nwait 1\nkey Escape\nwait 1\n" +
+            string[] shows = GameProcess.Shows(GameProcess.Play(GameProcess.SignIn + buyFirstCar + "show\nkey Escape\nwait 1\nkey Escape\nwait 1\n" +
                 MainMenuEntry(-2) + "key Space\nwait 4\nshow\nkey Escape\nwait 1\n" +
                 "key DownArrow\nwait 0.3\nkey DownArrow\nwait 0.3\nkey Space\nwait 1\nshow\nkey X\nwait 1\nshow\nkey Escape\nwait 1\n" +
                 "key DownArrow\nwait 0.3\nkey DownArrow\nwait 0.3\nkey DownArrow\nwait 0.3\nkey Space\nwait 1\nshow\nkey Space\nwait 1\nshow\n", data));
@@ -109,7 +106,7 @@ namespace STC2.Tests
         [Fact]
         public void SingleRaceSetup_TrackLapsDifficultyAndCarReachTheRace_TheLockedPaintjobsAreSkipped()
         {
-            string[] shows = GameProcess.Shows(GameProcess.Play(ToMainMenu + MainMenuEntry(1) + "key Space\nwait 1.5\n" +
+            string[] shows = GameProcess.Shows(GameProcess.Play(GameProcess.SignIn + MainMenuEntry(1) + "key Space\nwait 1.5\n" +
                 "key RightArrow\nwait 0.5\nkey Backspace\nwait 0.5\nkey Backspace\nwait 0.5\nkey X\nwait 0.5\nshow\nkey Space\nwait 1.5\n" +
                 "key RightArrow\nwait 0.5\nkey X\nwait 0.5\nshow\nkey Space\nwait 2\nshow\n"));
 
@@ -127,7 +124,7 @@ namespace STC2.Tests
         {
             string data = GameProcess.NewDataFolder();
             string toPlaylists = MainMenuEntry(-2) + "key DownArrow\nwait 0.3\nkey Space\nwait 1\n";
-            string[] shows = GameProcess.Shows(GameProcess.Play(ToMainMenu + toPlaylists +
+            string[] shows = GameProcess.Shows(GameProcess.Play(GameProcess.SignIn + toPlaylists +
                 "key DownArrow\nwait 0.5\nkey Y\nwait 0.5\nkey UpArrow\nwait 0.5\nkey Space\nwait 1\n" +
                 "key X\nwait 0.4\nkey RightArrow\nwait 0.4\nkey Y\nwait 0.4\nkey Space\nwait 0.5\nshow\n" +
                 "key Escape\nwait 1\nkey Escape\nwait 1\n", data));

@@ -14,7 +14,7 @@ namespace STC2.Tests
     public class OnlineTests
     {
         // Sign in, online, and on its menu either create a friends-only battle race lobby or search
-        const string ToOnline = "wait 10\nkey Return\nwait 3\nkey Escape\nwait 1.5\nkey DownArrow\nwait 0.3\nkey DownArrow\nwait 0.3\nkey Space\nwait 1.5\n";
+        const string ToOnline = GameProcess.SignIn + "key DownArrow\nwait 0.3\nkey DownArrow\nwait 0.3\nkey Space\nwait 1.5\n";
         const string CreateLobby = ToOnline + "key Space\nwait 1.5\nkey DownArrow\nwait 0.3\nkey DownArrow\nwait 0.3\nkey DownArrow\nwait 0.3\nkey Space\nwait 3\n";
         const string SearchLobbies = ToOnline + "key DownArrow\nwait 0.3\nkey Space\nwait 3\n";
 

@@ -11,19 +11,13 @@ namespace STC2.Tests
     public class RaceTests
     {
         // Sign in, single race, the first event type, one lap (Y) on the first track, lock in the car
-        const string ToLoadedTrack = "wait 10\nkey Return\nwait 3\nkey Escape\nwait 1.5\nkey DownArrow\nwait 0.3\nkey Space\nwait 1.5\n" +
+        const string ToLoadedTrack = GameProcess.SignIn + "key DownArrow\nwait 0.3\nkey Space\nwait 1.5\n" +
                                      "key Space\nwait 1.5\nkey Backspace\nwait 0.5\nkey Space\nwait 1.5\nkey Space\nwait 2\n";
 
         // Past the loading screen (Start) and the briefing (A), through the countdown
         const string ToRace = ToLoadedTrack + "key Return\nwait 1\nkey Space\nwait 4\n";
 
         static readonly Vector2[] Bedroom = GameProcess.CentreLine("Track_Bedroom");
-
-        // The player's car line of a show: its lap, speed, gear and heading
-        static Match PlayerCar(string show)
-        {
-            return Regex.Match(show, @"car 0 .*: place (\d), lap (-?\d+), (\d+) km/h, gear (-?\d+), at \((-?[\d.]+), (-?[\d.]+)\) heading (\d+)(.*)");
-        }
 
         [Fact]
         public void LockIn_TheLoadingScreenShowsTheTrack_TheBriefingWaitsForA_ThenTheCountdown()
@@ -46,11 +40,10 @@ namespace STC2.Tests
         public void TheKeyboardDrivesThePlayersCar_ThrottleThroughTheGears_BrakeSteerAndDrift()
         {
             // A time trial: the car alone on the track (the AI cars of a race, seeded from the clock, may get in its way)
-            string timeTrial = ToRace.Replace("wait 1.5\nkey Space\nwait 1.5\nkey Backspace", "wait 1.5\nkey DownArrow\nwait 0.3\nkey Space\nwait 1.5\nkey Backspace");
-            string[] shows = GameProcess.Shows(GameProcess.Play(timeTrial +
+            string[] shows = GameProcess.Shows(GameProcess.Play(GameProcess.Race(1) + "wait 4\n" +
                 "hold UpArrow 4\nshow\nhold UpArrow+LeftArrow+LeftControl 0.4\nshow\nhold DownArrow 2.5\nshow\n"));
 
-            Match fast = PlayerCar(shows[0]), drift = PlayerCar(shows[1]), braked = PlayerCar(shows[2]);
+            Match fast = GameProcess.PlayerCar(shows[0]), drift = GameProcess.PlayerCar(shows[1]), braked = GameProcess.PlayerCar(shows[2]);
             Assert.True(int.Parse(fast.Groups[3].Value) > 70 && int.Parse(fast.Groups[4].Value) >= 2, shows[0]);
             Assert.Contains("drifting", drift.Groups[8].Value);
             Assert.True(int.Parse(drift.Groups[7].Value) < int.Parse(fast.Groups[7].Value) - 10, "the car turned left");
@@ -73,10 +66,10 @@ namespace STC2.Tests
             string[] shows = GameProcess.Shows(GameProcess.Play(ToRace +
                 "hold UpArrow 1\nhold UpArrow+LeftArrow+LeftControl 2\nhold UpArrow 1.5\nshow\nhold Backspace 0.6\nwait 0.3\nshow\n"));
 
-            Assert.Contains("wrong way", PlayerCar(shows[0]).Groups[8].Value);
+            Assert.Contains("wrong way", GameProcess.PlayerCar(shows[0]).Groups[8].Value);
             Assert.Contains("player1HUD/wrongDirectionMsg/label  \"Wrong way!\"", shows[0]);
-            Assert.DoesNotContain("wrong way", PlayerCar(shows[1]).Groups[8].Value);
-            int heading = int.Parse(PlayerCar(shows[1]).Groups[7].Value);
+            Assert.DoesNotContain("wrong way", GameProcess.PlayerCar(shows[1]).Groups[8].Value);
+            int heading = int.Parse(GameProcess.PlayerCar(shows[1]).Groups[7].Value);
             Assert.InRange(heading, 0, 180);
         }
 
@@ -85,16 +78,18 @@ namespace STC2.Tests
         {
             string[] shows = GameProcess.Shows(GameProcess.Play(ToRace + "hold UpArrow 2.5\nshow\nhold DownArrow 6\nshow\nhold UpArrow 6\nshow\n"));
 
-            Assert.Equal("0", PlayerCar(shows[0]).Groups[2].Value);
-            Assert.True(float.Parse(PlayerCar(shows[1]).Groups[5].Value) < -10.0f, "behind the start line");
-            Assert.True(float.Parse(PlayerCar(shows[2]).Groups[5].Value) > 0.0f, "over it again");
-            Assert.Equal("0", PlayerCar(shows[2]).Groups[2].Value);
+            Assert.Equal("0", GameProcess.PlayerCar(shows[0]).Groups[2].Value);
+            Assert.True(float.Parse(GameProcess.PlayerCar(shows[1]).Groups[5].Value) < -10.0f, "behind the start line");
+            Assert.True(float.Parse(GameProcess.PlayerCar(shows[2]).Groups[5].Value) > 0.0f, "over it again");
+            Assert.Equal("0", GameProcess.PlayerCar(shows[2]).Groups[2].Value);
         }
 
         [Fact]
         public void TheRaceEndsWhenThePlayerFinishes_TheResultsListEveryCar_RestartAndBack()
         {
-            string[] shows = GameProcess.Shows(GameProcess.PlayAndDriveLaps(ToRace, Bedroom, 1, "wait 2\nshow\nkey Backspace\nwait 3\nshow\n"));
+            // The results take Y and B after 2 s of game time, which a crash of the player's car past the line (the AI
+            // drives it on) slows to a quarter for 5 s: Y and B are held well past that
+            string[] shows = GameProcess.Shows(GameProcess.PlayAndDriveLaps(ToRace, Bedroom, 1, "wait 2\nshow\nhold Backspace 10\nshow\n"));
             string results = shows[shows.Length - 2], restarted = shows[shows.Length - 1];
 
             Assert.Contains("race NormalRace, RaceFinished", results);
@@ -105,7 +100,7 @@ namespace STC2.Tests
             }
             Assert.Contains("race NormalRace, PreRace, time 0.00", restarted);
 
-            string[] back = GameProcess.Shows(GameProcess.PlayAndDriveLaps(ToRace, Bedroom, 1, "wait 2\nkey Escape\nwait 3\nshow\n"));
+            string[] back = GameProcess.Shows(GameProcess.PlayAndDriveLaps(ToRace, Bedroom, 1, "hold Escape 10\nwait 3\nshow\n"));
             Assert.StartsWith("Menus", back[back.Length - 1]);
             Assert.Contains("screen MainMenuScreen", back[back.Length - 1]);
         }

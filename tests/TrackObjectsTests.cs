@@ -7,22 +7,10 @@ namespace STC2.Tests
     // What the race tracks hold besides the road: power-ups, pads, volumes, toys, props, grass, music and sound.
     public class TrackObjectsTests
     {
-        // Sign in, single race: the event type n places below the normal race (above when negative), one lap, into
-        // the race just after the briefing
-        static string Race(int steps)
-        {
-            string script = "wait 10\nkey Return\nwait 3\nkey Escape\nwait 1.5\nkey DownArrow\nwait 0.3\nkey Space\nwait 1.5\n";
-            for (int i = 0; i < System.Math.Abs(steps); i++)
-            {
-                script += steps > 0 ? "key DownArrow\nwait 0.3\n" : "key UpArrow\nwait 0.3\n";
-            }
-            return script + "key Space\nwait 1.5\nkey Backspace\nwait 0.5\nkey Space\nwait 1.5\nkey Space\nwait 2\nkey Return\nwait 1\nkey Space\n";
-        }
-
         [Fact]
         public void ArenaToysMoveAndCarsPushProps()
         {
-            string[] shows = GameProcess.Shows(GameProcess.Play(Race(3) + "wait 5\nshow\nhold UpArrow 2.2\nwait 1\nshow\n"));
+            string[] shows = GameProcess.Shows(GameProcess.Play(GameProcess.Race(3) + "wait 5\nshow\nhold UpArrow 2.2\nwait 1\nshow\n"));
 
             string before = Regex.Match(shows[0], @"toy DrivableRoulette .*currAngle (\S+)").Groups[1].Value;
             string after = Regex.Match(shows[1], @"toy DrivableRoulette .*currAngle (\S+)").Groups[1].Value;
@@ -35,7 +23,7 @@ namespace STC2.Tests
         [Fact]
         public void ABattleRaceKeepsTheToysRunningAndThePickUps_ANormalRaceStopsTheToysAndRemovesThePickUps()
         {
-            string battle = GameProcess.Play(Race(-1) + "wait 3\nshow\n"), normal = GameProcess.Play(Race(0) + "wait 3\nshow\n");
+            string battle = GameProcess.Play(GameProcess.Race(-1) + "wait 3\nshow\n"), normal = GameProcess.Play(GameProcess.Race(0) + "wait 3\nshow\n");
 
             Assert.Matches(@"toy MovingToyTrain at \([^)]*\): distance", battle);
             Assert.Contains("pick-up boxes Idle: 16", battle);
@@ -46,7 +34,7 @@ namespace STC2.Tests
         [Fact]
         public void ACarInTheGrassIsSlowed()
         {
-            string[] shows = GameProcess.Shows(GameProcess.Play(Race(1) + "wait 4\nhold UpArrow 3\nhold UpArrow+LeftArrow 0.5\nhold UpArrow 1\nshow\nhold UpArrow 0.5\nshow\n"));
+            string[] shows = GameProcess.Shows(GameProcess.Play(GameProcess.Race(1) + "wait 4\nhold UpArrow 3\nhold UpArrow+LeftArrow 0.5\nhold UpArrow 1\nshow\nhold UpArrow 0.5\nshow\n"));
 
             Match before = Regex.Match(shows[shows.Length - 2], @"car 0 .*, (\d+) km/h, .*, 4 wheels in grass"), after = Regex.Match(shows[shows.Length - 1], @"car 0 .*, (\d+) km/h, .*, 4 wheels in grass");
             Assert.True(after.Success, "in the grass");
@@ -56,7 +44,7 @@ namespace STC2.Tests
         [Fact]
         public void APickUpBoxGivesItsPowerUp_FiringTheBoostSpeedsTheCarUp()
         {
-            string output = GameProcess.PlayAndDriveLaps(Race(1) + "wait 4\n", GameProcess.CentreLine("Track_Bedroom"), 1, "", fire: true);
+            string output = GameProcess.PlayAndDriveLaps(GameProcess.Race(1) + "wait 4\n", GameProcess.CentreLine("Track_Bedroom"), 1, "", fire: true);
 
             Assert.Contains("pick-up boxes Hidden: 1", output);
             Assert.Matches(@"car 0 .*, holds Boost", output);
@@ -66,7 +54,7 @@ namespace STC2.Tests
         [Fact]
         public void ASpeedUpPadPushesTheCarPastItsUsualSpeed()
         {
-            string show = GameProcess.Play(Race(1) + "wait 4\nhold UpArrow 4.5\nshow\n");
+            string show = GameProcess.Play(GameProcess.Race(1) + "wait 4\nhold UpArrow 4.5\nshow\n");
 
             Assert.Matches(@"car 0 .*: place \d, lap 0, 1[0-9]\d km/h", show);
         }
@@ -74,9 +62,9 @@ namespace STC2.Tests
         [Fact]
         public void TheMenuCameraDrifts_TheShowroomShowsTheCarAndItsName_ACarsEngineSoundRisesWithItsSpeed_TheSkyTurns_TheCheatKeysSwitchThePostProcessOff()
         {
-            string[] menus = GameProcess.Shows(GameProcess.Play("wait 10\nkey Return\nwait 3\nkey Escape\nwait 1.5\nshow\nwait 3\nshow\n" +
+            string[] menus = GameProcess.Shows(GameProcess.Play(GameProcess.SignIn + "show\nwait 3\nshow\n" +
                 "key DownArrow\nwait 0.3\nkey Space\nwait 1.5\nkey Space\nwait 1.5\nkey Backspace\nwait 0.5\nkey Space\nwait 1.5\nshow\n"));
-            string[] race = GameProcess.Shows(GameProcess.Play(Race(0) + "wait 4\nshow\nhold UpArrow 2\nhold Q+E+UpArrow 0.1\nshow\n"));
+            string[] race = GameProcess.Shows(GameProcess.Play(GameProcess.Race(0) + "wait 4\nshow\nhold UpArrow 2\nhold Q+E+UpArrow 0.1\nshow\n"));
             Func<string, string, string> value = (show, pattern) => Regex.Match(show, pattern).Groups[1].Value;
 
             Assert.NotEqual(value(menus[menus.Length - 3], @"render menu camera at (\S+)"), value(menus[menus.Length - 2], @"render menu camera at (\S+)"));
@@ -92,7 +80,7 @@ namespace STC2.Tests
         [Fact]
         public void TheRacePlaysAFavouriteSongFirstAndShowsItsInfo_TheCountdownSounds()
         {
-            string[] shows = GameProcess.Shows(GameProcess.Play(Race(0) + "wait 0.5\nshow\n"));
+            string[] shows = GameProcess.Shows(GameProcess.Play(GameProcess.Race(0) + "wait 0.5\nshow\n"));
 
             Assert.Contains("STC2SFXManager/SFX Source 0  playing \"RaceCountDown\"", shows[0]);
             Assert.Matches("STC2MusicManager/Main Music Source  playing \"(Carpet Burn|Pixel Drift)\"", shows[0]);
