@@ -1,5 +1,7 @@
 using System;
 using System.Globalization;
+using System.IO;
+using System.Linq;
 using System.Numerics;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -37,12 +39,16 @@ namespace STC2.Tests
         }
 
         [Fact]
-        public void TheKeyboardDrivesThePlayersCar_ThrottleThroughTheGears_BrakeSteerAndDrift()
+        public void TheKeyboardDrivesThePlayersCar_ThrottleThroughTheGears_TheExhaustFlamesAtAShift_BrakeSteerAndDrift()
         {
-            // A time trial: the car alone on the track (the AI cars of a race, seeded from the clock, may get in its way)
+            // A time trial: the car alone on the track (the AI cars of a race, seeded from the clock, may get in its way);
+            // it shifts up to second gear after 3.1 s of throttle
             string[] shows = GameProcess.Shows(GameProcess.Play(GameProcess.Race(1) + "wait 4\n" +
-                "hold UpArrow 4\nshow\nhold UpArrow+LeftArrow+LeftControl 0.4\nshow\nhold DownArrow 2.5\nshow\n"));
+                "hold UpArrow 3.25\nshow\nhold UpArrow 0.75\nshow\nhold UpArrow+LeftArrow+LeftControl 0.4\nshow\nhold DownArrow 2.5\nshow\n"));
 
+            Assert.Contains("exhaust burning", shows[0]);
+            Assert.Contains("exhaust off", shows[1]);
+            shows = shows.Skip(1).ToArray();
             Match fast = GameProcess.PlayerCar(shows[0]), drift = GameProcess.PlayerCar(shows[1]), braked = GameProcess.PlayerCar(shows[2]);
             Assert.True(int.Parse(fast.Groups[3].Value) > 70 && int.Parse(fast.Groups[4].Value) >= 2, shows[0]);
             Assert.Contains("drifting", drift.Groups[8].Value);
@@ -51,12 +57,15 @@ namespace STC2.Tests
         }
 
         [Fact]
-        public void TheAICarsRaceTheLapByThemselves()
+        public void TheAICarsCarryTheirDriversNames_AndRaceTheLapByThemselves()
         {
             string[] shows = GameProcess.Shows(GameProcess.Play(ToRace + "wait 15\nshow\nwait 45\nshow\n"));
+            // The AI drivers' profiles (Data/Vehicles/aiplayers.txt), by their English names
+            string drivers = string.Join("|", Regex.Matches(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "Localization", "Localization.txt")),
+                @"AI_PLAYER_\d+ = (.+)").Select(match => match.Groups[1].Value.Trim()));
 
-            Assert.Equal(7, Regex.Matches(shows[0], @"car \d AI Player \d \(AI\): place \d, lap 0,").Count);
-            Assert.Equal(7, Regex.Matches(shows[1], @"car \d AI Player \d \(AI\).*finished").Count);
+            Assert.Equal(7, Regex.Matches(shows[0], @"car \d (" + drivers + @") \(AI\): place \d, lap 0,").Count);
+            Assert.Equal(7, Regex.Matches(shows[1], @"car \d (" + drivers + @") \(AI\).*finished").Count);
             Assert.Matches(@"car 0 .*: place 8, lap -?[01],", shows[1]);
         }
 
@@ -69,6 +78,7 @@ namespace STC2.Tests
             Assert.Contains("wrong way", GameProcess.PlayerCar(shows[0]).Groups[8].Value);
             Assert.Contains("player1HUD/wrongDirectionMsg/label  \"Wrong way!\"", shows[0]);
             Assert.DoesNotContain("wrong way", GameProcess.PlayerCar(shows[1]).Groups[8].Value);
+            Assert.InRange(int.Parse(GameProcess.PlayerCar(shows[1]).Groups[3].Value), 40, 70);
             int heading = int.Parse(GameProcess.PlayerCar(shows[1]).Groups[7].Value);
             Assert.InRange(heading, 0, 180);
         }

@@ -64,13 +64,15 @@ namespace STC2.Tests
         {
             string[] menus = GameProcess.Shows(GameProcess.Play(GameProcess.SignIn + "show\nwait 3\nshow\n" +
                 "key DownArrow\nwait 0.3\nkey Space\nwait 1.5\nkey Space\nwait 1.5\nkey Backspace\nwait 0.5\nkey Space\nwait 1.5\nshow\n"));
-            string[] race = GameProcess.Shows(GameProcess.Play(GameProcess.Race(0) + "wait 4\nshow\nhold UpArrow 2\nhold Q+E+UpArrow 0.1\nshow\n"));
+            string[] race = GameProcess.Shows(GameProcess.Play(GameProcess.Race(0) + "wait 4\nshow\nwait 0.5\nshow\nhold UpArrow 2\nhold Q+E+UpArrow 0.1\nshow\n"));
             Func<string, string, string> value = (show, pattern) => Regex.Match(show, pattern).Groups[1].Value;
 
             Assert.NotEqual(value(menus[menus.Length - 3], @"render menu camera at (\S+)"), value(menus[menus.Length - 2], @"render menu camera at (\S+)"));
-            Assert.Contains("plaque Vehicle Name Albedo", menus[menus.Length - 1]);
+            Assert.Contains("plaque BUGGY", menus[menus.Length - 1]);
             Assert.Contains("showroom car BuggyShowroom(Clone): body Default", menus[menus.Length - 1]);
             Assert.Contains("looks car 0: body Default, engine \"EngineLow\" pitch 0.80", race[race.Length - 2]);
+            Assert.Contains("exhaust off, reflections 2,", race[race.Length - 2]);
+            Assert.NotEqual(value(race[race.Length - 3], @"toy robot lights (\S+)"), value(race[race.Length - 2], @"toy robot lights (\S+)"));
             Assert.Matches(@"looks car 0: body Default, engine ""EngineHigh"" pitch 1\.[1-9]", race[race.Length - 1]);
             Assert.True(string.CompareOrdinal(value(race[race.Length - 2], @"render sky (\S+),"), value(race[race.Length - 1], @"render sky (\S+),")) < 0, "the sky's clock goes on");
             Assert.Contains("render camera RacingCamera: saturation 0, post-pro on", race[race.Length - 2]);
