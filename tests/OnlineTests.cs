@@ -180,12 +180,17 @@ namespace STC2.Tests
         public void TheConnectionLost_TheOnlineErrorScreenSaysSo()
         {
             int port = GameProcess.FreePort();
-            using (Game host = new Game(port, "Hosty"), client = new Game(port, "Clienty"))
+            using (Game host = new Game(port, "Hosty"))
             {
-                FindTheHostsLobby(host, client);
-                host.Dispose();
+                // The host's game keeps the lobby hub (its Steam client starts with the game): it is up before the client's
+                Until(host, null, "scene Intro");
+                using (Game client = new Game(port, "Clienty"))
+                {
+                    FindTheHostsLobby(host, client);
+                    host.Dispose();
 
-                Assert.Contains("OnlineErrorScreen/errorMsgLabel  \"The connection to Steam was lost\"", Until(client, null, "screen OnlineErrorScreen"));
+                    Assert.Contains("OnlineErrorScreen/errorMsgLabel  \"The connection to Steam was lost\"", Until(client, null, "screen OnlineErrorScreen"));
+                }
             }
         }
     }
