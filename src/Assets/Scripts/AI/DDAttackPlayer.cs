@@ -185,7 +185,7 @@ namespace AI
 
             float angleVariable = Mathf.Clamp01(1.0f - (angle - AngleForMaxScore) / DistForMaxScore);
             float distVariable = Mathf.Clamp01(1.0f - (dist - DistForMaxScore) / (DistForMinScore - DistForMaxScore));
-            float distMultiplier = Mathf.Lerp(1.0f, MinDistScoreMultiplier, distVariable);
+            float distMultiplier = Mathf.Lerp(MinDistScoreMultiplier, 1.0f, distVariable);
             return Mathf.Clamp01(playerAngToUsFactor * angleVariable * distMultiplier) * MaxScore;
         }
     }
