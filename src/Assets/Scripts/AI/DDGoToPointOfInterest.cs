@@ -172,6 +172,10 @@ namespace AI
             for (int i = 0; i < pointsOfInterest.Count; ++i)
             {
                 PointOfInterest currPoint = pointsOfInterest[i];
+                if (!currPoint.IsValid())
+                {
+                    continue;
+                }
                 float currScore = GetScoreForPoint(currPoint, aiPos, aiFwd);
                 if (currScore > bestFitScore)
                 {
@@ -194,7 +198,7 @@ namespace AI
 
             float angleVariable = Mathf.Clamp01(1.0f - (angle - AngleForMaxScore) / DistForMaxScore);
             float distVariable = Mathf.Clamp01(1.0f - (dist - DistForMaxScore) / (DistForMinScore - DistForMaxScore));
-            float distMultiplier = Mathf.Lerp(1.0f, MinDistScoreMultiplier, distVariable);
+            float distMultiplier = Mathf.Lerp(MinDistScoreMultiplier, 1.0f, distVariable);
             return Mathf.Clamp01(angleVariable * distMultiplier) * MaxScore;
         }
     }
