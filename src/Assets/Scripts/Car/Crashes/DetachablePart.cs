@@ -67,6 +67,7 @@ public class DetachablePart : BaseCarPart
         if (!isSkeletal) {
             normalVisuals.SetActive(true);
         } else {
+            normalVisuals.SetActive(true);
             normalVisuals.transform.localPosition = iniLocalPos;
             normalVisuals.transform.localRotation = iniLocalRot;
             normalVisuals.transform.localScale = iniLocalScale;
