@@ -511,6 +511,7 @@ public class LogicPlayer : DebugRenderObj
 		}
 
 		CopyAsyncVariables( dt );
+		waitingToFinishTrackLogicUpdate = true;
 		multithreadTaskMgr.ExecuteTask( null, UpdateTrackLogicAsync, FinishedUpdatingTrackLogicAsync );
 	}
 
@@ -555,7 +556,6 @@ public class LogicPlayer : DebugRenderObj
 
 	protected void UpdateTrackLogicAsync( object obj )
 	{
-		waitingToFinishTrackLogicUpdate = true;
 		if( car.InCrash && lastDt > 0f )
 		{
 			inWrongDirection = false;
@@ -1154,7 +1154,7 @@ public class LogicPlayer : DebugRenderObj
 				}
 			}
 
-			aiV = lastAILinkUV.y;
+			lastAILinkUV.y = aiV;
 
 			float lineU = lastAILink.GetRacingLineU( aiV );
 			lastAILinkUV = new Vec2( lineU, aiV );
@@ -1378,7 +1378,10 @@ public class LogicPlayer : DebugRenderObj
 			{
 				float dist = Vec3.Distance( missileTargetingMe.transform.position, transform.position );
 				float vol = 1f - Mathf.Clamp01( ( dist - distanceForMaxVolume ) / ( distanceForNoVolume - distanceForMaxVolume ) );
-				targetingLoopedSFX.Source.volume = vol;
+				if( targetingLoopedSFX != null )
+				{
+					targetingLoopedSFX.Source.volume = vol;
+				}
 			}
 			else
 			{
@@ -1452,7 +1455,7 @@ public class LogicPlayer : DebugRenderObj
 	protected float minCosForWrongDirection;
 
 	protected MultithreadTaskManager multithreadTaskMgr;
-	protected bool waitingToFinishTrackLogicUpdate;
+	protected volatile bool waitingToFinishTrackLogicUpdate;
 	protected float lastDt;
 	protected Vec3 carPos;
 	protected Vec3 carDir;
