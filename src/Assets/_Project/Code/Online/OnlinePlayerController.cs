@@ -117,6 +117,7 @@ namespace Online {
                 UpdatePendingGameEventMsgs(dt);
                 UpdatePendingVehicleEventMsgs(dt);
             } else {
+                UpdatePendingVehicleEventMsgs(dt);
                 UpdateLag();
             }
         }
