@@ -84,7 +84,7 @@ namespace Menus
                 }
             }
 
-            List<TextMeshProUGUI> allLabels = new List<TextMeshProUGUI>();
+            List<TextMeshProUGUI> allLabels = new List<TextMeshProUGUI>(screen.labels);
             for (int i = 0; i < labels.Length; ++i)
             {
                 if (allLabels.IndexOf(labels[i]) < 0)
