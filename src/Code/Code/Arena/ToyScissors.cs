@@ -323,7 +323,7 @@ public class ToyScissors : BaseInteractiveElem
 		SFXManager sfxManager = ObjectTracker.GetObject<SFXManager>();
 		if (sfxManager != null)
 		{
-			sfxManager.TriggerSFXEvent(closingSFX, finishedClosingFX.transform);
+			sfxManager.TriggerSFXEvent(closingSFX, finishedClosingFX != null ? finishedClosingFX.transform : transform);
 		}
 		yield break;
 	}
