@@ -114,10 +114,13 @@ public class TrainTrackGen : MonoBehaviour
 			curNode = curNode.next;
 			iterFail++;
 		} while (curNode != startNode && curNode != null && iterFail < 1000);
-		// need to add last pair from final node (either null or the start is now repeated)
-		pair.point = curNode.transform.position;
-		pair.tangent = curNode.transform.forward * curNode.tangentSize;
-		points.Add(pair);
+		// need to add last pair from final node (the start is now repeated); an open chain already ends with its final node
+		if (curNode != null)
+		{
+			pair.point = curNode.transform.position;
+			pair.tangent = curNode.transform.forward * curNode.tangentSize;
+			points.Add(pair);
+		}
 
 		movementSpline.Set(points);
 	}
@@ -231,9 +234,9 @@ public class TrainTrackGen : MonoBehaviour
 		{
 			index = 0;
 		}
-		if (index >= progressPoints.Count)
+		if (index >= progressPoints.Count - 1)
 		{
-			index = progressPoints.Count - 1;
+			index = progressPoints.Count - 2;
 		}
 
 		bool found = false;
@@ -245,6 +248,10 @@ public class TrainTrackGen : MonoBehaviour
 			if (!found)
 			{
 				index++;
+				if (index >= progressPoints.Count - 1)
+				{
+					index = 0;
+				}
 				curPoint = progressPoints[index];
 				nextPoint = progressPoints[index + 1];
 			}
