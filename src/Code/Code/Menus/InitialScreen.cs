@@ -147,7 +147,10 @@ namespace Menus
                     waitingTimer = 0.0f ;
                     mgr.UserSignIn(gameSetupInfo.DefaultInputType, OnFinishedSigningIn) ;
                 } else
+                {
+                    waitingToSignInUser = true ;
                     OnFinishedSigningIn(false, null) ;
+                }
             }
         }
 
@@ -169,6 +172,8 @@ namespace Menus
             if (waitingTimer >= maxTimeToWaitForUserLoad)
             {
                 Logger.LogWarning(LogChannels.IO, "Error loading user from file: timeout reached (" + waitingTimer + ")!") ;
+                waitingToLoadUser = false ;
+                waitingToSignInUser = false ;
                 OnFinishedLoadingUser(GameSetupInfo.Instance.UserInfo, SaveResult.Timeout) ;
             }
         }
@@ -187,6 +192,8 @@ namespace Menus
 
         public void OnFinishedSigningIn(bool success, GenericUserManager userMgr)
         {
+            if (!waitingToSignInUser)
+                return ;
             waitingToSignInUser = false ;
             waitingToLoadUser = true ;
             waitingTimer = 0.0f ;
@@ -206,12 +213,19 @@ namespace Menus
         public void OnFinishedLoadingUser(BaseUserInfo user, SaveResult result)
         {
             Logger.LogFormat("Finished loading user. Result = {0}", result) ;
+            if (result != SaveResult.Timeout)
+            {
+                if (!waitingToLoadUser)
+                    return ;
+                waitingToLoadUser = false ;
+            }
             if (result != SaveResult.Loaded)
             {
                 if (user is UserInfo castUser)
                     castUser.Reset() ;
 
-                BaseUserInfo.Save(user, true, OnFinishedSavingUser) ;
+                if (result != SaveResult.Timeout)
+                    BaseUserInfo.Save(user, true, OnFinishedSavingUser) ;
             }
 
             // Check if the language is asian or not!
