@@ -306,6 +306,13 @@ public class VehicleUpgradeConfig
         if (items.Count < 21)
         { return; }
 
+        int prevNumUpgradeLevels = numUpgradeLevels;
+        int prevBasePrice = basePrice;
+        float prevPriceExpFactor = priceExpFactor;
+        VehicleStats prevMaxStatChange = new VehicleStats();
+        maxStatChange.CopyTo(prevMaxStatChange);
+        VehicleUpgradeModifiers prevModifiers = new VehicleUpgradeModifiers(modifiers);
+
         bool parsedOk = true;
         parsedOk = int.TryParse(items[2], out numUpgradeLevels) && parsedOk;
         parsedOk = int.TryParse(items[3], out basePrice) && parsedOk;
@@ -326,6 +333,16 @@ public class VehicleUpgradeConfig
         parsedOk = float.TryParse(items[18], out modifiers.extraWeight) && parsedOk;
         parsedOk = float.TryParse(items[19], out modifiers.extraTimeDriftingForFullDriftingAngVel) && parsedOk;
         parsedOk = float.TryParse(items[20], out modifiers.extraToughness) && parsedOk;
+
+        if (!parsedOk)
+        {
+            Debug.LogWarning("VehicleUpgradeConfig: could not parse CSV line, keeping previous values: " + line);
+            numUpgradeLevels = prevNumUpgradeLevels;
+            basePrice = prevBasePrice;
+            priceExpFactor = prevPriceExpFactor;
+            prevMaxStatChange.CopyTo(maxStatChange);
+            modifiers.CopyFrom(prevModifiers);
+        }
     }
 
     public List<string> SplitCSVLine(string line)
