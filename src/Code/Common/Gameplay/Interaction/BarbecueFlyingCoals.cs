@@ -120,6 +120,7 @@ public class BarbecueFlyingCoals : BaseInteractiveElem
         BarbecueFlyingCoalsState state = elemState as BarbecueFlyingCoalsState;
 
         random.Seed = state.randomSeed;
+        timer = state.timer;
     }
 
     private void CreateFlyingCoal()
