@@ -62,7 +62,7 @@ public class FlyingCoal : PooledObject
 
     private void OnTriggerEnter(Collider other)
     {
-        if (timer < timeToIgnoreCols)
+        if (timer < timeToIgnoreCols || !coalMesh.gameObject.activeSelf)
             return;
 
         DestroyCoal();
