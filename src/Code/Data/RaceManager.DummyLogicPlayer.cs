@@ -84,6 +84,7 @@ public class DummyLogicPlayer : LogicPlayer {
                 }
                 foundRespawn = lastAILink.CanRespawn(localV);
             }
+            lastAILinkUV.y = localV;
 
             // give respawn speed based on dist ahead
             speed = speed + respawnInfo.distAheadToRespawnSpeedFactor * distAheadToRespawn;
