@@ -1005,7 +1005,7 @@ namespace Vehicle
 				int colliderIndex = carFirstColliderID[carIndex];
 				int nextCarColliderIndex = carFirstColliderID[carIndex + 1];
 
-				for (int j = 4 * i; j < 4 * (i + 1); j++)
+				for (int j = 2 * i; j < 2 * (i + 1); j++)
 				{
 					if (hitColliderIDs[j] == 0)
 					{
