@@ -65,7 +65,10 @@ namespace Menus
 
             networkMgr = NetworkManager.Instance;
 
-            UpdateLobbyType(LobbyType.FRIENDS_ONLY);
+            if (networkMgr != null)
+            {
+                UpdateLobbyType(LobbyType.FRIENDS_ONLY);
+            }
         }
 
         protected override void FinishFadingIn()
