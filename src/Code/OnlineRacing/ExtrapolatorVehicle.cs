@@ -144,9 +144,8 @@ namespace Online
             float dt = (ticksNow - endInterpolateTicks) * Time.fixedDeltaTime;
 
             pos = msgPos + dt * msgVel;
-            Vector3 rot0 = msgRot.eulerAngles;
-            rot0 += msgAngVel * dt;
-            rot = Quaternion.Euler(rot0);
+            Vector3 rot0 = msgAngVel * (dt * Mathf.Rad2Deg);
+            rot = Quaternion.AngleAxis(rot0.magnitude, rot0.normalized) * msgRot;
 
             vel = msgVel;
             angVel = msgAngVel;
