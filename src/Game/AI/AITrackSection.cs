@@ -413,7 +413,7 @@ public class AITrackSection : MonoBehaviour
         if (checkUVDist < MaxUVDistToConsiderInLink)
         {
             // now compute the distance to the closest link
-            if ((link.GetPoint(linkUV) - pos).sqrMagnitude < MaxDistFromUVPosToConsiderValidSq)
+            if ((closestLink.GetPoint(closestUV) - pos).sqrMagnitude < MaxDistFromUVPosToConsiderValidSq)
             {
                 // good enough, use the closest link for now
                 link = closestLink;
