@@ -415,7 +415,7 @@ public class AIPlayer : DebugRenderObj
 		}
 
 		if (Mathf.Abs(relAngle) > minAngleDiffForSteeringDegs)
-			steering = Mathf.Clamp(targetAngleVel / angleDiffForMaxSteeringDegs, -1f, 1f);
+			steering = Mathf.Clamp(relAngle / angleDiffForMaxSteeringDegs, -1f, 1f);
 		
 		// Drift constant steering forced.
 		if (raceMgr != null && raceMgr.RaceTime - lastTimeWantToDrift < initialTimeToForceSteeringWhenDrifting)
