@@ -48,6 +48,7 @@ namespace Menus
 
 			player1VehicleWidget.UserCancelsSelection -= OnVehicleSelectionCancelled;
 			player2VehicleWidget.UserCancelsSelection -= OnVehicleSelectionCancelled;
+			Rewired.ReInput.ControllerConnectedEvent -= OnControllerConnected;
 		}
 
 		protected override void UpdateScreenInputs()
