@@ -214,6 +214,7 @@ namespace Replay
         {
             playbackTime = 0f;
             playbackFrameIndex = 0;
+            firstNonTriggeredEvent = 0;
             currKeyframe = new RaceKeyframe();
             currKeyframe.CopyFrom(keyframes[0]);
             iniPlaybackTime = keyframes[0].recordingTimer;
