@@ -6,7 +6,7 @@ namespace STC2
 	{
 		public abstract AchievementType Type { get; }
 		override public string AchievementName { get { return LocalizationManager.Get(Type.ToString().ToUpper()); } }
-		override public string AchievementDesc { get { return LocalizationManager.Get(AchievementName + "_DESC"); } }
+		override public string AchievementDesc { get { return LocalizationManager.Get(Type.ToString().ToUpper() + "_DESC"); } }
 		override public int PSNAchievementId { get { return AchievementType; } }
 		override public string SteamAchievementName { get { return Type.ToString().ToUpper(); } }
 		public BaseAchievement(AchievementsManager manager) : base(manager) { }
