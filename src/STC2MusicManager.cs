@@ -309,6 +309,13 @@ public class STC2MusicManager : MonoBehaviour
         {
             playState = MusicPlayState.NormalGame;
 
+            if (gameThemes.Count == 0)
+            {
+                if (audioSource.isPlaying)
+                    audioSource.Stop();
+                return;
+            }
+
             if (numGameThemesPlayed == numIniFavouriteSongs)
                 index = UnityEngine.Random.Range(0, gameThemes.Count); // random start
             else
