@@ -278,7 +278,7 @@ namespace Vehicle
 
         private void OnGearShiftedUp(Gearbox gearbox)
         {
-            if (gearbox.CurrentGear > 1 && !player.IsBoosting)
+            if (gearbox.CurrentGear > 1 && (player == null || !player.IsBoosting))
             {
                 PlayExhaustFireFX(exhaustFireGearShiftDuration);
             }
