@@ -198,7 +198,7 @@ public class RoadNode : MonoBehaviour
 
         //-----------------------
         // Widths         
-        float   t  = Mathf.Clamp(distPrev/(distPrev+distNext), 0.25f, 0.75f);
+        float   t  = (distPrev+distNext) > 0.0f ? Mathf.Clamp(distPrev/(distPrev+distNext), 0.25f, 0.75f) : 0.5f;
         width      = Mathf.Lerp(sizePrev, sizeNext, t);
         pos.y      = Mathf.Lerp(hPrev, hNext, t);
         transform.position = pos;
