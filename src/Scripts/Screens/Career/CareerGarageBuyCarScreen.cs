@@ -306,7 +306,7 @@ namespace Menus
 
 			VehicleInfo vehInfo = SelectedVehicle;
 
-			if (careerUserInfo.CanAcquireCar(vehInfo.id)) {
+			if (vehInfo != null && careerUserInfo.CanAcquireCar(vehInfo.id)) {
 				menuMgr.PlayAcceptSound();
 				OpenConfirmBuyCarDialog();
 			} else {
