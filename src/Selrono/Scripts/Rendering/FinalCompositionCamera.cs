@@ -63,6 +63,10 @@ public class FinalCompositionCamera : MonoBehaviour
             {
                 camData.SetRenderer(fullscreenRendererIndex);
             }
+            else if (numCams > 1)
+            {
+                camData.SetRenderer(splitScreenRendererIndex);
+            }
         }
     }
 }
