@@ -156,6 +156,7 @@ namespace Shared.Networking
             LeaveCurrentLobby();
             lastError = "";
             lobby = new Lobby(this, Lobby.LobbyStateType.Creating, CSteamID.Nil);
+            lobby.AddLocalPlayer();
             lobby.SetLobbyData(LobbyNameKey, SteamFriends.GetPersonaName());
             lobby.SetLobbyData(LobbyTypeKey, type.ToString());
 
