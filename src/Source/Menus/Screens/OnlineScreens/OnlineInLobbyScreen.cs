@@ -148,17 +148,20 @@ namespace Menus
             AcquireAllLobbyInfoAndUpdateWidgets();
 
             // Register for events
-            lobby.LobbyCreationFinished -= OnEnterLobby;
-            lobby.EnterLobbyEvent -= OnEnterLobby;
-            lobby.LeftLobbyEvent -= OnLeftLobby;
-            lobby.LobbyDataUpdated -= OnLobbyDataChanged;
-            lobby.LobbyMembersChanged -= OnLobbyMembersChanged;
+            if (lobby != null)
+            {
+                lobby.LobbyCreationFinished -= OnEnterLobby;
+                lobby.EnterLobbyEvent -= OnEnterLobby;
+                lobby.LeftLobbyEvent -= OnLeftLobby;
+                lobby.LobbyDataUpdated -= OnLobbyDataChanged;
+                lobby.LobbyMembersChanged -= OnLobbyMembersChanged;
 
-            lobby.LobbyCreationFinished += OnEnterLobby;
-            lobby.EnterLobbyEvent += OnEnterLobby;
-            lobby.LeftLobbyEvent += OnLeftLobby;
-            lobby.LobbyDataUpdated += OnLobbyDataChanged;
-            lobby.LobbyMembersChanged += OnLobbyMembersChanged;
+                lobby.LobbyCreationFinished += OnEnterLobby;
+                lobby.EnterLobbyEvent += OnEnterLobby;
+                lobby.LeftLobbyEvent += OnLeftLobby;
+                lobby.LobbyDataUpdated += OnLobbyDataChanged;
+                lobby.LobbyMembersChanged += OnLobbyMembersChanged;
+            }
 
             // If we're the lobby owner, then we also need to make sure there's a valid track (since one, by default, might not be chosen if we're hosting the lobby)
             if (lobby != null && localPlayer != null)
@@ -437,6 +440,7 @@ namespace Menus
             }
             else if (localPlayer.IsLobbyOwner)
             {
+                gameMode = (RaceType)i;
                 lobby.SetLobbyData("GameMode", i);
             }
 
@@ -477,6 +481,9 @@ namespace Menus
         // Get the track level name from the lobby and update the widgets
         public void GetTrackFromLobby()
         {
+            if (lobby == null)
+                return;
+
             // If the lobby data related to the track is an empty string, then we know that it was never assigned
             // Either the server did not assign the value, or we just now finished creating and THEN assigning the value on the server
             if (!lobby.GetLobbyData("Track", ref trackLevelName))
@@ -516,6 +523,9 @@ namespace Menus
 
         public void UpdateLobbyPlayerWidgets()
         {
+            if (lobby == null)
+                return;
+
             List<NetworkPlayer> players = lobby.Players;
 
             for (int i = 0; i < lobbyPlayers.Length; ++i)
@@ -1141,6 +1151,8 @@ namespace Menus
         public void OnEnterLobby(bool success)
         {
             Logger.LogFormat("OnEnterLobby. success = {0}", success);
+
+            localPlayer = networkMgr.GetLocalPlayer(lobby);
 
             if (success && lobby != null && localPlayer != null)
             {
