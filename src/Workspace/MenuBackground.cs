@@ -225,6 +225,8 @@ public class MenuBackground : MonoBehaviour
 
         if (teleport)
         {
+            transitionCamera = false;
+            camTransitionTimer = 0.0f;
             menuCamera.transform.position = camPos;
             menuCamera.transform.rotation = camRot;
         }
