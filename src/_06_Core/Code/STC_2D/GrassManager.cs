@@ -234,7 +234,7 @@ namespace STC2
                     }
                     if (sqMagP2 < maxDistSq && alpha < 1.0f && Vector3.Angle(camDirP2, diffP2) < maxAngleDegs)
                     {
-                        alpha = Mathf.Clamp01((1.0f - ((sqMagP2 - startFadeDistSq) / (maxDistSq - startFadeDistSq))));
+                        alpha = Mathf.Max(alpha, Mathf.Clamp01((1.0f - ((sqMagP2 - startFadeDistSq) / (maxDistSq - startFadeDistSq)))));
                     }
                 }
 
