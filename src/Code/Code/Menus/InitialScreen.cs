@@ -63,6 +63,7 @@ namespace Menus
         public override void DeactivateScreen()
         {
             base.DeactivateScreen() ;
+            ReInput.ControllerConnectedEvent -= OnControllerConnected ;
 
             // Play the menu song, now
             var manager = this.manager as MenuManagerUUI ;
