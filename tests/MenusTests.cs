@@ -138,5 +138,16 @@ namespace STC2.Tests
             Assert.Contains("enableDisableButton  \"Enable\"", again[0]);
             Assert.Contains("songStateLabel  \"Disabled\"", again[1]);
         }
+
+        [Fact]
+        public void MusicSettings_EveryPlaylistDisabled_TheRaceStillStarts()
+        {
+            string[] shows = GameProcess.Shows(GameProcess.Play(GameProcess.SignIn + MainMenuEntry(-2) + "key DownArrow\nwait 0.3\nkey Space\nwait 1\n" +
+                "key Y\nwait 0.5\nkey DownArrow\nwait 0.5\nkey Y\nwait 0.5\nkey DownArrow\nwait 0.5\nkey Y\nwait 0.5\nkey Escape\nwait 1\nkey Escape\nwait 1\n" +
+                GameProcess.Race(0).Substring(GameProcess.SignIn.Length) + "wait 4.5\nshow\n"));
+
+            Assert.Contains("race NormalRace, InRace", shows[0]);
+            Assert.DoesNotContain("Music Source  playing", shows[0]);
+        }
     }
 }
