@@ -192,10 +192,10 @@ public class TrackLink
 
     public Vector3 GetPoint(Vector2 uv)
     {
-        Vector2 rightRow = Vector2.Lerp(prevLeft, nextLeft, uv.y);
-        Vector2 leftRow = Vector2.Lerp(prevRight, nextRight, uv.y);
+        Vector2 leftRow = Vector2.Lerp(prevLeft, nextLeft, uv.y);
+        Vector2 rightRow = Vector2.Lerp(prevRight, nextRight, uv.y);
 
-        Vector2 point = Vector2.Lerp(rightRow, leftRow, uv.x);
+        Vector2 point = Vector2.Lerp(leftRow, rightRow, uv.x);
 
         float heightY = Mathf.Lerp(PrevPos.y, NextPos.y, uv.y);
 
@@ -1181,20 +1181,20 @@ public class TrackSection : DebugRenderObj
 
         foreach (AITrackLink l in aiTrackSection.Links)
         {
-            Vector3 distPos0 = l.Prev.LeftPos;
+            Vector3 leftPos0 = l.Prev.LeftPos;
             Vector3 centerPos0 = l.PrevPos;
-            Vector3 leftPos0 = l.Prev.RightPos;
+            Vector3 rightPos0 = l.Prev.RightPos;
 
-            Vector3 distPos1 = l.Next.LeftPos;
+            Vector3 leftPos1 = l.Next.LeftPos;
             Vector3 centerPos1 = l.NextPos;
-            Vector3 leftPos1 = l.Next.RightPos;
+            Vector3 rightPos1 = l.Next.RightPos;
 
             for (int j = 0; j < numSteps; ++j)
             {
                 float currV = (float)(stepWidth * j);
-                Vector3 left = Vector3.Lerp(distPos0, distPos1, currV);
+                Vector3 left = Vector3.Lerp(leftPos0, leftPos1, currV);
                 Vector3 center = Vector3.Lerp(centerPos0, centerPos1, currV);
-                Vector3 right = Vector3.Lerp(leftPos0, leftPos1, currV);
+                Vector3 right = Vector3.Lerp(rightPos0, rightPos1, currV);
 
                 FindTrackPositionAllTrack(left, ref link, out linkUV);
                 if (linkUV.x < 0.0f || linkUV.x > 1.0f || link == null)

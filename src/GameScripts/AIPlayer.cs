@@ -806,8 +806,8 @@ public class AIPlayer : DebugRenderObj
 			if (usingInitialRaceLane == false)
 			{
 			    // Relative line information.
-			    float distra = nearestCarToAvoid.AIPlayer.CurrLink.GetRacingLineU(otherCarUV.y);
-				float distUFromOther = otherCarUV.x - distra;
+			    float otherRacingLineU = nearestCarToAvoid.AIPlayer.CurrLink.GetRacingLineU(otherCarUV.y);
+				float distUFromOther = otherCarUV.x - otherRacingLineU;
 	
 				// The points 'distToNearCar' meters at front and back of the other car. These are the segments
 				// I might be right inside the path of the other car.

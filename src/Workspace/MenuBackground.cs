@@ -144,11 +144,11 @@ public class MenuBackground : MonoBehaviour
     public void ChangeCameraPosition(BackgroundScene scene, bool force)
     {
         bool teleport = true;
-        int currSceneInt = (int)scene, newSceneInt = (int)currScene;
-        if (currSceneInt >= (int)BackgroundScene.CareerMainMenu && 
-            currSceneInt < (int)BackgroundScene.Count &&
-            newSceneInt >= (int)BackgroundScene.CareerMainMenu &&
-            newSceneInt < (int)BackgroundScene.Count)
+        int newSceneInt = (int)scene, currSceneInt = (int)currScene;
+        if (newSceneInt >= (int)BackgroundScene.CareerMainMenu && 
+            newSceneInt < (int)BackgroundScene.Count &&
+            currSceneInt >= (int)BackgroundScene.CareerMainMenu &&
+            currSceneInt < (int)BackgroundScene.Count)
         {
             teleport = false;
         }

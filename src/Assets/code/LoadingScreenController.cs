@@ -86,13 +86,13 @@ public class LoadingScreenController : MonoBehaviour
                 Destroy(gameObject);
 
                 // Merge scenes so systems common to both scenes can access all the gameobjects they need
-                Scene menusScene = SceneManager.GetSceneByName("loading");
+                Scene loadingScene = SceneManager.GetSceneByName("loading");
                 Scene mainScene = SceneManager.GetSceneByName(sceneToLoad);
 
-                SceneManager.MergeScenes(menusScene, mainScene);
+                SceneManager.MergeScenes(loadingScene, mainScene);
 
-                if (menusScene.isLoaded)
-                    SceneManager.UnloadSceneAsync(menusScene);
+                if (loadingScene.isLoaded)
+                    SceneManager.UnloadSceneAsync(loadingScene);
             }
             else
             {

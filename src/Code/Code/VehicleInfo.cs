@@ -172,10 +172,10 @@ public class VehicleUpgradeConfig
         prices[0] = basePrice;
         for (int i = 1; i < numUpgradeLevels; i++)
         {
-            int priceIndex = Mathf.RoundToInt((float)prices[i-1] * priceExpFactor);
-            priceIndex = Mathf.RoundToInt((float)(priceIndex) / 100.0f);
-            priceIndex = 100 * priceIndex;
-            prices[i] = priceIndex;
+            int price = Mathf.RoundToInt((float)prices[i-1] * priceExpFactor);
+            price = Mathf.RoundToInt((float)(price) / 100.0f);
+            price = 100 * price;
+            prices[i] = price;
         }
     }
 
@@ -349,11 +349,11 @@ public class VehicleUpgradeConfig
     {
         StringBuilder    current = new StringBuilder();
         List<string> items = new List<string>();
-        bool insideQuotes = true;
+        bool outsideQuotes = true;
 
         for (int i = 0; i < line.Length; ++i)
         {
-            if (insideQuotes)
+            if (outsideQuotes)
             {
                 if (line[i] == ',' || line[i] == ';')
                 {
@@ -365,7 +365,7 @@ public class VehicleUpgradeConfig
 
             if (line[i] == '"')
             {
-                insideQuotes = !insideQuotes;
+                outsideQuotes = !outsideQuotes;
             }
             else
             {

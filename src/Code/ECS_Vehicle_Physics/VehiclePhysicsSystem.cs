@@ -439,7 +439,7 @@ namespace Vehicle
 				var raycastCmd = RaceWheelSim.PrepareRaycastCommand(wheel.Position, wheel.Up, wheel.radius,
 					wheel.suspensionSpring.lowerPos, wheel.suspensionSpring.upperPos, wheel.IsGrounded, wheel.RaycastMask, out normalDist);
 
-				var raycastCmdNoVehicle = new RaycastCommand(raycastCmd.from, raycastCmd.direction, raycastCmd.distance, wheel.FaycastNoVehiclesMask, 2);
+				var raycastCmdNoVehicle = new RaycastCommand(raycastCmd.from, raycastCmd.direction, raycastCmd.distance, wheel.RaycastNoVehiclesMask, 2);
 
 				normalRaycastDists[i] = normalDist;
 

@@ -622,20 +622,20 @@ public class AITrackSection : MonoBehaviour
     {
         DestroyAllAINodes();
 
-        TrackNode aiNode = track.startNode;
-        startNode = CreateAITrackNode(aiNode, widthProp);
+        TrackNode trackNode = track.startNode;
+        startNode = CreateAITrackNode(trackNode, widthProp);
 
         // let's create all the next nodes!
-        aiNode = aiNode.next;
+        trackNode = trackNode.next;
         AITrackNode prevNode = startNode;
         AITrackNode currAINode = null;
 
-        while (aiNode != track.endNode)
+        while (trackNode != track.endNode)
         {
-            currAINode = CreateAITrackNode(aiNode, widthProp);
+            currAINode = CreateAITrackNode(trackNode, widthProp);
 
             prevNode.next = new AITrackNode[] { currAINode };
-            aiNode = aiNode.next;
+            trackNode = trackNode.next;
             prevNode = currAINode;
         }
 

@@ -51,13 +51,13 @@ namespace STC2
 
 		public int GetTotalEventsWon(RaceTypeMask eventTypes)
 		{
-			int eventsPlayed = 0;
+			int eventsWon = 0;
 			for (int raceType = 0; raceType < NUM_RACE_TYPES; ++raceType)
 			{
 				if (0 != (1 << raceType & (int) eventTypes))
-					eventsPlayed += racesWonPerEventType[raceType];
+					eventsWon += racesWonPerEventType[raceType];
 			}
-			return eventsPlayed;
+			return eventsWon;
 		}
 
 		public override void UpdateStatsFromSteam()

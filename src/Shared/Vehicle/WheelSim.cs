@@ -129,7 +129,7 @@ namespace Shared.Vehicle
 
         // Layers the wheel drives on, with and without other cars
         public int RaycastMask { get { return vehicle.GroundLayerMask | vehiclesMask; } }
-        public int FaycastNoVehiclesMask { get { return vehicle.GroundLayerMask; } }
+        public int RaycastNoVehiclesMask { get { return vehicle.GroundLayerMask; } }
 
         // Tangent of the slip angle
         public float SidewaysSlip { get { return sidewaysSlip; } }

@@ -99,8 +99,8 @@ namespace AI
 
             Vector3 ddTargetPos = aiPos + toTarget * DistForMaxScore;
             float angleCos = Mathf.Clamp(Vector3.Dot(toTarget, aiPlayer.transform.forward), -1.0f, 1.0f);
-            float radTangle = Mathf.Acos(angleCos);
-            float angle = radTangle * Mathf.Rad2Deg;
+            float radAngle = Mathf.Acos(angleCos);
+            float angle = radAngle * Mathf.Rad2Deg;
             float ddTargetSpeed = aiPlayer.curvatureVsTargetSpeed.Evaluate(angle);
 
             aiPlayer.DDTargetPos = ddTargetPos;
@@ -166,8 +166,8 @@ namespace AI
             toCar *= 1.0f / dist;
 
             float angleCos = Vector3.Dot(toCar, fwd);
-            float radTangle = Mathf.Acos(angleCos);
-            float angle = radTangle * Mathf.Rad2Deg;
+            float radAngle = Mathf.Acos(angleCos);
+            float angle = radAngle * Mathf.Rad2Deg;
             Vector3 playerFwd = car.transform.forward;
             playerFwd.y = 0.0f;
             if (playerFwd.sqrMagnitude > 1.0e-4f) { playerFwd.Normalize(); }

@@ -52,8 +52,8 @@ namespace AI
 
             Vector3 ddTargetPos = aiPos + toCenter * 30.0f; 
             float angleCos = Mathf.Clamp(Vector3.Dot(toCenter, aiPlayer.transform.forward), -1.0f, 1.0f);
-            float radTangle = Mathf.Acos(angleCos);
-            float angle = radTangle * Mathf.Rad2Deg;
+            float radAngle = Mathf.Acos(angleCos);
+            float angle = radAngle * Mathf.Rad2Deg;
             float ddTargetSpeed = aiPlayer.curvatureVsTargetSpeed.Evaluate(angle);            
 
             aiPlayer.DDTargetPos = ddTargetPos;

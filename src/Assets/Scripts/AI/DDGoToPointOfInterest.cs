@@ -115,8 +115,8 @@ namespace AI
 
             Vector3 ddTargetPos = aiPos + toTarget * DistForMaxScore;
             float angleCos = Mathf.Clamp(Vector3.Dot(toTarget, aiPlayer.transform.forward), -1.0f, 1.0f);
-            float radTangle = Mathf.Acos(angleCos);
-            float angle = radTangle * Mathf.Rad2Deg;
+            float radAngle = Mathf.Acos(angleCos);
+            float angle = radAngle * Mathf.Rad2Deg;
             float ddTargetSpeed = aiPlayer.curvatureVsTargetSpeed.Evaluate(angle);
 
             aiPlayer.DDTargetPos = ddTargetPos;
@@ -193,8 +193,8 @@ namespace AI
             toPt *= 1.0f / dist;
 
             float angleCos = Vector3.Dot(toPt, fwd);
-            float radTangle = Mathf.Acos(angleCos);
-            float angle = radTangle * Mathf.Rad2Deg;
+            float radAngle = Mathf.Acos(angleCos);
+            float angle = radAngle * Mathf.Rad2Deg;
 
             float angleVariable = Mathf.Clamp01(1.0f - (angle - AngleForMaxScore) / DistForMaxScore);
             float distVariable = Mathf.Clamp01(1.0f - (dist - DistForMaxScore) / (DistForMinScore - DistForMaxScore));

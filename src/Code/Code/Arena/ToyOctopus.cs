@@ -224,9 +224,9 @@ public class ToyOctopus : BaseInteractiveElem
 
 		// get vector from head to car and project it into the ground, then normalize
 		Vector3 delta = carFollowed.transform.position - head.position;
-		Transform basePare = head.parent;
-		Vector3 forward = basePare.forward;
-		Vector3 right = basePare.right;
+		Transform headParent = head.parent;
+		Vector3 forward = headParent.forward;
+		Vector3 right = headParent.right;
 
 		float xC = Vector3.Dot(delta, right);
 		float zC = Vector3.Dot(delta, forward);

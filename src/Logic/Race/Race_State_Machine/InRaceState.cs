@@ -243,8 +243,8 @@ public class InRaceState : BaseRaceState
 				float fakeTime;
 				if (player.CurrLap >= 0)
 				{
-					float distToFinish = player.LastLink.GetTotalDistanceFromStart(player.LastLinkUV.y);
-					float percOfLapCompleted = (player.CurrLap + Mathf.Clamp01(distToFinish / aiTrackLength)) / totalLaps;
+					float distFromStart = player.LastLink.GetTotalDistanceFromStart(player.LastLinkUV.y);
+					float percOfLapCompleted = (player.CurrLap + Mathf.Clamp01(distFromStart / aiTrackLength)) / totalLaps;
 					percOfLapCompleted = Mathf.Max(0.01f, percOfLapCompleted);
 
 					fakeTime = raceTime / percOfLapCompleted;

@@ -133,22 +133,22 @@ public class MissilePowerUp : BasePowerUp {
         RaceCar playerCar = player.GetComponent<RaceCar>();
 
         Vector3 playerPos = player.transform.position;
-        Vector3 downDir = -playerCar.Gravity.normalized;
-        Vector3 spawnPos = playerPos + playerCar.transform.forward * DistAheadToSpawn + SpawnHeight * downDir;
-        Vector3 valObj = playerCar.transform.forward;
+        Vector3 upDir = -playerCar.Gravity.normalized;
+        Vector3 spawnPos = playerPos + playerCar.transform.forward * DistAheadToSpawn + SpawnHeight * upDir;
+        Vector3 playerFwd = playerCar.transform.forward;
 
-        Vector3 toTargetVec = (target != null ? (target.transform.position - spawnPos) : valObj);
+        Vector3 toTargetVec = (target != null ? (target.transform.position - spawnPos) : playerFwd);
         float toTargetVecMag = toTargetVec.magnitude;
-        float angleExtraD = Mathf.Clamp01((toTargetVecMag - DistForMinMissileAngle) / DistForMaxMissileAngle);
-        float inct = Mathf.Lerp(MinExtraSpeedUp, MaxExtraSpeedUp, angleExtraD);
+        float distFactor = Mathf.Clamp01((toTargetVecMag - DistForMinMissileAngle) / DistForMaxMissileAngle);
+        float extraSpeedUp = Mathf.Lerp(MinExtraSpeedUp, MaxExtraSpeedUp, distFactor);
 
         Rigidbody missileRb = missileObj.GetComponent<Rigidbody>();
 
         missileObj.transform.position = spawnPos;
-        missileObj.transform.LookAt(spawnPos + valObj, downDir);
+        missileObj.transform.LookAt(spawnPos + playerFwd, upDir);
         float normalSpeed = playerCar.GroundSpeed;
-        Vector3 playerPlayerVelocity = normalSpeed * valObj;
-        missileRb.velocity = playerPlayerVelocity + inct * downDir;
+        Vector3 playerVelocity = normalSpeed * playerFwd;
+        missileRb.velocity = playerVelocity + extraSpeedUp * upDir;
 
         //Initialize target
         Missile missile = missileObj.GetComponent<Missile>();

@@ -356,7 +356,7 @@ public class Road : MonoBehaviour
 
     private void UpdateNodes(AITrackSection track)
     {
-        List<AITrackNode> nodesToRemove = new List<AITrackNode>(track.Nodes);
+        List<AITrackNode> nodesToCreate = new List<AITrackNode>(track.Nodes);
         List<RoadNode> newNodes = new List<RoadNode>(track.Nodes.Length);
 
         for (int i = 0, iEnd = nodes.Length; i < iEnd; ++i)
@@ -375,14 +375,14 @@ public class Road : MonoBehaviour
             node.transform.rotation = tNode.transform.rotation;
             node.width = tNode.width;
 
-            nodesToRemove.Remove(tNode);
+            nodesToCreate.Remove(tNode);
             newNodes.Add(node);
         }
 
         Array.Resize(ref this.nodes, track.Nodes.Length);
-        for (int i = 0; i < nodesToRemove.Count; i++)
+        for (int i = 0; i < nodesToCreate.Count; i++)
         {
-            RoadNode newRNode = RoadNode.Create(this, nodesToRemove[i]);
+            RoadNode newRNode = RoadNode.Create(this, nodesToCreate[i]);
             newNodes.Add(newRNode);
         }
         

@@ -480,7 +480,7 @@ namespace STC2
         // Update is called once per frame
         void Update()
         {
-            bool isOnlineMultiplayer = false;
+            bool isSplitScreen = false;
             CameraManager camMgr = Shared.ObjectTracker.GetObject<CameraManager>();
             if (camMgr != null && camMgr.ActiveCameras.Count > 0)
             {
@@ -494,7 +494,7 @@ namespace STC2
             if (isLocalMultiplayer && camMgr.ActiveCameras.Count > 1)
             {
                 player2Cam = camMgr.ActiveCameras[1];
-                isOnlineMultiplayer = (player2Cam != null);
+                isSplitScreen = (player2Cam != null);
             }
 
             // reset these
@@ -512,7 +512,7 @@ namespace STC2
             float aspect = (float)Screen.width / (float)Screen.height;
             CellVisibilityJob cellVisibilityJob = new CellVisibilityJob();
             CellVisibilityMulitplayerJob cellVisibilityJobMulti = new CellVisibilityMulitplayerJob();
-            if (!isOnlineMultiplayer)
+            if (!isSplitScreen)
             {
                 cellVisibilityJob = new CellVisibilityJob
                 {
@@ -588,7 +588,7 @@ namespace STC2
                 numBladesPerType = numPartiallyVisibleGrassBladesPerType,
             };
 
-            if (!isOnlineMultiplayer)
+            if (!isSplitScreen)
             {
                 cellsVisibilityJobHandle = cellVisibilityJob.Schedule(cellCenters.Length, 64);
             }
@@ -1128,12 +1128,12 @@ namespace STC2
             {
                 blades.Clear();
 
-                bool foundValid = true;
+                bool allSubdivsSame = true;
                 bool[] validSubdivs = new bool[16];
                 Vector3[] subdivCenters = new Vector3[16];
-                CalculateValidSubdivs(out validSubdivs, out subdivCenters, out foundValid);
+                CalculateValidSubdivs(out validSubdivs, out subdivCenters, out allSubdivsSame);
 
-                if (foundValid)
+                if (allSubdivsSame)
                 {
                     compressedGrassInfo = 0x0;
 

@@ -248,13 +248,13 @@ namespace Menus
 		private void FillValidVehiclesPanel(CupDefinition cupDef)
 		{
 			VehicleClass validCars = cupDef.validCars;
-			bool isValid = VehicleManager.IsClassAllowed(VehicleClass.WhackyCars, validCars);
+			bool isWhacky = VehicleManager.IsClassAllowed(VehicleClass.WhackyCars, validCars);
 			bool isMuscle = VehicleManager.IsClassAllowed(VehicleClass.MuscleCars, validCars);
 			bool isGranTurismo = VehicleManager.IsClassAllowed(VehicleClass.GranTurismo, validCars);
 			bool isSupercar = VehicleManager.IsClassAllowed(VehicleClass.Supercars, validCars);
 			bool isOpenWheeler = VehicleManager.IsClassAllowed(VehicleClass.SingleSeaters, validCars);
 
-			Color col = isValid ? vehicleClassAvailableColor : vehicleClassNotAvailableColor;
+			Color col = isWhacky ? vehicleClassAvailableColor : vehicleClassNotAvailableColor;
 			whackyCarsIcon.color = col;
 
 			col = isMuscle ? vehicleClassAvailableColor : vehicleClassNotAvailableColor;

@@ -106,7 +106,7 @@ public class DrivableRoulette : BaseInteractiveElem
         if (isDeactivated || deltaTime <= 0f)
             return;
 
-        float maxSpeedInLva = Utils.KmhToMs(maxSpeedToStartLerpingVel);
+        float maxSpeedToStartLerpingVelMs = Utils.KmhToMs(maxSpeedToStartLerpingVel);
 
         //get central point and direction from center
         Vector3 centerPoint = car.transform.position - transform.position;
@@ -120,7 +120,7 @@ public class DrivableRoulette : BaseInteractiveElem
         Vector3 iniVel = car.Velocity;
         var iniMag = Vector3.Dot(iniVel, centerDir);
 
-        if (iniMag >= -maxSpeedInLva && iniMag <= centerMag + maxSpeedInLva && car.Throttle < 0.1f)
+        if (iniMag >= -maxSpeedToStartLerpingVelMs && iniMag <= centerMag + maxSpeedToStartLerpingVelMs && car.Throttle < 0.1f)
         {
             Vector3 carVelParallel = iniMag * centerDir;
             Vector3 carVelPerp = iniVel - carVelParallel;

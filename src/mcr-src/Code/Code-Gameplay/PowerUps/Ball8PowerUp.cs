@@ -68,8 +68,8 @@ public class Ball8PowerUp : BasePowerUp
         }
 
         Vector3 centrePos = player.transform.position;
-        Vector3 gravityDir = -playerCar.Gravity.normalized;
-        Vector3 spawnPos = centrePos + shootDir * DistAheadToSpawnBall + SpawnBallHeight * gravityDir;
+        Vector3 upDir = -playerCar.Gravity.normalized;
+        Vector3 spawnPos = centrePos + shootDir * DistAheadToSpawnBall + SpawnBallHeight * upDir;
 
         float launchSpeed = playerCar.GroundSpeed + Utils.KmhToMs(vehManager.ball8ExtraSpeedKmh);
         Vector3 launchVelocity = shootDir * launchSpeed;

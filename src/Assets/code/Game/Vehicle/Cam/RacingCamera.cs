@@ -963,12 +963,12 @@ public class RacingCamera : MonoBehaviour
         // at max speed forward and not accelerating up/down/left/right/backwards)
         if (dt > 0.0f)
         {
-            Vector3 posPosOffsetDeltaMove = idealPosOffset - lastCamPosOffset;
+            Vector3 posOffsetDeltaMove = idealPosOffset - lastCamPosOffset;
 
             float currMaxCamPosMoveSpeed = maxCamPosSpeed * dt;
-            posPosOffsetDeltaMove = Vector3.ClampMagnitude(posPosOffsetDeltaMove, currMaxCamPosMoveSpeed);
+            posOffsetDeltaMove = Vector3.ClampMagnitude(posOffsetDeltaMove, currMaxCamPosMoveSpeed);
 
-            idealPosOffset = lastCamPosOffset + posPosOffsetDeltaMove;
+            idealPosOffset = lastCamPosOffset + posOffsetDeltaMove;
 
             lastCamPosOffset = idealPosOffset;
         }
@@ -1388,15 +1388,15 @@ public class RacingCamera : MonoBehaviour
         float camOffsetMag = camOffset.magnitude;
         float angXZ = Mathf.Asin(currUpCarAmount / camOffsetMag);
 
-        float minAngDegs = Mathf.Deg2Rad * minPitchWhenNotCrashingDegs;
-        if (angXZ < minAngDegs)
+        float minAngRad = Mathf.Deg2Rad * minPitchWhenNotCrashingDegs;
+        if (angXZ < minAngRad)
         {
             // Don't use the normalize method here, reduces bugs when going from impossible to fix camera offsets (when flipping
             // in the stunts) to less impossible ones, can lead to visible camera flips going from
             // (0, 3.5, -18) to (0, 3.45, -17.98)
             Vector3 xzOffsetWithoutPitch = camOffset - currUpCarAmount * carUp;
             xzOffsetWithoutPitch.Normalize();
-            camOffset = xzOffsetWithoutPitch * Mathf.Cos(minAngDegs) + carUp * Mathf.Sin(minAngDegs);
+            camOffset = xzOffsetWithoutPitch * Mathf.Cos(minAngRad) + carUp * Mathf.Sin(minAngRad);
 
             // Set the max distance for this case as a bit more than the distance the cam offset has when the car is in full speed
             Vector3 maxOffset = fullSpeedCamPos + maxAccelOffsetFullSpeed;

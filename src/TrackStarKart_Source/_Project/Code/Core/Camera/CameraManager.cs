@@ -144,16 +144,16 @@ public class CameraManager : MonoBehaviour
         activeCameras = new List<Camera>(2) { p1CamComp, p2CamComp };
 
         //We divide the screen in vertical halves
-        int verticalHalf = Screen.width;
-        int horizontalHalf = Screen.height / 2;
+        int viewportWidth = Screen.width;
+        int viewportHeight = Screen.height / 2;
         activeCameras[0].rect = new Rect(0.0f, 0.5f, 1f, 0.5f);
         activeCameras[1].rect = new Rect(0.0f, 0.0f, 1f, 0.5f);
 
         //We update the render target both for the highlight objects that are in the camera objects
         HighlightObjectController p1Highlight = p1Camera.GetComponent<HighlightObjectController>();
         HighlightObjectController p2Highlight = p2Camera.GetComponent<HighlightObjectController>();
-        p1Highlight.UpdateRenderTarget(verticalHalf, horizontalHalf);
-        p2Highlight.UpdateRenderTarget(verticalHalf, horizontalHalf);
+        p1Highlight.UpdateRenderTarget(viewportWidth, viewportHeight);
+        p2Highlight.UpdateRenderTarget(viewportWidth, viewportHeight);
     }
 
     public RacingCamera GetPlayer1RacingCamera()
