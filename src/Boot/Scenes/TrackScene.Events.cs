@@ -32,7 +32,7 @@ namespace Boot
             Object.DestroyImmediate(raceGrid);
             centre.transform.SetPositionAndRotation(middle, Quaternion.identity);
             DispersedStartGrid grid = centre.AddComponent<DispersedStartGrid>();
-            grid.startPositions = new Transform[8];
+            grid.startPositions = new Transform[MaxRacers];
             for (int i = 0; i < grid.startPositions.Length; i++)
             {
                 Quaternion facing = Quaternion.Euler(0.0f, i * 360.0f / grid.startPositions.Length, 0.0f);

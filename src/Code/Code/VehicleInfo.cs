@@ -512,7 +512,7 @@ public class VehicleInfo
     {
         VehicleUpgradeModifiers accumulated = new VehicleUpgradeModifiers();
 
-        int numUpgradeTypes = 6;
+        int numUpgradeTypes = (int)UpgradeType.Count;
         for (int i = 0; i < numUpgradeTypes; i++)
         {
             UpgradeType type = (UpgradeType)i;

@@ -95,7 +95,7 @@ public class DummyLogicPlayer : LogicPlayer {
         // x distance is actually how much from the middle to spawn
         localV = lastAILinkUV.y;
 
-        float linkDist = UnityEngine.Random.Range(DestructionDerbyInCrashRespawnMultiplier, 0.75f);
+        float linkDist = UnityEngine.Random.Range(0.25f, 0.75f);
 
         lastAILinkUV = new Vector2(linkDist, localV);
 

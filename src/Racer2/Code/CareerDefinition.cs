@@ -161,7 +161,7 @@ namespace STC2
             StringBuilder sb = new StringBuilder(256);
             sb.Append("Cup Index,Cup Name,");
 
-            for(int i = 0; i < 4; ++i)
+            for(int i = 0; i < NumEventsPerCup; ++i)
             {
                 sb.Append(string.Format("Reward Event {0},", i + 1));
             }

@@ -52,7 +52,7 @@ namespace STC2
         public int GetMoneyReward(int finishPos)
         {
             float prop = GameConstants.MoneyRewardsPerPos[finishPos];
-            return RoundMoneyRewardsTo * Mathf.RoundToInt(prop * moneyAwarded / 100);
+            return RoundMoneyRewardsTo * Mathf.RoundToInt(prop * moneyAwarded / RoundMoneyRewardsTo);
         }
 
         public bool IsAvailableToPlayer(CareerUserInfo careerInfo, out string lockedReason, out string vehicleReason)

@@ -484,7 +484,7 @@ namespace Vehicle
 
         private float CalculateRollForceIntensity(CarCrashAnimationsInfo crashInfo, float absY)
         {
-            float x = (absY - 0.5f) / (1.0f - MinSidewaysSizeToStartRollingOver);
+            float x = (absY - MinSidewaysSizeToStartRollingOver) / (1.0f - MinSidewaysSizeToStartRollingOver);
             return Mathf.Pow(Mathf.Sin((2.0f * x) / Mathf.PI), crashInfo.forceRollSinePower);
         }
 

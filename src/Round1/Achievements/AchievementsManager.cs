@@ -10,7 +10,7 @@ namespace STC2
 
 		override public void CreateAchievements()
 		{
-			achievements = new Porting.BaseAchievement[16]
+			achievements = new Porting.BaseAchievement[(int) AchievementType.Count]
 			{
 				new WinEventsAchievement(this, 1, RaceTypeMask.All, AchievementType.Win1Race),
 				new WinEventsAchievement(this, 1, RaceTypeMask.DestructionDerbyMask, AchievementType.Win1DemolitionDerby),
@@ -68,7 +68,7 @@ namespace STC2
 
 		public void LocalPlayerFinishedRace(LogicPlayer player)
 		{
-			FinishDestroyedAchievement achievement = (achievements[9] as FinishDestroyedAchievement);
+			FinishDestroyedAchievement achievement = (achievements[(int) AchievementType.FinishDestroyed] as FinishDestroyedAchievement);
 			achievement.LocalPlayerFinishedRace(player);
 		}
 

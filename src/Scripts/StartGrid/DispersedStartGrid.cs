@@ -19,7 +19,7 @@ public class DispersedStartGrid : StartGrid {
 
             //Move to ground
             RaycastHit outHit;
-            if (Physics.Raycast(p + new Vector3(0, 10, 0), new Vector3(0, -1.0f, 0), out outHit, 30, mask, QueryTriggerInteraction.Ignore))
+            if (Physics.Raycast(p + new Vector3(0, HeightForRaycast, 0), new Vector3(0, -1.0f, 0), out outHit, 30, mask, QueryTriggerInteraction.Ignore))
             {
                 p = outHit.point;
                 pos = transform.InverseTransformPoint(p);

@@ -12,7 +12,7 @@ namespace Menus
 {
     public class InGameUIManagerUUI : BaseMenuManager<InGameScreenType>
     {
-        public override int NumScreens => 6;
+        public override int NumScreens => (int)InGameScreenType.Count;
 
         public override InGameScreenType InvalidScreen => InGameScreenType.Invalid;
 

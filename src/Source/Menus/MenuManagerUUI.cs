@@ -9,7 +9,7 @@ namespace Menus
 {
     public class MenuManagerUUI : BaseMenuManager<MenuScreenType>
     {
-        public override int NumScreens => 28;
+        public override int NumScreens => (int)MenuScreenType.Count;
 
         public override MenuScreenType InvalidScreen => MenuScreenType.Invalid;
 
@@ -162,7 +162,7 @@ namespace Menus
                                 var cup = (game.UserInfo as UserInfo).careerInfo.currentCup;
 
                                 // Go to cup progress screen if we have completed all events in the cup
-                                if (cup.cupIndex >= 0 && cup.currentEvent >= 4)
+                                if (cup.cupIndex >= 0 && cup.currentEvent >= STC2.CareerDefinition.NumEventsPerCup)
                                 {
                                     nextScreen = MenuScreenType.CareerCupFinishedScreen;
                                 }

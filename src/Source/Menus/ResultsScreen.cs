@@ -134,7 +134,7 @@ namespace Menus
 
         protected override void UpdateScreenInputs()
         {
-            if (timeSinceLastPress < 0.25f || timeSinceLastMove < 0.25f || timeSinceStart < minTimeToWaitToAllowInputs)
+            if (timeSinceLastPress < TIME_TO_WAIT_AFTER_PRESS || timeSinceLastMove < 0.25f || timeSinceStart < minTimeToWaitToAllowInputs)
             {
                 return;
             }

@@ -1127,7 +1127,7 @@ public class RaceManager : MonoBehaviour
 		PlayerResultInfo playerResult = thisRaceResults.playerResults[0];
 
 		// Now, create the other results
-		thisRaceResults.playerResults = new PlayerResultInfo[8];
+		thisRaceResults.playerResults = new PlayerResultInfo[CareerDefinition.NumContestantsPerCup];
 		thisRaceResults.playerResults[0] = playerResult;
 
 		float compTotalTime = 0;
@@ -1136,7 +1136,7 @@ public class RaceManager : MonoBehaviour
 
 		float forceMinimumTimeOffset = Mathf.Min( 3f, playerResult.totalRaceTime - compTotalTime );
 
-		for( int i = 1; i < 8; ++i )
+		for( int i = 1; i < CareerDefinition.NumContestantsPerCup; ++i )
 		{
 			// Create many players that are slower than the one who just won/lost.
 			float interpolator = Mathf.Clamp01( ((i - 1) / 7.0f) );
@@ -1183,10 +1183,10 @@ public class RaceManager : MonoBehaviour
 		PlayerResultInfo playerResult = thisRaceResults.playerResults[0];
 
 		// Now, create the other results
-		thisRaceResults.playerResults = new PlayerResultInfo[8];
+		thisRaceResults.playerResults = new PlayerResultInfo[CareerDefinition.NumContestantsPerCup];
 		thisRaceResults.playerResults[0] = playerResult;
 
-		for( int i = 1; i < 8; ++i )
+		for( int i = 1; i < CareerDefinition.NumContestantsPerCup; ++i )
 		{
 			// Create many players that are slower than the one who just won/lost.
 			float interpolator = Mathf.Clamp01( ((i - 1) / 7.0f) );

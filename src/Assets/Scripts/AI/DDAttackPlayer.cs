@@ -66,7 +66,7 @@ namespace AI
                 float bestScoreNorm = bestScore / MaxScore;
                 if (timeSinceLastTime < TimeSinceLastBehaviourToEncourageBehaviour)
                 {
-                    returnVal = 10 + Mathf.RoundToInt(bestScoreNorm * DistForMaxScore);
+                    returnVal = 10 + Mathf.RoundToInt(bestScoreNorm * 30.0f);
                 }
                 else
                 {
@@ -97,7 +97,7 @@ namespace AI
             if (toTarget.sqrMagnitude > 1.0e-4f) { toTarget.Normalize(); }
             else { toTarget = aiPlayer.transform.forward; }
 
-            Vector3 ddTargetPos = aiPos + toTarget * DistForMaxScore;
+            Vector3 ddTargetPos = aiPos + toTarget * DestructionDerbyStateMachine.DistAheadForTarget;
             float angleCos = Mathf.Clamp(Vector3.Dot(toTarget, aiPlayer.transform.forward), -1.0f, 1.0f);
             float radAngle = Mathf.Acos(angleCos);
             float angle = radAngle * Mathf.Rad2Deg;
@@ -183,7 +183,7 @@ namespace AI
                 playerAngToUsFactor = PlayerFrontToUsFactor;
             }
 
-            float angleVariable = Mathf.Clamp01(1.0f - (angle - AngleForMaxScore) / DistForMaxScore);
+            float angleVariable = Mathf.Clamp01(1.0f - (angle - AngleForMaxScore) / (AngleForMinScore - AngleForMaxScore));
             float distVariable = Mathf.Clamp01(1.0f - (dist - DistForMaxScore) / (DistForMinScore - DistForMaxScore));
             float distMultiplier = Mathf.Lerp(MinDistScoreMultiplier, 1.0f, distVariable);
             return Mathf.Clamp01(playerAngToUsFactor * angleVariable * distMultiplier) * MaxScore;

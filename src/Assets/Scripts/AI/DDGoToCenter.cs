@@ -50,7 +50,7 @@ namespace AI
             if(toCenter.sqrMagnitude > 1.0e-4f){ toCenter.Normalize(); }
             else { toCenter = aiPlayer.transform.forward; } //we are in the same position as the center -> face the same direction we are facing now
 
-            Vector3 ddTargetPos = aiPos + toCenter * 30.0f; 
+            Vector3 ddTargetPos = aiPos + toCenter * DestructionDerbyStateMachine.DistAheadForTarget; 
             float angleCos = Mathf.Clamp(Vector3.Dot(toCenter, aiPlayer.transform.forward), -1.0f, 1.0f);
             float radAngle = Mathf.Acos(angleCos);
             float angle = radAngle * Mathf.Rad2Deg;

@@ -74,7 +74,7 @@ namespace AI
                     aiFwd.y = 0.0f;
                     if (aiFwd.sqrMagnitude > 1.0e-4f) { aiFwd.Normalize(); }
                     float score = GetScoreForPoint(target, aiPos, aiFwd) / MaxScore;
-                    returnVal = 10 + Mathf.RoundToInt(score * DistForMaxScore);
+                    returnVal = 10 + Mathf.RoundToInt(score * 30.0f);
                 }
             }
             else
@@ -113,7 +113,7 @@ namespace AI
             if (toTarget.sqrMagnitude > 1.0e-4f) { toTarget.Normalize(); }
             else { toTarget = aiPlayer.transform.forward; }
 
-            Vector3 ddTargetPos = aiPos + toTarget * DistForMaxScore;
+            Vector3 ddTargetPos = aiPos + toTarget * DestructionDerbyStateMachine.DistAheadForTarget;
             float angleCos = Mathf.Clamp(Vector3.Dot(toTarget, aiPlayer.transform.forward), -1.0f, 1.0f);
             float radAngle = Mathf.Acos(angleCos);
             float angle = radAngle * Mathf.Rad2Deg;
@@ -196,7 +196,7 @@ namespace AI
             float radAngle = Mathf.Acos(angleCos);
             float angle = radAngle * Mathf.Rad2Deg;
 
-            float angleVariable = Mathf.Clamp01(1.0f - (angle - AngleForMaxScore) / DistForMaxScore);
+            float angleVariable = Mathf.Clamp01(1.0f - (angle - AngleForMaxScore) / (AngleForMinScore - AngleForMaxScore));
             float distVariable = Mathf.Clamp01(1.0f - (dist - DistForMaxScore) / (DistForMinScore - DistForMaxScore));
             float distMultiplier = Mathf.Lerp(MinDistScoreMultiplier, 1.0f, distVariable);
             return Mathf.Clamp01(angleVariable * distMultiplier) * MaxScore;

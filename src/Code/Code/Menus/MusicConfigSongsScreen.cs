@@ -86,7 +86,7 @@ namespace Menus
 
         protected override void UpdateScreenInputs()
         {
-            if (timeSinceLastPress < 0.25f || timeSinceLastMove < 0.25f)
+            if (timeSinceLastPress < TIME_TO_WAIT_AFTER_PRESS || timeSinceLastMove < 0.25f)
                 return ;
 
             if (inputs.backPressed || inputs.bJustReleased)

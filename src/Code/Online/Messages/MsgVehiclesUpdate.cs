@@ -72,7 +72,7 @@ namespace Online
             {
                 if (value)
                 {
-                    buttonFlags |= (1 << 0);
+                    buttonFlags |= HandbrakeFlag;
                 }
                 else
                 {
@@ -92,7 +92,7 @@ namespace Online
             {
                 if (value)
                 {
-                    buttonFlags |= (1 << 1);
+                    buttonFlags |= TriggerPowerUpFlag;
                 }
                 else
                 {
@@ -112,7 +112,7 @@ namespace Online
             {
                 if (value)
                 {
-                    buttonFlags |= (1 << 2);
+                    buttonFlags |= ForceRespawnFlag;
                 }
                 else
                 {

@@ -30,7 +30,7 @@ namespace Menus
 			base.ActivateScreen();
 			CupUserProgress userInfo = GameSetupInfo.Instance.UserInfo.careerInfo.currentCup;
 
-			if (userInfo.currentEvent < 4) {
+			if (userInfo.currentEvent < STC2.CareerDefinition.NumEventsPerCup) {
 				Manager.ChangeScreen(MenuScreenType.CareerContinueCupScreen);
 				return;
 			}

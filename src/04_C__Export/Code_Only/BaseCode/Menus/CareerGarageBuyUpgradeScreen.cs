@@ -86,7 +86,7 @@ namespace Menus
 
         protected override void UpdateScreenInputs()
         {
-            if (timeSinceLastPress < 0.25f || timeSinceLastMove < 0.25f)
+            if (timeSinceLastPress < TIME_TO_WAIT_AFTER_PRESS || timeSinceLastMove < 0.25f)
                 return;
 
             base.UpdateScreenInputs();
@@ -112,7 +112,7 @@ namespace Menus
                 }
                 else if (inputs.leftStickVertical < -0.5f) {
                     int newUpgradeIndex = (int)upgradeSelected;
-                    newUpgradeIndex = (newUpgradeIndex+1)%6;
+                    newUpgradeIndex = (newUpgradeIndex+1)%(int)UpgradeType.Count;
                     SelectUpgrade((UpgradeType)newUpgradeIndex);
                     timeSinceLastPress = 0;
                     return;
@@ -136,7 +136,7 @@ namespace Menus
         {
             upgradeSelected = upgrade;
             selectedUpgradeSprite.transform.position = upgradeSprites[(int)upgrade].transform.position;
-            for (int i = 0; i < 6; ++i) {
+            for (int i = 0; i < (int)UpgradeType.Count; ++i) {
                 Color color = i == (int)upgrade ? selectedLabelColor : notSelectedLabelColor;
                 upgradeLabels[i].color = color;
             }

@@ -40,7 +40,7 @@ namespace Menus
 
         protected override void UpdateScreenInputs()
         {
-            if (timeSinceLastPress < 0.25f || timeSinceLastMove < 0.25f)
+            if (timeSinceLastPress < TIME_TO_WAIT_AFTER_PRESS || timeSinceLastMove < 0.25f)
                 return;
 
             // Do not call base because it does an OnCancel on pressing the back button

@@ -384,7 +384,7 @@ public class LogicPlayer : DebugRenderObj
 			Vec3 linkPos = lastValidLink.GetPoint( lastValidLinkUV );
 			linkPos.y = transform.position.y;
 			linkPos += 0.1f * up;
-			DrawHelper.DrawCircle( linkPos, up, 2.5f, new Color( 1f, DestructionDerbyInCrashRespawnMultiplier, 0.75f ) );
+			DrawHelper.DrawCircle( linkPos, up, 2.5f, new Color( 1f, 0.25f, 0.75f ) );
 		}
 	}
 

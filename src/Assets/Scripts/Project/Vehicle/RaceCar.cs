@@ -319,8 +319,8 @@ namespace Vehicle
         {
             base.DebugRenderPhysicsForces();
             Vector3 position = this.transform.position;
-            DrawHelper.DrawArrow(position, position + gravity * 1.0f, new Color(1, 0.2f, 0.75f, 1));
-            DrawHelper.DrawArrow(position, position + gravityExtraForce * 0.01f, new Color(0.2f, 0.8f, 0.95f, 1));
+            DrawHelper.DrawArrow(position, position + gravity * GravityForceFactor, new Color(1, 0.2f, 0.75f, 1));
+            DrawHelper.DrawArrow(position, position + gravityExtraForce * GravityExtraForceFactor, new Color(0.2f, 0.8f, 0.95f, 1));
             DrawHelper.DrawArrow(position, position + externalElemForce * 0.002f, new Color(1, 0.5f, 0.1f, 1));
         }
 
@@ -329,7 +329,7 @@ namespace Vehicle
             Vector3 position = this.transform.position;
 
             Gizmos.color = new Color(1, 0.2f, 0.75f, 1);
-            Utils.DrawGizmosArrow(position, position + gravity * 1.0f, 0.2f);
+            Utils.DrawGizmosArrow(position, position + gravity * GravityForceFactor, 0.2f);
 
             Gizmos.color = new Color(0.2f, 0.8f, 0.95f, 1);
             Utils.DrawGizmosArrow(position, position + gravityExtraForce * 0.01f * 1.0f, 0.2f);

@@ -130,9 +130,9 @@ public class DriverIKController : MonoBehaviour
 
 	private void OnDrawGizmosSelected()
 	{
-		if (leftIKBones == null || leftIKBones.Length != 3 || rightIKBones == null || rightIKBones.Length != 3)
+		if (leftIKBones == null || leftIKBones.Length != NumIKBonesInArm || rightIKBones == null || rightIKBones.Length != NumIKBonesInArm)
 			return;
-		for (int boneIdx = 0; boneIdx < 3; boneIdx++)
+		for (int boneIdx = 0; boneIdx < NumIKBonesInArm; boneIdx++)
 		{
 			// draw the bone points
 			Gizmos.color = Color.yellow;
@@ -220,7 +220,7 @@ public class DriverIKController : MonoBehaviour
 
 	private BoneInfo[] GetIKBones(Transform shoulder)
 	{
-		Transform[] bones = new Transform[3];
+		Transform[] bones = new Transform[NumIKBonesInArm];
 		bones[0] = shoulder;
 		for (int i = 1; i < NumIKBonesInArm; i++)
 		{

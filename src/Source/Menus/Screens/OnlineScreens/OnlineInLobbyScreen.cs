@@ -276,7 +276,7 @@ namespace Menus
         {
             // Set the minimum amount of time which needs to pass from last action in order to perform new one
             // This is done to smooth out menu navigation
-            if (timeSinceLastPress < 0.25f || timeSinceLastMove < 0.25f)
+            if (timeSinceLastPress < TIME_TO_WAIT_AFTER_PRESS || timeSinceLastMove < 0.25f)
                 return;
 
             switch (state)

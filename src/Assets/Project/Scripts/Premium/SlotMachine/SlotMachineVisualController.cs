@@ -92,10 +92,10 @@ public class SlotMachineVisualController : MonoBehaviour
 
     private SlotState slotState;
     private float slotTimer;
-    private float[] spinDuration = new float[3];
-    private float[] timeSpinning = new float[3];
-    private float[] slotTextureOffset = new float[3];
-    private float[] slotsSpinningSpeed = new float[3];
+    private float[] spinDuration = new float[NumSlots];
+    private float[] timeSpinning = new float[NumSlots];
+    private float[] slotTextureOffset = new float[NumSlots];
+    private float[] slotsSpinningSpeed = new float[NumSlots];
 
 
     private int emissionColorHash = -1;

@@ -81,7 +81,7 @@ namespace Menus
 
         protected override void UpdateScreenInputs()
         {
-            if (timeSinceLastPress < 0.25f || timeSinceLastMove < 0.25f)
+            if (timeSinceLastPress < TIME_TO_WAIT_AFTER_PRESS || timeSinceLastMove < 0.25f)
             {
                 // Cooldown for pressing buttons
                 return;
@@ -161,7 +161,7 @@ namespace Menus
 
         public void OnChangeNumLaps()
         {
-            int numLapsOptions = 6;
+            int numLapsOptions = (int)NumLapsType.Count;
 
             bool useDefaultLaps = numLaps == NumLapsType.Default;
             bool singleLapTrack = trackSelectionWidget.SelectedTrack.numLapsByDefault == 1;
@@ -188,7 +188,7 @@ namespace Menus
         public void OnChangeDifficulty()
         {
             int value = (int)difficulty;
-            int numDifficulties = 3;
+            int numDifficulties = (int)DifficultyType.Count;
             value = (value + 1) % numDifficulties;
             difficulty = (DifficultyType)value;
             UpdateDifficultyLabel();

@@ -276,7 +276,7 @@ public class MagnetPowerUp : BasePowerUp {
 		torque = new Vector3(0, 0, 0);
 
 		Shared.Vehicle.BaseCarInputController inputController = car.InputController;
-		if (inputController.LookDir.sqrMagnitude > TimeToRestoreScale) {
+		if (inputController.LookDir.sqrMagnitude > 0.25f) {
 			Vector3 right   = player.transform.right;
 			Vector3 forward = player.transform.forward;
 			Vector3 up	    = player.transform.up;

@@ -51,7 +51,7 @@ namespace Menus
 		protected override void UpdateScreenInputs()
 		{
 			// Prevent entering on any auto-selected button after selecting the game mode
-			if (timeSinceLastPress < 0.25f || timeSinceLastMove < 0.25f)
+			if (timeSinceLastPress < TIME_TO_WAIT_AFTER_PRESS || timeSinceLastMove < 0.25f)
 			{
 				return;
 			}
