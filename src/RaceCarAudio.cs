@@ -117,9 +117,9 @@ public class RaceCarAudio : MonoBehaviour
         sources.transform.localRotation = Quaternion.identity;
         sources.transform.localScale = new Vector3(1.0f, 1.0f, 1.0f);
 
-        driftSource = sources.AddComponent<AudioSource>() as AudioSource;
-        gearboxSource = sources.AddComponent<AudioSource>() as AudioSource;
-        miscSource = sources.AddComponent<AudioSource>() as AudioSource;
+        driftSource = sources.AddComponent<AudioSource>();
+        gearboxSource = sources.AddComponent<AudioSource>();
+        miscSource = sources.AddComponent<AudioSource>();
 
         GameObject engineAudioSources = new GameObject("Engine Audio Sources");
         engineAudioSources.transform.parent = this.transform;

@@ -28,7 +28,7 @@ public class RaceCarEngineSlabAudio
     {
         this.carAudio = carAudio;
 
-        source = engineAudioObj.AddComponent<AudioSource>() as AudioSource;
+        source = engineAudioObj.AddComponent<AudioSource>();
         source.clip = clip;
         source.playOnAwake = true;
         source.loop = true;

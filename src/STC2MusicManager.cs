@@ -225,7 +225,7 @@ public class STC2MusicManager : MonoBehaviour
         // Music source
         GameObject audioSrcGO = new GameObject("Main Music Source");
         audioSrcGO.transform.parent = transform;
-        audioSource = audioSrcGO.AddComponent<AudioSource>() as AudioSource;
+        audioSource = audioSrcGO.AddComponent<AudioSource>();
         audioSource.loop = true;
         audioSource.rolloffMode = AudioRolloffMode.Linear;
         audioSource.minDistance = minDistance;

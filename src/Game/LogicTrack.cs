@@ -1145,7 +1145,7 @@ public class TrackSection : DebugRenderObj
 
         RoadNode[] roadNodes = road.Nodes;
         const int numSteps = NumPointsToTestPerLink;
-        const double stepWidth = 1.0 / (double)numSteps;
+        const double stepWidth = 1.0 / numSteps;
         for (int i = 0; i < roadNodes.Length && warningPoints.Count < MaxWarningPoints; ++i)
         {
             foreach (RoadLink l in roadNodes[i].NextRoads)

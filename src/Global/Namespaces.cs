@@ -1,4 +1,4 @@
-// Namespaces that first-commit files import but take no type from: they only need to exist.
+// Namespaces that the game's files import but take no type from: they only need to exist.
 namespace CarUpgrades { }
 namespace Constants { }
 namespace Cups { }

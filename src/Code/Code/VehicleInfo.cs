@@ -172,8 +172,8 @@ public class VehicleUpgradeConfig
         prices[0] = basePrice;
         for (int i = 1; i < numUpgradeLevels; i++)
         {
-            int price = Mathf.RoundToInt((float)prices[i-1] * priceExpFactor);
-            price = Mathf.RoundToInt((float)(price) / 100.0f);
+            int price = Mathf.RoundToInt(prices[i-1] * priceExpFactor);
+            price = Mathf.RoundToInt(price / 100.0f);
             price = 100 * price;
             prices[i] = price;
         }

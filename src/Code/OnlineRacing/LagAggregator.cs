@@ -40,7 +40,7 @@ namespace Online
         public void AddLag(float lag)
         {
             lastLags[nextIndex] = lag;
-            nextIndex = (nextIndex + 1) % (int)Size;
+            nextIndex = (nextIndex + 1) % Size;
 
             avg = lastLags[0];
             min = avg;

@@ -14,7 +14,7 @@ namespace Menus
 
         void Start()
         {
-            raceMgr = (RaceManager)ObjectTracker.GetObject<RaceManager>();
+            raceMgr = ObjectTracker.GetObject<RaceManager>();
             if (raceMgr == null)
             {
                 raceMgr = (RaceManager)GameObject.FindObjectOfType(typeof(RaceManager));

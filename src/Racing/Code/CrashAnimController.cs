@@ -389,11 +389,10 @@ namespace Vehicle
             CarCrashAnimationsInfo crashInfo = VehicleManager.Instance.crashAnimsConfig;
             animDuration = UnityEngine.Random.Range(crashInfo.spinAndRollCrashMinAnimDuration, crashInfo.spinAndRollCrashMaxAnimDuration);
             isRolling = false;
-            sinAngleToStartRolling = Mathf.Sin(Mathf.Deg2Rad * VehicleManager.Instance.crashAnimsConfig.spinAndRollAngleToStartRollingDegs);
-            CarCrashAnimationsInfo info = VehicleManager.Instance.crashAnimsConfig;
+            sinAngleToStartRolling = Mathf.Sin(Mathf.Deg2Rad * crashInfo.spinAndRollAngleToStartRollingDegs);
             float randomDir = (random.Next > 0.5f) ? 1.0f : -1.0f;
             sideTorque = (Mathf.Abs(localCrashPoint.x) > 0.1f) ? Mathf.Sign(localCrashPoint.x) : randomDir;
-            randomPart = random.Next * Mathf.Clamp(localCrashPoint.x, -info.spinAndRollRandomFactor, info.spinAndRollRandomFactor);
+            randomPart = random.Next * Mathf.Clamp(localCrashPoint.x, -crashInfo.spinAndRollRandomFactor, crashInfo.spinAndRollRandomFactor);
         }
 
         private void UpdateSpinAndRoll(float dt)

@@ -127,7 +127,7 @@ public class STC2DebugInfoManager : DebugInfoManager
             int index = Array.IndexOf(allCars, playerCar);
             index = (index + 1) % allCars.Length;
             playerCar = allCars[index];
-            RacingCamera playerCam = (RacingCamera)rm.CamMgr.RaceCameras[0];
+            RacingCamera playerCam = rm.CamMgr.RaceCameras[0];
             if (playerCam != null)
             {
                 playerCam.target = playerCar;
@@ -147,7 +147,7 @@ public class STC2DebugInfoManager : DebugInfoManager
                 index = allCars.Length - 1;
             }
             playerCar = allCars[index];
-            RacingCamera playerCam = (RacingCamera)rm.CamMgr.RaceCameras[0];
+            RacingCamera playerCam = rm.CamMgr.RaceCameras[0];
             if (playerCam != null)
             {
                 playerCam.target = playerCar;

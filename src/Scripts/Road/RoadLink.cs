@@ -151,9 +151,7 @@ public class RoadLink : MonoBehaviour
         Line2D  mainLine = new(posIni, posEnd);
         
         Vector2     point        = new Vector3(pos.x,pos.z);
-        float       distSq       = mainLine.MinDistanceSegmentToPoint(point);
-        
-        return distSq;
+        return mainLine.MinDistanceSegmentToPoint(point);
     }
     
     

@@ -566,7 +566,7 @@ public class RaceManager : MonoBehaviour
         if( info != null )
         {
             GameObject vehicleObject;
-            vehicleObject = (GameObject)Instantiate( info.prefab, null );
+            vehicleObject = Instantiate( info.prefab, null );
             Transform vehicleTransform = vehicleObject.transform;
 
 			int gridIndex = grid.GetGridIndex( index );

@@ -174,7 +174,7 @@ namespace Menus
             mgr.PlayCancelSound() ;
             mgr.ChangeScreen(MenuScreenType.MusicConfigPlaylistsScreen) ;
 
-            if ((object)musicMgr.CurrTheme != (object)musicMgr.menuMusic)
+            if (musicMgr.CurrTheme != musicMgr.menuMusic)
                 musicMgr.PlayMenuTheme() ;
         }
 

@@ -21,7 +21,7 @@ public class CountdownState : BaseRaceState
         uiMgr.ChangeScreen(InGameScreenType.CountdownScreen);
         uiMgr.HUDVisible = true;
 
-        screen = uiMgr.GetScreen((InGameScreenType) InGameScreenType.CountdownScreen) as CountdownScreen;
+        screen = uiMgr.GetScreen(InGameScreenType.CountdownScreen) as CountdownScreen;
         screen.UpdateSprite(CountdownScreen.CountdownSpriteType.Three);
         screen.DeactivateAtEndOfScaleAnim = false;
 

@@ -109,7 +109,7 @@ public class MusicSpectrumGround : MonoBehaviour
         for (int i = 0; i < samples.Length; i++)
         {
             float intensity = samples[i];
-            float freq = (float)i * sampleFreqRange;
+            float freq = i * sampleFreqRange;
             
             if (freq < FreqDivisions[freqDivisionsIndex] || freqDivisionsIndex == currBarIntensities.Length - 1)
             {
@@ -135,7 +135,7 @@ public class MusicSpectrumGround : MonoBehaviour
         for (int i = 0; i < samples.Length; i++)
         {
             float intensity = samples[i];
-            float freq = (float)i * sampleFreqRange;
+            float freq = i * sampleFreqRange;
             if (freq < freqDivisions[freqDivisionsIndex] || freqDivisionsIndex == barIntensities.Length - 1)
             {
                 barIntensities[freqDivisionsIndex] += intensity;

@@ -146,8 +146,7 @@ public class MissilePowerUp : BasePowerUp {
 
         missileObj.transform.position = spawnPos;
         missileObj.transform.LookAt(spawnPos + playerFwd, upDir);
-        float normalSpeed = playerCar.GroundSpeed;
-        Vector3 playerVelocity = normalSpeed * playerFwd;
+        Vector3 playerVelocity = playerCar.GroundSpeed * playerFwd;
         missileRb.velocity = playerVelocity + extraSpeedUp * upDir;
 
         //Initialize target

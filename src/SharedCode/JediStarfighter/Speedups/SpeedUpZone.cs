@@ -54,8 +54,8 @@ public class SpeedUpZone : MonoBehaviour {
 
         if (speedUpRenderer != null) {
             speedUpMat = speedUpRenderer.material;
-            float sx = 1.0f / (float)spriteSheetNumRows;
-            float sy = 1.0f / (float)spriteSheetNumCols;
+            float sx = 1.0f / spriteSheetNumRows;
+            float sy = 1.0f / spriteSheetNumCols;
             speedUpMat.SetTextureScale(mainTexHash, new Vector2(sx, sy));
         }
     }
@@ -152,8 +152,7 @@ public class SpeedUpZone : MonoBehaviour {
             //Fade out force if required
             if (carSpeedKmh > maxSpeedKmh) {
                 float t = 1.0f - (carSpeedKmh - maxSpeedKmh) / extraSpeedKmhToFadeForce;
-                float commonT = BasicInterpolation.Interpolate(fadeInterpType, t);
-                carForce *= commonT;
+                carForce *= BasicInterpolation.Interpolate(fadeInterpType, t);
             }
 
             logicPlayer.ApplySpeedUpBoostForce(carForce);

@@ -40,7 +40,7 @@ public class BaseCarPart : MonoBehaviour
         iniLocalRot = normalVisuals.transform.localRotation;
         iniLocalScale = normalVisuals.transform.localScale;
 
-        isSkeletal = (bool) GetComponentInParent<SkinnedMeshRenderer>();
+        isSkeletal = GetComponentInParent<SkinnedMeshRenderer>();
         initialized = true;
     }
 

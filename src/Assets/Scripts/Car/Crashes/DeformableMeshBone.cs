@@ -52,7 +52,7 @@ public class DeformableMeshBone : MonoBehaviour
         // draw connections
         for (int i = 0; i < springs.Length; i++) {
             if (springs[i] != null) {
-                if ((Object) springs[i].bone != null) {
+                if (springs[i].bone != null) {
                     Gizmos.DrawLine(transform.position, springs[i].bone.transform.position);
                 }
             }
@@ -85,7 +85,7 @@ public class DeformableMeshBone : MonoBehaviour
         Vector3 worldPos = transform.position;
         bool collisions = false;
         for (int i = 0; i < springs.Length; i++) {
-            if (springs[i] != null && (Object) springs[i].bone != null) { // a box collider for each direction except itself
+            if (springs[i] != null && springs[i].bone != null) { // a box collider for each direction except itself
                 Vector3 neiWPos = springs[i].bone.transform.position;
 
                 // build a box that occupies from us to this neighbour
@@ -130,7 +130,7 @@ public class DeformableMeshBone : MonoBehaviour
         targetLocalPos = iniPos;
         // set springs ideal distance
         for (int i = 0; i < springs.Length; i++) {
-            if (springs[i] != null && (Object) springs[i].bone != null) {
+            if (springs[i] != null && springs[i].bone != null) {
                 springs[i].idealDist = Vector3.Distance(iniPos, springs[i].bone.transform.localPosition);
             }
         }
@@ -162,7 +162,7 @@ public class DeformableMeshBone : MonoBehaviour
 
 
     private void UpdateSpring(SpringInfo spring, ref Vector3 localPos) {
-        if (spring == null || (Object) spring.bone == null) { return; }
+        if (spring == null || spring.bone == null) { return; }
 
         Vector3 otherLocalPos = spring.bone.transform.localPosition;
         Vector3 delta = localPos - otherLocalPos;
@@ -209,7 +209,7 @@ public class DeformableMeshBone : MonoBehaviour
         float upDistFactor = mesh.upDistFactor;
         float upDist = 0.0f;
         for (int i = 0; i < springs.Length; i++) {
-            if (springs[i] != null && (Object) springs[i].bone != null) {
+            if (springs[i] != null && springs[i].bone != null) {
                 Vector3 otherLocalPos = springs[i].bone.transform.localPosition;
                 float curDist = (otherLocalPos - pos).magnitude;
                 // push up depending on how compressed it is

@@ -104,9 +104,7 @@ public class LooseVehiclePiece : MonoBehaviour
 
 	private Vector3 CalculateGravityForce()
 	{
-		Vector3 gravityForce = gravity;
-
-		return gravityForce;
+		return gravity;
 	}
 
 	private float GetAngleForLocalPos(Vector3 localPos)

@@ -126,21 +126,21 @@ public class BarbecueFlyingCoals : BaseInteractiveElem
     private void CreateFlyingCoal()
     {
         //create source point
-        float randomVal = (float)random.Next - 0.5f;
+        float randomVal = random.Next - 0.5f;
         float sX = randomVal * sourceBounds.size.x;
-        randomVal = (float)random.Next - 0.5f;
+        randomVal = random.Next - 0.5f;
         float sY = randomVal * sourceBounds.size.y;
-        randomVal = (float)random.Next - 0.5f;
+        randomVal = random.Next - 0.5f;
         float sZ = randomVal * sourceBounds.size.z;
 
         Vector3 startWorldPos = transform.TransformPoint(sourceBounds.center) + transform.TransformVector(new Vector3(sX, sY, sZ));
 
         //create target point
-        randomVal = (float)random.Next - 0.5f;
+        randomVal = random.Next - 0.5f;
         float tX = randomVal * targetBounds.size.x;
-        randomVal = (float)random.Next - 0.5f;
+        randomVal = random.Next - 0.5f;
         float tY = randomVal * targetBounds.size.y;
-        randomVal = (float)random.Next - 0.5f;
+        randomVal = random.Next - 0.5f;
         float tZ = randomVal * targetBounds.size.z;
 
         Vector3 endWorldPos = transform.TransformPoint(targetBounds.center) + transform.TransformVector(new Vector3(tX, tY, tZ));

@@ -42,7 +42,6 @@ public abstract class BaseInteractiveElem : MonoBehaviour
 
     protected virtual int GetID()
     {
-        string name = this.name;
         int hash = name.GetHashCode();
         int hashType = Type.GetHashCode();
 

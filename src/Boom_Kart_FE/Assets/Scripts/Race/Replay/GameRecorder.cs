@@ -133,8 +133,7 @@ namespace Replay
             if (!isRecording) return;
             isRecording = false;
 
-            string fullRecPath = recording.Filename;
-            RaceRecording.SerializeToFile(Path.Combine(recordingsFolder, fullRecPath), recording);
+            RaceRecording.SerializeToFile(Path.Combine(recordingsFolder, recording.Filename), recording);
         }
 
         private void RegisterToEvents()

@@ -87,7 +87,7 @@ public class MagnetPowerUp : BasePowerUp {
 					iniPos		  = goTr.position;
 					iniEulerAngles	   = goTr.eulerAngles;
 					iniLocalScale	   = goTr.localScale;
-					selectedObj.SetGrabbedByPlayer(player as LogicPlayer);
+					selectedObj.SetGrabbedByPlayer(player);
 
 					if (player.RacingCam != null && player.RacingCam.HighlightController != null)
 						player.RacingCam.HighlightController.SelectedObj = null;
