@@ -64,10 +64,8 @@ public class DetachablePart : BaseCarPart
         base.ResetPart();
 
         // hide destroyed visual and re-activate normal one
-        if (!isSkeletal) {
-            normalVisuals.SetActive(true);
-        } else {
-            normalVisuals.SetActive(true);
+        normalVisuals.SetActive(true);
+        if (isSkeletal) {
             normalVisuals.transform.localPosition = iniLocalPos;
             normalVisuals.transform.localRotation = iniLocalRot;
             normalVisuals.transform.localScale = iniLocalScale;

@@ -84,7 +84,6 @@ public class DummyLogicPlayer : LogicPlayer {
                 }
                 foundRespawn = lastAILink.CanRespawn(localV);
             }
-            lastAILinkUV.y = localV;
 
             // give respawn speed based on dist ahead
             speed = speed + respawnInfo.distAheadToRespawnSpeedFactor * distAheadToRespawn;
@@ -93,8 +92,6 @@ public class DummyLogicPlayer : LogicPlayer {
         }
 
         // x distance is actually how much from the middle to spawn
-        localV = lastAILinkUV.y;
-
         float linkDist = UnityEngine.Random.Range(0.25f, 0.75f);
 
         lastAILinkUV = new Vector2(linkDist, localV);

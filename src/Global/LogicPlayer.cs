@@ -1154,8 +1154,6 @@ public class LogicPlayer : DebugRenderObj
 				}
 			}
 
-			lastAILinkUV.y = aiV;
-
 			float lineU = lastAILink.GetRacingLineU( aiV );
 			lastAILinkUV = new Vec2( lineU, aiV );
 			pos = lastAILink.GetPoint( lastAILinkUV );

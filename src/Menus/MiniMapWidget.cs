@@ -94,17 +94,15 @@ namespace Menus
 
 				this.center = new Vector3(center.x, 0, center.y);
 				GetUpAndRightFromRotDegs(rot, out this.up, out this.right);
-
-				bgMapSize = 0.5f * Mathf.Max(miniMapBg.rectTransform.rect.width, miniMapBg.rectTransform.rect.height);
 			}
 			else
 			{
 				size = overridedSize;
 				this.center = new Vector3(overridedCamCenter.x, 0, overridedCamCenter.y);
 				GetUpAndRightFromRotDegs(overridedRotation, out this.up, out this.right);
-
-				bgMapSize = 0.5f * Mathf.Max(miniMapBg.rectTransform.rect.width, miniMapBg.rectTransform.rect.height);
 			}
+
+			bgMapSize = 0.5f * Mathf.Max(miniMapBg.rectTransform.rect.width, miniMapBg.rectTransform.rect.height);
 
 			miniMapBg.sprite = minimapTexture;
 
