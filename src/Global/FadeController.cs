@@ -21,8 +21,8 @@ public class FadeController : BaseFadableBehaviour
         if (!initialized)
         {
             Init();
-            base.Start();
         }
+        base.Start();
     }
 
     protected override void UpdateFading(float fadeT)

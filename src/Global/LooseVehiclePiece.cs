@@ -30,12 +30,15 @@ public class LooseVehiclePiece : MonoBehaviour
 	Vector3 vel = new Vector3(0, 0, 0);
 	Vector3 lastPos = new Vector3(0, 0, 0);
 
-	Vector3 defaultEulerAngles = new Vector3(0,0,0); // set in start
+	Vector3 defaultEulerAngles = new Vector3(0,0,0); // set in awake, before OnEnable resets to it
+
+	void Awake()
+	{
+		defaultEulerAngles = transform.localEulerAngles;
+	}
 
 	void Start()
 	{
-		defaultEulerAngles = transform.localEulerAngles;
-
 		Vector3 centerOfMassWorld = flappingRoot.TransformPoint(centerOfMass);
 		centerOfMassLocalPos = transform.InverseTransformPoint(centerOfMassWorld);
 		centerOfMassAngle = GetAngleForLocalPos(centerOfMassLocalPos);

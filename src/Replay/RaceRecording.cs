@@ -304,6 +304,16 @@ namespace Replay
             playbackFrameIndex = index;
             currKeyframe.CopyFrom(keyframe);
 
+            // Undo the events after the new time, the latest first, so they trigger again when playing forward
+            for (int i = events.Count - 1; i >= 0 && events[i].time > playbackTime; i--)
+            {
+                if (events[i].Triggered)
+                {
+                    events[i].UndoEvent(raceMgr);
+                }
+                firstNonTriggeredEvent = Mathf.Min(firstNonTriggeredEvent, i);
+            }
+
             Vehicle.RaceCar[] cars = raceMgr.Cars;
             for (int i = 0; i < cars.Length; i++)
             {
@@ -405,6 +415,7 @@ namespace Replay
 
                 aFile.Position = 0;
                 BinaryFormatter formatter = new BinaryFormatter();
+                formatter.Binder = new RecordingBinder();
                 recording = (RaceRecording)formatter.Deserialize(aFile);
             }
             catch (Exception e)
@@ -436,6 +447,33 @@ namespace Replay
             info.AddValue("raceConfig", raceConfig, typeof(RaceConfigInfo));
             info.AddValue("keyframes", keyframes, typeof(List<RaceKeyframe>));
             info.AddValue("events", events, typeof(List<RaceEventInfo>));
+        }
+
+        // A recording file may only hold the game's own types, and lists and arrays of them
+        private sealed class RecordingBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(string.Format("{0}, {1}", typeName, assemblyName));
+                if (type == null || !IsRecordingType(type))
+                {
+                    throw new SerializationException(string.Format("Type not allowed in a recording: {0}", typeName));
+                }
+                return type;
+            }
+
+            private static bool IsRecordingType(Type type)
+            {
+                if (type.IsArray)
+                {
+                    return IsRecordingType(type.GetElementType());
+                }
+                if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+                {
+                    return IsRecordingType(type.GetGenericArguments()[0]);
+                }
+                return type.IsPrimitive || type == typeof(string) || type.Assembly == typeof(RaceRecording).Assembly;
+            }
         }
 
         #endregion
